@@ -1,0 +1,565 @@
+using System;
+using System.Net.Sockets;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
+using System.Net.Http;
+using System.Linq;
+using System.Windows.Interop;
+
+using SIPSorceryMedia.Abstractions;
+using NAudio.Wave;
+using NAudio.Codecs;
+using NAudio.CoreAudioApi;
+using NAudio.Dsp;
+using Concentus.Structs;
+using Concentus.Codecs;
+using SIPSorcery.Net;
+namespace ObneBex 
+{
+    public partial class MainWindow : Window
+    {
+        private sealed partial class cs
+        {
+            internal UIElement BuildSoundSettingsPanel()
+            {
+                // This builds the whole sound panel and, as a side effect, assigns the check box,
+                // combo box, slider, label and timer fields. Calling it again replaces all of
+                // them.
+                StackPanel stackPanel = new StackPanel();
+                stackPanel.Margin = new Thickness(8.0, 6.0, 8.0, 16.0);
+                TextBlock textBlock = bho("SOUND SETTINGS");
+                textBlock.FontSize = 20.0;
+                textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 3.0);
+                stackPanel.Children.Add(textBlock);
+                stackPanel.Children.Add(MainWindow.aar("Choose your microphone, speaker output, voice volume, and quick voice options. Press SAVE SETTINGS when finished."));
+                Grid grid = new Grid();
+                grid.Margin = new Thickness(0.0, 3.0, 0.0, 6.0);
+                // Five columns: three equal star columns separated by 8px gutters. The tiles go in
+                // columns 0, 2 and 4.
+                grid.ColumnDefinitions.Add(new ColumnDefinition
+                {
+                    Width = new GridLength(1.0, GridUnitType.Star)
+                });
+                grid.ColumnDefinitions.Add(new ColumnDefinition
+                {
+                    Width = new GridLength(8.0)
+                });
+                grid.ColumnDefinitions.Add(new ColumnDefinition
+                {
+                    Width = new GridLength(1.0, GridUnitType.Star)
+                });
+                grid.ColumnDefinitions.Add(new ColumnDefinition
+                {
+                    Width = new GridLength(8.0)
+                });
+                grid.ColumnDefinitions.Add(new ColumnDefinition
+                {
+                    Width = new GridLength(1.0, GridUnitType.Star)
+                });
+                // Status tiles capture the voice, talk mode and mute state when the panel is
+                // built. Nothing shown here refreshes them afterwards.
+                Border border = CreateStatusTile("VOICE STATUS", bhk.voiceEnabled ? "ONLINE" : "STANDBY", bhk.voiceEnabled ? (greenBrush) : (cyanBrush));
+                Grid.SetColumn(border, 0);
+                grid.Children.Add(border);
+                Border border2 = CreateStatusTile("TALK MODE", bhk.openMicEnabled ? "OPEN MIC" : "PUSH TO TALK", bhk.openMicEnabled ? (greenBrush) : (cyanBrush));
+                Grid.SetColumn(border2, 2);
+                grid.Children.Add(border2);
+                Border border3 = CreateStatusTile("INCOMING SOUND", bhk.muteVoice ? "MUTED" : "LIVE", bhk.muteVoice ? (pinkBrush) : (greenBrush));
+                Grid.SetColumn(border3, 4);
+                grid.Children.Add(border3);
+                stackPanel.Children.Add(grid);
+                // Preferences must be loaded before soundEffectsEnabled and
+                // notificationSoundsEnabled are read into the check boxes below.
+                bhk.EnsureSoundPreferencesLoaded();
+                Border border4 = CreateSoundCard("APP SOUND PREFERENCES", "Choose which RCZ application sounds are allowed. Voice chat audio is controlled separately.", greenBrush);
+                StackPanel stackPanel2 = border4.Child as StackPanel;
+                soundEffectsCheckBox = new CheckBox();
+                soundEffectsCheckBox.Content = "Sound Effects";
+                soundEffectsCheckBox.IsChecked = bhk.soundEffectsEnabled;
+                soundEffectsCheckBox.Foreground = (whiteBrush);
+                soundEffectsCheckBox.FontSize = 12.0;
+                soundEffectsCheckBox.FontWeight = FontWeights.Bold;
+                soundEffectsCheckBox.Margin = new Thickness(0.0, 6.0, 0.0, 2.0);
+                soundEffectsCheckBox.ToolTip = "Buttons, hover feedback, errors, join/leave, and voice on/off feedback.";
+                stackPanel2.Children.Add(soundEffectsCheckBox);
+                TextBlock textBlock2 = MainWindow.aar("Buttons, hover feedback, errors, join/leave, and voice on/off feedback.");
+                textBlock2.Margin = new Thickness(24.0, 0.0, 0.0, 7.0);
+                stackPanel2.Children.Add(textBlock2);
+                notificationSoundsCheckBox = new CheckBox();
+                notificationSoundsCheckBox.Content = "Notification Sounds";
+                notificationSoundsCheckBox.IsChecked = bhk.notificationSoundsEnabled;
+                notificationSoundsCheckBox.Foreground = (whiteBrush);
+                notificationSoundsCheckBox.FontSize = 12.0;
+                notificationSoundsCheckBox.FontWeight = FontWeights.Bold;
+                notificationSoundsCheckBox.Margin = new Thickness(0.0, 3.0, 0.0, 2.0);
+                notificationSoundsCheckBox.ToolTip = "Message, private-message, friend-request, invite, and alert sounds.";
+                stackPanel2.Children.Add(notificationSoundsCheckBox);
+                TextBlock textBlock3 = MainWindow.aar("Messages, private messages, friend requests, invites, and attention alerts. Visual notifications stay enabled.");
+                textBlock3.Margin = new Thickness(24.0, 0.0, 0.0, 2.0);
+                stackPanel2.Children.Add(textBlock3);
+                stackPanel.Children.Add(border4);
+                Grid grid2 = MainWindow.aau();
+                Border liveMicFill = null;
+                Border liveIncomingFill = null;
+                TextBlock liveMicValueText = null;
+                TextBlock liveIncomingValueText = null;
+                Border child = CreateLevelMeterCard("LIVE MIC METER", "Real-time mic level mirror from the main voice engine.", (cyanBrush), out liveMicFill, out liveMicValueText);
+                Border child2 = CreateLevelMeterCard("LIVE INCOMING METER", "Real-time incoming voice level mirror from the main voice engine.", (pinkBrush), out liveIncomingFill, out liveIncomingValueText);
+                Grid.SetColumn(child, 0);
+                Grid.SetColumn(child2, 2);
+                grid2.Children.Add(child);
+                grid2.Children.Add(child2);
+                stackPanel.Children.Add(grid2);
+                // The timer runs at Background priority, so meter redraws wait behind input and
+                // layout work. At 120ms it updates roughly eight times a second. Each build of the
+                // panel creates a new timer and stores it in this field.
+                soundDashboardMeterTimer = new DispatcherTimer(DispatcherPriority.Background);
+                soundDashboardMeterTimer.Interval = TimeSpan.FromMilliseconds(120.0);
+                soundDashboardMeterTimer.Tick += delegate
+                {
+                    // Any exception in a tick is caught and logged here. A failed redraw therefore
+                    // stays inside this handler, and the timer goes on to tick again.
+                    try
+                    {
+                        Action<Border, TextBlock, int> action = delegate (Border fill, TextBlock text, int level)
+                        {
+                            if (fill != null)
+                            {
+                                FrameworkElement frameworkElement = fill.Parent as FrameworkElement;
+                                // The usable track width is the parent's ActualWidth minus 4: the
+                                // track's 1px border on each side plus the fill's 1px margin on
+                                // each side. If the fill has no FrameworkElement parent, 160 is
+                                // used instead. Example: a 204px track gives 200px, so a level of
+                                // 45 draws a 90px fill.
+                                double num = ((frameworkElement != null) ? Math.Max(0.0, frameworkElement.ActualWidth - 4.0) : 160.0);
+                                // The level is clamped to 0..100 before scaling, so a reading of
+                                // 130 fills the whole bar and -5 leaves it empty. The label on the
+                                // next lines uses the same clamp, so the bar and the text always
+                                // agree.
+                                fill.Width = num * (double)Math.Max(0, Math.Min(100, level)) / 100.0;
+                                if (text != null)
+                                {
+                                    text.Text = Math.Max(0, Math.Min(100, level)) + "%";
+                                }
+                            }
+                        };
+                        // The meters only read currentMicLevelPercent and
+                        // currentIncomingLevelPercent on each tick. They do not take part in
+                        // capture or playback.
+                        action(liveMicFill, liveMicValueText, bhk.currentMicLevelPercent);
+                        action(liveIncomingFill, liveIncomingValueText, bhk.currentIncomingLevelPercent);
+                    }
+                    catch (Exception ex)
+                    {
+                        AppLogger.Error("CreateStatusTile failed.", ex);
+                    }
+                };
+                soundDashboardMeterTimer.Start();
+                Grid grid3 = MainWindow.aau();
+                Border border5 = CreateSoundCard("MICROPHONE INPUT", "Choose the microphone used for voice chat.", (cyanBrush));
+                StackPanel stackPanel3 = border5.Child as StackPanel;
+                inputComboBox = bhq();
+                inputComboBox.DisplayMemberPath = "Name";
+                inputComboBox.MinHeight = 44.0;
+                stackPanel3.Children.Add(inputComboBox);
+                StackPanel stackPanel4 = new StackPanel();
+                stackPanel4.Orientation = Orientation.Horizontal;
+                stackPanel4.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
+                Button button = MainWindow.aas("REFRESH", mauve: false, 92.0, 30.0);
+                button.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
+                stackPanel4.Children.Add(button);
+                Button button2 = MainWindow.aas("MIC TEST", mauve: false, 96.0, 30.0);
+                button2.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
+                stackPanel4.Children.Add(button2);
+                stackPanel3.Children.Add(stackPanel4);
+                Border border6 = CreateSoundCard("SPEAKER OUTPUT", "Choose where voice and app sounds will play.", (pinkBrush));
+                StackPanel stackPanel5 = border6.Child as StackPanel;
+                outputComboBox = bhq();
+                outputComboBox.DisplayMemberPath = "Name";
+                outputComboBox.MinHeight = 44.0;
+                stackPanel5.Children.Add(outputComboBox);
+                StackPanel stackPanel6 = new StackPanel();
+                stackPanel6.Orientation = Orientation.Horizontal;
+                stackPanel6.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
+                Button button3 = MainWindow.aas("REFRESH", mauve: true, 92.0, 30.0);
+                button3.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
+                stackPanel6.Children.Add(button3);
+                Button button4 = MainWindow.aas("TEST SOUND", mauve: true, 104.0, 30.0);
+                stackPanel6.Children.Add(button4);
+                stackPanel5.Children.Add(stackPanel6);
+                Grid.SetColumn(border5, 0);
+                Grid.SetColumn(border6, 2);
+                grid3.Children.Add(border5);
+                grid3.Children.Add(border6);
+                stackPanel.Children.Add(grid3);
+                Grid grid4 = MainWindow.aau();
+                Border border7 = CreateSoundCard("MICROPHONE VOLUME", "Adjust how loud your microphone sounds to other users.", (cyanBrush));
+                StackPanel stackPanel7 = border7.Child as StackPanel;
+                // The multiplier is shown as a whole percent, and the int cast truncates: 1.0
+                // shows 100%, and 0.855 shows 85%. The label text is set here because the
+                // ValueChanged handler is attached only after the slider already holds its
+                // starting value.
+                micVolumeLabel = bhp("MIC VOLUME: " + (int)(bhk.micVolumeMultiplier * 100.0) + "%");
+                micVolumeLabel.Margin = new Thickness(0.0, 4.0, 0.0, 3.0);
+                stackPanel7.Children.Add(micVolumeLabel);
+                micVolumeSettingSlider = bhs(bhk.micVolumeMultiplier * 100.0);
+                micVolumeSettingSlider.Margin = new Thickness(0.0, 6.0, 0.0, 8.0);
+                stackPanel7.Children.Add(micVolumeSettingSlider);
+                TextBlock element = MainWindow.aar("Recommended: 85% - 110%. Lower it if people hear clipping or distortion.");
+                stackPanel7.Children.Add(element);
+                Border border8 = CreateSoundCard("SPEAKER VOLUME", "Adjust how loud incoming voice sounds to you.", (pinkBrush));
+                StackPanel stackPanel8 = border8.Child as StackPanel;
+                speakerVolumeLabel = bhp("SPEAKER VOLUME: " + (int)(bhk.speakerVolumeMultiplier * 100.0) + "%");
+                speakerVolumeLabel.Margin = new Thickness(0.0, 4.0, 0.0, 3.0);
+                stackPanel8.Children.Add(speakerVolumeLabel);
+                speakerVolumeSettingSlider = bhs(bhk.speakerVolumeMultiplier * 100.0);
+                speakerVolumeSettingSlider.Margin = new Thickness(0.0, 6.0, 0.0, 8.0);
+                stackPanel8.Children.Add(speakerVolumeSettingSlider);
+                TextBlock element2 = MainWindow.aar("Recommended: 80% - 100%. Raise it only if incoming voice is too quiet.");
+                stackPanel8.Children.Add(element2);
+                Grid.SetColumn(border7, 0);
+                Grid.SetColumn(border8, 2);
+                grid4.Children.Add(border7);
+                grid4.Children.Add(border8);
+                stackPanel.Children.Add(grid4);
+                Border border9 = CreateSoundCard("QUICK SOUND ACTIONS", "Quick tools for testing and resetting your sound setup.", (greenBrush));
+                StackPanel stackPanel9 = border9.Child as StackPanel;
+                StackPanel stackPanel10 = new StackPanel();
+                stackPanel10.Orientation = Orientation.Horizontal;
+                stackPanel10.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
+                Button button5 = MainWindow.aas("RESET LEVELS", mauve: false, 128.0, 30.0);
+                button5.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
+                stackPanel10.Children.Add(button5);
+                Button button6 = MainWindow.aas("SAFE VOICE", mauve: false, 112.0, 30.0);
+                button6.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
+                stackPanel10.Children.Add(button6);
+                // The starting caption matches the current mute state, so the first click reads
+                // correctly.
+                Button muteIncomingButton = MainWindow.aas(bhk.muteVoice ? "UNMUTE ROOM" : "MUTE ROOM", mauve: true, 122.0, 30.0);
+                muteIncomingButton.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
+                stackPanel10.Children.Add(muteIncomingButton);
+                Button button7 = MainWindow.aas("VOICE OFF", mauve: true, 104.0, 30.0);
+                stackPanel10.Children.Add(button7);
+                stackPanel9.Children.Add(stackPanel10);
+                stackPanel.Children.Add(border9);
+                // These handlers only update the labels. The multipliers are not changed until the
+                // settings are saved.
+                micVolumeSettingSlider.ValueChanged += delegate (object sender, RoutedPropertyChangedEventArgs<double> args)
+                {
+                    if (micVolumeLabel != null)
+                    {
+                        micVolumeLabel.Text = "MIC VOLUME: " + (int)args.NewValue + "%";
+                    }
+                };
+                speakerVolumeSettingSlider.ValueChanged += delegate (object sender, RoutedPropertyChangedEventArgs<double> args)
+                {
+                    if (speakerVolumeLabel != null)
+                    {
+                        speakerVolumeLabel.Text = "SPEAKER VOLUME: " + (int)args.NewValue + "%";
+                    }
+                };
+                button.Click += OnInputRefreshClick;
+                button3.Click += OnOutputRefreshClick;
+                button2.Click += delegate
+                {
+                    bhk.PlayButtonClickSound();
+                    bhk.AddClientStatusMessage("Mic test ready.");
+                };
+                button4.Click += delegate
+                {
+                    bhk.PlayButtonClickSound();
+                    bhk.AddSystemMessage("Speaker test played.");
+                };
+                button5.Click += OnResetLevelsClick;
+                button6.Click += OnSafeVoiceClick;
+                muteIncomingButton.Click += delegate
+                {
+                    bhk.PlayButtonClickSound();
+                    // Mute is toggled from the current muteVoice, and muteVoice is then read back
+                    // to label the button. The caption therefore shows the state that was actually
+                    // applied, not the one that was requested.
+                    bhk.SetIncomingVoiceMuted(!bhk.muteVoice, "user toggled room playback");
+                    muteIncomingButton.Content = (bhk.muteVoice ? "UNMUTE ROOM" : "MUTE ROOM");
+                    bhk.UpdateVoiceButtons();
+                    if (bhk.muteVoice)
+                    {
+                        bhk.AddSystemMessage("Incoming room voice muted.");
+                    }
+                    else
+                    {
+                        bhk.AddSystemMessage("Incoming room voice unmuted.");
+                    }
+                };
+                button7.Click += delegate
+                {
+                    // Voice is stopped first, then room voice and open mic are turned off, and
+                    // push-to-talk is force-released. After that, UpdateVoiceButtons runs so the
+                    // buttons reflect all four changes.
+                    bhk.PlayButtonClickSound();
+                    bhk.StopVoice();
+                    bhk.SetRoomVoiceEnabled(false, "room voice stopped");
+                    bhk.SetRoomOpenMic(false, "open mic unchecked");
+                    bhk.ForceReleaseRoomPushToTalk("room PTT released/reset");
+                    bhk.UpdateVoiceButtons();
+                    bhk.AddSystemMessage("Voice engine stopped from sound dashboard.");
+                };
+                // The device lists are filled last, because RefreshAudioDeviceLists reads and
+                // fills inputComboBox and outputComboBox, which are created earlier in this
+                // method.
+                RefreshAudioDeviceLists();
+                return stackPanel;
+            }
+
+            internal Border CreateSoundCard(string title, string subtitle, Brush borderBrush)
+            {
+                Border border = new Border();
+                border.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
+                border.Padding = new Thickness(16.0, 14.0, 16.0, 14.0);
+                border.Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb(244, 4, 14, 20)));
+                border.BorderBrush = (borderBrush);
+                border.BorderThickness = new Thickness(1.35);
+                border.CornerRadius = new CornerRadius(9.0);
+                // A pink border gets the secondary accent glow, and any other brush gets the main
+                // accent. The check compares brush references, so an equal-looking pink brush from
+                // another instance would get the main accent.
+                border.Effect = new DropShadowEffect
+                {
+                    Color = ((borderBrush == pinkBrush) ? RczSkinManager.CurrentAccentSecondaryColor : RczSkinManager.CurrentUiAccentColor),
+                    BlurRadius = 10.0,
+                    ShadowDepth = 0.0,
+                    Opacity = 0.3
+                };
+                StackPanel stackPanel = new StackPanel();
+                TextBlock textBlock = new TextBlock();
+                textBlock.Text = title;
+                textBlock.Foreground = (borderBrush);
+                textBlock.FontSize = 14.5;
+                textBlock.FontWeight = FontWeights.ExtraBold;
+                textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 2.0);
+                stackPanel.Children.Add(textBlock);
+                // A null or blank subtitle adds no line, so the title stays the only child.
+                if (!string.IsNullOrWhiteSpace(subtitle))
+                {
+                    TextBlock textBlock2 = MainWindow.aar(subtitle);
+                    textBlock2.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
+                    stackPanel.Children.Add(textBlock2);
+                }
+                border.Child = stackPanel;
+                return border;
+            }
+
+            internal Border CreateLevelMeterCard(string title, string label, Brush accentBrush, out Border fillBar, out TextBlock valueText)
+            {
+                // The card's StackPanel child is reused, so the value text and the track sit under
+                // its title and label.
+                Border border = CreateSoundCard(title, label, (accentBrush));
+                StackPanel stackPanel = border.Child as StackPanel;
+                valueText = bhp("0%");
+                valueText.Foreground = (accentBrush);
+                valueText.HorizontalAlignment = HorizontalAlignment.Right;
+                valueText.Margin = new Thickness(0.0, 2.0, 0.0, 3.0);
+                stackPanel.Children.Add(valueText);
+                Border border2 = new Border();
+                border2.Height = 14.0;
+                border2.CornerRadius = new CornerRadius(7.0);
+                border2.BorderBrush = (accentBrush);
+                border2.BorderThickness = new Thickness(1.0);
+                border2.Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromRgb(7, 16, 21)));
+                // Clipping keeps the fill's corners and glow inside the rounded track as the fill
+                // grows.
+                border2.ClipToBounds = true;
+                stackPanel.Children.Add(border2);
+                fillBar = new Border();
+                fillBar.HorizontalAlignment = HorizontalAlignment.Left;
+                // Fill width starts at 0 and is set only by the meter timer.
+                fillBar.Width = 0.0;
+                fillBar.CornerRadius = new CornerRadius(6.0);
+                fillBar.Margin = new Thickness(1.0);
+                fillBar.Background = (accentBrush);
+                fillBar.Effect = new DropShadowEffect
+                {
+                    Color = ((accentBrush == pinkBrush) ? RczSkinManager.CurrentAccentSecondaryColor : RczSkinManager.CurrentUiAccentColor),
+                    BlurRadius = 12.0,
+                    ShadowDepth = 0.0,
+                    Opacity = 0.75
+                };
+                border2.Child = fillBar;
+                return border;
+            }
+
+            internal Border CreateStatusTile(string title, string value, Brush accentBrush)
+            {
+                Border border = new Border();
+                border.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
+                border.Padding = new Thickness(14.0, 11.0, 14.0, 11.0);
+                border.Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb(236, 5, 16, 22)));
+                border.BorderBrush = (accentBrush);
+                border.BorderThickness = new Thickness(1.0);
+                border.CornerRadius = new CornerRadius(8.0);
+                StackPanel stackPanel = new StackPanel();
+                TextBlock textBlock = new TextBlock();
+                textBlock.Text = title;
+                textBlock.Foreground = (softTextBrush);
+                textBlock.FontSize = 11.5;
+                textBlock.FontWeight = FontWeights.Bold;
+                textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 2.0);
+                stackPanel.Children.Add(textBlock);
+                TextBlock textBlock2 = new TextBlock();
+                textBlock2.Text = value;
+                textBlock2.Foreground = (accentBrush);
+                textBlock2.FontSize = 14.0;
+                textBlock2.FontWeight = FontWeights.ExtraBold;
+                textBlock2.TextWrapping = TextWrapping.Wrap;
+                stackPanel.Children.Add(textBlock2);
+                border.Child = stackPanel;
+                return border;
+            }
+
+            internal void RefreshAudioDeviceLists()
+            {
+                try
+                {
+                    // The stored device numbers are only the fallback. A device currently picked
+                    // in a combo box wins, so a refresh keeps a choice the user made but has not
+                    // saved yet.
+                    int num = bhk.selectedInputDeviceNumber;
+                    int num2 = bhk.selectedOutputDeviceNumber;
+                    AudioDeviceItem audioDeviceItem = ((inputComboBox != null) ? (inputComboBox.SelectedItem as AudioDeviceItem) : null);
+                    AudioDeviceItem audioDeviceItem2 = ((outputComboBox != null) ? (outputComboBox.SelectedItem as AudioDeviceItem) : null);
+                    if (audioDeviceItem != null)
+                    {
+                        num = audioDeviceItem.DeviceNumber;
+                    }
+                    if (audioDeviceItem2 != null)
+                    {
+                        num2 = audioDeviceItem2.DeviceNumber;
+                    }
+                    List<AudioDeviceItem> inputDevices = bhk.GetInputDevices();
+                    List<AudioDeviceItem> outputDevices = bhk.GetOutputDevices();
+                    // ItemsSource must be null before Items is cleared or added to. WPF throws
+                    // InvalidOperationException when Items is modified while ItemsSource is set.
+                    inputComboBox.ItemsSource = null;
+                    outputComboBox.ItemsSource = null;
+                    inputComboBox.Items.Clear();
+                    outputComboBox.Items.Clear();
+                    for (int i = 0; i < inputDevices.Count; i++)
+                    {
+                        inputComboBox.Items.Add(inputDevices[i]);
+                    }
+                    for (int j = 0; j < outputDevices.Count; j++)
+                    {
+                        outputComboBox.Items.Add(outputDevices[j]);
+                    }
+                    // Selection is restored only after both lists are filled again, because the
+                    // device number is matched against the new items.
+                    bhk.SelectDeviceInComboBox(inputComboBox, num);
+                    bhk.SelectDeviceInComboBox(outputComboBox, num2);
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("RefreshAudioDeviceLists failed.", ex);
+                }
+            }
+
+            internal void OnMicVolumeSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> args)
+            {
+                if (micVolumeLabel != null)
+                {
+                    micVolumeLabel.Text = "MIC VOLUME: " + (int)args.NewValue + "%";
+                }
+            }
+
+            internal void OnSpeakerVolumeSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> args)
+            {
+                if (speakerVolumeLabel != null)
+                {
+                    speakerVolumeLabel.Text = "SPEAKER VOLUME: " + (int)args.NewValue + "%";
+                }
+            }
+
+            internal void OnInputRefreshClick(object sender, RoutedEventArgs args)
+            {
+                bhk.PlayButtonClickSound();
+                RefreshAudioDeviceLists();
+                bhk.AddSystemMessage("Audio input/output device list refreshed.");
+                // Counts are read after the refresh, so they reflect the new lists. A missing
+                // combo box is reported as 0.
+                bhk.AddSystemMessage("Input devices found: " + ((inputComboBox != null) ? inputComboBox.Items.Count.ToString() : "0") + " | Output devices found: " + ((outputComboBox != null) ? outputComboBox.Items.Count.ToString() : "0"));
+            }
+
+            internal void OnOutputRefreshClick(object sender, RoutedEventArgs args)
+            {
+                bhk.PlayButtonClickSound();
+                RefreshAudioDeviceLists();
+                bhk.AddSystemMessage("Audio input/output device list refreshed.");
+            }
+
+            internal void OnResetLevelsClick(object sender, RoutedEventArgs args)
+            {
+                bhk.PlayButtonClickSound();
+                if (micVolumeSettingSlider != null)
+                {
+                    // Setting Value raises ValueChanged, so the volume labels update as well.
+                    // Nothing is persisted until SAVE SETTINGS is pressed.
+                    micVolumeSettingSlider.Value = 100.0;
+                }
+                if (speakerVolumeSettingSlider != null)
+                {
+                    speakerVolumeSettingSlider.Value = 100.0;
+                }
+                bhk.AddSystemMessage("Sound levels reset to 100%. Press SAVE SETTINGS to keep them.");
+            }
+
+            internal void OnSafeVoiceClick(object sender, RoutedEventArgs args)
+            {
+                bhk.PlayButtonClickSound();
+                if (micVolumeSettingSlider != null)
+                {
+                    // The safe preset is 90% for the mic and 85% for the speaker. Both sit inside
+                    // the recommended ranges shown on the cards.
+                    micVolumeSettingSlider.Value = 90.0;
+                }
+                if (speakerVolumeSettingSlider != null)
+                {
+                    speakerVolumeSettingSlider.Value = 85.0;
+                }
+                bhk.AddSystemMessage("Safe voice preset applied. Press SAVE SETTINGS to keep it.");
+            }
+
+            internal CheckBox CreateOptionCheckBox(string text, bool isChecked, bool enabled)
+            {
+                CheckBox checkBox = new CheckBox();
+                checkBox.Content = text;
+                checkBox.IsChecked = isChecked;
+                checkBox.IsEnabled = enabled;
+                // Disabled boxes are drawn in the soft text colour at 0.72 opacity, so they read
+                // as unavailable.
+                checkBox.Foreground = (enabled ? whiteBrush : softTextBrush);
+                checkBox.FontSize = 10.5;
+                checkBox.FontWeight = FontWeights.Bold;
+                checkBox.Margin = new Thickness(0.0, 3.0, 0.0, 3.0);
+                checkBox.Opacity = (enabled ? 1.0 : 0.72);
+                return checkBox;
+            }
+
+            internal TextBlock CreateInfoLine(string label, string value)
+            {
+                TextBlock textBlock = new TextBlock();
+                textBlock.Text = label + ": " + value;
+                textBlock.Foreground = (softTextBrush);
+                textBlock.FontSize = 11.0;
+                textBlock.FontWeight = FontWeights.Bold;
+                textBlock.Margin = new Thickness(0.0, 3.0, 0.0, 3.0);
+                textBlock.TextWrapping = TextWrapping.Wrap;
+                textBlock.TextTrimming = TextTrimming.None;
+                return textBlock;
+            }
+        }
+    }
+}

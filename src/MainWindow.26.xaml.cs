@@ -1,0 +1,633 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+
+namespace ObneBex
+{
+    public partial class MainWindow
+    {
+        private sealed partial class SettingsWindowScope
+        {
+            /// <summary>
+            /// Builds the Main Chat FX settings page from the current values on bhk. Every rebuild
+            /// creates fresh controls and replaces the fx* fields, so handlers stay attached only
+            /// to the current page.
+            /// </summary>
+            internal UIElement BuildGraphicsPanel()
+            {
+                // The page is one vertical stack: notes, a three-panel top row, a two-column
+                // effects row, then the preset button strip.
+                StackPanel panel = new StackPanel();
+                panel.Margin = new Thickness(5);
+
+                panel.Children.Add(CreateSectionTitle("MAIN CHAT FX SETTINGS"));
+                panel.Children.Add(CreateNote("Every control on this page is live and affects Main Chat only. Dead/legacy animation switches have been removed so every visible option has a real runtime effect."));
+
+                Border liveNote = CreateFxPanel(
+                    "MAIN CHAT ONLY • LIVE APPLY",
+                    "The render-synchronized FX engine runs only on Main Chat. Settings, Private Chat, Conference, Account, Friends, Emoji, security windows, and every utility window remain static.",
+                    greenBrush);
+                panel.Children.Add(liveNote);
+
+                // There are five columns: three equal star columns for the panels, separated by
+                // two fixed 8-pixel gutters at indexes 1 and 3.
+                Grid topRow = new Grid();
+                topRow.Margin = new Thickness(0, 4, 0, 8);
+                topRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                topRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
+                topRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                topRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
+                topRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+                Border masterPanel = CreateFxPanel(
+                    "MASTER FX ENGINE",
+                    bhk.fxMasterEnabled ? "FX is ON. All visible controls below apply immediately." : "FX is OFF. Main Chat decorative animation is detached.",
+                    bhk.fxMasterEnabled ? greenBrush : pinkBrush);
+                // This cast, and the ones like it below, depend on CreateFxPanel always setting a
+                // StackPanel as the Border's child. If that changes, these become null and the
+                // Children.Add calls throw.
+                StackPanel masterBody = masterPanel.Child as StackPanel;
+                fxMasterComboBox = CreateSelect();
+                fxMasterComboBox.Items.Add("FX ON");
+                fxMasterComboBox.Items.Add("FX OFF");
+                // The initial selection is set before SelectionChanged is hooked, so building the
+                // page does not fire the handler. The handler would apply settings and schedule
+                // another rebuild.
+                fxMasterComboBox.SelectedItem = bhk.fxMasterEnabled ? "FX ON" : "FX OFF";
+                fxMasterComboBox.Margin = new Thickness(0, 6, 0, 0);
+                fxMasterComboBox.MaxDropDownHeight = 160;
+                masterBody.Children.Add(fxMasterComboBox);
+
+                StackPanel lowFullRow = new StackPanel();
+                lowFullRow.Orientation = Orientation.Horizontal;
+                lowFullRow.Margin = new Thickness(0, 6, 0, 0);
+
+                Button lowFxButton = CreateMiniButton("LOW FX", false, 86, 28);
+                lowFxButton.Margin = new Thickness(0, 0, 6, 0);
+                lowFxButton.ToolTip = "Minimal Pro: lowest render load with a clean static neon finish.";
+                lowFxButton.Click += LowFxButton_Click;
+                lowFullRow.Children.Add(lowFxButton);
+
+                Button fullFxButton = CreateMiniButton("FULL FX", false, 82, 28);
+                fullFxButton.ToolTip = "Reaper Inferno: full professional Main Chat FX preset.";
+                fullFxButton.Click += FullFxButton_Click;
+                lowFullRow.Children.Add(fullFxButton);
+                masterBody.Children.Add(lowFullRow);
+
+                // This is hooked only after SelectedItem is set. Hooking earlier would make every
+                // rebuild re-apply the master setting and queue yet another rebuild.
+                fxMasterComboBox.SelectionChanged += FxMasterComboBox_SelectionChanged;
+
+                Border presetPanel = CreateFxPanel(
+                    "PRO PRESET",
+                    "Presets configure only proven renderer/surface effects plus the optimized particle/background pipeline.",
+                    cyanBrush);
+                StackPanel presetBody = presetPanel.Child as StackPanel;
+                fxPresetComboBox = CreateSelect();
+                fxPresetComboBox.Items.Add("Reaper Inferno");
+                fxPresetComboBox.Items.Add("Cyber Neon");
+                fxPresetComboBox.Items.Add("Phantom Drift");
+                fxPresetComboBox.Items.Add("Minimal Pro");
+                fxPresetComboBox.Items.Add("Custom");
+                // NormalizePreset should give back one of the five item strings above. A value
+                // matching no item leaves the box with no selection.
+                fxPresetComboBox.SelectedItem = FxManager.NormalizePreset(bhk.selectedFxPreset);
+                fxPresetComboBox.Margin = new Thickness(0, 6, 0, 0);
+                fxPresetComboBox.MaxDropDownHeight = 190;
+                presetBody.Children.Add(fxPresetComboBox);
+
+                // This is attached after the initial selection for the same reason as the master
+                // box: building the page must not trigger a preset apply and rebuild.
+                fxPresetComboBox.SelectionChanged += FxPresetComboBox_SelectionChanged;
+
+                Border displayPanel = CreateFxPanel(
+                    "DISPLAY PROFILE",
+                    string.IsNullOrWhiteSpace(bhk.selectedScreenSizeProfile) ? "Default profile" : bhk.selectedScreenSizeProfile,
+                    pinkBrush);
+                StackPanel displayProfileBody = displayPanel.Child as StackPanel;
+                screenSizeComboBox = CreateSelect();
+                screenSizeComboBox.DisplayMemberPath = "Name";
+                // WPF does not allow Items to be modified while ItemsSource is set. ItemsSource is
+                // cleared first so the Items.Add calls below do not throw.
+                screenSizeComboBox.ItemsSource = null;
+                screenSizeComboBox.Items.Clear();
+
+                // If the list is empty, the box simply has no entries. No SelectionChanged handler
+                // is attached to this box on this page.
+                List<ScreenSizeItem> screenProfiles = bhk.GetScreenSizeProfiles();
+
+                for (int i = 0; i < screenProfiles.Count; i++)
+                {
+                    screenSizeComboBox.Items.Add(screenProfiles[i]);
+                }
+
+                bhk.SelectScreenSizeInComboBox(screenSizeComboBox, bhk.selectedScreenSizeProfile);
+                screenSizeComboBox.Margin = new Thickness(0, 6, 0, 0);
+                screenSizeComboBox.MaxDropDownHeight = 240;
+                displayProfileBody.Children.Add(screenSizeComboBox);
+
+                // Panels go in columns 0, 2 and 4. Columns 1 and 3 are the gutters and stay empty.
+                Grid.SetColumn(masterPanel, 0);
+                Grid.SetColumn(presetPanel, 2);
+                Grid.SetColumn(displayPanel, 4);
+                topRow.Children.Add(masterPanel);
+                topRow.Children.Add(presetPanel);
+                topRow.Children.Add(displayPanel);
+                panel.Children.Add(topRow);
+
+                Grid effectsRow = new Grid();
+                effectsRow.Margin = new Thickness(0, 0, 0, 8);
+                effectsRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                effectsRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
+                effectsRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+                StackPanel leftColumn = new StackPanel();
+                StackPanel rightColumn = new StackPanel();
+                Grid.SetColumn(leftColumn, 0);
+                Grid.SetColumn(rightColumn, 2);
+                effectsRow.Children.Add(leftColumn);
+                effectsRow.Children.Add(rightColumn);
+
+                Border effectsPanel = CreateFxPanel(
+                    "RENDERED MOTION LAYERS",
+                    "Frame-synchronized DrawingVisual layers. Each switch below maps directly to a renderer feature.",
+                    cyanBrush);
+                StackPanel effectsBody = effectsPanel.Child as StackPanel;
+                // The third argument is the master flag, so every layer switch is disabled and
+                // dimmed while FX is off. The stored per-layer value is still shown as its checked
+                // state.
+                fxReaperPulseCheckBox = CreateFxCheck("Reaper watermark pulse", bhk.fxReaperPulseEnabled, bhk.fxMasterEnabled);
+                fxScanLineCheckBox = CreateFxCheck("Chat scan line", bhk.fxScanLineEnabled, bhk.fxMasterEnabled);
+                fxEnergySweepCheckBox = CreateFxCheck("Energy sweep bands", bhk.fxEnergySweepEnabled, bhk.fxMasterEnabled);
+                fxMainShineCheckBox = CreateFxCheck("Main surface shine sweep", bhk.fxMainShineEnabled, bhk.fxMasterEnabled);
+                fxEmberWindCheckBox = CreateFxCheck("Pooled ember particles", bhk.fxEmberWindEnabled, bhk.fxMasterEnabled);
+                fxGhostParticlesCheckBox = CreateFxCheck("Phantom drift particles", bhk.fxGhostParticlesEnabled, bhk.fxMasterEnabled);
+                fxFloatingSparksCheckBox = CreateFxCheck("Floating cyan micro-sparks", bhk.fxFloatingSparksEnabled, bhk.fxMasterEnabled);
+                effectsBody.Children.Add(fxReaperPulseCheckBox);
+                effectsBody.Children.Add(fxScanLineCheckBox);
+                effectsBody.Children.Add(fxEnergySweepCheckBox);
+                effectsBody.Children.Add(fxMainShineCheckBox);
+                effectsBody.Children.Add(fxEmberWindCheckBox);
+                effectsBody.Children.Add(fxGhostParticlesCheckBox);
+                effectsBody.Children.Add(fxFloatingSparksCheckBox);
+                leftColumn.Children.Add(effectsPanel);
+
+                Border windowFxPanel = CreateFxPanel(
+                    "MAIN CHAT FRAME + HEADER",
+                    "Dedicated in-window accent layers: visible, lightweight, and never clipped outside the app. Utility windows stay static.",
+                    cyanBrush);
+                StackPanel windowFxBody = windowFxPanel.Child as StackPanel;
+                fxHeaderGlowCheckBox = CreateFxCheck("Header logo glow pulse", bhk.fxHeaderGlowEnabled, bhk.fxMasterEnabled);
+                fxFrameGlowCheckBox = CreateFxCheck("Static frame accent glow", bhk.fxFrameGlowEnabled, bhk.fxMasterEnabled);
+                fxWindowPulseCheckBox = CreateFxCheck("Outer frame opacity pulse", bhk.fxWindowBorderPulseEnabled, bhk.fxMasterEnabled);
+                windowFxBody.Children.Add(fxHeaderGlowCheckBox);
+                windowFxBody.Children.Add(fxFrameGlowCheckBox);
+                windowFxBody.Children.Add(fxWindowPulseCheckBox);
+                leftColumn.Children.Add(windowFxPanel);
+
+                Border cursorFxPanel = CreateFxPanel(
+                    "CURSOR PARTICLE FX",
+                    "Direct Main Chat pointer input drives the DrawingVisual renderer. Trail, burst, and aura are independent with no hidden master switch.",
+                    pinkBrush);
+                StackPanel cursorFxBody = cursorFxPanel.Child as StackPanel;
+                // The cursor effects take the same master flag as the other layers. The combined
+                // pointer flag is updated in their handlers further down.
+                fxCursorTrailCheckBox = CreateFxCheck("Cursor particle trail", bhk.fxCursorTrailEnabled, bhk.fxMasterEnabled);
+                fxClickBurstCheckBox = CreateFxCheck("Click particle burst", bhk.fxClickBurstEnabled, bhk.fxMasterEnabled);
+                fxCursorGlowCheckBox = CreateFxCheck("Cursor glow aura", bhk.fxCursorGlowEnabled, bhk.fxMasterEnabled);
+                cursorFxBody.Children.Add(fxCursorTrailCheckBox);
+                cursorFxBody.Children.Add(fxClickBurstCheckBox);
+                cursorFxBody.Children.Add(fxCursorGlowCheckBox);
+                rightColumn.Children.Add(cursorFxPanel);
+
+                Border effectsSummaryPanel = CreateFxPanel(
+                    "LIVE ENGINE STATUS",
+                    "Every visible control is live. Advanced quality, FPS, sprite images, particle density, and animated background scenes are in Particle Control Center.",
+                    greenBrush);
+                StackPanel effectsSummaryBody = effectsSummaryPanel.Child as StackPanel;
+                effectsSummaryBody.Children.Add(CreateBulletLine("Master", bhk.fxMasterEnabled ? "ON" : "OFF"));
+                effectsSummaryBody.Children.Add(CreateBulletLine("Preset", bhk.selectedFxPreset));
+                // This is plain string concatenation. An unset quality mode shows as an empty
+                // string before the "@".
+                effectsSummaryBody.Children.Add(CreateBulletLine("Renderer", bhk.fxRendererQualityMode + " @ " + bhk.fxTargetFrameRate.ToString() + " FPS" + (bhk.fxAdaptiveRendererEnabled ? " + adaptive" : "")));
+                effectsSummaryBody.Children.Add(CreateBulletLine("Health", bhk.FormatFxRendererStats()));
+                effectsSummaryBody.Children.Add(CreateBulletLine("Background", bhk.GetFxBackgroundSceneStatus()));
+                effectsSummaryBody.Children.Add(CreateBulletLine("Particle sprite", bhk.GetFxParticleImageStatus()));
+                rightColumn.Children.Add(effectsSummaryPanel);
+                panel.Children.Add(effectsRow);
+
+                // Handlers are attached only after every checkbox exists and already has its
+                // initial IsChecked value. As a result, building the page raises no Checked or
+                // Unchecked work.
+                HookFxCheckBox(fxReaperPulseCheckBox, value => bhk.fxReaperPulseEnabled = value, "Reaper watermark pulse");
+                HookFxCheckBox(fxScanLineCheckBox, value => bhk.fxScanLineEnabled = value, "Chat scan line");
+                HookFxCheckBox(fxEnergySweepCheckBox, value => bhk.fxEnergySweepEnabled = value, "Energy sweep");
+                HookFxCheckBox(fxMainShineCheckBox, value => bhk.fxMainShineEnabled = value, "Main surface shine");
+                HookFxCheckBox(fxEmberWindCheckBox, value => bhk.fxEmberWindEnabled = value, "Ember particles");
+                HookFxCheckBox(fxGhostParticlesCheckBox, value => bhk.fxGhostParticlesEnabled = value, "Phantom drift particles");
+                HookFxCheckBox(fxFloatingSparksCheckBox, value => bhk.fxFloatingSparksEnabled = value, "Floating sparks");
+                HookFxCheckBox(fxHeaderGlowCheckBox, value => bhk.fxHeaderGlowEnabled = value, "Header glow pulse");
+                HookFxCheckBox(fxFrameGlowCheckBox, value => bhk.fxFrameGlowEnabled = value, "Frame accent glow");
+                HookFxCheckBox(fxWindowPulseCheckBox, value => bhk.fxWindowBorderPulseEnabled = value, "Outer frame pulse");
+                // The pointer switches also recompute fxMouseMagicEnabled as the OR of all three.
+                // For example, with the trail turned off but the burst still on, the result stays
+                // true. It becomes false only when all three are off.
+                HookFxCheckBox(fxCursorTrailCheckBox, value =>
+                {
+                    bhk.fxCursorTrailEnabled = value;
+                    bhk.fxMouseMagicEnabled = bhk.fxCursorTrailEnabled || bhk.fxClickBurstEnabled || bhk.fxCursorGlowEnabled;
+                }, "Cursor particle trail");
+                HookFxCheckBox(fxClickBurstCheckBox, value =>
+                {
+                    bhk.fxClickBurstEnabled = value;
+                    bhk.fxMouseMagicEnabled = bhk.fxCursorTrailEnabled || bhk.fxClickBurstEnabled || bhk.fxCursorGlowEnabled;
+                }, "Click particle burst");
+                HookFxCheckBox(fxCursorGlowCheckBox, value =>
+                {
+                    bhk.fxCursorGlowEnabled = value;
+                    bhk.fxMouseMagicEnabled = bhk.fxCursorTrailEnabled || bhk.fxClickBurstEnabled || bhk.fxCursorGlowEnabled;
+                }, "Cursor glow aura");
+
+                // One row of five equal cells, one for each preset or off button. The margins on
+                // the first and last buttons pad only the outer edges.
+                UniformGrid presetButtons = new UniformGrid();
+                presetButtons.Columns = 5;
+                presetButtons.Rows = 1;
+                presetButtons.Margin = new Thickness(0, 0, 0, 8);
+
+                Button reaperPresetButton = CreateMiniButton("INFERNO", false, 120, 30);
+                reaperPresetButton.Margin = new Thickness(0, 0, 6, 0);
+                reaperPresetButton.Click += ReaperPresetButton_Click;
+                presetButtons.Children.Add(reaperPresetButton);
+
+                Button cyberPresetButton = CreateMiniButton("CYBER", false, 120, 30);
+                cyberPresetButton.Margin = new Thickness(3, 0, 3, 0);
+                cyberPresetButton.Click += CyberPresetButton_Click;
+                presetButtons.Children.Add(cyberPresetButton);
+
+                Button phantomPresetButton = CreateMiniButton("PHANTOM", false, 120, 30);
+                phantomPresetButton.Margin = new Thickness(3, 0, 3, 0);
+                phantomPresetButton.Click += PhantomPresetButton_Click;
+                presetButtons.Children.Add(phantomPresetButton);
+
+                Button ultraPresetButton = CreateMiniButton("MINIMAL PRO", false, 120, 30);
+                ultraPresetButton.Margin = new Thickness(3, 0, 3, 0);
+                ultraPresetButton.Click += UltraPresetButton_Click;
+                presetButtons.Children.Add(ultraPresetButton);
+
+                Button offPresetButton = CreateMiniButton("ALL FX OFF", true, 120, 30);
+                offPresetButton.Margin = new Thickness(6, 0, 0, 0);
+                offPresetButton.Click += OffPresetButton_Click;
+                presetButtons.Children.Add(offPresetButton);
+
+                panel.Children.Add(presetButtons);
+
+                panel.Children.Add(CreateNote("All controls above apply immediately. Particle Control Center contains renderer quality, adaptive frame protection, FPS target, particle images, density/speed/opacity/size controls, and animated background scenes."));
+                return panel;
+            }
+
+            /// <summary>
+            /// Rebuilds the page after the current event finishes. The call often comes from a
+            /// handler on a control that this rebuild replaces.
+            /// </summary>
+            internal void RefreshGraphicsPanel()
+            {
+                try
+                {
+                    if (settingsWindow != null && settingsWindow.Dispatcher != null)
+                    {
+                        // BeginInvoke at Background priority runs the rebuild later, after input
+                        // and render work. Rebuilding inside the SelectionChanged of the combo box
+                        // being thrown away is avoided. A missing window or dispatcher means
+                        // nothing is queued.
+                        settingsWindow.Dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            // Failures inside the queued rebuild are logged here, because the
+                            // outer try has already returned by the time it runs.
+                            try { contentHost.Content = BuildGraphicsPanel(); }
+                            catch (Exception ex) { AppLogger.Error("Graphics panel rebuild failed.", ex); }
+                        }), DispatcherPriority.Background);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("RefreshGraphicsPanel failed.", ex);
+                }
+            }
+
+            /// <summary>
+            /// Pushes the change to Main Chat, then updates the subtitle, frame colour and footer
+            /// of the settings window to match the master flag. Errors are logged, not thrown to
+            /// the caller.
+            /// </summary>
+            internal void ApplyGraphicsChoice(string systemMessage)
+            {
+                try
+                {
+                    // This runs first, so the status text below reads the flags after bhk has
+                    // processed the change.
+                    bhk.RefreshFxUiAfterChange(systemMessage);
+
+                    subtitleText.Text = bhk.fxMasterEnabled
+                        ? "MAIN CHAT FX ON  •  live controls active"
+                        : "MAIN CHAT FX OFF  •  utility windows remain static";
+                    subtitleText.Foreground = bhk.fxMasterEnabled ? greenBrush : softTextBrush;
+
+                    outerGlow.BorderBrush = bhk.fxMasterEnabled ? cyanBrush : pinkBrush;
+
+                    footerHintText.Text = bhk.fxMasterEnabled
+                        ? "Main Chat FX update applied live. Auxiliary windows stay static."
+                        : "Main Chat FX OFF. Auxiliary windows stay static.";
+
+                    // The settings overlay is closed only when FX is off. When FX is on, it is
+                    // left as it is.
+                    if (!bhk.fxMasterEnabled)
+                        closeSettingsFxOverlay();
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("ApplyGraphicsChoice failed.", ex);
+                }
+            }
+
+            /// <summary>
+            /// Builds an accent-coloured card with a title and an optional note. Callers add their
+            /// controls to the StackPanel in Child.
+            /// </summary>
+            internal Border CreateFxPanel(string title, string body, Brush accent)
+            {
+                Border shell = new Border();
+                shell.Margin = new Thickness(0, 0, 0, 8);
+                shell.Padding = new Thickness(16, 14, 16, 14);
+                shell.Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb(180, 4, 14, 20)));
+                shell.BorderBrush = accent;
+                shell.BorderThickness = new Thickness(1.35);
+                shell.CornerRadius = new CornerRadius(9);
+                shell.VerticalAlignment = VerticalAlignment.Top;
+                // The shadow colour is picked by comparing brush references. Only the exact
+                // pinkBrush instance gets the secondary accent colour, and any other brush gets
+                // the main UI accent.
+                shell.Effect = new DropShadowEffect
+                {
+                    Color = accent == pinkBrush ? RczSkinManager.CurrentAccentSecondaryColor : RczSkinManager.CurrentUiAccentColor,
+                    BlurRadius = 10,
+                    ShadowDepth = 0,
+                    Opacity = 0.30
+                };
+
+                StackPanel stack = new StackPanel();
+
+                TextBlock titleText = new TextBlock();
+                titleText.Text = title;
+                titleText.Foreground = accent;
+                titleText.FontSize = 14.5;
+                titleText.FontWeight = FontWeights.ExtraBold;
+                titleText.Margin = new Thickness(0, 0, 0, 3);
+                titleText.TextWrapping = TextWrapping.Wrap;
+                titleText.TextTrimming = TextTrimming.None;
+                stack.Children.Add(titleText);
+
+                // A null, empty or whitespace body adds no note, and the card holds only the
+                // title.
+                if (!string.IsNullOrWhiteSpace(body))
+                {
+                    TextBlock bodyText = CreateNote(body);
+                    bodyText.Margin = new Thickness(0, 0, 0, 2);
+                    bodyText.TextWrapping = TextWrapping.Wrap;
+                    bodyText.TextTrimming = TextTrimming.None;
+                    stack.Children.Add(bodyText);
+                }
+
+                shell.Child = stack;
+                return shell;
+            }
+
+            /// <summary>
+            /// When disabled, the checkbox is greyed to 0.45 opacity and soft text colour. This is
+            /// on top of the enabled state that CreateCheck sets.
+            /// </summary>
+            internal CheckBox CreateFxCheck(string text, bool isChecked, bool enabled)
+            {
+                CheckBox checkBox = CreateCheck(text, isChecked, enabled);
+                checkBox.Margin = new Thickness(0, 4, 0, 4);
+                checkBox.Foreground = enabled ? whiteBrush : softTextBrush;
+                checkBox.Opacity = enabled ? 1.0 : 0.45;
+                return checkBox;
+            }
+
+            /// <summary>
+            /// The setter always runs, so the flag on bhk tracks the checkbox. The live apply is
+            /// skipped during a UI restore, or when the label is the "MAIN_CHAT_FX_BATCH" marker,
+            /// so batch changes do not apply once per box.
+            /// </summary>
+            internal void HookFxCheckBox(CheckBox checkBox, Action<bool> setter, string label)
+            {
+                // A missing checkbox is ignored, so no handler is attached.
+                if (checkBox == null)
+                    return;
+
+                checkBox.Checked += delegate
+                {
+                    // The label is used only to build the status message and to check for the
+                    // batch marker.
+                    setter(true);
+
+                    if (!bhk.uiRestoreInProgress && label != "MAIN_CHAT_FX_BATCH")
+                    {
+                        ApplyGraphicsChoice(label + " enabled.");
+                    }
+                };
+
+                checkBox.Unchecked += delegate
+                {
+                    setter(false);
+
+                    if (!bhk.uiRestoreInProgress && label != "MAIN_CHAT_FX_BATCH")
+                    {
+                        ApplyGraphicsChoice(label + " disabled.");
+                    }
+                };
+            }
+
+            internal void LowFxButton_Click(object sender, RoutedEventArgs args)
+            {
+                try
+                {
+                    bhk.PlayButtonClickSound();
+                    // This goes through the same path as the Minimal Pro button, so both entry
+                    // points leave identical settings.
+                    bhk.ApplyUltraLowDefaultFx();
+                    ApplyGraphicsChoice("Minimal Pro performance profile enabled.");
+                    // The page is rebuilt so every checkbox and combo box shows the values the
+                    // profile just set.
+                    RefreshGraphicsPanel();
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("Low FX button failed.", ex);
+                }
+            }
+
+            internal void FullFxButton_Click(object sender, RoutedEventArgs args)
+            {
+                try
+                {
+                    bhk.PlayButtonClickSound();
+                    // Unlike the Inferno preset button, this also forces the master flag on, so it
+                    // works even when FX is currently off.
+                    bhk.lowFxMode = false;
+                    bhk.fxMasterEnabled = true;
+                    bhk.ApplyFxPresetDefaults("Reaper Inferno");
+                    ApplyGraphicsChoice("Reaper Inferno full FX profile enabled.");
+                    RefreshGraphicsPanel();
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("Full FX button failed.", ex);
+                }
+            }
+
+            /// <summary>
+            /// Runs only for user changes, since it is attached after the initial selection. Low FX
+            /// mode is kept as the exact inverse of the master flag.
+            /// </summary>
+            internal void FxMasterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs args)
+            {
+                try
+                {
+                    // An item that is not a string, or no selection at all, gives null. Null does
+                    // not equal "FX ON", so it turns the master flag off.
+                    string selected = fxMasterComboBox.SelectedItem as string;
+                    bhk.fxMasterEnabled = string.Equals(selected, "FX ON", StringComparison.OrdinalIgnoreCase);
+                    bhk.lowFxMode = !bhk.fxMasterEnabled;
+
+                    // When FX is turned back on while Minimal Pro is the stored preset, the low
+                    // profile is re-forced so the layers it keeps off stay off.
+                    if (bhk.fxMasterEnabled && string.Equals(bhk.selectedFxPreset, "Minimal Pro", StringComparison.OrdinalIgnoreCase))
+                        bhk.ForceUltraLowFxProfile();
+
+                    ApplyGraphicsChoice(bhk.fxMasterEnabled ? "FX engine enabled." : "FX engine disabled.");
+                    RefreshGraphicsPanel();
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("FX master dropdown changed failed.", ex);
+                }
+            }
+
+            internal void FxPresetComboBox_SelectionChanged(object sender, SelectionChangedEventArgs args)
+            {
+                try
+                {
+                    string selected = fxPresetComboBox.SelectedItem as string;
+
+                    // An empty selection, such as during an item reset, does nothing.
+                    if (string.IsNullOrWhiteSpace(selected))
+                        return;
+
+                    // lowFxMode is set before the preset defaults are applied, so
+                    // ApplyFxPresetDefaults sees the new mode.
+                    bhk.lowFxMode = string.Equals(selected, "Minimal Pro", StringComparison.OrdinalIgnoreCase);
+                    bhk.ApplyFxPresetDefaults(selected);
+                    // The message reads selectedFxPreset after the apply, not the raw combo text,
+                    // so it reports the value bhk actually stored.
+                    ApplyGraphicsChoice("FX preset applied: " + bhk.selectedFxPreset + ".");
+                    RefreshGraphicsPanel();
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("FX preset changed failed.", ex);
+                }
+            }
+
+            internal void ReaperPresetButton_Click(object sender, RoutedEventArgs args)
+            {
+                try
+                {
+                    bhk.PlayButtonClickSound();
+                    // The master flag is left as it is. If FX is off, this only stores the preset
+                    // values.
+                    bhk.lowFxMode = false;
+                    bhk.ApplyFxPresetDefaults("Reaper Inferno");
+                    ApplyGraphicsChoice("Reaper Inferno preset enabled.");
+                    RefreshGraphicsPanel();
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("Reaper Inferno preset button failed.", ex);
+                }
+            }
+
+            internal void CyberPresetButton_Click(object sender, RoutedEventArgs args)
+            {
+                try
+                {
+                    bhk.PlayButtonClickSound();
+                    bhk.lowFxMode = false;
+                    bhk.ApplyFxPresetDefaults("Cyber Neon");
+                    ApplyGraphicsChoice("Cyber Neon preset enabled.");
+                    RefreshGraphicsPanel();
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("Cyber Neon preset button failed.", ex);
+                }
+            }
+
+            internal void PhantomPresetButton_Click(object sender, RoutedEventArgs args)
+            {
+                try
+                {
+                    bhk.PlayButtonClickSound();
+                    bhk.lowFxMode = false;
+                    bhk.ApplyFxPresetDefaults("Phantom Drift");
+                    ApplyGraphicsChoice("Phantom Drift preset enabled.");
+                    RefreshGraphicsPanel();
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("Phantom Drift preset button failed.", ex);
+                }
+            }
+
+            internal void UltraPresetButton_Click(object sender, RoutedEventArgs args)
+            {
+                try
+                {
+                    bhk.PlayButtonClickSound();
+                    // This shares ApplyUltraLowDefaultFx with the LOW FX button. It does not use
+                    // ApplyFxPresetDefaults("Minimal Pro").
+                    bhk.ApplyUltraLowDefaultFx();
+                    ApplyGraphicsChoice("Minimal Pro preset enabled.");
+                    RefreshGraphicsPanel();
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("Minimal Pro preset button failed.", ex);
+                }
+            }
+
+            internal void OffPresetButton_Click(object sender, RoutedEventArgs args)
+            {
+                try
+                {
+                    bhk.PlayButtonClickSound();
+                    // ApplyGraphicsChoice reads the master flag that this call leaves behind to
+                    // decide the status text and whether to close the overlay.
+                    bhk.ApplyAllFxOffDefault();
+                    ApplyGraphicsChoice("All Main Chat FX disabled.");
+                    RefreshGraphicsPanel();
+                }
+                catch (Exception ex)
+                {
+                    AppLogger.Error("All FX Off button failed.", ex);
+                }
+            }
+        }
+    }
+}

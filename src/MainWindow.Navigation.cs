@@ -1,0 +1,657 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using MessageBox = System.Windows.MessageBox;
+namespace ObneBex
+{
+    public partial class MainWindow : Window
+    {
+        private sealed partial class cs
+        {
+            /// <summary>
+            /// The whole tab is rebuilt instead of patched, so every control picks up the current
+            /// stored values after a change.
+            /// </summary>
+            internal void RefreshCustomParticlesTab()
+            {
+                contentHost.Content = bje();
+            }
+
+            internal void PickCustomParticleColor(Color current, Action<string> apply, Action commit)
+            {
+                try
+                {
+                    using (var dialog = new System.Windows.Forms.ColorDialog())
+                    {
+                        dialog.FullOpen = true;
+                        dialog.AnyColor = true;
+                        // Only R, G and B are carried over, so the picker always opens fully
+                        // opaque and any alpha in the current colour is dropped.
+                        dialog.Color = System.Drawing.Color.FromArgb(current.R, current.G, current.B);
+                        // The dialog is a Windows Forms dialog, so it needs a Win32 owner handle
+                        // instead of a WPF window. Passing the settings window's handle keeps the
+                        // picker modal to that window and stacked above it.
+                        IntPtr ownerHandle = new System.Windows.Interop.WindowInteropHelper(settingsWindow).Handle;
+                        System.Windows.Forms.IWin32Window dialogOwner = new CustomParticleColorDialogOwner(ownerHandle);
+                        if (dialog.ShowDialog(dialogOwner) == System.Windows.Forms.DialogResult.OK)
+                        {
+                            // The result is always written as opaque #AARRGGBB, with alpha fixed
+                            // at FF and two uppercase hex digits per channel. For example, R=181,
+                            // G=124, B=255 becomes "#FFB57CFF".
+                            apply(string.Format("#FF{0:X2}{1:X2}{2:X2}", dialog.Color.R, dialog.Color.G, dialog.Color.B));
+                            // Commit runs before the refresh, so the rebuilt tab reads the value
+                            // just saved. The tab is rebuilt only when the user presses OK, and
+                            // cancelling changes nothing.
+                            commit();
+                            RefreshCustomParticlesTab();
+                        }
+                    }
+                }
+                catch (Exception ex) { AppLogger.Error("Particle Studio color picker failed.", ex); }
+            }
+
+            internal void AddCustomParticleSlider(StackPanel host, string label, string help, double value, double minimum, double maximum, double tick, Func<double, string> format, Action<double> apply, Action preview, Action commit)
+            {
+                host.Children.Add(bhp(label.ToUpperInvariant()));
+                if (!string.IsNullOrWhiteSpace(help)) host.Children.Add(aar(help));
+                Slider slider = bhs(value);
+                // Minimum and Maximum are set before Value, so WPF clamps the starting value into
+                // the new range instead of into the range the control was built with.
+                slider.Minimum = minimum; slider.Maximum = maximum; slider.Value = value;
+                // A tick of zero or less leaves the slider continuous. A positive tick turns on
+                // snapping, so values written back through apply are multiples of the tick
+                // measured from the minimum.
+                if (tick > 0) { slider.TickFrequency = tick; slider.IsSnapToTickEnabled = true; }
+                TextBlock valueText = aar(format(value));
+                valueText.FontWeight = FontWeights.SemiBold;
+                host.Children.Add(slider); host.Children.Add(valueText);
+                // Every value change applies the value and updates the preview, but does not
+                // commit it. Dragging the slider can fire this many times per second, so saving is
+                // left to the mouse-up, key-up and focus-loss handlers below.
+                slider.ValueChanged += (_, __) => { apply(slider.Value); valueText.Text = format(slider.Value); preview(); };
+                // Commit can run more than once for a single edit, for example on mouse-up and
+                // again on focus loss. The commit callbacks passed in must tolerate being
+                // repeated.
+                slider.PreviewMouseLeftButtonUp += (_, __) => commit();
+                slider.PreviewKeyUp += (_, __) => commit();
+                slider.LostKeyboardFocus += (_, __) => commit();
+            }
+
+            internal void AddCustomParticleChoice(StackPanel host, string label, string help, string[] items, string selected, Action<string> apply, Action commit)
+            {
+                host.Children.Add(bhp(label.ToUpperInvariant()));
+                if (!string.IsNullOrWhiteSpace(help)) host.Children.Add(aar(help));
+                var combo = bhq();
+                foreach (string item in items) combo.Items.Add(item);
+                // If the stored value is not one of the items, nothing is selected yet. The next
+                // line then falls back to the first item so the combo never shows blank.
+                combo.SelectedItem = selected;
+                // Setting the index here fires no handler, because SelectionChanged is attached
+                // only afterwards. The fallback item is therefore shown but not applied or
+                // committed until the user picks something.
+                if (combo.SelectedIndex < 0 && combo.Items.Count > 0) combo.SelectedIndex = 0;
+                host.Children.Add(combo);
+                combo.SelectionChanged += (_, __) =>
+                {
+                    // A null or blank selection, which can happen while items change, is ignored
+                    // so it never overwrites the stored setting.
+                    string value = combo.SelectedItem as string; if (string.IsNullOrWhiteSpace(value)) return;
+                    apply(value); commit();
+                };
+            }
+            internal void AddQuickIntensityButtons(StackPanel host, Action<double[]> apply, Action commit)
+            {
+                void ApplyProfile(string tag, Dictionary<string, double[]> profiles)
+                {
+                    try
+                    {
+                        // An unknown name warns the user and returns before anything is applied or
+                        // committed, so settings stay unchanged.
+                        if (!profiles.ContainsKey(tag))
+                        {
+                            MessageBox.Show("Unknown Particle Studio intensity '" + (tag ?? string.Empty) + "'.", "Particle Studio", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            bhk.PlayErrorSound();
+                            return;
+                        }
+                        double[] values = profiles[tag];
+                        apply(values);
+                        commit();
+                        // The refresh and the summary each have their own empty catch. By this
+                        // point the profile is already applied and committed, so a UI failure here
+                        // cannot undo the saved values or reach the outer log.
+                        try { RefreshCustomParticlesTab(); } catch { }
+                        try
+                        {
+                            // The summary reads indexes 0, 4 and 7 of the profile array. Every
+                            // profile must therefore have at least 8 values, or this line throws.
+                            // That exception is swallowed by the surrounding catch, so the user
+                            // just sees no summary.
+                            MessageBox.Show("Applied " + tag + " to Particle Render Pro.\nSpeed " + values[0].ToString("0.000") + ", Particles " + values[4].ToString("0.0") + " / sec, Beams " + values[7].ToString("0.0") + " / sec.", "Particle Render Pro - " + bhk.T("diagnostic_done", "Done"), MessageBoxButton.OK, MessageBoxImage.Information);
+                            bhk.PlayButtonClickSound();
+                        }
+                        catch { }
+                    }
+                    catch (Exception ex) { bhk.LogSafe("particle_ui_profile_apply_" + tag, ex); }
+                }
+
+                host.Children.Add(bhp("QUICK INTENSITY"));
+                var buttons = new WrapPanel { Margin = new Thickness(0,4,0,7) };
+                foreach (string tag in new[] { "SUBTLE", "BALANCED", "INTENSE", "CINEMATIC" })
+                {
+                    Button profileButton = aas(tag, false, 100, 29); profileButton.Margin = new Thickness(0,0,6,5);
+                    // The loop variable is copied into a local so each button's handler captures
+                    // its own profile name. The same name feeds both the lookup and the log key.
+                    string currentProfile = tag;
+                    // The profile table is fetched on every click rather than once when the
+                    // buttons are built, so each click uses the table as it is at that moment.
+                    profileButton.Click += (_, __) => { try { bhk.PlayButtonClickSound(); ApplyProfile(currentProfile, bhk.CustomParticleFxProfiles()); } catch (Exception ex) { bhk.LogSafe("particle_ui_profile_click_" + currentProfile, ex); } };
+                    buttons.Children.Add(profileButton);
+                }
+                host.Children.Add(buttons);
+            }
+            internal void ToggleCustomParticleSystem_Click(object sender, RoutedEventArgs args)
+            {
+                // Flipping the regular particle system always turns the image layer off, in both
+                // directions. Only the regular layer is toggled here.
+                bhk.PlayButtonClickSound(); bool next = !bhk.customParticleSystemEnabled; bhk.customParticleSystemEnabled = next; bhk.customParticleImageEnabled = false;
+                // Turning the system on also makes sure the master FX switch is on. Turning it off
+                // clears the particles this layer has already spawned instead of leaving them on
+                // screen.
+                if (next) bhk.EnsureCustomParticleFxMasterEnabled(); else bhk.ClearCustomParticleLayerParticles();
+                // The order matters. The renderer is reconfigured for the new state first, then
+                // settings are saved, then the tab is rebuilt so its buttons show the new state.
+                bhk.ConfigureProfessionalFxRenderer(); bhk.SaveSettings(); RefreshCustomParticlesTab();
+            }
+            internal void ToggleCustomImageCreator_Click(object sender, RoutedEventArgs args)
+            {
+                bhk.PlayButtonClickSound(); bool next = !bhk.IsCustomParticleImageCreatorActive();
+                // The requested state may be refused. A failure plays the error sound, but the
+                // status text is shown either way, so the user always sees the reason.
+                if (!bhk.SetCustomParticleImageCreatorActive(next, out string status)) bhk.PlayErrorSound();
+                bhk.AddClientStatusMessage(status); RefreshCustomParticlesTab();
+            }
+            internal void StopCustomImageLayers_Click(object sender, RoutedEventArgs args)
+            {
+                // This stops only the custom image and preset-image layers. The result from the
+                // setter is discarded because the presets are stopped regardless.
+                bhk.PlayButtonClickSound(); bhk.SetCustomParticleImageCreatorActive(false, out _); bhk.StopAllCustomParticlePresets(); bhk.AddClientStatusMessage("Custom Image and preset-image layers stopped. Regular particles and Favorites were left unchanged."); RefreshCustomParticlesTab();
+            }
+            internal void StopAllStudioLayers_Click(object sender, RoutedEventArgs args)
+            {
+                bhk.PlayButtonClickSound(); bhk.StopAllCustomParticleStudioLayers(); bhk.AddClientStatusMessage("Particle Studio stopped all layers."); RefreshCustomParticlesTab();
+            }
+            internal void ImportCustomParticleImage_Click(object sender, RoutedEventArgs args)
+            {
+                var openDialog = new Microsoft.Win32.OpenFileDialog { Title = "Choose a particle image", Filter = "Particle Images|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff|All files|*.*", CheckFileExists = true, Multiselect = false };
+                if (openDialog.ShowDialog(settingsWindow) == true)
+                {
+                    if (bhk.ImportCustomParticleImageToCreatorLayer(openDialog.FileName, out string message))
+                    {
+                        // The tuning target switches to the custom image only when the import
+                        // succeeds. The settings save happens after that switch so the new target
+                        // is saved too.
+                        bhk.customParticleCreatorTuningTarget = "CUSTOM IMAGE"; bhk.SaveSettings(); bhk.AddClientStatusMessage(message); RefreshCustomParticlesTab();
+                    }
+                    else
+                    {
+                        bhk.PlayErrorSound();
+                        bhk.AddClientStatusMessage(message);
+                    }
+                }
+            }
+            internal void CustomImageCreatorToggle_Click(object sender, RoutedEventArgs args)
+            {
+                bhk.PlayButtonClickSound(); bool next = !bhk.IsCustomParticleImageCreatorActive();
+                if (!bhk.SetCustomParticleImageCreatorActive(next, out string status)) bhk.PlayErrorSound();
+                bhk.AddClientStatusMessage(status); RefreshCustomParticlesTab();
+            }
+            internal void ClearCustomImage_Click(object sender, RoutedEventArgs args)
+            {
+                bhk.PlayButtonClickSound(); bhk.ClearCustomParticleImageCreatorLayer(); bhk.AddClientStatusMessage("Custom image cleared. Presets, Favorites and Regular particles were left alone."); RefreshCustomParticlesTab();
+            }
+            internal void PickPrimaryTint_Click(object sender, RoutedEventArgs args)
+            {
+                // Colours are stored as hex strings. An unreadable stored value falls back to
+                // white for the primary tint and to a violet default for the secondary tint.
+                PickCustomParticleColor(bhk.abs(bhk.customParticleTintHex, Colors.White), v => bhk.customParticleTintHex = v, () => bhk.abu());
+            }
+            internal void PickSecondaryTint_Click(object sender, RoutedEventArgs args)
+            {
+                PickCustomParticleColor(bhk.abs(bhk.customParticleSecondaryTintHex, Color.FromRgb(181,124,255)), v => bhk.customParticleSecondaryTintHex = v, () => bhk.abu());
+            }
+            internal UIElement BuildFriendsTab()
+            {
+                var panel = new StackPanel { Margin = new Thickness(5) };
+                panel.Children.Add(bho("FRIENDS DASHBOARD"));
+                panel.Children.Add(aar("Manage friends, invites, pending requests, and online/offline notifications."));
+
+                var statsGrid = new System.Windows.Controls.Grid { Margin = new Thickness(0,4,0,6) };
+                statsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                statsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
+                statsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                statsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
+                statsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+                var totalTile = CreateFriendStatTile("TOTAL FRIENDS", bhk.friendNames.Count.ToString(), cyanBrush);
+                var onlineTile = CreateFriendStatTile("ONLINE NOW", bhk.onlineFriends.Count.ToString(), greenBrush);
+                // The pending tile is highlighted only when at least one request is waiting. With
+                // none, it falls back to the soft text colour.
+                var pendingTile = CreateFriendStatTile("PENDING", bhk.pendingFriendRequests.Count.ToString(), bhk.pendingFriendRequests.Count > 0 ? pinkBrush : softTextBrush);
+                System.Windows.Controls.Grid.SetColumn(totalTile, 0);
+                System.Windows.Controls.Grid.SetColumn(onlineTile, 2);
+                System.Windows.Controls.Grid.SetColumn(pendingTile, 4);
+                statsGrid.Children.Add(totalTile); statsGrid.Children.Add(onlineTile); statsGrid.Children.Add(pendingTile);
+                panel.Children.Add(statsGrid);
+
+                var settingsGrid = new System.Windows.Controls.Grid { Margin = new Thickness(0,0,0,8) };
+                settingsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                settingsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
+                settingsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+                Border notificationsCard = CreateFriendCard("FRIEND NOTIFICATIONS", "Show a popup when a friend comes online or goes offline.", bhk.friendActivityNotificationsEnabled ? greenBrush : pinkBrush);
+                // The card's child is always the StackPanel built by CreateFriendCard, so this
+                // cast relies on that method's structure.
+                StackPanel notificationStack = notificationsCard.Child as StackPanel;
+                friendNotificationComboBox = bhq();
+                friendNotificationComboBox.Items.Add("Notifications ON");
+                friendNotificationComboBox.Items.Add("Notifications OFF");
+                friendNotificationComboBox.SelectedItem = bhk.friendActivityNotificationsEnabled ? "Notifications ON" : "Notifications OFF";
+                friendNotificationComboBox.Margin = new Thickness(0,6,0,0);
+                notificationStack.Children.Add(friendNotificationComboBox);
+                friendNotificationComboBox.SelectionChanged += FriendNotificationComboBox_SelectionChanged;
+
+                Border filterCard = CreateFriendCard("FRIEND LIST FILTER", "Choose which friends or requests to focus on.", cyanBrush);
+                StackPanel filterStack = filterCard.Child as StackPanel;
+                friendFilterComboBox = bhq();
+                friendFilterComboBox.Items.Add("Show All Friends");
+                friendFilterComboBox.Items.Add("Show Online Only");
+                friendFilterComboBox.Items.Add("Show Offline Only");
+                friendFilterComboBox.Items.Add("Show Pending Requests");
+                // This filter choice is not connected to any handler on this page.
+                friendFilterComboBox.SelectedIndex = 0;
+                friendFilterComboBox.Margin = new Thickness(0,6,0,0);
+                filterStack.Children.Add(friendFilterComboBox);
+
+                System.Windows.Controls.Grid.SetColumn(notificationsCard, 0);
+                System.Windows.Controls.Grid.SetColumn(filterCard, 2);
+                settingsGrid.Children.Add(notificationsCard);
+                settingsGrid.Children.Add(filterCard);
+                panel.Children.Add(settingsGrid);
+
+                // One-button flow: friend list dropdown + one action dropdown + one run button.
+                Border actionsCard = CreateFriendCard("MESSAGE AND INVITE", "Select a friend, then choose what you want to do.", greenBrush);
+                StackPanel actionsStack = actionsCard.Child as StackPanel;
+
+                ComboBox friendSelectComboBox = bhq();
+                friendSelectComboBox.Margin = new Thickness(0,6,0,6);
+                List<string> friendItems = new List<string>();
+                for (int i = 0; i < bhk.friendNames.Count; i++)
+                {
+                    string friendName = bhk.friendNames[i];
+                    // The status prefix is added only for display. The run handler strips it again
+                    // before using the name, so the prefix format and the cleaning routine must
+                    // stay in step.
+                    string prefix = bhk.onlineFriends.Contains(friendName) ? "🟢 ONLINE  •  " : "⚫ OFFLINE  •  ";
+                    friendItems.Add(prefix + friendName);
+                }
+                // An empty list gets a placeholder so the combo is never blank. The run handler
+                // checks for this exact text both before and after cleaning, so changing it here
+                // means changing it there too.
+                if (friendItems.Count == 0) friendItems.Add("No friends yet");
+                friendSelectComboBox.ItemsSource = friendItems;
+                friendSelectComboBox.SelectedIndex = 0;
+                actionsStack.Children.Add(friendSelectComboBox);
+
+                var selectedActionGrid = new System.Windows.Controls.Grid();
+                selectedActionGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                selectedActionGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
+                selectedActionGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(138) });
+
+                friendInviteActionComboBox = bhq();
+                friendInviteActionComboBox.Items.Add("Private Message");
+                friendInviteActionComboBox.Items.Add("Invite To Private Room");
+                friendInviteActionComboBox.Items.Add("Remove Friend");
+                friendInviteActionComboBox.SelectedIndex = 0;
+                System.Windows.Controls.Grid.SetColumn(friendInviteActionComboBox, 0);
+                selectedActionGrid.Children.Add(friendInviteActionComboBox);
+
+                Button runActionButton = aas("RUN ACTION", false, 130, 30);
+                System.Windows.Controls.Grid.SetColumn(runActionButton, 2);
+                selectedActionGrid.Children.Add(runActionButton);
+
+                actionsStack.Children.Add(selectedActionGrid);
+
+                runActionButton.Click += async (_, __) =>
+                {
+                    try
+                    {
+                        bhk.PlayButtonClickSound();
+                        // The live friend count is checked first. The dropdown is a snapshot taken
+                        // when the tab was built and may be out of date.
+                        if (bhk.friendNames.Count == 0)
+                        {
+                            bhk.AddClientStatusMessage("Add a friend first.");
+                            return;
+                        }
+
+                        string selectedRaw = friendSelectComboBox.SelectedItem as string;
+                        if (string.IsNullOrWhiteSpace(selectedRaw) || string.Equals(selectedRaw, "No friends yet", StringComparison.OrdinalIgnoreCase))
+                        {
+                            bhk.AddClientStatusMessage("Select a friend first.");
+                            return;
+                        }
+
+                        // Cleaning can turn a decorated entry into the placeholder text, so the
+                        // placeholder check is repeated on the cleaned name.
+                        string target = CleanTabAlertUsername(selectedRaw);
+                        if (string.Equals(target, "No friends yet", StringComparison.OrdinalIgnoreCase))
+                        {
+                            bhk.AddClientStatusMessage("Select a friend first.");
+                            return;
+                        }
+
+                        string action = friendInviteActionComboBox.SelectedItem as string;
+
+                        // Actions are matched by their display text ignoring case. Anything that
+                        // is neither Remove nor Invite, including no selection, falls through to
+                        // opening a private message.
+                        if (string.Equals(action, "Remove Friend", StringComparison.OrdinalIgnoreCase))
+                        {
+                            bhk.RemoveFriendFromSelector(target);
+                            return;
+                        }
+
+                        if (string.Equals(action, "Invite To Private Room", StringComparison.OrdinalIgnoreCase))
+                        {
+                            // An invite needs a joined room, meaning a non-blank tag and a
+                            // positive id. Otherwise the user is told to join one and nothing is
+                            // sent.
+                            if (string.IsNullOrWhiteSpace(bhk.tag) || bhk.id <= 0)
+                            {
+                                bhk.AddClientStatusMessage("Join a room first before inviting.");
+                                return;
+                            }
+
+                            // The invite goes through the normal chat send path as a slash
+                            // command. The shared message box text is replaced first, so whatever
+                            // the user had typed there is overwritten.
+                            string invite = "/invite " + target;
+                            bhk.messageTextBox.Text = invite;
+                            await bhk.SendChatMessageAsync();
+                            // This message follows the send call and does not depend on what the
+                            // send did.
+                            bhk.AddClientStatusMessage("Invite sent to " + target + ".");
+                            return;
+                        }
+
+                        bhk.ShowPrivateMessageCompose(target);
+                        bhk.AddClientStatusMessage("Private message window opened for " + target + ".");
+                    }
+                    catch (Exception ex) { bhk.LogSafe("friend_action_button", ex); }
+                };
+
+                panel.Children.Add(actionsCard);
+                // Request add/refresh + accept/decline area.
+                Border requestsCard = CreateFriendCard("FRIEND REQUESTS", "Send friend requests, refresh friend status, and accept or decline requests.", pinkBrush);
+                StackPanel requestsStack = requestsCard.Child as StackPanel;
+
+                var requestTopGrid = new System.Windows.Controls.Grid { Margin = new Thickness(0,6,0,7) };
+                requestTopGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                requestTopGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
+                requestTopGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(112) });
+                requestTopGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
+                requestTopGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(98) });
+
+                // The add-friend box is created again each time the tab is built and stored on the
+                // shared object, so the add handler always reads the box that is on screen now.
+                bhk.addFriendTextBox = bhk.CreateFriendTextBox();
+                bhk.addFriendTextBox.Height = 30;
+                bhk.addFriendTextBox.ToolTip = "Enter a registered username to add.";
+                System.Windows.Controls.Grid.SetColumn(bhk.addFriendTextBox, 0);
+                requestTopGrid.Children.Add(bhk.addFriendTextBox);
+
+                Button addButton = aas("ADD", false, 108, 30);
+                System.Windows.Controls.Grid.SetColumn(addButton, 2);
+                requestTopGrid.Children.Add(addButton);
+
+                Button refreshButton = aas("REFRESH", true, 94, 30);
+                System.Windows.Controls.Grid.SetColumn(refreshButton, 4);
+                requestTopGrid.Children.Add(refreshButton);
+
+                requestsStack.Children.Add(requestTopGrid);
+                addButton.Click += bhk.aep;
+                refreshButton.Click += bhk.aeq;
+
+                ComboBox pendingComboBox = bhq();
+                pendingComboBox.Margin = new Thickness(0,0,0,7);
+                List<string> pendingItems = new List<string>();
+                for (int i = 0; i < bhk.pendingFriendRequests.Count; i++)
+                    pendingItems.Add("⚡ " + bhk.pendingFriendRequests[i]);
+                // This placeholder text is rejected by both the accept and decline handlers. It
+                // must match their comparison exactly.
+                if (pendingItems.Count == 0) pendingItems.Add("No pending requests");
+                pendingComboBox.ItemsSource = pendingItems;
+                pendingComboBox.SelectedIndex = 0;
+                requestsStack.Children.Add(pendingComboBox);
+
+                var responseGrid = new System.Windows.Controls.Grid();
+                responseGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                responseGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
+                responseGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+                Button acceptButton = aas("ACCEPT REQUEST", false, 150, 30);
+                Button declineButton = aas("DECLINE REQUEST", true, 150, 30);
+                System.Windows.Controls.Grid.SetColumn(acceptButton, 0);
+                System.Windows.Controls.Grid.SetColumn(declineButton, 2);
+                responseGrid.Children.Add(acceptButton);
+                responseGrid.Children.Add(declineButton);
+                requestsStack.Children.Add(responseGrid);
+
+                acceptButton.Click += async (_, __) =>
+                {
+                    try
+                    {
+                        bhk.PlayButtonClickSound();
+                        string username = pendingComboBox.SelectedItem as string;
+                        if (string.IsNullOrWhiteSpace(username) || string.Equals(username, "No pending requests", StringComparison.OrdinalIgnoreCase))
+                        {
+                            bhk.AddClientStatusMessage("No pending friend request selected.");
+                            return;
+                        }
+                        await bhk.ApplyFriendRequestResponse(username, true);
+                    }
+                    catch (Exception ex) { bhk.LogSafe("controls_accept_friend_request", ex); }
+                };
+
+                declineButton.Click += async (_, __) =>
+                {
+                    try
+                    {
+                        bhk.PlayButtonClickSound();
+                        string username = pendingComboBox.SelectedItem as string;
+                        if (string.IsNullOrWhiteSpace(username) || string.Equals(username, "No pending requests", StringComparison.OrdinalIgnoreCase))
+                        {
+                            bhk.AddClientStatusMessage("No pending friend request selected.");
+                            return;
+                        }
+                        await bhk.ApplyFriendRequestResponse(username, false);
+                    }
+                    catch (Exception ex) { bhk.LogSafe("controls_decline_friend_request", ex); }
+                };
+
+                panel.Children.Add(requestsCard);
+
+                Button refreshButtonBottom = aas("OPEN FULL FRIEND WINDOW", false, 220, 30);
+                refreshButtonBottom.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                refreshButtonBottom.Margin = new Thickness(0,0,0,6);
+                refreshButtonBottom.Click += bhk.aer;
+                panel.Children.Add(refreshButtonBottom);
+
+                panel.Children.Add(aar("Online/offline popups appear in the bottom-right corner when activity notifications are ON. Refresh pulls the latest friend status from the server."));
+                return panel;
+            }
+            internal Border CreateFriendCard(string title, string body, Brush accent)
+            {
+                var border = new Border
+                {
+                    Margin = new Thickness(0,0,0,8),
+                    Padding = new Thickness(16,14,16,14),
+                    Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb(244,4,14,20))),
+                    BorderBrush = accent,
+                    BorderThickness = new Thickness(1.35),
+                    CornerRadius = new CornerRadius(9),
+                    Effect = new DropShadowEffect { Color = accent == pinkBrush ? RczSkinManager.CurrentAccentSecondaryColor : RczSkinManager.CurrentUiAccentColor, BlurRadius = 10, ShadowDepth = 0, Opacity = .30 }
+                };
+
+                var stack = new StackPanel();
+                var heading = new TextBlock { Text = title, Foreground = accent, FontSize = 14.5, FontWeight = FontWeights.ExtraBold, Margin = new Thickness(0,0,0,3) };
+                stack.Children.Add(heading);
+                if (!string.IsNullOrWhiteSpace(body))
+                {
+                    var text = aar(body);
+                    text.Margin = new Thickness(0);
+                    stack.Children.Add(text);
+                }
+                border.Child = stack;
+                return border;
+            }
+            internal Border CreateFriendStatTile(string title, string value, Brush accent)
+            {
+                var border = new Border
+                {
+                    Margin = new Thickness(0,0,0,8),
+                    Padding = new Thickness(14,11,14,11),
+                    Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb(236,5,16,22))),
+                    BorderBrush = accent,
+                    BorderThickness = new Thickness(1),
+                    CornerRadius = new CornerRadius(8)
+                };
+                var stack = new StackPanel();
+                stack.Children.Add(new TextBlock { Text = title, Foreground = softTextBrush, FontSize = 10, FontWeight = FontWeights.Bold });
+                stack.Children.Add(new TextBlock { Text = value, Foreground = accent, FontSize = 16, FontWeight = FontWeights.ExtraBold, Margin = new Thickness(0,2,0,0) });
+                border.Child = stack;
+                return border;
+            }
+            internal void FriendNotificationComboBox_SelectionChanged(object sender, SelectionChangedEventArgs args)
+            {
+                try
+                {
+                    string selected = friendNotificationComboBox.SelectedItem as string;
+                    // Anything other than the exact ON text, including no selection, counts as
+                    // off. The setting is saved right away.
+                    bhk.friendActivityNotificationsEnabled = string.Equals(selected, "Notifications ON", StringComparison.OrdinalIgnoreCase);
+                    bhk.SaveSettings();
+                    if (bhk.friendActivityNotificationsEnabled)
+                        bhk.AddClientStatusMessage("Friend sign-in/sign-off popups enabled.");
+                    else
+                    {
+                        // Turning notifications off also closes any popup already on screen, so a
+                        // stale sign-in popup does not stay up.
+                        bhk.CloseFriendActivityToast();
+                        bhk.AddClientStatusMessage("Friend sign-in/sign-off popups disabled.");
+                    }
+                }
+                catch (Exception ex) { AppLogger.Error("CreateFriendStatTile failed.", ex); }
+            }
+            internal UIElement BuildAccountTab()
+            {
+                var panel = new StackPanel { Margin = new Thickness(5) };
+                panel.Children.Add(bho("ACCOUNT"));
+
+                // Login settings are reloaded before the labels are built, so the saved-login and
+                // token lines show what is stored now and not a value cached earlier.
+                bhk.LoadAccountLoginSettings();
+                panel.Children.Add(aar("Username: " + (string.IsNullOrWhiteSpace(bhk.username) ? "Not logged in" : bhk.username)));
+                panel.Children.Add(aar("Room: " + (string.IsNullOrWhiteSpace(bhk.roomName) ? "Not joined" : bhk.roomName)));
+                panel.Children.Add(aar("Account login: " + (bhk.HasActiveAccountLogin() ? "Verified locally" : "Not verified in this session")));
+                // Saved login shows Enabled only when the remember option is on and a token is
+                // actually stored.
+                panel.Children.Add(aar("Saved login: " + (bhk.rememberAccountPassword && !string.IsNullOrWhiteSpace(bhk.rememberedAccountToken) ? "Enabled" : "Disabled")));
+                panel.Children.Add(aar("Token status: " + bhk.GetAccountTokenStatusText()));
+                Button DeleteAccountButton = aas("DELETE ACCOUNT", true, 145, 30);
+                DeleteAccountButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                DeleteAccountButton.Margin = new Thickness(0,5,0,8);
+                DeleteAccountButton.Click += bhk.aes;
+                panel.Children.Add(DeleteAccountButton);
+
+                panel.Children.Add(bhp("CLIENT UPDATES"));
+
+                // The update row exists only for users allowed to use the update system. Others
+                // get an explanation and no button.
+                if (bhk.CanCurrentUserUseUpdateSystem())
+                {
+                    var updateRow = new System.Windows.Controls.Grid();
+                    updateRow.Margin = new Thickness(0, 6, 0, 0);
+                    updateRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                    updateRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(160) });
+
+                    var updateStatusText = aar("Current version: 2.11.2");
+                    updateStatusText.Margin = new Thickness(0, 8, 18, 0);
+                    updateStatusText.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+                    System.Windows.Controls.Grid.SetColumn(updateStatusText, 0);
+                    updateRow.Children.Add(updateStatusText);
+
+                    var checkUpdatesButton = aas("CHECK UPDATES", false, 150, 36);
+                    System.Windows.Controls.Grid.SetColumn(checkUpdatesButton, 1);
+                    updateRow.Children.Add(checkUpdatesButton);
+
+                    checkUpdatesButton.Click += (_, __) =>
+                    {
+                        try
+                        {
+                            bhk.PlayButtonClickSound();
+                            // The button is disabled while the check runs and is turned back on
+                            // only if it fails. After a successful open it stays disabled until
+                            // the tab is rebuilt.
+                            checkUpdatesButton.IsEnabled = false;
+                            updateStatusText.Text = "Checking for updates...";
+                            // With UseShellExecute set, the address opens in the user's default
+                            // browser instead of being run as a program.
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                            {
+                                FileName = "https://github.com/Selririx-Mines/DallaDex-.org-",
+                                UseShellExecute = true
+                            });
+                            updateStatusText.Text = "Opened the DallaDex GitHub repository";
+                            bhk.AddClientStatusMessage("Opened the DallaDex GitHub repository");
+                        }
+                        catch (Exception ex)
+                        {
+                            // Each UI reset is wrapped on its own so a failure in one still lets
+                            // the sound and the message box run.
+                            try { updateStatusText.Text = "Update check failed"; } catch { }
+                            try { checkUpdatesButton.IsEnabled = true; } catch { }
+                            bhk.PlayErrorSound();
+                            MessageBox.Show("Could not check updates right now.\n\n" + ex.Message, "Update System", MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
+                    };
+
+                    panel.Children.Add(updateRow);
+                }
+                else
+                {
+                    panel.Children.Add(aar("Premium or Admin access is required to use the update system."));
+                }
+                return panel;
+            }
+            internal void SelectSettingsTab(string tabName)
+            {
+                // Every tab button has its highlight updated, matching names ignoring case, so
+                // exactly the chosen tab appears selected.
+                foreach (var pair in tabButtons) aat(pair.Value, string.Equals(pair.Key, tabName, StringComparison.OrdinalIgnoreCase));
+                if (string.Equals(tabName, "SOUND", StringComparison.OrdinalIgnoreCase)) contentHost.Content = bht();
+                else if (string.Equals(tabName, "FXSETTINGS", StringComparison.OrdinalIgnoreCase) || string.Equals(tabName, "GRAPHICS", StringComparison.OrdinalIgnoreCase)) contentHost.Content = big();
+                else if (string.Equals(tabName, "PARTICLES", StringComparison.OrdinalIgnoreCase)) contentHost.Content = biw();
+                else if (string.Equals(tabName, "CUSTOMPARTICLES", StringComparison.OrdinalIgnoreCase)) contentHost.Content = bje();
+                else if (string.Equals(tabName, "FRIENDS", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildFriendsTab();
+                else contentHost.Content = BuildAccountTab();
+                // The content changes on every tab switch, so the window effects are marked for
+                // redraw afterwards.
+                bhk.MarkGlobalWindowFxDirty();
+            }
+        }
+    }
+}
