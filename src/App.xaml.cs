@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Forms;
 using System.Windows.Threading;
-using ObneBex.CustomControls;
 using ObneBex.Services;
 using ObneBex.Windows.DesignerEditable;
 using WpfApplication = System.Windows.Application;

@@ -89,9 +89,9 @@ namespace ObneBex
             }
         }
 
-        public static FxFeatureTier CurrentTier { get; private set; } = FxFeatureTier.Free;
+        public static AccountFeatureTier CurrentTier { get; private set; } = AccountFeatureTier.Free;
 
-        public static void SetFeatureTier(FxFeatureTier tier)
+        public static void SetFeatureTier(AccountFeatureTier tier)
         {
             CurrentTier = tier;
         }
@@ -117,7 +117,7 @@ namespace ObneBex
             {
                 return true;
             }
-            return CurrentTier == FxFeatureTier.Premium || CurrentTier == FxFeatureTier.Developer;
+            return CurrentTier == AccountFeatureTier.Premium || CurrentTier == AccountFeatureTier.Developer;
         }
 
         /// <summary>

@@ -507,10 +507,14 @@ namespace ObneBex
                 bool sentOpusPacket;
 
                 byte[] codecPayload =
-                    BuildPrivateVoiceOutboundPayloadV92(
+                    BuildPrivateVoiceOutboundPayload(
                         safePrivateTarget,
                         outgoingData,
                         out sentOpusPacket);
+
+                // Null means the Opus accumulator does not hold a whole frame yet.
+                if (codecPayload == null)
+                    return;
 
                 // Private voice numbers its packets with its own counter in the session state,
                 // separate from the room sequence.

@@ -14,7 +14,7 @@ namespace ObneBex
     /// This builds two equal star columns separated by a fixed 18-pixel gutter, so children belong
     /// in columns 0 and 2.
     /// </summary>
-    internal static Grid CreateDashboardTwoColumnGrid()
+    internal static Grid aau()
     {
       Grid grid = new Grid();
       grid.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
@@ -245,7 +245,7 @@ namespace ObneBex
     /// Any text that cannot be converted after normalising, including null, returns the caller's
     /// fallback instead of throwing. The catch is deliberately broad for this reason.
     /// </summary>
-    private Color ParseCustomParticleColor(string value, Color fallback)
+    private Color abs(string value, Color fallback)
     {
       try
       {
@@ -411,7 +411,7 @@ namespace ObneBex
       this.customParticleAmountLimit = Math.Max(3, Math.Min(150, (int) Math.Round(v)));
     }
 
-    private void OnAmountLimitChanged()
+    private void CommitCustomParticleAmountLimit()
     {
       this.ApplyCustomParticleRegularLayerChange(true);
     }
@@ -425,7 +425,7 @@ namespace ObneBex
       this.customParticleDensityMultiplier = Math.Max(0.25, Math.Min(2.5, v / 100.0));
     }
 
-    private void OnDensityChanged()
+    private void CommitCustomParticleDensity()
     {
       this.ApplyCustomParticleRegularLayerChange(false);
     }
@@ -435,7 +435,7 @@ namespace ObneBex
       this.customParticleSpeedMultiplier = Math.Max(0.25, Math.Min(2.5, v / 100.0));
     }
 
-    private void OnSpeedChanged()
+    private void CommitCustomParticleSpeed()
     {
       this.ApplyCustomParticleRegularLayerChange(true);
     }
@@ -448,7 +448,7 @@ namespace ObneBex
       this.customParticleSizeMultiplier = Math.Max(0.35, Math.Min(2.5, v / 100.0));
     }
 
-    private void OnSizeChanged()
+    private void CommitCustomParticleSize()
     {
       this.ApplyCustomParticleRegularLayerChange(true);
     }
@@ -461,7 +461,7 @@ namespace ObneBex
       this.customParticleOpacityMultiplier = Math.Max(0.15, Math.Min(1.5, v / 100.0));
     }
 
-    private void OnOpacityChanged()
+    private void CommitCustomParticleOpacity()
     {
       this.ApplyCustomParticleRegularLayerChange(false);
     }
@@ -474,7 +474,7 @@ namespace ObneBex
       this.customParticleLifetimeMultiplier = Math.Max(0.4, Math.Min(3.0, v / 100.0));
     }
 
-    private void OnLifetimeChanged()
+    private void CommitCustomParticleLifetime()
     {
       this.ApplyCustomParticleRegularLayerChange(true);
     }
@@ -484,7 +484,7 @@ namespace ObneBex
       this.customParticleWindStrength = Math.Max(0.0, Math.Min(1.0, v / 100.0));
     }
 
-    private void OnWindChanged()
+    private void CommitCustomParticleWindStrength()
     {
       this.ApplyCustomParticleRegularLayerChange(true);
     }
@@ -497,7 +497,7 @@ namespace ObneBex
       this.customParticleGravityStrength = Math.Max(-1.0, Math.Min(1.0, v / 100.0));
     }
 
-    private void OnGravityChanged()
+    private void CommitCustomParticleGravity()
     {
       this.ApplyCustomParticleRegularLayerChange(true);
     }
@@ -507,7 +507,7 @@ namespace ObneBex
       this.customParticleTurbulenceStrength = Math.Max(0.0, Math.Min(1.0, v / 100.0));
     }
 
-    private void OnTurbulenceChanged()
+    private void CommitCustomParticleTurbulence()
     {
       this.ApplyCustomParticleRegularLayerChange(true);
     }
@@ -521,7 +521,7 @@ namespace ObneBex
       this.customParticleSpinRate = Math.Max(-360.0, Math.Min(360.0, v));
     }
 
-    private void OnSpinChanged()
+    private void CommitCustomParticleSpin()
     {
       this.ApplyCustomParticleRegularLayerChange(true);
     }
@@ -534,7 +534,7 @@ namespace ObneBex
       this.customParticleSpeedVariation = Math.Max(0.0, Math.Min(0.9, v / 100.0));
     }
 
-    private void OnSpeedVariationChanged()
+    private void CommitCustomParticleSpeedVariation()
     {
       this.ApplyCustomParticleRegularLayerChange(true);
     }
@@ -544,7 +544,7 @@ namespace ObneBex
       this.customParticleSizeVariation = Math.Max(0.0, Math.Min(0.9, v / 100.0));
     }
 
-    private void OnSizeVariationChanged()
+    private void CommitCustomParticleSizeVariation()
     {
       this.ApplyCustomParticleRegularLayerChange(true);
     }
@@ -554,62 +554,62 @@ namespace ObneBex
       this.ApplyCustomParticleImageLayerChange(true);
     }
 
-    private void OnImageLayerAmountChanged()
+    private void CommitCustomParticleImageAmountLimit()
     {
       this.ApplyCustomParticleImageLayerChange(true);
     }
 
-    private void OnImageLayerDensityChanged()
+    private void CommitCustomParticleImageDensity()
     {
       this.ApplyCustomParticleImageLayerChange(false);
     }
 
-    private void OnImageLayerSpeedChanged()
+    private void CommitCustomParticleImageSpeed()
     {
       this.ApplyCustomParticleImageLayerChange(true);
     }
 
-    private void OnImageLayerSizeChanged()
+    private void CommitCustomParticleImageSize()
     {
       this.ApplyCustomParticleImageLayerChange(true);
     }
 
-    private void OnImageLayerOpacityChanged()
+    private void CommitCustomParticleImageOpacity()
     {
       this.ApplyCustomParticleImageLayerChange(false);
     }
 
-    private void OnImageLayerLifetimeChanged()
+    private void CommitCustomParticleImageLifetime()
     {
       this.ApplyCustomParticleImageLayerChange(true);
     }
 
-    private void OnImageLayerWindChanged()
+    private void CommitCustomParticleImageWindStrength()
     {
       this.ApplyCustomParticleImageLayerChange(true);
     }
 
-    private void OnImageLayerGravityChanged()
+    private void CommitCustomParticleImageGravity()
     {
       this.ApplyCustomParticleImageLayerChange(true);
     }
 
-    private void OnImageLayerTurbulenceChanged()
+    private void CommitCustomParticleImageTurbulence()
     {
       this.ApplyCustomParticleImageLayerChange(true);
     }
 
-    private void OnImageLayerSpinChanged()
+    private void CommitCustomParticleImageSpin()
     {
       this.ApplyCustomParticleImageLayerChange(true);
     }
 
-    private void OnImageLayerSpeedVariationChanged()
+    private void CommitCustomParticleImageSpeedVariation()
     {
       this.ApplyCustomParticleImageLayerChange(true);
     }
 
-    private void OnImageLayerSizeVariationChanged()
+    private void CommitCustomParticleImageSizeVariation()
     {
       this.ApplyCustomParticleImageLayerChange(true);
     }
@@ -683,7 +683,7 @@ namespace ObneBex
       this.customParticleTintHex = v;
     }
 
-    private void OnTintChanged()
+    private void abu()
     {
       this.ApplyCustomParticleRegularLayerChange(false);
     }

@@ -201,14 +201,14 @@ namespace ObneBex
 
         private async Task<bool> ShowAccountLoginRegisterWindow()
         {
-            bool loginAccepted = false;
-            bool accountWindowClosed = false;
-            // Every click handler checks that this is non-zero before starting work, so one server
-            // request at a time is the intent. No shown code sets it, so the check never blocks.
-            int accountOperationActive = 0;
+            loginAccepted = false;
+            accountWindowClosed = false;
+            // SignIn_Click and SendNewVerificationCode_Click claim this slot, so one server request
+            // runs at a time.
+            accountOperationActive = 0;
             // This token is cancelled when the window closes. Every await below is followed by a
             // check of it, so a late server reply never touches a closed window.
-            CancellationTokenSource accountWindowCancellation = new CancellationTokenSource();
+            accountWindowCancellation = new CancellationTokenSource();
 
             //
             // WINDOW-LOCAL MODE STATE
@@ -217,13 +217,13 @@ namespace ObneBex
             // 1 = REGISTER
             // 2 = VERIFY EMAIL
             //
-            int currentMode = 0;
+            currentMode = 0;
             // Acceptance is looked up for one fixed agreement revision, so accepting a different
             // revision does not count here.
-            bool accountCreationAgreementAccepted = ObneBex.Services.Auth.AccountAgreementAcceptanceStore.IsAccepted("2026-08-20.1");
-            string pendingUsername = "";
-            string pendingEmail = "";
-            string pendingPassword = "";
+            accountCreationAgreementAccepted = ObneBex.Services.Auth.AccountAgreementAcceptanceStore.IsAccepted("2026-08-20.1");
+            pendingUsername = "";
+            pendingEmail = "";
+            pendingPassword = "";
 
             try
             {
@@ -246,18 +246,18 @@ namespace ObneBex
                 }
 
                 suggestedUsername = NormalizeCreatorLoginName(suggestedUsername);
-                var accountWindow = new ObneBex.Windows.DesignerEditable.AccountDesignerWindow();
+                accountWindow = new ObneBex.Windows.DesignerEditable.AccountDesignerWindow();
                 accountWindow.Owner = this;
 
                 accountWindow.SetAccountCreationUnlocked(false);
-                accountWindow.ForgotPasswordButton.Click += delegate { var resetWindow = new ObneBex.Windows.PasswordResetWindow(); resetWindow.Owner = accountWindow; resetWindow.ShowDialog(); };
+                accountWindow.ForgotPasswordButton.Click += async delegate { await ShowProfessionalPasswordRecoveryAsync(accountWindow); };
 
                 pendingUsername = suggestedUsername;
                 pendingEmail = suggestedEmail;
 
                 // UI updates are skipped once the window has closed or been cancelled, so a
                 // handler finishing late does not touch a disposed window.
-                Action<bool, string> setAccountOperationState = delegate (bool active, string message)
+                setAccountOperationState = delegate (bool active, string message)
                 {
                     if (accountWindowClosed || accountWindowCancellation.IsCancellationRequested)
                     {
@@ -291,27 +291,35 @@ namespace ObneBex
                 accountWindow.RememberUsernameCheckBox.IsChecked = rememberAccountUsername;
                 accountWindow.RememberPcCheckBox.IsChecked = rememberAccountPassword;
 
-                Action<int> showMode = null;
+                showMode = null;
 
                 //
                 // ROUTE NON-VERIFIED ACCOUNTS TO VERIFY MODE
                 //
-                Action<string, string, string> routeToVerification = delegate (string verificationUsername, string verificationEmail, string verificationMessage)
+                routeToVerification = delegate (string verificationUsername, string verificationEmail, string verificationMessage)
                 {
                     pendingUsername = CleanDisplayText(verificationUsername);
                     pendingEmail = CleanDisplayText(verificationEmail);
 
                     currentMode = 2;
-                    accountWindow.VerificationUsernameTextBox.Text = pendingUsername;
-                    accountWindow.ExpectedEmailText.Text = pendingEmail;
-                    accountWindow.ShowVerificationPage();
+                    accountWindow.VerifyUsernameTextBox.Text = pendingUsername;
+                    accountWindow.VerifyEmailTextBox.Text = pendingEmail;
+                    accountWindow.ShowMode(2);
                     accountWindow.InfoText.Text =
                         string.IsNullOrWhiteSpace(verificationMessage)
                         ? "This account needs email verification before login."
                         : verificationMessage;
                 };
 
-                accountWindow.PrimaryButton.Click += async delegate
+                // The buttons run SignIn_Click and SendNewVerificationCode_Click, which hand the
+                // checked credentials to the authoritative LOGIN of ConnectToServer. The
+                // email-proof variant below is kept but not attached: it never moves the session to
+                // AuthenticatingPassword, so the connection would fall back to an unauthenticated JOIN.
+                accountWindow.PrimaryButton.Click += SignIn_Click;
+                accountWindow.SecondaryButton.Click += SendNewVerificationCode_Click;
+                accountWindow.RegistrationAgreementReviewRequested += AccountWindow_RegistrationAgreementReviewRequested;
+
+                RoutedEventHandler emailProofPrimaryClick = async delegate
                 {
                     // Ignoring a click while an operation runs stops a second register or login
                     // from starting on top of the first.
@@ -320,17 +328,17 @@ namespace ObneBex
                         return;
                     }
 
-                    string enteredEmail = accountWindow.EmailTextBox.Text ?? "";
-                    string enteredPassword = accountWindow.PasswordBox.Password ?? "";
-                    string enteredUsername = accountWindow.UsernameTextBox.Text ?? "";
-                    string enteredVerifyUsername = accountWindow.VerificationUsernameTextBox.Text ?? "";
-                    string enteredVerifyEmail = accountWindow.ExpectedEmailText.Text ?? "";
-                    string enteredProofCode = accountWindow.ProofCodeTextBox.Password ?? "";
+                    string enteredEmail = accountWindow.CreateEmailTextBox.Text ?? "";
+                    string enteredPassword = accountWindow.CreatePasswordBox.Password ?? "";
+                    string enteredUsername = accountWindow.CreateUsernameTextBox.Text ?? "";
+                    string enteredVerifyUsername = accountWindow.VerifyUsernameTextBox.Text ?? "";
+                    string enteredVerifyEmail = accountWindow.VerifyEmailTextBox.Text ?? "";
+                    string enteredProofCode = accountWindow.VerificationCodeTextBox.Text ?? "";
 
                     // Only digits are kept in the code, so spaces or dashes from a pasted email
                     // are removed. "12 34-56" becomes "123456".
                     enteredProofCode = new string(enteredProofCode.Where(char.IsDigit).ToArray());
-                    accountWindow.ProofCodeTextBox.Password = enteredProofCode;
+                    accountWindow.VerificationCodeTextBox.Text = enteredProofCode;
 
                     if (currentMode == 1)
                     {
@@ -398,10 +406,10 @@ namespace ObneBex
                                 return;
                             }
 
-                            // An exact "OK" is required here, but RegisterAccountOnServer returns
-                            // "OK|" plus a payload on success. A reply with a payload does not
-                            // match and goes on to the "already exists" and error branches.
-                            if (string.Equals(registerResult, "OK", StringComparison.OrdinalIgnoreCase))
+                            // RegisterAccountOnServer returns "OK|" plus the server payload on
+                            // success; anything else goes on to the "already exists" and error
+                            // branches.
+                            if (registerResult.StartsWith("OK|", StringComparison.OrdinalIgnoreCase))
                             {
                                 //
                                 // STRICT VERIFY-FIRST LOGIN:
@@ -447,7 +455,7 @@ namespace ObneBex
                                 // matters if validation changes.
                                 string serverUsernameForState =
                                     string.IsNullOrWhiteSpace(enteredUsername)
-                                    ? accountWindow.UsernameTextBox.Text
+                                    ? accountWindow.CreateUsernameTextBox.Text
                                     : enteredUsername;
 
                                 if (IsCreatorName(CleanDisplayText(serverUsernameForState)))
@@ -495,7 +503,7 @@ namespace ObneBex
                                         return;
                                     }
 
-                                    if (string.Equals(replaceResult, "OK", StringComparison.OrdinalIgnoreCase))
+                                    if (replaceResult.StartsWith("OK|", StringComparison.OrdinalIgnoreCase))
                                     {
                                         pendingUsername = CleanDisplayText(enteredUsername);
                                         pendingEmail = CleanDisplayText(enteredEmail);
@@ -604,7 +612,7 @@ namespace ObneBex
                         // The code from the dialog replaces the digits-only value and is written
                         // back, so a retry starts from what was last entered.
                         enteredProofCode = codeInputDialog.VerificationCode;
-                        accountWindow.ProofCodeTextBox.Password = enteredProofCode;
+                        accountWindow.VerificationCodeTextBox.Text = enteredProofCode;
 
                         setAccountOperationState(true, "Confirming email...");
                         try
@@ -747,16 +755,16 @@ namespace ObneBex
                                     userTwoFactorMode = creatorResult.Mode;
                                     pendingAccountVerificationUsername = username;
                                     pendingAccountVerificationEmail = "";
-                                    accountWindow.ProofCodeTextBox.Password = "";
+                                    accountWindow.VerificationCodeTextBox.Text = "";
                                     accountWindow.LoginPasswordBox.Password = "";
                                     accountWindow.InfoText.Text = creatorResult.UserText;
-                                    accountWindow.ShowVerificationPage();
+                                    accountWindow.ShowMode(2);
                                     accountWindow.VerificationCodeStickyNoteImage.Visibility = Visibility.Collapsed;
                                     if (accountWindow.VerificationCodeSiblingControl != null) { accountWindow.VerificationCodeSiblingControl.Visibility = Visibility.Visible; }
                                     accountWindow.PrimaryButton.Content = "USE ONE-TIME CODE";
                                     accountWindow.SecondaryButton.Content = "USE RECOVERY CODE";
                                     accountWindow.CancelButton.Content = "CANCEL";
-                                    accountWindow.ProofCodeTextBox.Focus();
+                                    accountWindow.VerificationCodeTextBox.Focus();
                                     currentMode = 2;
                                     return;
                                 }
@@ -768,13 +776,13 @@ namespace ObneBex
                                 else
                                 {
                                     accountWindow.InfoText.Text = "Creator password accepted. Enter your verified creator email to continue.";
-                                    accountWindow.ShowVerificationPage();
+                                    accountWindow.ShowMode(2);
                                     accountWindow.VerificationCodeStickyNoteImage.Visibility = Visibility.Collapsed;
                                     if (accountWindow.VerificationCodeSiblingControl != null) { accountWindow.VerificationCodeSiblingControl.Visibility = Visibility.Visible; }
                                     accountWindow.PrimaryButton.Content = "CONTINUE";
                                     accountWindow.SecondaryButton.Content = "RESEND";
                                     accountWindow.CancelButton.Content = "CANCEL";
-                                    accountWindow.ProofCodeTextBox.Focus();
+                                    accountWindow.VerificationCodeTextBox.Focus();
                                     currentMode = 2;
                                 }
                             }
@@ -927,10 +935,10 @@ namespace ObneBex
                             // window is only for anti-phishing proof; it is not this second step.
                             //
                             currentMode = 2;
-                            accountWindow.VerificationUsernameTextBox.Text = username;
-                            accountWindow.ExpectedEmailText.Text = "";
-                            accountWindow.ProofCodeTextBox.Password = "";
-                            accountWindow.ShowVerificationPage();
+                            accountWindow.VerifyUsernameTextBox.Text = username;
+                            accountWindow.VerifyEmailTextBox.Text = "";
+                            accountWindow.VerificationCodeTextBox.Text = "";
+                            accountWindow.ShowMode(2);
                             accountWindow.VerificationInputLabel.Text = RczUiText.Get(RczStringKey.AccountLabelPassword);
                             accountWindow.VerificationCodeStickyNoteImage.Visibility = Visibility.Visible;
                             if (accountWindow.VerificationCodeSiblingControl != null) { accountWindow.VerificationCodeSiblingControl.Visibility = Visibility.Collapsed; }
@@ -938,7 +946,7 @@ namespace ObneBex
                             accountWindow.SecondaryButton.Content = "BACK";
                             accountWindow.CancelButton.Content = "CANCEL";
                             accountWindow.InfoText.Text = "Device verified. Enter your password to continue.";
-                            accountWindow.ProofCodeTextBox.Focus();
+                            accountWindow.VerificationCodeTextBox.Focus();
                         }
                         else
                         {
@@ -951,7 +959,7 @@ namespace ObneBex
                     }
                 };
 
-                accountWindow.SecondaryButton.Click += async delegate
+                RoutedEventHandler emailProofSecondaryClick = async delegate
                 {
                     if (accountOperationActive != 0)
                     {
@@ -960,8 +968,8 @@ namespace ObneBex
 
                     if (currentMode == 2)
                     {
-                        string enteredVerifyUsername = accountWindow.VerificationUsernameTextBox.Text ?? "";
-                        string enteredVerifyEmail = accountWindow.ExpectedEmailText.Text ?? "";
+                        string enteredVerifyUsername = accountWindow.VerifyUsernameTextBox.Text ?? "";
+                        string enteredVerifyEmail = accountWindow.VerifyEmailTextBox.Text ?? "";
 
                         enteredVerifyUsername = (enteredVerifyUsername ?? "").Trim();
                         enteredVerifyEmail = (enteredVerifyEmail ?? "").Trim();
@@ -1015,9 +1023,8 @@ namespace ObneBex
                                 return;
                             }
 
-                            // As with registration, "OK|" plus a payload does not equal "OK" and
-                            // is shown as a message.
-                            if (string.Equals(resendResult, "OK", StringComparison.OrdinalIgnoreCase))
+                            // As with registration, success is "OK|" plus the server payload.
+                            if (resendResult.StartsWith("OK|", StringComparison.OrdinalIgnoreCase))
                             {
                                 // Proof timing is reset so the gate waits for the new code rather
                                 // than the previous one.
@@ -1089,13 +1096,13 @@ namespace ObneBex
                                 return;
                             }
 
-                            if (string.Equals(resetResult, "OK", StringComparison.OrdinalIgnoreCase))
+                            if (resetResult.StartsWith("OK|", StringComparison.OrdinalIgnoreCase))
                             {
                                 routeToVerification(
                                     pendingUsername,
                                     "",
                                     "Reset code sent. After the emailed code is accepted, one global password can be set for this account on every verified browser.");
-                                accountWindow.PasswordBox.Password = "";
+                                accountWindow.CreatePasswordBox.Password = "";
                             }
                             else
                             {
@@ -1120,8 +1127,10 @@ namespace ObneBex
 
                 accountWindow.CancelButton.Click += async delegate
                 {
+                    // A running account request is abandoned: closing the window cancels its token.
                     if (accountOperationActive != 0)
                     {
+                        accountWindow.Close();
                         return;
                     }
 
@@ -1130,7 +1139,7 @@ namespace ObneBex
                     if (userTwoFactorMode == "recovery" && currentMode == 2)
                     {
                         userTwoFactorMode = "";
-                        accountWindow.ProofCodeTextBox.Password = "";
+                        accountWindow.VerificationCodeTextBox.Text = "";
                         accountWindow.InfoText.Text = RczUiText.Get(RczStringKey.AccountLookupEmailHelp);
                         accountWindow.PrimaryButton.Content = "CREATE ACCOUNT";
                         accountWindow.SecondaryButton.Content = "FORGOT PASSWORD";
@@ -1184,7 +1193,7 @@ namespace ObneBex
                     accountWindow.LoginUsernameTextBox.Text = pendingUsername;
                     accountWindow.RememberUsernameCheckBox.IsChecked = rememberAccountUsername;
                     accountWindow.RememberPcCheckBox.IsChecked = rememberAccountPassword;
-                    accountWindow.ShowLoginPage();
+                    accountWindow.ShowMode(0);
                     accountWindow.LoginUsernameTextBox.Visibility = Visibility.Visible;
                     accountWindow.LoginUsernameLabel.Visibility = Visibility.Visible;
                     accountWindow.LoginPasswordBox.Visibility = Visibility.Visible;
@@ -1198,7 +1207,7 @@ namespace ObneBex
                         accountWindow.InfoText.Text = "Create this account with CREATE ACCOUNT first. The full User Agreement appears before registration; accepting it enables the required email and password fields. Creator logins use password 2FA.";
                     }
                     accountWindow.PrimaryButton.Content = "LOGIN";
-                    accountWindow.SecondaryButton.Content = "FORGOT PASSWORD";
+                    accountWindow.SecondaryButton.Content = "CREATE ACCOUNT";
                     accountWindow.CancelButton.Content = "CANCEL";
                     accountWindow.VerificationCodeStickyNoteImage.Visibility = Visibility.Collapsed;
                     // Unlike elsewhere, there is no null check here: showLogin assumes this
@@ -1227,13 +1236,13 @@ namespace ObneBex
                             suggested = rememberedAccountUsername;
                         }
 
-                        accountWindow.UsernameTextBox.Text = suggested;
-                        accountWindow.EmailTextBox.Text = "";
-                        accountWindow.PasswordBox.Password = "";
-                        accountWindow.ShowRegisterPage();
-                        accountWindow.RegisterUsernameTextBox.Visibility = Visibility.Visible;
+                        accountWindow.CreateUsernameTextBox.Text = suggested;
+                        accountWindow.CreateEmailTextBox.Text = "";
+                        accountWindow.CreatePasswordBox.Password = "";
+                        accountWindow.ShowMode(1);
+                        accountWindow.CreateUsernameTextBox.Visibility = Visibility.Visible;
                         accountWindow.RegisterUsernameLabel.Visibility = Visibility.Visible;
-                        accountWindow.RegisterEmailTextBox.Visibility = Visibility.Visible;
+                        accountWindow.CreateEmailTextBox.Visibility = Visibility.Visible;
                         accountWindow.RegisterEmailLabel.Visibility = Visibility.Visible;
                         accountWindow.ShowPasswordCheckBox.Visibility = Visibility.Visible;
                         accountWindow.HideAccountRegistered = false;
@@ -1241,9 +1250,9 @@ namespace ObneBex
                         accountWindow.PrimaryButton.Content = "CREATE ACCOUNT";
                         accountWindow.SecondaryButton.Content = "BACK";
                         accountWindow.CancelButton.Content = "CANCEL"; accountWindow.SetAccountCreationUnlocked(false);
-                        accountWindow.RegisterUsernameTextBox.IsEnabled = false;
-                        accountWindow.RegisterEmailTextBox.IsEnabled = false;
-                        accountWindow.PasswordBox.IsEnabled = false;
+                        accountWindow.CreateUsernameTextBox.IsEnabled = false;
+                        accountWindow.CreateEmailTextBox.IsEnabled = false;
+                        accountWindow.CreatePasswordBox.IsEnabled = false;
                         accountWindow.ShowPasswordCheckBox.IsEnabled = false;
                         accountWindow.PrimaryButton.IsEnabled = false;
                         // The agreement review starts only while the window is open, since
@@ -1256,10 +1265,10 @@ namespace ObneBex
 
                     else if (mode == 2)
                     {
-                        accountWindow.VerificationUsernameTextBox.Text = pendingUsername;
-                        accountWindow.ExpectedEmailText.Text = pendingEmail;
-                        accountWindow.ProofCodeTextBox.Password = "";
-                        accountWindow.ShowVerificationPage();
+                        accountWindow.VerifyUsernameTextBox.Text = pendingUsername;
+                        accountWindow.VerifyEmailTextBox.Text = pendingEmail;
+                        accountWindow.VerificationCodeTextBox.Text = "";
+                        accountWindow.ShowMode(2);
                         accountWindow.InfoText.Text = "Enter the username, email, and emailed verification code.";
                         accountWindow.PrimaryButton.Content = "CONFIRM EMAIL"; accountWindow.SecondaryButton.Content = "RESEND CODE";
                         if (userTwoFactorMode == "recovery")

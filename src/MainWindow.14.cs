@@ -86,7 +86,7 @@ namespace ObneBex
             }
         }
 
-        private sealed partial class SettingsWindowContext
+        private sealed partial class cs
         {
             public DispatcherTimer soundDashboardMeterTimer;
             public Window settingsWindow;
@@ -137,7 +137,7 @@ namespace ObneBex
             public Dictionary<string, Button> tabButtons;
             public ComboBox moduleMenuComboBox;
             public string originalScreenSizeProfileForSettings;
-            public MainWindow mainWindow;
+            public MainWindow bhk;
 
             /// <summary>
             /// Stops the sound meter timer when the window closes; a running DispatcherTimer would
@@ -164,7 +164,7 @@ namespace ObneBex
 
             internal void OnCloseButtonClick(object sender, RoutedEventArgs args)
             {
-                mainWindow.PlayButtonClickSound();
+                bhk.PlayButtonClickSound();
                 settingsWindow.Close();
             }
 
@@ -183,7 +183,7 @@ namespace ObneBex
                 }
             }
 
-            internal TextBlock CreateSectionTitle(string text)
+            internal TextBlock bho(string text)
             {
                 TextBlock title = new TextBlock();
                 title.Text = text;
@@ -197,7 +197,7 @@ namespace ObneBex
                 return title;
             }
 
-            internal TextBlock CreateFieldLabel(string text)
+            internal TextBlock bhp(string text)
             {
                 TextBlock label = new TextBlock();
                 label.Text = text;
@@ -210,7 +210,7 @@ namespace ObneBex
                 return label;
             }
 
-            internal ComboBox CreateComboBox()
+            internal ComboBox bhq()
             {
                 ComboBox comboBox = new ComboBox();
                 RczSkinManager.PrepareComboBox(comboBox);
@@ -300,7 +300,7 @@ namespace ObneBex
             /// The range is 0 to 200, so 100 sits in the middle of the track; values outside the
             /// range are clamped by the Slider.
             /// </summary>
-            internal Slider CreateVolumeSlider(double value)
+            internal Slider bhs(double value)
             {
                 Slider slider = new Slider();
                 slider.Style = sliderStyle;

@@ -532,7 +532,7 @@ namespace ObneBex
                 bhk.AddSystemMessage("Safe voice preset applied. Press SAVE SETTINGS to keep it.");
             }
 
-            internal CheckBox CreateOptionCheckBox(string text, bool isChecked, bool enabled)
+            internal CheckBox bie(string text, bool isChecked, bool enabled)
             {
                 CheckBox checkBox = new CheckBox();
                 checkBox.Content = text;
@@ -548,7 +548,7 @@ namespace ObneBex
                 return checkBox;
             }
 
-            internal TextBlock CreateInfoLine(string label, string value)
+            internal TextBlock bif(string label, string value)
             {
                 TextBlock textBlock = new TextBlock();
                 textBlock.Text = label + ": " + value;

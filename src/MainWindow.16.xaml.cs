@@ -673,7 +673,7 @@ namespace ObneBex {
             Exception lastError = null;
             // Candidates are tried in order, and the first 2xx reply wins. A non-2xx reply or an
             // exception moves on to the next candidate, and the last error is rethrown.
-            string[] endpoints = NetworkEndpointSettings.Current.GetFileUploadUrlCandidates();
+            string[] endpoints = NetworkEndpointSettings.Current.GetFileUploadUrlCandidates().ToArray();
 
             foreach (string endpoint in endpoints)
             {
@@ -783,7 +783,7 @@ namespace ObneBex {
             }
         }
 
-        private void SetConnectionExperienceState(string title, string detail, bool visible, bool isError)
+        private void SetConnectionExperienceState(string title, string detail, bool visible = false, bool isError = false)
         {
             try
             {

@@ -37,7 +37,6 @@ using ObneBex.Services.Lifetime;
 using AppSecureTextTransport = ObneBex.Services.Networking.SecureTextTransport;
 using AppTemporaryTcpRequestCoordinator = ObneBex.Services.Networking.TemporaryTcpRequestCoordinator;
 using Microsoft.Win32;
-using RczMessageBox = Reapers_Chat_Zone.ChatMessageBox;
 using File = System.IO.File;
 using DrawingColor = System.Drawing.Color;
 using DrawingRectangle = System.Drawing.Rectangle;
@@ -124,7 +123,7 @@ namespace ObneBex
 
                 // Returns without action if a refresh is already running. This keeps two
                 // expired-token events from starting overlapping reconnects.
-                if (!accountSession.TryBeginTokenRefresh(force: true, reason: reason))
+                if (!accountSession.TryBeginTokenRefresh(hasRestoredCredential: true, reason: reason))
                     return;
 
                 AddSystemMessage(reason);
@@ -335,8 +334,8 @@ namespace ObneBex
                 SetConnectionExperienceState(
                     "CONNECTING…",
                     "Establishing a secure connection and joining " + GetVisibleRoomName(roomName) + ".",
-                    isBusy: true,
-                    showLogo: false);
+                    visible: true,
+                    isError: false);
 
                 UpdateControlState();
 
@@ -525,7 +524,7 @@ namespace ObneBex
                     {
                         AddClientStatusMessage("Expired token is being refreshed from the current session.");
                         accountLoginUsingSavedToken = false;
-                        accountSession.TryBeginTokenRefresh(force: true, reason: "Expired token is being refreshed with the current password session.");
+                        accountSession.TryBeginTokenRefresh(hasRestoredCredential: true, reason: "Expired token is being refreshed with the current password session.");
                         packet = "LOGIN|" + userCleaned + "|" + CleanNetworkText(accountPassword) + "|" + roomCleaned + privateSuffix;
                     }
                     else if (!string.IsNullOrWhiteSpace(accountSessionToken) && !string.IsNullOrWhiteSpace(accountSessionExpiresUtc) && IsSavedTokenExpired(accountSessionExpiresUtc))
@@ -534,7 +533,7 @@ namespace ObneBex
                         {
                             AddClientStatusMessage("Refreshing the expired secure session before joining the room...");
                             accountLoginUsingSavedToken = false;
-                            accountSession.TryBeginTokenRefresh(force: true, reason: "Expired token is being refreshed from the protected credential.");
+                            accountSession.TryBeginTokenRefresh(hasRestoredCredential: true, reason: "Expired token is being refreshed from the protected credential.");
                             packet = "LOGIN|" + userCleaned + "|" + CleanNetworkText(accountPassword) + "|" + roomCleaned + privateSuffix;
                         }
                         else
@@ -662,8 +661,8 @@ namespace ObneBex
                 SetConnectionExperienceState(
                     updateRequired == null ? "CONNECTION FAILED" : "UPDATE REQUIRED",
                     updateRequired == null ? "The server could not be reached. Check your connection and try again." : "A newer signed Reapers Chat Zone client is required before this server will accept a session.",
-                    isBusy: true,
-                    showLogo: true);
+                    visible: true,
+                    isError: true);
 
                 // The reset happens before the attempt's objects are closed. The reset's kind and
                 // reason record whether the network or the version check failed.

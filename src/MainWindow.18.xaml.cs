@@ -143,7 +143,7 @@ namespace ObneBex
         /// Ends the current session. showState only controls the visible system message;
         /// requestedResetKind overrides the kind inferred from the room state.
         /// </summary>
-        private void DisconnectFromServer(bool showState, Services.Lifetime.ConnectionSessionResetKind? requestedResetKind = null)
+        private void DisconnectFromServer(bool showState = true, Services.Lifetime.ConnectionSessionResetKind? requestedResetKind = null)
         {
             if (firstRoomWelcomeDelayTimer != null)
             {

@@ -772,9 +772,9 @@ namespace ObneBex
         private void MarkConnectionEstablished(string reason)
         {
             ConnectionRoomState current = CurrentConnectionRoomState;
-            // Only moves from Disconnected or Connecting, so a late call cannot pull a room that
+            // Only moves from Offline or Connecting, so a late call cannot pull a room that
             // is switching or waiting at home back to ConnectedRoom.
-            if (current == ConnectionRoomState.Disconnected || current == ConnectionRoomState.Connecting)
+            if (current == ConnectionRoomState.Offline || current == ConnectionRoomState.Connecting)
                 TransitionConnectionState(ConnectionRoomState.ConnectedRoom, reason);
         }
 

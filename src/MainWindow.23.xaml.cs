@@ -361,7 +361,7 @@ namespace ObneBex
             RegisterGlobalButtonFxClassHandlers();
             chatMessageFactory = CreateChatMessageFactory();
             adminCommandService = new ObneBex.Services.AdminCommandService(
-                IsAdminDashboardAllowed,
+                CanCurrentUserOpenAdminDashboard,
                 () => IsConnectionActive(CurrentConnectionRoomState),
                 () => writer,
                 message =>
@@ -392,7 +392,7 @@ namespace ObneBex
             roomWorkflowCoordinator = new ObneBex.Services.Rooms.RoomWorkflowCoordinator(roomWorkflowState);
             adminModerationCoordinator = new ObneBex.Services.Administration.AdminModerationCoordinator(
                 this,
-                IsAdminDashboardAllowed,
+                CanCurrentUserOpenAdminDashboard,
                 CleanUserDisplayName,
                 GetModerationTargetProtectionFailure,
                 SendAdminCommand,

@@ -156,11 +156,11 @@ namespace ObneBex
             await RefreshPublicRoomsWindowAsync();
         }
 
-        internal static TextBlock miscCreateSettingsLabel(string text)
+        internal static System.Windows.Controls.TextBlock aar(string text)
         {
             // A new brush is created for every label, so each label's colour can be changed on its
             // own.
-            return new TextBlock
+            return new System.Windows.Controls.TextBlock
             {
                 Text = text,
                 Foreground = new SolidColorBrush(Color.FromRgb(0xDA, 0xEC, 0xF0)),
@@ -174,10 +174,10 @@ namespace ObneBex
         }
 
         /// <summary>
-        /// Width and height default to 150 by 34; pink selects the danger style, otherwise the
+        /// Width and height default to 150 by 34; mauve selects the danger style, otherwise the
         /// primary style.
         /// </summary>
-        internal static Button miscCreateUtilityActionButton(string text, bool pink, double width = 150, double height = 34)
+        internal static Button aas(string text, bool mauve, double width = 150, double height = 34)
         {
             var button = new Button
             {
@@ -190,11 +190,11 @@ namespace ObneBex
             };
             // Style is bound by resource key, so it tracks theme or skin swaps at runtime; a key
             // missing from the resources leaves the default button style without throwing.
-            button.SetResourceReference(FrameworkElement.StyleProperty, pink ? "RczDangerButtonStyle" : "RczPrimaryButtonStyle");
+            button.SetResourceReference(FrameworkElement.StyleProperty, mauve ? "RczDangerButtonStyle" : "RczPrimaryButtonStyle");
             return button;
         }
 
-        internal static void miscStyleUtilityButton(Button button, bool active)
+        internal static void aat(Button button, bool active)
         {
             button.Cursor = Cursors.Hand;
             button.FontWeight = FontWeights.ExtraBold;

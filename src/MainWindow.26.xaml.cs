@@ -11,7 +11,7 @@ namespace ObneBex
 {
     public partial class MainWindow
     {
-        private sealed partial class SettingsWindowScope
+        private sealed partial class cs
         {
             /// <summary>
             /// Builds the Main Chat FX settings page from the current values on bhk. Every rebuild
@@ -25,8 +25,8 @@ namespace ObneBex
                 StackPanel panel = new StackPanel();
                 panel.Margin = new Thickness(5);
 
-                panel.Children.Add(CreateSectionTitle("MAIN CHAT FX SETTINGS"));
-                panel.Children.Add(CreateNote("Every control on this page is live and affects Main Chat only. Dead/legacy animation switches have been removed so every visible option has a real runtime effect."));
+                panel.Children.Add(bho("MAIN CHAT FX SETTINGS"));
+                panel.Children.Add(aar("Every control on this page is live and affects Main Chat only. Dead/legacy animation switches have been removed so every visible option has a real runtime effect."));
 
                 Border liveNote = CreateFxPanel(
                     "MAIN CHAT ONLY • LIVE APPLY",
@@ -52,7 +52,7 @@ namespace ObneBex
                 // StackPanel as the Border's child. If that changes, these become null and the
                 // Children.Add calls throw.
                 StackPanel masterBody = masterPanel.Child as StackPanel;
-                fxMasterComboBox = CreateSelect();
+                fxMasterComboBox = bhq();
                 fxMasterComboBox.Items.Add("FX ON");
                 fxMasterComboBox.Items.Add("FX OFF");
                 // The initial selection is set before SelectionChanged is hooked, so building the
@@ -67,13 +67,13 @@ namespace ObneBex
                 lowFullRow.Orientation = Orientation.Horizontal;
                 lowFullRow.Margin = new Thickness(0, 6, 0, 0);
 
-                Button lowFxButton = CreateMiniButton("LOW FX", false, 86, 28);
+                Button lowFxButton = aas("LOW FX", false, 86, 28);
                 lowFxButton.Margin = new Thickness(0, 0, 6, 0);
                 lowFxButton.ToolTip = "Minimal Pro: lowest render load with a clean static neon finish.";
                 lowFxButton.Click += LowFxButton_Click;
                 lowFullRow.Children.Add(lowFxButton);
 
-                Button fullFxButton = CreateMiniButton("FULL FX", false, 82, 28);
+                Button fullFxButton = aas("FULL FX", false, 82, 28);
                 fullFxButton.ToolTip = "Reaper Inferno: full professional Main Chat FX preset.";
                 fullFxButton.Click += FullFxButton_Click;
                 lowFullRow.Children.Add(fullFxButton);
@@ -88,7 +88,7 @@ namespace ObneBex
                     "Presets configure only proven renderer/surface effects plus the optimized particle/background pipeline.",
                     cyanBrush);
                 StackPanel presetBody = presetPanel.Child as StackPanel;
-                fxPresetComboBox = CreateSelect();
+                fxPresetComboBox = bhq();
                 fxPresetComboBox.Items.Add("Reaper Inferno");
                 fxPresetComboBox.Items.Add("Cyber Neon");
                 fxPresetComboBox.Items.Add("Phantom Drift");
@@ -110,7 +110,7 @@ namespace ObneBex
                     string.IsNullOrWhiteSpace(bhk.selectedScreenSizeProfile) ? "Default profile" : bhk.selectedScreenSizeProfile,
                     pinkBrush);
                 StackPanel displayProfileBody = displayPanel.Child as StackPanel;
-                screenSizeComboBox = CreateSelect();
+                screenSizeComboBox = bhq();
                 screenSizeComboBox.DisplayMemberPath = "Name";
                 // WPF does not allow Items to be modified while ItemsSource is set. ItemsSource is
                 // cleared first so the Items.Add calls below do not throw.
@@ -210,14 +210,14 @@ namespace ObneBex
                     "Every visible control is live. Advanced quality, FPS, sprite images, particle density, and animated background scenes are in Particle Control Center.",
                     greenBrush);
                 StackPanel effectsSummaryBody = effectsSummaryPanel.Child as StackPanel;
-                effectsSummaryBody.Children.Add(CreateBulletLine("Master", bhk.fxMasterEnabled ? "ON" : "OFF"));
-                effectsSummaryBody.Children.Add(CreateBulletLine("Preset", bhk.selectedFxPreset));
+                effectsSummaryBody.Children.Add(bif("Master", bhk.fxMasterEnabled ? "ON" : "OFF"));
+                effectsSummaryBody.Children.Add(bif("Preset", bhk.selectedFxPreset));
                 // This is plain string concatenation. An unset quality mode shows as an empty
                 // string before the "@".
-                effectsSummaryBody.Children.Add(CreateBulletLine("Renderer", bhk.fxRendererQualityMode + " @ " + bhk.fxTargetFrameRate.ToString() + " FPS" + (bhk.fxAdaptiveRendererEnabled ? " + adaptive" : "")));
-                effectsSummaryBody.Children.Add(CreateBulletLine("Health", bhk.FormatFxRendererStats()));
-                effectsSummaryBody.Children.Add(CreateBulletLine("Background", bhk.GetFxBackgroundSceneStatus()));
-                effectsSummaryBody.Children.Add(CreateBulletLine("Particle sprite", bhk.GetFxParticleImageStatus()));
+                effectsSummaryBody.Children.Add(bif("Renderer", bhk.fxRendererQualityMode + " @ " + bhk.fxTargetFrameRate.ToString() + " FPS" + (bhk.fxAdaptiveRendererEnabled ? " + adaptive" : "")));
+                effectsSummaryBody.Children.Add(bif("Health", bhk.FormatFxRendererStats()));
+                effectsSummaryBody.Children.Add(bif("Background", bhk.GetFxBackgroundSceneStatus()));
+                effectsSummaryBody.Children.Add(bif("Particle sprite", bhk.GetFxParticleImageStatus()));
                 rightColumn.Children.Add(effectsSummaryPanel);
                 panel.Children.Add(effectsRow);
 
@@ -260,34 +260,34 @@ namespace ObneBex
                 presetButtons.Rows = 1;
                 presetButtons.Margin = new Thickness(0, 0, 0, 8);
 
-                Button reaperPresetButton = CreateMiniButton("INFERNO", false, 120, 30);
+                Button reaperPresetButton = aas("INFERNO", false, 120, 30);
                 reaperPresetButton.Margin = new Thickness(0, 0, 6, 0);
                 reaperPresetButton.Click += ReaperPresetButton_Click;
                 presetButtons.Children.Add(reaperPresetButton);
 
-                Button cyberPresetButton = CreateMiniButton("CYBER", false, 120, 30);
+                Button cyberPresetButton = aas("CYBER", false, 120, 30);
                 cyberPresetButton.Margin = new Thickness(3, 0, 3, 0);
                 cyberPresetButton.Click += CyberPresetButton_Click;
                 presetButtons.Children.Add(cyberPresetButton);
 
-                Button phantomPresetButton = CreateMiniButton("PHANTOM", false, 120, 30);
+                Button phantomPresetButton = aas("PHANTOM", false, 120, 30);
                 phantomPresetButton.Margin = new Thickness(3, 0, 3, 0);
                 phantomPresetButton.Click += PhantomPresetButton_Click;
                 presetButtons.Children.Add(phantomPresetButton);
 
-                Button ultraPresetButton = CreateMiniButton("MINIMAL PRO", false, 120, 30);
+                Button ultraPresetButton = aas("MINIMAL PRO", false, 120, 30);
                 ultraPresetButton.Margin = new Thickness(3, 0, 3, 0);
                 ultraPresetButton.Click += UltraPresetButton_Click;
                 presetButtons.Children.Add(ultraPresetButton);
 
-                Button offPresetButton = CreateMiniButton("ALL FX OFF", true, 120, 30);
+                Button offPresetButton = aas("ALL FX OFF", true, 120, 30);
                 offPresetButton.Margin = new Thickness(6, 0, 0, 0);
                 offPresetButton.Click += OffPresetButton_Click;
                 presetButtons.Children.Add(offPresetButton);
 
                 panel.Children.Add(presetButtons);
 
-                panel.Children.Add(CreateNote("All controls above apply immediately. Particle Control Center contains renderer quality, adaptive frame protection, FPS target, particle images, density/speed/opacity/size controls, and animated background scenes."));
+                panel.Children.Add(aar("All controls above apply immediately. Particle Control Center contains renderer quality, adaptive frame protection, FPS target, particle images, density/speed/opacity/size controls, and animated background scenes."));
                 return panel;
             }
 
@@ -396,7 +396,7 @@ namespace ObneBex
                 // title.
                 if (!string.IsNullOrWhiteSpace(body))
                 {
-                    TextBlock bodyText = CreateNote(body);
+                    TextBlock bodyText = aar(body);
                     bodyText.Margin = new Thickness(0, 0, 0, 2);
                     bodyText.TextWrapping = TextWrapping.Wrap;
                     bodyText.TextTrimming = TextTrimming.None;
@@ -413,7 +413,7 @@ namespace ObneBex
             /// </summary>
             internal CheckBox CreateFxCheck(string text, bool isChecked, bool enabled)
             {
-                CheckBox checkBox = CreateCheck(text, isChecked, enabled);
+                CheckBox checkBox = bie(text, isChecked, enabled);
                 checkBox.Margin = new Thickness(0, 4, 0, 4);
                 checkBox.Foreground = enabled ? whiteBrush : softTextBrush;
                 checkBox.Opacity = enabled ? 1.0 : 0.45;

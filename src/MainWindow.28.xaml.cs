@@ -33,7 +33,7 @@ namespace ObneBex
             }
             catch (Exception ex)
             {
-                AppLogger.Error("ShowAudioSettingsWindow failed.", ex);
+                AppLogger.Error("CheckUpdatesButton_Click failed.", ex);
                 updateStatusText.Text = "Update check failed: " + ex.Message;
                 RczMessageBox.Show("Update check failed:\n" + ex.Message, "Reapers Chat Zone Updates", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
             }
@@ -193,10 +193,10 @@ namespace ObneBex
                 bool sameModes = NormalizeCustomParticleFlow(recipe.FlowMode) == normalizedFlow
                     && NormalizeCustomParticleDrift(recipe.DriftMode) == normalizedDrift
                     && NormalizeCustomParticleSpawnPattern(recipe.SpawnPattern) == normalizedSpawn;
-                bool sameForces = AreTuningValuesClose(recipe.WindStrength, wind)
-                    && AreTuningValuesClose(recipe.GravityStrength, gravity)
-                    && AreTuningValuesClose(recipe.TurbulenceStrength, turbulence)
-                    && AreTuningValuesClose(recipe.SpinRate, spin);
+                bool sameForces = NearlyEqual(recipe.WindStrength, wind)
+                    && NearlyEqual(recipe.GravityStrength, gravity)
+                    && NearlyEqual(recipe.TurbulenceStrength, turbulence)
+                    && NearlyEqual(recipe.SpinRate, spin);
 
                 if (sameModes && sameForces)
                     return choice;
@@ -309,7 +309,7 @@ namespace ObneBex
             }
 
             applyBehavior = value => ApplyCustomParticleBehaviorToFavorite(favoriteIndex, selectedFavorite, value);
-            commitTarget = () => ApplyCustomParticleFavoriteRuntimeChange(favoriteIndex, true);
+            commitTarget = () => ApplyCustomParticleSlotChange(favoriteIndex, true);
             // For a favorite, previewing applies the change exactly as committing does.
             previewTarget = commitTarget;
             resetTarget = () => ResetCustomParticleFavoriteTuning(favoriteIndex, selectedFavorite);
@@ -326,7 +326,7 @@ namespace ObneBex
             favorite.GravityStrength = recipe.GravityStrength;
             favorite.TurbulenceStrength = recipe.TurbulenceStrength;
             favorite.SpinRate = recipe.SpinRate;
-            ApplyCustomParticleFavoriteRuntimeChange(favoriteIndex, true);
+            ApplyCustomParticleSlotChange(favoriteIndex, true);
         }
 
         private void ResetCustomParticleFavoriteTuning(int favoriteIndex, CustomParticleFavorite favorite)
@@ -349,7 +349,7 @@ namespace ObneBex
             favorite.SpeedMultiplier = 1.0;
             favorite.OpacityMultiplier = 1.0;
             favorite.SizeMultiplier = 1.0;
-            ApplyCustomParticleFavoriteRuntimeChange(favoriteIndex, true);
+            ApplyCustomParticleSlotChange(favoriteIndex, true);
         }
 
         private static void ApplyCustomParticleTuningValues(CustomParticleFavorite target, double[] values)
@@ -404,18 +404,18 @@ namespace ObneBex
         {
             tintButton.Click += delegate(object sender, RoutedEventArgs args)
             {
-                ShowParticleColorPicker(
-                    ParseColorHexOrDefault(imageLayer.TintHex, Colors.White),
+                SettingsWindowClosure.PickCustomParticleColor(
+                    abs(imageLayer.TintHex, Colors.White),
                     v => imageLayer.TintHex = v,
-                    RefreshCustomParticleImageTint);
+                    OnImageLayerTintChanged);
             };
 
             secondaryTintButton.Click += delegate(object sender, RoutedEventArgs args)
             {
-                ShowParticleColorPicker(
-                    ParseColorHexOrDefault(imageLayer.SecondaryTintHex, Color.FromRgb(181, 124, 255)),
+                SettingsWindowClosure.PickCustomParticleColor(
+                    abs(imageLayer.SecondaryTintHex, Color.FromRgb(181, 124, 255)),
                     v => imageLayer.SecondaryTintHex = v,
-                    RefreshCustomParticleImageSecondaryTint);
+                    OnImageLayerSecondaryTintChanged);
             };
         }
 
@@ -426,7 +426,7 @@ namespace ObneBex
                 PlayButtonClickSound();
                 // The profile values are written before commit so the commit applies them, then
                 // the panel is redrawn.
-                apply(GetCustomParticleTuningProfile(profile));
+                apply(GetCustomParticleQualityPresetValues(profile));
                 commit();
                 RefreshCustomParticleCreatorPanel();
             };

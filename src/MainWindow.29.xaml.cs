@@ -23,23 +23,6 @@ namespace ObneBex
         }
 
         /// <summary>
-        /// Off is the zero value, so an unassigned field reads as not transmitting.
-        /// </summary>
-        private enum VoiceTransmitState
-        {
-            Off,
-
-            RoomPushToTalkReady,
-            RoomPushToTalkTransmitting,
-            RoomOpenMic,
-
-            // Private side-channel states.
-            PrivatePushToTalkReady,
-            PrivatePushToTalkTransmitting,
-            PrivateHandsFree
-        }
-
-        /// <summary>
         /// Field order and widths mirror the Win32 FLASHWINFO layout, so reordering or retyping any
         /// field breaks marshaling; Size must hold the struct's byte size before the call.
         /// </summary>

@@ -714,7 +714,7 @@ namespace ObneBex
         private async void PublicRoomsButton_Click(object sender, RoutedEventArgs e)
         {
             PlayButtonClickSound();
-            await ShowPublicRoomsWindow();
+            await ShowPublicRoomsDirectoryAsync();
         }
 
         private async Task RequestPublicRoomCountsAsync(System.Threading.CancellationToken cancellationToken, int requestGeneration)

@@ -23,8 +23,8 @@ namespace ObneBex
         {
             try
             {
-                var originalScreenSizeProfileForSettings = selectedScreenSizeProfile;
-                Window settingsWindow = new Window();
+                originalScreenSizeProfileForSettings = selectedScreenSizeProfile;
+                settingsWindow = new Window();
                 // The skin is applied before any property is set, and again after the content is
                 // attached, so the second pass runs over the finished tree.
                 RczSkinManager.PrepareWindow(settingsWindow);
@@ -179,7 +179,7 @@ namespace ObneBex
                 // Slider looks up the track by the name PART_Track, so the name must not change.
                 // Both repeat buttons are disabled, so clicking the bar does not jump by
                 // LargeChange, and only dragging the thumb changes the value.
-                var sliderStyle = (Style)XamlReader.Parse(@"
+                sliderStyle = (Style)XamlReader.Parse(@"
 <Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'
        xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'
        TargetType='{x:Type Slider}'>
@@ -235,9 +235,9 @@ namespace ObneBex
                 // Starts as an empty action so the button handlers can always call it. The
                 // handlers capture the variable, so assigning a new action later is what they will
                 // run.
-                Action closeSettingsFxOverlay = () => { };
+                closeSettingsFxOverlay = () => { };
 
-                DispatcherTimer soundDashboardMeterTimer = null;
+                soundDashboardMeterTimer = null;
 
                 // This handler runs on every close path: the × button, CLOSE, a successful save,
                 // and a system close. Each step has its own try so a failure in one still lets the

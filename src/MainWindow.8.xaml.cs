@@ -668,7 +668,7 @@ namespace ObneBex
             bool isCurrentUserHost,
             string hostUserName,
             string reason,
-            bool announceChange)
+            bool announceChange = false)
         {
             // Authority fields are read and written only on the UI thread; calls from other
             // threads are re-queued asynchronously and return at once, so the caller cannot assume

@@ -421,7 +421,7 @@ protected override void OnClosed(EventArgs e)
 
                 authSubscriptionService.InitializePublic(currentUserId);
                 // Whatever the service initialization did, the FX tier is set to Free here.
-                FxManager.SetFeatureTier(FxFeatureTier.Free);
+                FxManager.SetFeatureTier(AccountFeatureTier.Free);
             }
             catch (Exception ex)
             {

@@ -453,7 +453,7 @@ namespace ObneBex
             catch (Exception ex)
             {
                 // On any failure the tier falls back to Free, not to whatever was set before.
-                PremiumFeatureManager.SetTier(AccountFeatureTier.Free);
+                FxManager.SetFeatureTier(AccountFeatureTier.Free);
                 AppLogger.Error("ApplyAuthoritativeSubscriptionForRole failed closed.", ex);
             }
         }
@@ -471,14 +471,14 @@ namespace ObneBex
                 else
                 {
                     // Without a manager the tier is set directly, so revocation still happens.
-                    PremiumFeatureManager.SetTier(AccountFeatureTier.Free);
+                    FxManager.SetFeatureTier(AccountFeatureTier.Free);
                 }
 
                 AppLogger.Info("Account entitlement revoked. Reason=" + (reason ?? string.Empty));
             }
             catch (Exception ex)
             {
-                PremiumFeatureManager.SetTier(AccountFeatureTier.Free);
+                FxManager.SetFeatureTier(AccountFeatureTier.Free);
                 AppLogger.Error("RevokeAccountSubscriptionAuthority failed closed.", ex);
             }
         }

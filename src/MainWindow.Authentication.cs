@@ -473,9 +473,9 @@ namespace ObneBex
                     // Any refresh that was in progress is closed here. The duplicate call further
                     // down is safe because it repeats the same completion.
                     accountSession.CompleteTokenRefresh("token refresh reset");
-                    // A successful login lands in HomeReady while Home waiting is active, and in
-                    // ServerVerified otherwise.
-                    accountSession.TransitionTo(IsHomeWaitingState(CurrentConnectionRoomState) ? AccountSessionPhase.HomeReady : AccountSessionPhase.ServerVerified, "Server accepted account login.");
+                    // A successful login lands in WaitingHome while Home waiting is active, and in
+                    // Authenticated otherwise.
+                    accountSession.TransitionTo(IsHomeWaitingState(CurrentConnectionRoomState) ? AccountSessionPhase.WaitingHome : AccountSessionPhase.Authenticated, "Server accepted account login.");
                     RegisterAccountLoginSuccess();
 
                     UpdateHeaderUsername();

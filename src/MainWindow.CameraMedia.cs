@@ -735,7 +735,9 @@ namespace ObneBex
                     return;
 
                 RefreshHeaderAccountPresentation();
-                bool signedIn = await ShowAccountLoginRegisterWindow();
+                // A live or remembered ("Remember this PC") session is used first; the account
+                // window opens only when none is usable.
+                bool signedIn = await EnsureAccountLoginReady();
 
                 if (signedIn)
                     await EnterHomeWaitingRoomAsync();

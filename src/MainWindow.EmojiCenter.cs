@@ -54,7 +54,7 @@ namespace ObneBex
             if (customParticleCreatorFavoriteEditSlot < 0 || customParticleCreatorFavoriteEditSlot >= 5) customParticleCreatorFavoriteEditSlot = 0;
             int favoriteIndex = customParticleCreatorFavoriteEditSlot;
             CustomParticleFavorite selectedFavorite = GetCustomParticleFavorite(favoriteIndex);
-            CustomParticlePresetRuntimeSettings imageLayer = customParticleImageCreatorLayer;
+            CustomParticleFavorite imageLayer = customParticleImageCreatorLayer;
 
             // ----------------------------------------------------------------
             // 1. LIVE OUTPUT
@@ -279,7 +279,7 @@ namespace ObneBex
             };
             clearFavoriteButton.Click += (s, e) =>
             {
-                string result = ClearCustomParticleFavorite(favoriteIndex);
+                ClearCustomParticleFavorite(favoriteIndex); string result = "Favorite " + (favoriteIndex + 1).ToString() + " cleared.";
                 WriteConsoleLine(result);
                 RefreshPresetTools();
                 QueueOnUi(() => Emojis.ReplaceContent(rootPanel, BuildCustomParticleCreatorRuntimeContent(rootPanel)));
@@ -346,20 +346,20 @@ namespace ObneBex
             {
                 // Works out which named behaviour the current flow, drift, spawn and force values
                 // match so the behaviour combo can open on it; the default is CUSTOM / MANUAL.
-                currentBehavior = ComputeCustomParticleCreatorBehaviorChoice(
+                currentBehavior = FindCustomParticleBehaviorName(behaviorChoices,
                     customParticleFlowMode, customParticleDriftMode, customParticleSpawnPattern, customParticleWindStrength, customParticleGravityStrength, customParticleTurbulenceStrength, customParticleSpinRate);
-                applyBehavior = behavior => ApplyCustomParticleBehaviorPreset(behavior);
+                applyBehavior = behavior => ApplyCustomParticleBehaviorToRegularLayer(behavior);
                 applyLiveTuning = () => ApplyCustomParticleLiveSettings();
-                commitTarget = () => SaveCustomParticleTuning();
-                resetTarget = () => ResetCustomParticleTuning();
+                commitTarget = () => ApplyCustomParticleRegularLayerChange(false);
+                resetTarget = () => ResetCustomParticleStudioKeepingEnabled();
             }
             else if (targetName == "CUSTOM IMAGE")
             {
-                currentBehavior = ComputeCustomParticleCreatorBehaviorChoice(
+                currentBehavior = FindCustomParticleBehaviorName(behaviorChoices,
                     imageLayer.FlowMode, imageLayer.DriftMode, imageLayer.SpawnPattern, imageLayer.WindStrength, imageLayer.GravityStrength, imageLayer.TurbulenceStrength, imageLayer.SpinRate);
-                applyBehavior = behavior => ApplyCustomParticleImageCreatorBehaviorPreset(behavior);
+                applyBehavior = behavior => ApplyCustomParticleBehaviorToImageLayer(behavior);
                 applyLiveTuning = () => ApplyCustomParticleImageCreatorLiveSettings();
-                commitTarget = () => SaveCustomParticleImageCreatorTuning();
+                commitTarget = () => ApplyCustomParticleImageLayerChange(false);
                 resetTarget = () => ResetCustomParticleImageCreatorTuning();
             }
             else if (targetName == "PRESET IMAGE")
@@ -370,11 +370,11 @@ namespace ObneBex
                 if (targetAvailable)
                 {
                     CustomParticlePresetRuntimeSettings runtime = GetCustomParticlePresetRuntimeSettings(selectedCloudPreset);
-                    currentBehavior = ComputeCustomParticleCreatorBehaviorChoice(
+                    currentBehavior = FindCustomParticleBehaviorName(behaviorChoices,
                         runtime.FlowMode, runtime.DriftMode, runtime.SpawnPattern, runtime.WindStrength, runtime.GravityStrength, runtime.TurbulenceStrength, runtime.SpinRate);
                     applyBehavior = behavior =>
                     {
-                        ApplyCustomParticlePresetBehaviorPreset(selectedCloudIndex, behavior);
+                        ApplyCustomParticleBehaviorToCloudPreset(selectedCloudIndex, behavior);
                         RefreshPresetTools();
                     };
                     // For a preset the sliders change the runtime settings object directly, so a
@@ -382,7 +382,7 @@ namespace ObneBex
                     applyLiveTuning = () => RefreshPresetTools();
                     commitTarget = () =>
                     {
-                        ApplyCustomParticlePresetTuning(selectedCloudIndex);
+                        ApplyCustomParticlePresetRuntimeChange(selectedCloudIndex);
                         RefreshPresetTools();
                     };
                     resetTarget = () =>
@@ -400,18 +400,18 @@ namespace ObneBex
                 targetAvailable = selectedFavorite != null && selectedFavorite.Saved;
                 if (targetAvailable)
                 {
-                    currentBehavior = ComputeCustomParticleCreatorBehaviorChoice(
+                    currentBehavior = FindCustomParticleBehaviorName(behaviorChoices,
                         selectedFavorite.FlowMode, selectedFavorite.DriftMode, selectedFavorite.SpawnPattern, selectedFavorite.WindStrength, selectedFavorite.GravityStrength, selectedFavorite.TurbulenceStrength, selectedFavorite.SpinRate);
                     applyBehavior = behavior =>
                     {
-                        ApplyCustomParticleFavoriteBehaviorPreset(favoriteIndex, behavior);
+                        ApplyCustomParticleBehaviorToFavorite(favoriteIndex, selectedFavorite, behavior);
                         RefreshPresetTools();
                     };
                     applyLiveTuning = () => ApplyCustomParticleFavoriteLiveSettings();
                     // For a favourite, saving the tuning and applying live settings use the same
                     // call.
                     commitTarget = () => ApplyCustomParticleFavoriteLiveSettings();
-                    resetTarget = () => ResetCustomParticleFavoriteTuning(favoriteIndex);
+                    resetTarget = () => ResetCustomParticleFavoriteTuning(favoriteIndex, selectedFavorite);
                 }
             }
 
@@ -427,12 +427,12 @@ namespace ObneBex
                 foreach (string behaviorOption in behaviorChoices) behaviorCombo.Items.Add(behaviorOption);
                 behaviorCombo.SelectedItem = currentBehavior;
                 tuningPanel.Children.Add(behaviorCombo);
-                TextBlock behaviorHelp = CreateCreatorNote(GetCustomParticleCreatorBehaviorDescription(currentBehavior));
+                TextBlock behaviorHelp = CreateCreatorNote(GetCustomParticleBehaviorDescription(currentBehavior));
                 tuningPanel.Children.Add(behaviorHelp);
                 behaviorCombo.SelectionChanged += (s, e) =>
                 {
                     string selection = behaviorCombo.SelectedItem == null ? "CUSTOM / MANUAL" : behaviorCombo.SelectedItem.ToString();
-                    behaviorHelp.Text = GetCustomParticleCreatorBehaviorDescription(selection);
+                    behaviorHelp.Text = GetCustomParticleBehaviorDescription(selection);
                     // CUSTOM / MANUAL only updates the help text and applies nothing, so picking
                     // it keeps any hand-tuned values. Any other choice writes that behaviour's
                     // values and then rebuilds the page so the sliders show them.
@@ -589,8 +589,8 @@ namespace ObneBex
                     colorWrap.Children.Add(secondaryButton);
                     // The colour picker's setter writes the colour and the second callback
                     // reapplies live settings so the change shows at once.
-                    primaryButton.Click += (s, e) => pickColor("Primary particle color", color => customParticleColorA = color, () => ApplyCustomParticleLiveSettings());
-                    secondaryButton.Click += (s, e) => pickColor("Secondary particle color", color => customParticleColorB = color, () => ApplyCustomParticleLiveSettings());
+                    primaryButton.Click += (s, e) => pickColor("Primary particle color", color => customParticleTintHex = color, () => ApplyCustomParticleLiveSettings());
+                    secondaryButton.Click += (s, e) => pickColor("Secondary particle color", color => customParticleSecondaryTintHex = color, () => ApplyCustomParticleLiveSettings());
                     advanced.Children.Add(colorWrap);
                 }
                 else if (targetName == "CUSTOM IMAGE")
@@ -606,8 +606,8 @@ namespace ObneBex
                     secondaryTintButton.Margin = new Thickness(0, 0, 7, 5);
                     colorWrap.Children.Add(tintButton);
                     colorWrap.Children.Add(secondaryTintButton);
-                    tintButton.Click += (s, e) => pickColor("Custom image tint", color => imageLayer.PrimaryColor = color, () => ApplyCustomParticleImageCreatorLiveSettings());
-                    secondaryTintButton.Click += (s, e) => pickColor("Secondary custom image tint", color => imageLayer.SecondaryColor = color, () => ApplyCustomParticleImageCreatorLiveSettings());
+                    tintButton.Click += (s, e) => pickColor("Custom image tint", color => imageLayer.TintHex = color, () => ApplyCustomParticleImageCreatorLiveSettings());
+                    secondaryTintButton.Click += (s, e) => pickColor("Secondary custom image tint", color => imageLayer.SecondaryTintHex = color, () => ApplyCustomParticleImageCreatorLiveSettings());
                     advanced.Children.Add(colorWrap);
                 }
                 else if (targetName == "PRESET IMAGE")

@@ -578,7 +578,7 @@ namespace ObneBex
                    voiceUdpClient != null &&
                    PushToTalkButton != null &&
                    PushToTalkButton.IsEnabled &&
-                   CurrentVoiceTransmitState != VoiceTransmitState.Disabled;
+                   CurrentVoiceTransmitState != VoiceTransmitState.Off;
         }
 
         private void BeginPttCertificationInput(PttCertificationInputPath inputPath, string reason)

@@ -160,7 +160,7 @@ namespace ObneBex
                 // Turning the system on also makes sure the master FX switch is on. Turning it off
                 // clears the particles this layer has already spawned instead of leaving them on
                 // screen.
-                if (next) bhk.EnsureCustomParticleFxMasterEnabled(); else bhk.ClearCustomParticleLayerParticles();
+                if (next) bhk.EnsureCustomParticleFxMasterEnabled(); else bhk.ClearCustomParticleLayerParticles(0);
                 // The order matters. The renderer is reconfigured for the new state first, then
                 // settings are saved, then the tab is rebuilt so its buttons show the new state.
                 bhk.ConfigureProfessionalFxRenderer(); bhk.SaveSettings(); RefreshCustomParticlesTab();
@@ -422,8 +422,8 @@ namespace ObneBex
                 requestTopGrid.Children.Add(refreshButton);
 
                 requestsStack.Children.Add(requestTopGrid);
-                addButton.Click += bhk.aep;
-                refreshButton.Click += bhk.aeq;
+                addButton.Click += bhk.AddFriendButton_Click;
+                refreshButton.Click += bhk.RefreshFriendsButton_Click;
 
                 ComboBox pendingComboBox = bhq();
                 pendingComboBox.Margin = new Thickness(0,0,0,7);
@@ -487,7 +487,7 @@ namespace ObneBex
                 Button refreshButtonBottom = aas("OPEN FULL FRIEND WINDOW", false, 220, 30);
                 refreshButtonBottom.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 refreshButtonBottom.Margin = new Thickness(0,0,0,6);
-                refreshButtonBottom.Click += bhk.aer;
+                refreshButtonBottom.Click += bhk.OpenFriendsWindowButton_Click;
                 panel.Children.Add(refreshButtonBottom);
 
                 panel.Children.Add(aar("Online/offline popups appear in the bottom-right corner when activity notifications are ON. Refresh pulls the latest friend status from the server."));
@@ -574,7 +574,7 @@ namespace ObneBex
                 Button DeleteAccountButton = aas("DELETE ACCOUNT", true, 145, 30);
                 DeleteAccountButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 DeleteAccountButton.Margin = new Thickness(0,5,0,8);
-                DeleteAccountButton.Click += bhk.aes;
+                DeleteAccountButton.Click += bhk.DeleteAccountButton_Click;
                 panel.Children.Add(DeleteAccountButton);
 
                 panel.Children.Add(bhp("CLIENT UPDATES"));
@@ -588,7 +588,7 @@ namespace ObneBex
                     updateRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                     updateRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(160) });
 
-                    var updateStatusText = aar("Current version: 2.11.2");
+                    var updateStatusText = aar("Current version: " + CurrentClientVersion);
                     updateStatusText.Margin = new Thickness(0, 8, 18, 0);
                     updateStatusText.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                     System.Windows.Controls.Grid.SetColumn(updateStatusText, 0);
@@ -598,36 +598,11 @@ namespace ObneBex
                     System.Windows.Controls.Grid.SetColumn(checkUpdatesButton, 1);
                     updateRow.Children.Add(checkUpdatesButton);
 
-                    checkUpdatesButton.Click += (_, __) =>
-                    {
-                        try
-                        {
-                            bhk.PlayButtonClickSound();
-                            // The button is disabled while the check runs and is turned back on
-                            // only if it fails. After a successful open it stays disabled until
-                            // the tab is rebuilt.
-                            checkUpdatesButton.IsEnabled = false;
-                            updateStatusText.Text = "Checking for updates...";
-                            // With UseShellExecute set, the address opens in the user's default
-                            // browser instead of being run as a program.
-                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                            {
-                                FileName = "https://github.com/Selririx-Mines/DallaDex-.org-",
-                                UseShellExecute = true
-                            });
-                            updateStatusText.Text = "Opened the DallaDex GitHub repository";
-                            bhk.AddClientStatusMessage("Opened the DallaDex GitHub repository");
-                        }
-                        catch (Exception ex)
-                        {
-                            // Each UI reset is wrapped on its own so a failure in one still lets
-                            // the sound and the message box run.
-                            try { updateStatusText.Text = "Update check failed"; } catch { }
-                            try { checkUpdatesButton.IsEnabled = true; } catch { }
-                            bhk.PlayErrorSound();
-                            MessageBox.Show("Could not check updates right now.\n\n" + ex.Message, "Update System", MessageBoxButton.OK, MessageBoxImage.Error);
-                        }
-                    };
+                    // The page's button and status line are the ones CheckUpdatesButton_Click
+                    // works on: the signed update check, then the update window or a result box.
+                    bhk.checkUpdatesButton = checkUpdatesButton;
+                    bhk.updateStatusText = updateStatusText;
+                    checkUpdatesButton.Click += bhk.CheckUpdatesButton_Click;
 
                     panel.Children.Add(updateRow);
                 }
@@ -642,9 +617,9 @@ namespace ObneBex
                 // Every tab button has its highlight updated, matching names ignoring case, so
                 // exactly the chosen tab appears selected.
                 foreach (var pair in tabButtons) aat(pair.Value, string.Equals(pair.Key, tabName, StringComparison.OrdinalIgnoreCase));
-                if (string.Equals(tabName, "SOUND", StringComparison.OrdinalIgnoreCase)) contentHost.Content = bht();
-                else if (string.Equals(tabName, "FXSETTINGS", StringComparison.OrdinalIgnoreCase) || string.Equals(tabName, "GRAPHICS", StringComparison.OrdinalIgnoreCase)) contentHost.Content = big();
-                else if (string.Equals(tabName, "PARTICLES", StringComparison.OrdinalIgnoreCase)) contentHost.Content = biw();
+                if (string.Equals(tabName, "SOUND", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildSoundSettingsPanel();
+                else if (string.Equals(tabName, "FXSETTINGS", StringComparison.OrdinalIgnoreCase) || string.Equals(tabName, "GRAPHICS", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildGraphicsPanel();
+                else if (string.Equals(tabName, "PARTICLES", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildContent();
                 else if (string.Equals(tabName, "CUSTOMPARTICLES", StringComparison.OrdinalIgnoreCase)) contentHost.Content = bje();
                 else if (string.Equals(tabName, "FRIENDS", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildFriendsTab();
                 else contentHost.Content = BuildAccountTab();

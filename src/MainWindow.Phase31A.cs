@@ -56,7 +56,7 @@ namespace ObneBex
 
                     case Key.D3:
                     case Key.NumPad3:
-                        FriendsButton_Click(this, new RoutedEventArgs());
+                        OpenFriendsWindowButton_Click(this, new RoutedEventArgs());
                         e.Handled = true;
                         return true;
 

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ObneBex.Services;
 using ObneBex.Services.Voice;
+using ObneBex.Voice;
 
 namespace ObneBex
 {
@@ -528,6 +529,9 @@ namespace ObneBex
             SetRoomVoiceEnabled(false, "room voice stopped");
             ForceReleaseRoomPushToTalk(
                 "room PTT released/reset");
+            // The room microphone, speaker and UDP socket are released with room voice, so no
+            // capture keeps running after voice off.
+            StopSharedVoiceHardware();
             // The passive private transport is suspended and then resumed for receive only, which
             // leaves any passive private listener running without its transmit side.
             SuspendPassivePrivateVoiceTransport();

@@ -1,11 +1,7 @@
-using Beldalor_Chat_Zone.Services.Diagnostics;
-using Beldalor_Chat_Zone.Services.Ui;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using ObneBex.Services.Fx;
-using ObneBex.Services.Media;
 
 namespace ObneBex
 {

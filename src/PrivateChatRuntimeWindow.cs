@@ -115,7 +115,6 @@ namespace ObneBex
         private readonly List<string> privateSessionMembers = new List<string>();
         private string privateSessionId = string.Empty;
         private string privateSessionOwner = string.Empty;
-        internal bool HasPrivateSession { get; }
         /// <summary>
         /// The read is volatile, so callers on other threads see the latest mute state without
         /// taking a lock.

@@ -4,11 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using ObneBex.Services.Media;
-using ObneBex.Services.NetworkExperience;
-using ObneBex.Services.NetworkExperience.Voice;
-using ObneBex.Services.Preview;
-using ObneBex.Services.Protocol;
 using ObneBex.Windows.DesignerEditable;
 
 namespace ObneBex

@@ -2,18 +2,6 @@ using System;
 
 namespace ObneBex
 {
-    internal enum AccountSessionPhase
-    {
-        SignedOut,
-        AuthenticatingPassword,
-        AuthenticatingToken,
-        SignedIn,
-        JoiningRoom,
-        InRoom,
-        SwitchingRoom,
-        SigningOut,
-        Suspended
-    }
     /// <summary>
     /// Thread-safe holder of account and room session state; every field is read and written under
     /// one lock, and setters turn null strings into empty ones.

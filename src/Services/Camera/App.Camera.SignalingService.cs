@@ -12,7 +12,31 @@ namespace ObneBex.Services.Camera
     /// </summary>
     internal sealed class CameraConferenceSignalingService : IDisposable
     {
+        private readonly CameraConferenceDiagnosticsService diagnostics;
         private bool disposed;
+
+        internal CameraConferenceSignalingService(CameraConferenceDiagnosticsService diagnostics)
+        {
+            this.diagnostics = diagnostics ?? throw new ArgumentNullException(nameof(diagnostics));
+        }
+
+        /// <summary>
+        /// Counts a signal that was written to the server and adds it to the call history.
+        /// </summary>
+        internal void RecordSent(string action, string targetUser)
+        {
+            diagnostics.RecordSignalSent();
+            diagnostics.AddHistory("SENT " + action + (string.IsNullOrWhiteSpace(targetUser) ? string.Empty : " to " + targetUser));
+        }
+
+        /// <summary>
+        /// Counts a signal that was parsed from the server and adds it to the call history.
+        /// </summary>
+        internal void RecordReceived(string action, string fromUser)
+        {
+            diagnostics.RecordSignalReceived();
+            diagnostics.AddHistory("RECEIVED " + action + (string.IsNullOrWhiteSpace(fromUser) ? string.Empty : " from " + fromUser));
+        }
 
         internal CameraConferenceSignal Parse(string line, Func<string, string> cleanUser, Func<string, string> cleanDisplay)
         {

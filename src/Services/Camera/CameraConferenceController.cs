@@ -21,7 +21,7 @@ namespace ObneBex.Services.Camera
             MediaService = new CameraConferenceMediaService();
             DiagnosticsService = new CameraConferenceDiagnosticsService();
             // Signaling gets the diagnostics service, so diagnostics must be built first.
-            SignalingService = new CameraConferenceSignalingCoordinator(DiagnosticsService);
+            SignalingService = new CameraConferenceSignalingService(DiagnosticsService);
             ParticipantStore = new CameraConferenceParticipantStore();
             // Device and screen-share controllers share the one media service created above rather
             // than each holding its own.
@@ -42,7 +42,7 @@ namespace ObneBex.Services.Camera
         }
 
         internal CameraConferenceMediaService MediaService { get; private set; }
-        internal CameraConferenceSignalingCoordinator SignalingService { get; private set; }
+        internal CameraConferenceSignalingService SignalingService { get; private set; }
         internal CameraConferenceDiagnosticsService DiagnosticsService { get; private set; }
         internal CameraConferenceParticipantStore ParticipantStore { get; private set; }
         internal CameraConferenceDeviceController DeviceController { get; private set; }

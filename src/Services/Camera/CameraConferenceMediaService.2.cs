@@ -19,7 +19,7 @@ namespace ObneBex.Services.Camera
         private string lastCameraOpenError = "";
         private readonly List<CameraConferenceParticipant> participants = new List<CameraConferenceParticipant>();
         private readonly ICameraConferenceNativeWebRtcBridge nativeBridge = new CameraConferenceNativeWebRtcBridge();
-        private readonly SafeDirectShowCameraPreview cameraPreviewBridge = new SafeDirectShowCameraPreview();
+        private readonly ReapersCameraPreviewBridge cameraPreviewBridge = new ReapersCameraPreviewBridge();
         private ReapersSipsorceryConferenceEngine sipsorceryEngine;
         private int audioInputDeviceNumber = 0;
         private int audioOutputDeviceNumber = -1;
@@ -170,7 +170,7 @@ namespace ObneBex.Services.Camera
 
             // When the catalog finds no camera but DirectShow reports one, a placeholder entry is
             // added so camera controls stay usable.
-            if (cameras.Count == 0 && SafeDirectShowCameraPreview.HasAnyCamera())
+            if (cameras.Count == 0 && ReapersCameraPreviewBridge.HasAnyCamera())
             {
                 cameras.Add(new CameraConferenceDevice
                 {

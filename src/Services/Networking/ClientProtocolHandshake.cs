@@ -15,6 +15,8 @@ namespace ObneBex.Services.Networking
         /// <summary>
         /// These values are sent verbatim in the HELLO line, so changing them changes what the
         /// server sees as this client's version.
+        /// ClientVersion is also the update check's running version (MainWindow.CurrentClientVersion
+        /// is this constant); Version in ObneBex.csproj, the assembly version, carries the same number.
         /// </summary>
         internal const string ClientVersion = "2.11.2";
         internal const string ReleaseChannel = "PUBLIC_BETA_1";

@@ -132,6 +132,7 @@ namespace ObneBex.Services.Networking
                 "ROOMCAPACITY|",
                 "VOICE|",
                 "VOICEAUTH|",
+                "PVCODEC|",
                 "UPLOADAUTH|",
                 "TURNCONFIG|",
                 "TURNCONFIGERR|",

@@ -37,6 +37,7 @@ namespace ObneBex.Services.Voice
             internal long Sequence { get; set; }
             internal int AudioStart { get; set; }
             internal int AudioLength { get; set; }
+            internal bool IsOpus48 { get; set; }
         }
 
         private readonly object receiveSync = new object();
@@ -63,6 +64,7 @@ namespace ObneBex.Services.Voice
         private readonly Action markRoomIncomingActivity;
         private readonly Action markPrivateIncomingActivity;
         private readonly Action<byte[], int, int> addPlaybackSamples;
+        private readonly Func<byte[], int, int, string, long, bool, byte[]> decodePrivateAudio;
 
         private int receiveGeneration;
 
@@ -94,7 +96,8 @@ namespace ObneBex.Services.Voice
             Action<int> updatePrivateIncomingMeter,
             Action markRoomIncomingActivity,
             Action markPrivateIncomingActivity,
-            Action<byte[], int, int> addPlaybackSamples)
+            Action<byte[], int, int> addPlaybackSamples,
+            Func<byte[], int, int, string, long, bool, byte[]> decodePrivateAudio = null)
         {
             this.getClient = getClient;
             this.isRoomVoiceEnabled = isRoomVoiceEnabled;
@@ -115,6 +118,7 @@ namespace ObneBex.Services.Voice
             this.markRoomIncomingActivity = markRoomIncomingActivity;
             this.markPrivateIncomingActivity = markPrivateIncomingActivity;
             this.addPlaybackSamples = addPlaybackSamples;
+            this.decodePrivateAudio = decodePrivateAudio;
         }
 
         internal void Start()
@@ -357,8 +361,28 @@ namespace ObneBex.Services.Voice
 
         private void PlayAudio(byte[] packet, ParsedVoicePacket parsedPacket, bool isPrivate)
         {
+            int audioStart = parsedPacket.AudioStart;
+            int audioLength = parsedPacket.AudioLength;
+
+            // Private payloads go through the decode hook first: |OPUS48 frames are decoded and
+            // legacy PCM is brought to the playback rate. Without a hook an Opus frame is dropped
+            // rather than played as raw PCM.
+            if (isPrivate && decodePrivateAudio != null)
+            {
+                packet = decodePrivateAudio(packet, audioStart, audioLength, BuildStreamKey(parsedPacket), parsedPacket.Sequence, parsedPacket.IsOpus48);
+                if (packet == null || packet.Length == 0)
+                    return;
+
+                audioStart = 0;
+                audioLength = packet.Length;
+            }
+            else if (parsedPacket.IsOpus48)
+            {
+                return;
+            }
+
             byte[] audio =
-                applySpeakerVolume?.Invoke(packet, parsedPacket.AudioStart, parsedPacket.AudioLength);
+                applySpeakerVolume?.Invoke(packet, audioStart, audioLength);
 
             if (audio == null || audio.Length == 0)
                 return;
@@ -397,8 +421,7 @@ namespace ObneBex.Services.Voice
 
             int audioStart = newlineIndex + 1;
             int audioLength = packet.Length - audioStart;
-            // The audio length must be even, which matches whole 2-byte samples.
-            if (audioLength <= 0 || audioLength > MaximumAudioBytes || audioLength % 2 != 0)
+            if (audioLength <= 0 || audioLength > MaximumAudioBytes)
                 return false;
 
             string header = Encoding.UTF8
@@ -408,16 +431,26 @@ namespace ObneBex.Services.Voice
             string[] parts = header.Split('|');
 
             // Room headers have the form VAUD|sender|room|session|seq, and private headers have
-            // the form VPAUD|sender|target|room|session|seq.
+            // the form VPAUD|sender|target|room|session|seq, with a trailing |OPUS48 when the
+            // payload is an Opus frame.
             bool isRoom =
                 parts.Length == 5 &&
                 string.Equals(parts[0], "VAUD", StringComparison.Ordinal);
 
+            bool isOpus48 =
+                parts.Length == 7 &&
+                string.Equals(parts[6], "OPUS48", StringComparison.Ordinal);
+
             bool isPrivate =
-                parts.Length == 6 &&
+                (parts.Length == 6 || isOpus48) &&
                 string.Equals(parts[0], "VPAUD", StringComparison.Ordinal);
 
             if (!isRoom && !isPrivate)
+                return false;
+
+            // PCM audio length must be even, which matches whole 2-byte samples. An Opus frame
+            // may have any length.
+            if (!isOpus48 && audioLength % 2 != 0)
                 return false;
 
             if (!long.TryParse(isPrivate ? parts[5] : parts[4], out long sequence) || sequence < 0)
@@ -445,7 +478,8 @@ namespace ObneBex.Services.Voice
                 SessionId = sessionId,
                 Sequence = sequence,
                 AudioStart = audioStart,
-                AudioLength = audioLength
+                AudioLength = audioLength,
+                IsOpus48 = isOpus48
             };
 
             return true;

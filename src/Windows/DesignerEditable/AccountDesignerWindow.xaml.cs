@@ -302,5 +302,42 @@ namespace ObneBex.Windows.DesignerEditable {
                 }), System.Windows.Threading.DispatcherPriority.Input);
             }
         }
+
+        /// <summary>
+        /// SetOperationActive plus a status line: a non-empty message is shown in InfoText, an
+        /// empty or null one leaves the current text.
+        /// </summary>
+        public void SetOperationActive(bool active, string message) {
+            SetOperationActive(active);
+
+            if (!string.IsNullOrEmpty(message) && InfoText != null) {
+                InfoText.Text = message;
+            }
+        }
+
+        /// <summary>
+        /// Raised by BeginRegistrationAgreementReview; the owner shows the User Agreement and
+        /// unlocks account creation when it is accepted.
+        /// </summary>
+        public event EventHandler RegistrationAgreementReviewRequested;
+
+        /// <summary>
+        /// Asks the owner to run the User Agreement review that gates the create-account mode.
+        /// </summary>
+        public void BeginRegistrationAgreementReview() {
+            RegistrationAgreementReviewRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Set when the create-account page is opened; this layout shows no registered-account
+        /// notice, so the flag has nothing to hide.
+        /// </summary>
+        public bool HideAccountRegistered { get; set; }
+
+        // The account flow toggles these three, but this layout has no element for them: they are
+        // kept as detached elements so the toggles have a target without changing the layout.
+        public CheckBox ShowPasswordCheckBox { get; } = new CheckBox();
+        public Image VerificationCodeStickyNoteImage { get; } = new Image();
+        public FrameworkElement VerificationCodeSiblingControl { get; } = new Border();
     }
 }

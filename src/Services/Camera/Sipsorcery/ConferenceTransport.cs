@@ -65,9 +65,9 @@ namespace ObneBex.Services.Camera.Sipsorcery
             {
                 // Ids use the NAudio WaveIn index, for example "wavein:0" for the first device; an
                 // index may point to a different device after hardware changes.
-                for (int i = 0; i < NAudio.Wave.WaveIn.DeviceCount; i++)
+                for (int i = 0; i < NAudio.Wave.WaveInEvent.DeviceCount; i++)
                 {
-                    NAudio.Wave.WaveInCapabilities capabilities = NAudio.Wave.WaveIn.GetCapabilities(i);
+                    NAudio.Wave.WaveInCapabilities capabilities = NAudio.Wave.WaveInEvent.GetCapabilities(i);
                     snapshot.Microphones.Add(new CameraConferenceDevice
                     {
                         Id = "wavein:" + i.ToString(),
@@ -75,9 +75,9 @@ namespace ObneBex.Services.Camera.Sipsorcery
                     });
                 }
 
-                for (int i = 0; i < NAudio.Wave.WaveOut.DeviceCount; i++)
+                for (int i = 0; i < WaveOutDeviceCount(); i++)
                 {
-                    NAudio.Wave.WaveOutCapabilities capabilities = NAudio.Wave.WaveOut.GetCapabilities(i);
+                    NAudio.Wave.WaveOutCapabilities capabilities = GetWaveOutCapabilities(i);
                     snapshot.Speakers.Add(new CameraConferenceDevice
                     {
                         Id = "waveout:" + i.ToString(),
@@ -181,6 +181,31 @@ namespace ObneBex.Services.Camera.Sipsorcery
             {
                 snapshot.CameraStatus = "Camera device discovery failed: " + exception.Message;
             }
+        }
+
+        // NAudio 2.2.1 keeps the WaveOut device list in NAudio.WinForms, which is not used here, so
+        // the speakers are counted and described through winmm directly.
+        [System.Runtime.InteropServices.DllImport("winmm.dll")]
+        private static extern int waveOutGetNumDevs();
+
+        [System.Runtime.InteropServices.DllImport("winmm.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        private static extern int waveOutGetDevCaps(IntPtr deviceId, out NAudio.Wave.WaveOutCapabilities capabilities, int size);
+
+        private static int WaveOutDeviceCount()
+        {
+            return waveOutGetNumDevs();
+        }
+
+        private static NAudio.Wave.WaveOutCapabilities GetWaveOutCapabilities(int deviceNumber)
+        {
+            NAudio.Wave.WaveOutCapabilities capabilities;
+            int result = waveOutGetDevCaps((IntPtr)deviceNumber, out capabilities, System.Runtime.InteropServices.Marshal.SizeOf(typeof(NAudio.Wave.WaveOutCapabilities)));
+            if (result != 0)
+            {
+                throw new InvalidOperationException("waveOutGetDevCaps failed with code " + result.ToString() + ".");
+            }
+
+            return capabilities;
         }
 
         private static Assembly LoadMixedRealityAssembly()

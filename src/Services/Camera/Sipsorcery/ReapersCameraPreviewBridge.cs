@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 using System.Threading.Tasks;
 
 namespace ObneBex.Services.Camera.Sipsorcery
@@ -24,11 +25,71 @@ namespace ObneBex.Services.Camera.Sipsorcery
         private string localUserName = "local";
         private TaskCompletionSource<bool> firstFrameSource;
         private bool disposed;
+        private DateTime lastFrameUtc = DateTime.MinValue;
 
         public event EventHandler<CameraConferenceVideoFrame> LocalFrameReady;
         public event EventHandler<string> StatusChanged;
 
         public bool IsRunning { get { return running; } }
+
+        /// <summary>
+        /// Time of the last frame handed to LocalFrameReady; DateTime.MinValue before the first.
+        /// </summary>
+        public DateTime LastFrameUtc { get { return lastFrameUtc; } }
+
+        /// <summary>
+        /// Opens the Windows default camera.
+        /// </summary>
+        public Task StartAsync(string userName)
+        {
+            return StartAsync(userName, null);
+        }
+
+        public void SetEnabled(bool enabled)
+        {
+            SetCameraEnabled(enabled);
+        }
+
+        /// <summary>
+        /// Asks DirectShow whether any video input device is installed; false when DirectShow
+        /// cannot be reached.
+        /// </summary>
+        public static bool HasAnyCamera()
+        {
+            object enumerator = null;
+            IEnumMoniker monikers = null;
+            try
+            {
+                Type deviceEnumType = Type.GetTypeFromCLSID(new Guid("62BE5D10-60EB-11D0-BD3B-00A0C911CE86"), false);
+                if (deviceEnumType == null) return false;
+                enumerator = Activator.CreateInstance(deviceEnumType);
+                Guid videoInputCategory = new Guid("860BB310-5D01-11D0-BD3B-00A0C911CE86");
+                int hr = ((ICreateDevEnum)enumerator).CreateClassEnumerator(ref videoInputCategory, out monikers, 0);
+                // S_FALSE with no enumerator means the category is empty.
+                if (hr != 0 || monikers == null) return false;
+                IMoniker[] first = new IMoniker[1];
+                bool found = monikers.Next(1, first, IntPtr.Zero) == 0 && first[0] != null;
+                if (first[0] != null) Marshal.ReleaseComObject(first[0]);
+                return found;
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error("HasAnyCamera failed.", ex);
+                return false;
+            }
+            finally
+            {
+                if (monikers != null) Marshal.ReleaseComObject(monikers);
+                if (enumerator != null && Marshal.IsComObject(enumerator)) Marshal.ReleaseComObject(enumerator);
+            }
+        }
+
+        [ComImport, Guid("29840822-5B84-11D0-BD3B-00A0C911CE86"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        private interface ICreateDevEnum
+        {
+            [PreserveSig]
+            int CreateClassEnumerator([In] ref Guid deviceClass, [Out] out IEnumMoniker enumMoniker, [In] int flags);
+        }
 
         public async Task StartAsync(string userName, string cameraDeviceId)
         {
@@ -440,6 +501,7 @@ namespace ObneBex.Services.Camera.Sipsorcery
                 output.Stride = rowBytes;
                 output.IsLocal = true;
                 output.TimestampUtc = DateTime.UtcNow;
+                lastFrameUtc = output.TimestampUtc;
 
                 // The pixel buffer is new for each frame, so handlers may keep it after the
                 // library reuses its native memory.

@@ -8,8 +8,8 @@ using System.Windows;
 namespace ObneBex.Services.Camera.Sipsorcery
 {
     /// <summary>
-    /// Desktop/screen-share source. Captures the virtual screen, scales it to a
-    /// bounded size and emits ordinary conference frames.
+    /// Desktop/screen-share source. Captures the virtual screen, or CaptureArea when one is set,
+    /// scales it to a bounded size and emits ordinary conference frames.
     /// </summary>
     public sealed class ReapersScreenShareBridge : IDisposable
     {
@@ -27,6 +27,10 @@ namespace ObneBex.Services.Camera.Sipsorcery
         public int FramesPerSecond { get; set; }
         public int MaximumWidth { get; set; }
         public int MaximumHeight { get; set; }
+        /// <summary>
+        /// Screen area to capture, in screen pixels; null captures the whole virtual screen.
+        /// </summary>
+        public Rectangle? CaptureArea { get; set; }
         /// <summary>
         /// Read without the lock, so it may briefly lag Start or Stop.
         /// </summary>
@@ -102,10 +106,11 @@ namespace ObneBex.Services.Camera.Sipsorcery
             {
                 // Virtual-screen bounds cover every monitor; left and top can be negative when a
                 // monitor lies left of or above the primary one.
-                double left = SystemParameters.VirtualScreenLeft;
-                double top = SystemParameters.VirtualScreenTop;
-                double width = SystemParameters.VirtualScreenWidth;
-                double height = SystemParameters.VirtualScreenHeight;
+                Rectangle? area = CaptureArea;
+                double left = area.HasValue ? area.Value.Left : SystemParameters.VirtualScreenLeft;
+                double top = area.HasValue ? area.Value.Top : SystemParameters.VirtualScreenTop;
+                double width = area.HasValue ? area.Value.Width : SystemParameters.VirtualScreenWidth;
+                double height = area.HasValue ? area.Value.Height : SystemParameters.VirtualScreenHeight;
 
                 int sourceWidth = Math.Max(1, (int)Math.Round(width));
                 int sourceHeight = Math.Max(1, (int)Math.Round(height));

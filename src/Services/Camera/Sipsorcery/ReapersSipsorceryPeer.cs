@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using ObneBex.Services.Audio;
 using ObneBex.Services.Camera;
 namespace ObneBex.Services.Camera.Sipsorcery
 {

@@ -1,0 +1,9 @@
+namespace ObneBex.Services.Diagnostics
+{
+    internal enum RuntimeDiagnosticSeverity
+    {
+        Information,
+        Warning,
+        Error
+    }
+}
