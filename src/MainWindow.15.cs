@@ -18,7 +18,6 @@ using NAudio.Codecs;
 using NAudio.CoreAudioApi;
 using NAudio.Dsp;
 using Concentus.Structs;
-using Concentus.Codecs;
 using SIPSorcery.Net;
 namespace ObneBex 
 {

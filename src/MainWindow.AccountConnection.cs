@@ -134,6 +134,18 @@ namespace ObneBex
         private const int ProfileAvatarMaximumSourceBytes = 12 * 1024 * 1024;
 
         // ------------------------------------------------------------
+        // FIRST-ROOM WELCOME (shown once after the first joined room)
+        // ------------------------------------------------------------
+
+        // Presence of this file in the roaming data folder means the card was already seen.
+        private const string FirstRoomWelcomeMarkerFileName = "first_room_welcome.seen";
+        private bool firstRoomWelcomeShownThisSession;
+        private System.Windows.Threading.DispatcherTimer firstRoomWelcomeDelayTimer;
+        // The session work the queued card belongs to; a reset or new connection drops it.
+        private ConnectionSessionWorkTicket firstRoomWelcomeWorkTicket;
+        private bool firstRoomWelcomeWorkQueued;
+
+        // ------------------------------------------------------------
         // ACCOUNT WINDOW REQUESTS
         // ------------------------------------------------------------
 

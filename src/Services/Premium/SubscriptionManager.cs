@@ -69,6 +69,7 @@ namespace ObneBex.Services.Premium
 
         private void Set(AppEdition edition, string accountName, string licenseHash, DateTime expiresUtc)
         {
+            AccountFeatureTier tier;
             lock (syncRoot)
             {
                 state = new SubscriptionState
@@ -79,7 +80,14 @@ namespace ObneBex.Services.Premium
                     LicenseHash = licenseHash ?? "",
                     ExpiresUtc = expiresUtc
                 };
+                tier = !state.IsPremiumActive()
+                    ? AccountFeatureTier.Free
+                    : edition == AppEdition.Developer ? AccountFeatureTier.Developer : AccountFeatureTier.Premium;
             }
+
+            // The app's feature tier follows every edition set here, so the public edition (and a
+            // premium licence already expired) leaves the premium features locked.
+            FxManager.SetFeatureTier(tier);
         }
     }
 }
