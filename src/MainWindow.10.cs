@@ -471,7 +471,7 @@ namespace ObneBex
                     if (opening)
                     {
                         conferenceLifecycle.InvalidateCapabilities();
-                        ApplyConferenceCapabilityToMainButton(allowed: true);
+                        ApplyConferenceCapabilityToMainButton(forceCheck: true);
                         RefreshSharingPermissionPresentation();
                     }
                     AttachmentDockPopup.IsOpen = opening;

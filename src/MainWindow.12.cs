@@ -191,7 +191,7 @@ namespace ObneBex
       });
       if (!string.IsNullOrWhiteSpace(body))
       {
-        TextBlock textBlock = MainWindow.CreateDashboardBodyText(body);
+        TextBlock textBlock = MainWindow.aar(body);
         textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
         stackPanel.Children.Add((UIElement)textBlock);
       }

@@ -894,7 +894,7 @@ namespace ObneBex
         private void PlayRoomMessageNotification()
         {
             var profile = GetCurrentRoomNotificationProfile();
-            if (profile == RoomNotificationProfile.Muted) return;
+            if (profile == RoomNotificationProfile.Silent) return;
             if (profile == RoomNotificationProfile.Subtle)
             {
                 PlayAppSound("button_hover.wav");

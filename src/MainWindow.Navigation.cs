@@ -366,10 +366,10 @@ namespace ObneBex
 
                         if (string.Equals(action, "Invite To Private Room", StringComparison.OrdinalIgnoreCase))
                         {
-                            // An invite needs a joined room, meaning a non-blank tag and a
-                            // positive id. Otherwise the user is told to join one and nothing is
-                            // sent.
-                            if (string.IsNullOrWhiteSpace(bhk.tag) || bhk.id <= 0)
+                            // An invite needs a joined room, meaning a non-blank room name and an
+                            // active connection. Otherwise the user is told to join one and
+                            // nothing is sent.
+                            if (string.IsNullOrWhiteSpace(bhk.roomName) || !bhk.isConnected)
                             {
                                 bhk.AddClientStatusMessage("Join a room first before inviting.");
                                 return;
@@ -379,15 +379,15 @@ namespace ObneBex
                             // command. The shared message box text is replaced first, so whatever
                             // the user had typed there is overwritten.
                             string invite = "/invite " + target;
-                            bhk.messageTextBox.Text = invite;
-                            await bhk.SendChatMessageAsync();
+                            bhk.MessageInput.Text = invite;
+                            await bhk.SendMessage();
                             // This message follows the send call and does not depend on what the
                             // send did.
                             bhk.AddClientStatusMessage("Invite sent to " + target + ".");
                             return;
                         }
 
-                        bhk.ShowPrivateMessageCompose(target);
+                        bhk.OpenPrivateMessageWindow(target);
                         bhk.AddClientStatusMessage("Private message window opened for " + target + ".");
                     }
                     catch (Exception ex) { bhk.LogSafe("friend_action_button", ex); }

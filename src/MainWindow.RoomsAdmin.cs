@@ -30,6 +30,26 @@ namespace ObneBex
 
         private ObneBex.Services.Rooms.RoomWorkflowCoordinator roomWorkflowCoordinator;
 
+        /// <summary>
+        /// Room transition (join, switch, return Home) armed by BeginRoomTransitionOperation;
+        /// read with Interlocked.
+        /// </summary>
+        private long roomTransitionOperationGeneration;
+        private bool roomTransitionOperationActive;
+
+        /// <summary>
+        /// The JOIN this connection expects JOINOK for, kept under roomJoinCorrelationSync.
+        /// </summary>
+        private int expectedRoomJoinGeneration;
+        private bool expectedRoomJoinActive;
+
+        /// <summary>
+        /// 1 once the server settled the user's authority in the current room, else 0.
+        /// </summary>
+        private int roomAuthoritySettledValue;
+
+        private ObneBex.Services.Permissions.HostActionPermissionController hostActionPermissionController;
+
         // ------------------------------------------------------------
         // PUBLIC CHAT
         // ------------------------------------------------------------

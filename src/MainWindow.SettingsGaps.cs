@@ -74,6 +74,56 @@ namespace ObneBex
         private ComboBox moduleMenuComboBox { get { return SettingsWindowClosure.moduleMenuComboBox; } set { SettingsWindowClosure.moduleMenuComboBox = value; } }
         private string originalScreenSizeProfileForSettings { get { return SettingsWindowClosure.originalScreenSizeProfileForSettings; } set { SettingsWindowClosure.originalScreenSizeProfileForSettings = value; } }
 
+        /// <summary>
+        /// Set while saved values are pushed back into controls, so their change handlers do not
+        /// apply them again.
+        /// </summary>
+        private bool uiRestoreInProgress;
+
+        /// <summary>
+        /// Text lookup for the settings pages; there is no string table, so the fallback is the
+        /// text.
+        /// </summary>
+        private string T(string key, string fallback)
+        {
+            return fallback;
+        }
+
+        private void LogSafe(string context, Exception ex)
+        {
+            AppLogger.Error(context + " failed.", ex);
+        }
+
+        /// <summary>
+        /// Strips the status decorations the Friends page puts before a name, such as
+        /// "🟢 ONLINE  •  " or "⚡ ".
+        /// </summary>
+        private static string CleanTabAlertUsername(string value)
+        {
+            string text = (value ?? string.Empty).Trim();
+            int bullet = text.LastIndexOf('•');
+            if (bullet >= 0)
+                text = text.Substring(bullet + 1);
+            return text.Trim().TrimStart('⚡').Trim();
+        }
+
+        private async System.Threading.Tasks.Task ApplyFriendRequestResponse(string username, bool accept)
+        {
+            await SendFriendCommand(accept ? "ACCEPT" : "DECLINE", CleanTabAlertUsername(username));
+        }
+
+        private async void RemoveFriendFromSelector(string username)
+        {
+            try
+            {
+                await SendFriendCommand("REMOVE", CleanTabAlertUsername(username));
+            }
+            catch (Exception ex)
+            {
+                LogSafe("friend_remove", ex);
+            }
+        }
+
         // The module dropdown's items, in the order ShowAudioSettingsWindow adds them.
         private static readonly string[] SettingsModuleNames = { "SOUND", "FXSETTINGS", "PARTICLES", "CUSTOMPARTICLES", "FRIENDS", "ACCOUNT" };
 

@@ -2,6 +2,8 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Threading;
 
 namespace ObneBex
 {
@@ -51,6 +53,81 @@ namespace ObneBex
         private Services.UI.ConnectionExperiencePresentationController connectionExperiencePresentationController;
 
         private int applicationShutdownRequested;
+
+        // FLASHWINFO flags: stop, flash caption and taskbar button, flash until the window comes
+        // to the foreground.
+        private const uint FLASHW_STOP = 0;
+        private const uint FLASHW_ALL = 3;
+        private const uint FLASHW_TIMERNOFG = 12;
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool FlashWindowEx(ref FlashWindowInfo info);
+
+        /// <summary>
+        /// Ends a taskbar alert the user has not answered; released by the shutdown plan.
+        /// </summary>
+        private DispatcherTimer reapersTaskbarFlashTimer;
+
+        /// <summary>
+        /// Flashes the window's taskbar button for an incoming camera invite or call while the
+        /// window is not in front. Windows stops the flash when the window is activated; the timer
+        /// stops it after 30 seconds otherwise.
+        /// </summary>
+        private void StartReapersTaskbarAttention()
+        {
+            try
+            {
+                if (IsActive)
+                    return;
+
+                FlashTaskbarButton(FLASHW_ALL | FLASHW_TIMERNOFG);
+
+                if (reapersTaskbarFlashTimer == null)
+                {
+                    reapersTaskbarFlashTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher);
+                    reapersTaskbarFlashTimer.Interval = TimeSpan.FromSeconds(30);
+                    reapersTaskbarFlashTimer.Tick += (sender, e) => StopReapersTaskbarAttention();
+                }
+
+                reapersTaskbarFlashTimer.Stop();
+                reapersTaskbarFlashTimer.Start();
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error("StartReapersTaskbarAttention failed.", ex);
+            }
+        }
+
+        private void StopReapersTaskbarAttention()
+        {
+            try
+            {
+                if (reapersTaskbarFlashTimer != null)
+                    reapersTaskbarFlashTimer.Stop();
+
+                FlashTaskbarButton(FLASHW_STOP);
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error("StopReapersTaskbarAttention failed.", ex);
+            }
+        }
+
+        private void FlashTaskbarButton(uint flags)
+        {
+            IntPtr hwnd = new WindowInteropHelper(this).Handle;
+            if (hwnd == IntPtr.Zero)
+                return;
+
+            FlashWindowInfo info = new FlashWindowInfo();
+            info.Size = (uint)Marshal.SizeOf(typeof(FlashWindowInfo));
+            info.WindowHandle = hwnd;
+            info.Flags = flags;
+            info.Count = uint.MaxValue;
+            info.Timeout = 0;
+            FlashWindowEx(ref info);
+        }
 
         /// <summary>
         /// The close button (on its preview mouse-down and again on Click) and the tray's Exit

@@ -100,6 +100,7 @@ namespace ObneBex
         private long dedicatedPrivateMicSignalFrames;
         private long dedicatedPrivateAudioSentPackets;
         private long dedicatedPrivateAudioReceivedPackets;
+        private DateTime passivePrivateVoiceRetryAfterUtc = DateTime.MinValue;
 
         // Opus 48 kHz private voice. One frame is 20 ms at 48 kHz; PCM peers get 16 kHz.
         private const int PrivateVoiceOpus48SampleRate = 48000;
@@ -255,7 +256,10 @@ namespace ObneBex
             {
                 AppLogger.Warn("PRIVATE VOICE: passive receive hardware stopped: " + (e == null ? "unknown fault" : e.Message));
                 if (!privateVoiceEnabled)
+                {
+                    passivePrivateVoiceRetryAfterUtc = DateTime.UtcNow.AddSeconds(5);
                     SuspendPassivePrivateVoiceTransport();
+                }
             }));
         }
 
@@ -399,7 +403,7 @@ namespace ObneBex
 
         /// <summary>
         /// Reopens the dedicated transport receive-only for the passive target while no private
-        /// call is running, and registers it with a forced join.
+        /// call is running, and registers it with the server.
         /// </summary>
         private void ResumePassivePrivateVoiceReceive()
         {
@@ -426,9 +430,16 @@ namespace ObneBex
                 if (!IsRoomSessionReadyForFeatures())
                     return;
 
+                // A freshly opened socket is registered at once; a running one only when the
+                // target changed or the heartbeat is due.
+                bool opened = false;
                 if (!passivePrivateVoiceHardware.IsReceiveOnlyRunning &&
                     !passivePrivateVoiceHardware.IsRunning)
                 {
+                    // After a failed open the listener waits 5 seconds before the next try.
+                    if (DateTime.UtcNow < passivePrivateVoiceRetryAfterUtc)
+                        return;
+
                     int outputCount = SafeGetOutputDeviceCount();
                     if (outputCount <= 0)
                         return;
@@ -447,15 +458,17 @@ namespace ObneBex
                         outputDevice,
                         false);
 
+                    opened = true;
                     AppLogger.Info("PRIVATE VOICE: passive receive armed for " + passivePrivateVoiceTarget + ".");
                 }
 
                 privateVoiceReceiveCoordinator.Start();
-                SendPassivePrivateVoiceJoin(true);
+                SendPassivePrivateVoiceJoin(opened);
             }
             catch (Exception ex)
             {
                 AppLogger.Warn("PRIVATE VOICE: passive receive could not start: " + ex.Message);
+                passivePrivateVoiceRetryAfterUtc = DateTime.UtcNow.AddSeconds(5);
                 SuspendPassivePrivateVoiceTransport();
             }
         }

@@ -50,6 +50,13 @@ namespace ObneBex.Services.FileTransfer
             httpClient = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         }
 
+        /// <summary>
+        /// The upload addresses, in the order they are tried; the configured endpoint candidates
+        /// unless replaced.
+        /// </summary>
+        internal Func<IEnumerable<string>> UploadUrlCandidates { get; set; } =
+            () => NetworkEndpointSettings.Current.GetFileUploadUrlCandidates();
+
         public bool IsUploading
         {
             get { lock (sync) return activeUploads.Count > 0; }
@@ -101,7 +108,7 @@ namespace ObneBex.Services.FileTransfer
                 if (presentProgress && updateProgress != null)
                     progress = new Progress<UploadProgressInfo>(updateProgress);
 
-                foreach (string endpoint in NetworkEndpointSettings.Current.GetFileUploadUrlCandidates())
+                foreach (string endpoint in UploadUrlCandidates())
                 {
                     cancellation.Token.ThrowIfCancellationRequested();
                     try

@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using ObneBex.Services.Auth;
+using ObneBex.Services.Networking;
+using ObneBex.Services.Session;
+using Xunit;
+
+namespace ObneBex.Tests
+{
+    /// <summary>
+    /// Account and connection logic beneath the windows: the account session state machine, the
+    /// temporary account-request socket, the packet router, the login reply reader and the
+    /// remembered-login store.
+    /// </summary>
+    public class AccountConnectionTests
+    {
+        [Fact]
+        public void TokenRefreshRunsOnceUntilCompletedAndNeedsACredential()
+        {
+            AccountSessionStateMachine session = new AccountSessionStateMachine();
+
+            Assert.False(session.TryBeginTokenRefresh(false, "no restored credential"));
+            Assert.True(session.TryBeginTokenRefresh(hasRestoredCredential: true, reason: "token rejected"));
+            // A second refresh cannot start on top of the running one.
+            Assert.False(session.TryBeginTokenRefresh(true, "second rejection"));
+            Assert.False(session.CanRefreshToken());
+            // While refreshing, the LOGIN reply is accepted whatever the phase.
+            Assert.True(session.CanAcceptLoginResult());
+
+            session.CompleteTokenRefresh("refresh finished");
+            Assert.True(session.CanRefreshToken());
+            Assert.True(session.TryBeginTokenRefresh(true, "next rejection"));
+        }
+
+        [Fact]
+        public void PasswordSignInHandshakeAndSignOut()
+        {
+            AccountSessionStateMachine session = new AccountSessionStateMachine();
+            Assert.Equal(AccountSessionPhase.SignedOut, session.Phase);
+
+            session.IsLocallyVerified = true;
+            session.TransitionTo(AccountSessionPhase.AuthenticatingPassword, "credentials submitted");
+            Assert.True(session.CanAcceptLoginResult());
+
+            // The packet ConnectToServer sends decides the phase.
+            session.PrepareForConnectionHandshake("TOKEN_LOGIN|bob|token|HOME_BOB", "test");
+            Assert.Equal(AccountSessionPhase.AuthenticatingToken, session.Phase);
+            Assert.True(session.CanAcceptTokenError());
+            session.PrepareForConnectionHandshake("LOGIN|bob|pw|HOME_BOB", "test");
+            Assert.Equal(AccountSessionPhase.AuthenticatingPassword, session.Phase);
+            session.PrepareForConnectionHandshake("JOIN|bob|Lobby", "test");
+            Assert.Equal(AccountSessionPhase.JoiningRoom, session.Phase);
+
+            // A dropped connection keeps a locally verified login for the next LOGIN.
+            session.TransitionTo(AccountSessionPhase.Authenticated, "LOGINOK");
+            session.ResetForConnectionBoundary("network failure");
+            Assert.Equal(AccountSessionPhase.AuthenticatingPassword, session.Phase);
+
+            // Signing out blocks refreshes and then clears everything.
+            session.SessionToken = "abc";
+            session.TransitionTo(AccountSessionPhase.SigningOut, "user signed out");
+            Assert.False(session.CanRefreshToken());
+            session.ResetForConnectionBoundary("disconnect during sign-out");
+            Assert.Equal(AccountSessionPhase.SigningOut, session.Phase);
+            session.ResetForSignOut();
+            Assert.Equal(AccountSessionPhase.SignedOut, session.Phase);
+            Assert.Equal("", session.SessionToken);
+            Assert.False(session.IsLocallyVerified);
+            Assert.False(session.CanAcceptLoginResult());
+        }
+
+        [Fact]
+        public async Task TemporaryRequestStartsTlsBeforeAnyRequestText()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Task<byte[]> server = Task.Run(async () =>
+                {
+                    using (TcpClient peer = await listener.AcceptTcpClientAsync())
+                    {
+                        NetworkStream stream = peer.GetStream();
+                        byte[] buffer = new byte[4096];
+                        int read = await stream.ReadAsync(buffer, 0, buffer.Length);
+                        // Not a TLS server: the connection is dropped after the first record.
+                        byte[] received = new byte[read];
+                        Array.Copy(buffer, received, read);
+                        return received;
+                    }
+                });
+
+                await Assert.ThrowsAnyAsync<Exception>(() =>
+                    TemporaryTcpRequestCoordinator.SendLineAndReadLineAsync(
+                        "127.0.0.1",
+                        port,
+                        "ACCOUNTSTATUS|bob",
+                        5000,
+                        5000,
+                        CancellationToken.None));
+
+                byte[] first = await server;
+                Assert.True(first.Length > 5);
+                // 0x16 is a TLS handshake record: the ClientHello comes before any protocol line.
+                Assert.Equal(0x16, first[0]);
+                string asText = Encoding.ASCII.GetString(first);
+                Assert.DoesNotContain("ACCOUNTSTATUS", asText);
+                Assert.DoesNotContain("HELLO|", asText);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task TemporaryRequestWithALineBreakNeverConnects()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                await Assert.ThrowsAsync<InvalidDataException>(() =>
+                    TemporaryTcpRequestCoordinator.SendLineAndReadLineAsync(
+                        "127.0.0.1",
+                        port,
+                        "VERIFYEMAIL|bob|123\nQUIT|",
+                        5000,
+                        5000,
+                        CancellationToken.None));
+                Assert.False(listener.Pending());
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task TemporaryRequestTimesOutWhenTheServerStaysSilent()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TcpClient held = null;
+            try
+            {
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Task accept = Task.Run(async () => { held = await listener.AcceptTcpClientAsync(); });
+
+                await Assert.ThrowsAsync<TimeoutException>(() =>
+                    TemporaryTcpRequestCoordinator.SendLineAndReadLineAsync(
+                        "127.0.0.1",
+                        port,
+                        "RESENDVERIFY|bob|bob@example.com",
+                        1500,
+                        1500,
+                        CancellationToken.None));
+                await accept;
+            }
+            finally
+            {
+                if (held != null)
+                    held.Dispose();
+                listener.Stop();
+            }
+        }
+
+        [Theory]
+        [InlineData("LOGINOK|bob|Member|tok|2030-01-01T00:00:00Z", "auth")]
+        [InlineData("TOKENERR|expired", "auth")]
+        [InlineData("USER2FA_REQUIRED|corr|2030-01-01T00:00:00Z", "auth")]
+        [InlineData("CREATOR2FA_OK|token", "auth")]
+        [InlineData("ROLE|bob|Admin", "social")]
+        [InlineData("FRIENDLIST|alice", "social")]
+        [InlineData("MSG|alice: hi", "roomChat")]
+        [InlineData("USERLIST|alice,bob", "roomChat")]
+        [InlineData("PVCODEC|alice|OPUS", "roomChat")]
+        [InlineData("UPLOADAUTH|token", "roomChat")]
+        [InlineData("PROFILEUPDATED|bob", "roomChat")]
+        [InlineData("KICKOK|alice", "roomActions")]
+        [InlineData("ROLEOK|alice", "roomActions")]
+        [InlineData("PRIVATEHOST|room|bob", "roomActions")]
+        [InlineData("PMFROM|alice|hi", "privateMessages")]
+        [InlineData("PMSESSIONSTATE|s1|alice,bob", "privateMessages")]
+        [InlineData("NOSUCHPACKET|x", "fallback")]
+        [InlineData("Server restarting soon", "fallback")]
+        public void GeneralPacketsReachTheirFamily(string line, string family)
+        {
+            List<string> seen = new List<string>();
+            GeneralServerPacketRouter router = new GeneralServerPacketRouter(
+                l => seen.Add("auth"),
+                l => seen.Add("social"),
+                l => seen.Add("roomChat"),
+                l => seen.Add("roomActions"),
+                l => seen.Add("privateMessages"),
+                l => seen.Add("fallback"));
+
+            router.Route(line);
+
+            Assert.Equal(new[] { family }, seen);
+        }
+
+        [Fact]
+        public void LoginRepliesAreReadAsOneOutcome()
+        {
+            ProtectedAccountLoginResult ok = ProtectedAccountLoginResult.Parse("LOGINOK|bob|Member|tok|2030-01-01T00:00:00Z");
+            Assert.True(ok.IsSuccess);
+
+            ProtectedAccountLoginResult challenge = ProtectedAccountLoginResult.Parse("USER2FA_REQUIRED|corr-1|2030-01-01T00:00:00Z");
+            Assert.Equal(ProtectedAccountLoginPhase.TwoFactorChallenge, challenge.Phase);
+            Assert.Equal("corr-1", challenge.CorrelationId);
+            Assert.Equal("2030-01-01T00:00:00Z", challenge.ChallengeExpiresUtc);
+            Assert.False(challenge.IsSuccess);
+
+            ProtectedAccountLoginResult refused = ProtectedAccountLoginResult.Parse("LOGINERR|Wrong password.");
+            Assert.Equal(ProtectedAccountLoginPhase.Failed, refused.Phase);
+            Assert.Equal("Wrong password.", refused.UserText);
+        }
+
+        [Fact]
+        public void AccountInputRulesAndTheVerificationResultConvention()
+        {
+            Assert.True(LiveEmailAuthenticationServerBridge.IsValidUsername("reaper_01"));
+            Assert.False(LiveEmailAuthenticationServerBridge.IsValidUsername("a|b"));
+            Assert.True(LiveEmailAuthenticationServerBridge.IsValidEmail("bob@example.com"));
+            Assert.False(LiveEmailAuthenticationServerBridge.IsValidEmail("bob@example"));
+            Assert.True(LiveEmailAuthenticationServerBridge.IsValidPassword("abc12345"));
+            Assert.False(LiveEmailAuthenticationServerBridge.IsValidPassword("12345678"));
+
+            Assert.True(LiveEmailAuthenticationServerBridge.ServerVerificationAccepted("OK|Email verified."));
+            Assert.False(LiveEmailAuthenticationServerBridge.ServerVerificationAccepted("Code expired."));
+            Assert.Equal("Email verified.", LiveEmailAuthenticationServerBridge.GetUserFacingResultMessage("OK|Email verified."));
+            Assert.False(LiveEmailAuthenticationServerBridge.ServerVerificationRecentlyAccepted(0));
+        }
+
+        [Fact]
+        public void RememberedLoginIsKeptOnlyProtectedAndDroppedOnRequest()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "obnebex-credentials-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                AccountCredentialStore store = new AccountCredentialStore(folder, v => (v ?? "").Trim(), v => (v ?? "").Trim());
+                string expires = DateTime.UtcNow.AddDays(7).ToString("o");
+
+                store.Save("bob", "remembered-token", expires, true, true);
+                AccountCredentialSnapshot remembered = store.Load();
+                Assert.Equal("bob", remembered.Username);
+                if (OperatingSystem.IsWindows())
+                {
+                    Assert.True(remembered.RememberToken);
+                    Assert.Equal("remembered-token", remembered.Token);
+                }
+                else
+                {
+                    // Without DPAPI the token cannot be protected, so it is not kept at all.
+                    Assert.False(remembered.RememberToken);
+                }
+
+                foreach (string file in Directory.GetFiles(folder))
+                {
+                    Assert.DoesNotContain("remembered-token", File.ReadAllText(file));
+                }
+
+                // Sign-out keeps the username but drops the token.
+                store.Save("bob", "", expires, true, false);
+                AccountCredentialSnapshot signedOut = store.Load();
+                Assert.Equal("bob", signedOut.Username);
+                Assert.False(signedOut.RememberToken);
+                Assert.True(string.IsNullOrEmpty(signedOut.Token));
+
+                // Account deletion removes everything.
+                store.Purge();
+                AccountCredentialSnapshot purged = store.Load();
+                Assert.True(string.IsNullOrEmpty(purged.Token));
+                Assert.False(File.Exists(Path.Combine(folder, "auth.dat")));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}

@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using ObneBex.Services;
+using ObneBex.Services.FileTransfer;
+using ObneBex.Services.Rooms;
+using ObneBex.Services.Social;
+using Xunit;
+
+namespace ObneBex.Tests
+{
+    public class BlockedUsersSettingsTests
+    {
+        [Fact]
+        public void BlockedUsersRoundTripThroughTheSettingsText()
+        {
+            string value = BlockedUserSettingsFormat.Serialize(new[] { "zed", "Alice", "bob", "alice", " ", null });
+
+            Assert.Equal("Alice,bob,zed", value);
+            Assert.Equal(new List<string> { "Alice", "bob", "zed" }, BlockedUserSettingsFormat.Parse(value));
+        }
+
+        [Fact]
+        public void AnEmptyOrMissingValueGivesNoBlockedUsers()
+        {
+            Assert.Empty(BlockedUserSettingsFormat.Parse(null));
+            Assert.Empty(BlockedUserSettingsFormat.Parse(" , ,"));
+            Assert.Equal(string.Empty, BlockedUserSettingsFormat.Serialize(new string[0]));
+        }
+    }
+
+    public class RoomWorkflowTests
+    {
+        [Fact]
+        public void InviteBuildsTheInvitePacket()
+        {
+            RoomWorkflowCoordinator coordinator = new RoomWorkflowCoordinator(new RoomWorkflowState());
+
+            Assert.True(coordinator.TryBuildInviteCommand(" bob ", true, out string command, out string error));
+            Assert.Equal("INVITE|bob", command);
+            Assert.Equal(string.Empty, error);
+        }
+
+        [Fact]
+        public void InviteIsRefusedWithoutAConnectionOrAName()
+        {
+            RoomWorkflowCoordinator coordinator = new RoomWorkflowCoordinator(new RoomWorkflowState());
+
+            Assert.False(coordinator.TryBuildInviteCommand("bob", false, out string command, out string error));
+            Assert.Equal(string.Empty, command);
+            Assert.Equal("You are not connected.", error);
+
+            Assert.False(coordinator.TryBuildInviteCommand("  ", true, out command, out error));
+            Assert.Equal("Enter a username to invite.", error);
+        }
+
+        [Fact]
+        public void PrivateAndPublicInvitesAreParsed()
+        {
+            RoomWorkflowCoordinator coordinator = new RoomWorkflowCoordinator(new RoomWorkflowState());
+
+            Assert.True(coordinator.TryParsePrivateInvite("PRIVATEINVITE|alice|Den|pw|x", out RoomInvite privateInvite));
+            Assert.Equal("alice", privateInvite.FromUser);
+            Assert.Equal("Den", privateInvite.RoomName);
+            Assert.Equal("pw|x", privateInvite.Password);
+            Assert.True(privateInvite.IsPrivate);
+
+            Assert.True(coordinator.TryParsePublicInvite("ROOMINVITE|alice|Lobby 2", out RoomInvite publicInvite));
+            Assert.Equal("Lobby 2", publicInvite.RoomName);
+            Assert.False(publicInvite.IsPrivate);
+
+            Assert.False(coordinator.TryParsePublicInvite("ROOMINVITE|alice", out publicInvite));
+        }
+
+        [Fact]
+        public void PrivateWindowConfigurationKeepsTheRoomCredentials()
+        {
+            RoomWorkflowState state = new RoomWorkflowState();
+            RoomWorkflowCoordinator coordinator = new RoomWorkflowCoordinator(state);
+
+            PrivateRoomWindowConfiguration plan = coordinator.ConfigurePrivateWindow("bob", "Den", "secret");
+
+            Assert.Equal("bob", plan.Username);
+            Assert.Equal("Den", plan.RoomName);
+            Assert.Equal("secret", plan.Password);
+            Assert.True(state.IsPrivateRoomWindowInstance);
+            Assert.True(state.PrivateRoomEnabled);
+        }
+    }
+
+    public class FileUploadCoordinatorTests
+    {
+        private static int FreeLoopbackPort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static string CreateTempFile(int size)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "rcz-upload-" + Guid.NewGuid().ToString("N") + ".png");
+            byte[] data = new byte[size];
+            new Random(7).NextBytes(data);
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+
+        [Fact]
+        public async Task UploadPostsTheFileWithProgressAndReturnsThePublishedUrl()
+        {
+            int port = FreeLoopbackPort();
+            string endpoint = "http://127.0.0.1:" + port + "/upload";
+            string path = CreateTempFile(300000);
+            byte[] received = null;
+            NameValueHeaders headers = null;
+
+            using (HttpListener listener = new HttpListener())
+            {
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Start();
+                Task server = Task.Run(async () =>
+                {
+                    HttpListenerContext context = await listener.GetContextAsync();
+                    headers = new NameValueHeaders(context.Request);
+                    using (MemoryStream body = new MemoryStream())
+                    {
+                        await context.Request.InputStream.CopyToAsync(body);
+                        received = body.ToArray();
+                    }
+
+                    byte[] reply = Encoding.UTF8.GetBytes("OK|image|shot.png|https://files.example/u/shot.png|300000");
+                    context.Response.StatusCode = 200;
+                    await context.Response.OutputStream.WriteAsync(reply, 0, reply.Length);
+                    context.Response.Close();
+                });
+
+                List<UploadProgressInfo> progress = new List<UploadProgressInfo>();
+                int shown = 0;
+                int hidden = 0;
+                FileUploadCoordinator coordinator = new FileUploadCoordinator(
+                    TimeSpan.FromSeconds(30),
+                    1024 * 1024,
+                    name => Interlocked.Increment(ref shown),
+                    info => { lock (progress) progress.Add(info); },
+                    () => Interlocked.Increment(ref hidden),
+                    () => "alice",
+                    () => "upload-token-0123456789abcdef");
+                coordinator.UploadUrlCandidates = () => new[] { endpoint };
+
+                FileUploadResult result = await coordinator.UploadAsync(path, "image");
+                await server;
+
+                Assert.True(result.Success, result.ErrorMessage);
+                Assert.Equal("https://files.example/u/shot.png", result.Url);
+                Assert.Equal(Path.GetFileName(path), result.OriginalFileName);
+                Assert.Equal(300000L, result.SizeBytes);
+                Assert.Equal("image", result.ShareType);
+                Assert.Equal(File.ReadAllBytes(path), received);
+                Assert.Equal("alice", headers.Get("X-RCZ-Username"));
+                Assert.Equal("upload-token-0123456789abcdef", headers.Get("X-RCZ-Upload-Token"));
+                Assert.Equal("image", headers.Get("X-File-Type"));
+                Assert.Equal(1, shown);
+                Assert.Equal(1, hidden);
+                Assert.False(coordinator.IsUploading);
+            }
+
+            File.Delete(path);
+        }
+
+        [Fact]
+        public async Task AnOversizeFileIsRefusedWithoutARequest()
+        {
+            string path = CreateTempFile(4096);
+            bool contacted = false;
+            FileUploadCoordinator coordinator = new FileUploadCoordinator(
+                TimeSpan.FromSeconds(5), 1024, null, null, null, () => "alice", () => "token");
+            coordinator.UploadUrlCandidates = () => { contacted = true; return new string[0]; };
+
+            FileUploadResult result = await coordinator.UploadAsync(path, "file");
+
+            Assert.False(result.Success);
+            Assert.False(string.IsNullOrWhiteSpace(result.ErrorMessage));
+            Assert.False(contacted);
+            File.Delete(path);
+        }
+
+        [Fact]
+        public async Task AServerRefusalIsReported()
+        {
+            int port = FreeLoopbackPort();
+            string path = CreateTempFile(100);
+            using (HttpListener listener = new HttpListener())
+            {
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Start();
+                Task server = Task.Run(async () =>
+                {
+                    HttpListenerContext context = await listener.GetContextAsync();
+                    await context.Request.InputStream.CopyToAsync(Stream.Null);
+                    byte[] reply = Encoding.UTF8.GetBytes("ERR|Upload token expired.");
+                    context.Response.StatusCode = 403;
+                    await context.Response.OutputStream.WriteAsync(reply, 0, reply.Length);
+                    context.Response.Close();
+                });
+
+                FileUploadCoordinator coordinator = new FileUploadCoordinator(
+                    TimeSpan.FromSeconds(30), 1024, null, null, null, () => "alice", () => "token");
+                coordinator.UploadUrlCandidates = () => new[] { "http://127.0.0.1:" + port + "/upload" };
+
+                FileUploadResult result = await coordinator.UploadAsync(path, "file");
+                await server;
+
+                Assert.False(result.Success);
+                Assert.Equal("Upload token expired.", result.ErrorMessage);
+            }
+
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void PublishedUrlIsReadFromTheOkReply()
+        {
+            Assert.True(FileUploadCoordinator.TryReadPublishedUrl("OK|file|a.zip|https://h/a.zip|12", out string url));
+            Assert.Equal("https://h/a.zip", url);
+            Assert.False(FileUploadCoordinator.TryReadPublishedUrl("ERR|no", out url));
+            Assert.False(FileUploadCoordinator.TryReadPublishedUrl("OK|file|a.zip", out url));
+        }
+
+        private sealed class NameValueHeaders
+        {
+            private readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+            internal NameValueHeaders(HttpListenerRequest request)
+            {
+                foreach (string key in request.Headers.AllKeys)
+                    values[key] = request.Headers[key];
+            }
+
+            internal string Get(string name)
+            {
+                string value;
+                return values.TryGetValue(name, out value) ? value : null;
+            }
+        }
+    }
+}
