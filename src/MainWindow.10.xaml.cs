@@ -25,8 +25,6 @@ using WinFormsPaths = System.Windows.Forms.Application;
 using Newtonsoft.Json;
 using Emoji.Wpf;
 using ObneBex.Windows.DesignerEditable;
-using ObneBex.Dialogs;
-using ObneBex.UiChrome;
 using ObneBex.Voice;
 using VoiceServices = ObneBex.Services.Voice;
 namespace ObneBex

@@ -16,10 +16,8 @@ using System.Threading.Tasks;
 using System.Threading;
 using NAudio.Wave;
 using ObneBex.Services;
-using ObneBex.Services.Abuse;
 using ObneBex.Services.Lifetime;
 using ObneBex.Windows.DesignerEditable;
-using ObneBex.Services.Reav2;
 
 namespace ObneBex
 {

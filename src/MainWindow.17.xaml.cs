@@ -29,8 +29,6 @@ using global::Concentus.Structs;
 using Microsoft.VisualBasic.FileIO;
 using NAudio.Wave;
 using Emoji.Wpf;
-using ObneBex.Infrastructure.Diagnostics;
-using ObneBex.Infrastructure.Configuration;
 using ObneBex.Services.Configuration;
 using ObneBex.Services.Networking;
 using ObneBex.Services.Lifetime;

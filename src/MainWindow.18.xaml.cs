@@ -22,7 +22,6 @@ using System.Windows.Threading;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using SIPSorcery.Net;
-using ObneBex.BuildInfo;
 using ObneBex.Services.Networking;
 
 namespace ObneBex

@@ -25,17 +25,9 @@ using System.Windows.Threading;
 using ObneBex.Services.Configuration;
 using ObneBex.Services.Diagnostics;
 using ObneBex.Services.Notifications;
-using ObneBex.Services.Accounts;
-using ObneBex.Services.ClientExperience;
 using ObneBex.Services.Lifetime;
-using ObneBex.Services.Messaging;
 using ObneBex.Services.Permissions;
-using ObneBex.Services.RoomPresence;
-using ObneBex.Services.Conferences;
-using ObneBex.Services.Media;
-using ObneBex.Services.UiPresence;
 using ObneBex.Services.Updates;
-using ObneBex.Services.ChannelCharters;
 using NAudio.CoreAudioApi;
 
 namespace ObneBex

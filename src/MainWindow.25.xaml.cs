@@ -18,10 +18,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using ObneBex.Services;
-using ObneBex.Services.Encryption;
-using ObneBex.Services.Sockets;
 using ObneBex.Services.Security;
-using ObneBex.Protocol;
 using Clipboard = System.Windows.Clipboard;
 using Color = System.Windows.Media.Color;
 using Image = System.Windows.Controls.Image;
@@ -42,8 +39,6 @@ using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 using UserControl = System.Windows.Controls.UserControl;
 using DataFormats = System.Windows.DataFormats;
 using Cursors = System.Windows.Input.Cursors;
-using CIMCommand = ObneBex.Services.WebRtc.CIMCommand;
-using MessageSecurityBoundary = ObneBex.Services.Protection.MessageSecurityBoundary;
 
 namespace ObneBex
 {

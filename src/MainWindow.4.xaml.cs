@@ -31,7 +31,6 @@ using Path = System.IO.Path;
 using SystemFonts = System.Windows.SystemFonts;
 using ToolTip = System.Windows.Controls.ToolTip;
 using UserControl = System.Windows.Controls.UserControl;
-using TransitionEventArgs = System.Windows.Media.Animation.TransitionEventArgs;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Effects;
 using System.Security.Cryptography;

@@ -372,8 +372,8 @@ namespace ObneBex
 
         /// <summary>
         /// Drops what belonged to the previous room connection before a new join: roster,
-        /// capacity and lock, roles, reactions, talking state and the per-connection voice and
-        /// upload tokens. The room name itself is kept; the caller has just chosen it.
+        /// capacity and lock, other participants' roles, reactions and talking state. The room
+        /// name itself is kept; the caller has just chosen it.
         /// </summary>
         private void ClearRoomScopedConnectionState()
         {
@@ -385,11 +385,15 @@ namespace ObneBex
                 creatorUsers.Clear();
                 voiceActiveUsers.Clear();
                 talkingUsers.Clear();
-                userRoleMap.Clear();
+                // Other participants' roles go; the signed-in user's own role stays, as when the
+                // roster is pruned.
+                foreach (string roleUser in new System.Collections.Generic.List<string>(userRoleMap.Keys))
+                {
+                    if (!string.Equals(roleUser, username, StringComparison.OrdinalIgnoreCase))
+                        userRoleMap.Remove(roleUser);
+                }
                 messageReactionCache.Clear();
                 pendingReactionOperations.Clear();
-                voiceAuthToken = string.Empty;
-                fileUploadAuthToken = string.Empty;
                 RefreshUserListDisplay();
             }
             catch (Exception ex)

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using ObneBex.Services.Auth;
 using ObneBex.Services.Lifetime;
-using ObneBex.Services.Network;
 using ObneBex.Services.Security;
 using ObneBex.Windows.DesignerEditable;
 

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using Emoji.Wpf;
-using ObneBex.Services.Conference;
 using RichTextBox = Emoji.Wpf.RichTextBox;
 
 namespace ObneBex

@@ -93,6 +93,24 @@ namespace ObneBex.Tests
         }
     }
 
+    public class ModerationAuditTrailTests
+    {
+        [Fact]
+        public void AnEventIsWrittenAsOneTabSeparatedLine()
+        {
+            string marker = "target" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+            ObneBex.Services.Moderation.ModerationAuditTrail.Record("ARMED", 7, "KICK", "Lobby", marker, "PENDING", "line\nbreak\tand tab");
+
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "Moderation",
+                "moderation_" + DateTime.UtcNow.ToString("yyyyMMdd") + ".audit");
+            string line = Array.Find(File.ReadAllLines(path), l => l.Contains("target=" + marker));
+            Assert.NotNull(line);
+            Assert.Contains("\tstage=ARMED\tgeneration=7\taction=KICK\troom=Lobby\t", line);
+            Assert.Contains("\tresult=PENDING\treason=line break and tab", line);
+        }
+    }
+
     public class FileUploadCoordinatorTests
     {
         private static int FreeLoopbackPort()
