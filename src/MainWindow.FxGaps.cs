@@ -17,6 +17,8 @@ namespace ObneBex
         private bool highFxAnimationsRunning;
         private DispatcherTimer globalWindowFxRefreshTimer;
         private bool globalWindowFxDirty;
+        private DispatcherTimer reaperParticleTimer;
+        private bool globalButtonFxClassHandlersRegistered;
         private DispatcherTimer autoLowFxTimer;
         private int autoLowFxPressureSampleCount;
         private bool autoLowFxSampleInProgress;
