@@ -108,11 +108,27 @@ namespace ObneBex
             }
         }
 
+        /// <summary>
+        /// Skin cleanup pass: puts the Main Chat FX layers back on the new skin's accent colour.
+        /// </summary>
+        private void ForceDarkNeonCleanup()
+        {
+            try
+            {
+                currentFxAccentColor = GetCurrentFxAccentColor();
+                ApplyVisibleFxPresetSkin();
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error("ForceDarkNeonCleanup failed.", ex);
+            }
+        }
+
         private void RczSkinManager_SkinChanged(object sender, EventArgs e)
         {
             try
             {
-                currentFxAccentColor = RczSkinManager.CurrentUiAccentColor;
+                currentFxAccentColor = GetCurrentFxAccentColor();
                 MarkGlobalWindowFxDirty();
                 ConfigureProfessionalFxRenderer();
             }

@@ -94,9 +94,9 @@ namespace ObneBex
         private int roomRosterGeneration;
 
         /// <summary>
-        /// Maps a server or login role text to one known role name. Aliases are folded
-        /// ("Premium User" to Premium, "Friends" to Friend); a blank or unknown role is Member,
-        /// which carries no authority.
+        /// Maps a server or login role text to one of the account roles the login accepts. Aliases
+        /// are folded ("Premium User" to Premium, "Friends" to Friend); a blank or unknown role is
+        /// Member, which carries no authority.
         /// </summary>
         private static string NormalizeRoleName(string role)
         {
@@ -104,7 +104,7 @@ namespace ObneBex
             if (value.Length == 0)
                 return "Member";
 
-            string[] knownRoles = { "Creator", "Admin", "Moderator", "Premium", "VIP", "DJ", "Friend", "Guest", "Muted", "Member" };
+            string[] knownRoles = { "Admin", "Moderator", "Premium", "VIP", "DJ", "Friend", "Guest", "Muted", "Member" };
             for (int i = 0; i < knownRoles.Length; i++)
             {
                 if (string.Equals(value, knownRoles[i], StringComparison.OrdinalIgnoreCase))
@@ -148,8 +148,6 @@ namespace ObneBex
         {
             switch (NormalizeRoleName(role))
             {
-                case "Creator":
-                    return RczSkinManager.AdaptColor(Color.FromRgb(255, 215, 64));
                 case "Admin":
                     return RczSkinManager.AdaptColor(Color.FromRgb(255, 82, 82));
                 case "Moderator":

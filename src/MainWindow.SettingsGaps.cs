@@ -74,6 +74,9 @@ namespace ObneBex
         private ComboBox moduleMenuComboBox { get { return SettingsWindowClosure.moduleMenuComboBox; } set { SettingsWindowClosure.moduleMenuComboBox = value; } }
         private string originalScreenSizeProfileForSettings { get { return SettingsWindowClosure.originalScreenSizeProfileForSettings; } set { SettingsWindowClosure.originalScreenSizeProfileForSettings = value; } }
 
+        // Set once the sound preferences file has been read.
+        private bool soundPreferencesLoaded;
+
         /// <summary>
         /// Set while saved values are pushed back into controls, so their change handlers do not
         /// apply them again.
