@@ -78,8 +78,7 @@ namespace ObneBex
         private bool soundPreferencesLoaded;
 
         /// <summary>
-        /// Set while saved values are pushed back into controls, so their change handlers do not
-        /// apply them again.
+        /// While true, the FX page check boxes change their flags without applying them live.
         /// </summary>
         private bool uiRestoreInProgress;
 
