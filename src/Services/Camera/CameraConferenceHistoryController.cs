@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Windows;
 using System.Windows.Controls;
 
 namespace ObneBex.Services.Camera
@@ -15,7 +14,7 @@ namespace ObneBex.Services.Camera
     {
         private readonly CameraConferenceController controller;
         private readonly CameraConferenceDiagnosticsPresenter presenter;
-        private readonly Window owner;
+        private readonly System.Windows.Window owner;
         private readonly Action<string> addSystemMessage;
         private readonly Action playClickSound;
         private readonly Func<string, string> cleanDisplayText;
@@ -23,7 +22,7 @@ namespace ObneBex.Services.Camera
         internal CameraConferenceHistoryController(
             CameraConferenceController controller,
             CameraConferenceDiagnosticsPresenter presenter,
-            Window owner,
+            System.Windows.Window owner,
             ListBox historyListBox,
             Action<string> addSystemMessage,
             Action playClickSound,
