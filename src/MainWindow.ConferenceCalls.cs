@@ -411,7 +411,17 @@ namespace ObneBex
             {
                 MarkCameraConferenceCallStatus("offer-accepted");
                 AddCameraConferenceHistory("ACCEPT pressed for the offer from " + fromUser + ".");
-                await JoinCameraConferenceFromIncomingAsync(fromUser, incoming.RoomName, false);
+                // Already in the conference, the caller only needs a participant entry (and so a
+                // tile), as for an auto-accepted private conference offer.
+                if (!cameraConferenceController.Joined)
+                {
+                    await JoinCameraConferenceFromIncomingAsync(fromUser, incoming.RoomName, false);
+                }
+                else
+                {
+                    cameraConferenceController.MediaService.UpsertParticipant(fromUser, GetCameraConferenceSignalScope(), false, false, false);
+                }
+
                 await AnswerCameraConferenceOfferAsync(fromUser, incoming.Payload);
                 AddSystemMessage("[CAMERA] Answering the camera call from " + fromUser + ".");
                 return;

@@ -580,5 +580,26 @@ namespace ObneBex
             if (!string.IsNullOrEmpty(room))
                 roomsWindow.RoomNameTextBox.Text = room;
         }
+
+        /// <summary>
+        /// Text boxes inside the chat list show their text only: no background and no border.
+        /// </summary>
+        private static void ApplyInvisibleTextBoxesInVisualTree(DependencyObject root)
+        {
+            if (root == null)
+                return;
+
+            TextBox textBox = root as TextBox;
+            if (textBox != null)
+            {
+                textBox.Background = Brushes.Transparent;
+                textBox.BorderBrush = Brushes.Transparent;
+                textBox.BorderThickness = new Thickness(0);
+            }
+
+            int count = VisualTreeHelper.GetChildrenCount(root);
+            for (int i = 0; i < count; i++)
+                ApplyInvisibleTextBoxesInVisualTree(VisualTreeHelper.GetChild(root, i));
+        }
     }
 }

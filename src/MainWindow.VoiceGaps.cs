@@ -617,5 +617,17 @@ namespace ObneBex
             for (int i = 0; i < gone.Count; i++)
                 talkingUsers.Remove(gone[i]);
         }
+
+        /// <summary>
+        /// The private chat window's microphone slider (GetPrivateChatMicVolumePercent) on top of
+        /// the room microphone volume already applied to the frame.
+        /// </summary>
+        private byte[] ApplyPrivateChatMicVolume(byte[] data)
+        {
+            if (data == null)
+                return data;
+
+            return ObneBex.Voice.VoiceService.ApplyMicVolume(data, data.Length, privateChatMicVolumePercent / 100.0);
+        }
     }
 }
