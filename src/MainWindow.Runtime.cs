@@ -518,6 +518,8 @@ namespace ObneBex
             if (globalButtonFxClassHandlersRegistered)
                 return;
             globalButtonFxClassHandlersRegistered = true;
+            EventManager.RegisterClassHandler(typeof(Button), FrameworkElement.LoadedEvent, new RoutedEventHandler(GlobalFxButton_Loaded), true);
+            EventManager.RegisterClassHandler(typeof(Button), FrameworkElement.UnloadedEvent, new RoutedEventHandler(GlobalFxButton_Unloaded), true);
         }
 
         private void RegisterButtonForGlobalFx(Button button)
