@@ -87,6 +87,7 @@ namespace ObneBex
                         EnsureCameraMediaEngineReady();
                         cameraConferenceController.DeviceController.RefreshDevices();
                         RunCameraConferenceWiringAudit();
+                        cameraConferenceLoopbackController.Start();
 
                         CameraConferenceMediaPathSnapshot snapshot = ConferenceGetMediaPathSnapshot();
                         cameraConferenceController.TestCoordinator.LastQuickTestResult =

@@ -87,6 +87,9 @@ namespace ObneBex.Services.Camera
             timer.Tick += Timer_Tick;
             controller.TimerManager.LoopbackTestTimer = timer;
             timer.Start();
+            // The first frame goes out at once, so a caller can read the counter right after
+            // Start.
+            controller.MediaService.PushSyntheticVideoFrame(loopbackUserName, false);
 
             addSystemMessage("[CAMERA] Loopback render test started.");
             updateDiagnostics();
