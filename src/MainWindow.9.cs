@@ -345,7 +345,7 @@ protected override void OnClosed(EventArgs e)
                     return;
                 }
 
-                if (e.Key == Key.F10 && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
+                if ((e.Key == Key.F10 || (e.Key == Key.System && e.SystemKey == Key.F10)) && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
                 {
                     GeneratePlatinumTierOneReport();
                     e.Handled = true;

@@ -56,6 +56,24 @@ namespace ObneBex
         }
 
         /// <summary>
+        /// While the conference window is open, its incoming-invite accept button is the ACCEPT
+        /// button of the camera UI registry: the one the incoming-request flash drives and the
+        /// wiring audit checks. The window releases it when it closes.
+        /// </summary>
+        internal void ConferenceAttachAcceptButton(Button button)
+        {
+            cameraConferenceUi.AcceptButton = button;
+        }
+
+        internal void ConferenceReleaseAcceptButton(Button button)
+        {
+            if (cameraConferenceVisualTimerController != null)
+                cameraConferenceVisualTimerController.ReleaseAcceptButton(button);
+            if (ReferenceEquals(cameraConferenceUi.AcceptButton, button))
+                cameraConferenceUi.AcceptButton = null;
+        }
+
+        /// <summary>
         /// Device test: the device, preview, signal and loopback checks, the two-client media path
         /// report, and Run All Tests, which refreshes the devices and runs the wiring audit.
         /// </summary>

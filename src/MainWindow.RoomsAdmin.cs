@@ -420,11 +420,7 @@ namespace ObneBex
                 roomsWindow.Loaded += (s, args) => rowSyncTimer.Start();
                 roomsWindow.RoomSearchTextBox.TextChanged += (s, args) => context.refreshPublicRoomFilter();
                 roomsWindow.PublicRoomsListBox.SelectionChanged += (s, args) => ShowSelectedPublicRoom(roomsWindow);
-                roomsWindow.RefreshRequested += async (s, args) =>
-                {
-                    PlayButtonClickSound();
-                    await RefreshPublicRoomsWindowAsync();
-                };
+                roomsWindow.RefreshRequested += (s, args) => RefreshPublicRoomsWindow_Click(s, new RoutedEventArgs());
                 roomsWindow.JoinRequested += async (s, args) =>
                 {
                     string selectedRoomName = roomsWindow.RequestedRoomName;

@@ -207,7 +207,9 @@ namespace ObneBex
                 CleanUserDisplayName,
                 null,
                 ShowPrivateVoiceReceiving,
-                ApplySpeakerVolume,
+                // The private chat window's playback slider (SetPrivateChatPlaybackVolumePercent)
+                // on top of the speaker volume.
+                (buffer, offset, length) => ObneBex.Voice.VoiceService.ApplyMicVolume(ApplySpeakerVolume(buffer, offset, length), length, privateChatPlaybackVolumePercent / 100.0),
                 CalculateVoiceLevel,
                 null,
                 SetPrivateIncomingVoiceMeter,

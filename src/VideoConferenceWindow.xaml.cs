@@ -344,6 +344,7 @@ namespace ObneBex
             {
                 placementController.FitInsideWorkingArea();
                 mainWindow.ConferenceAudioLevelChanged += MainWindow_ConferenceAudioLevelChanged;
+                mainWindow.ConferenceAttachAcceptButton(controls.IncomingAcceptButton);
                 RefreshFromMainWindow();
                 await mainWindow.ConferenceRefreshDevicesAsync().ConfigureAwait(true);
             }
@@ -665,6 +666,7 @@ namespace ObneBex
         {
             windowClosed = true;
             SafeCleanup("audio level", () => mainWindow.ConferenceAudioLevelChanged -= MainWindow_ConferenceAudioLevelChanged);
+            SafeCleanup("accept button", () => mainWindow.ConferenceReleaseAcceptButton(controls.IncomingAcceptButton));
             SafeCleanup("toolbar", toolbarController.Dispose);
             SafeCleanup("primary commands", primaryCommands.Dispose);
             SafeCleanup("keyboard", keyboardCommands.Dispose);

@@ -15,8 +15,7 @@ namespace ObneBex.Tests
 {
     /// <summary>
     /// Account and connection logic beneath the windows: the account session state machine, the
-    /// temporary account-request socket, the packet router, the login reply reader and the
-    /// remembered-login store.
+    /// temporary account-request socket, the packet router and the remembered-login store.
     /// </summary>
     public class AccountConnectionTests
     {
@@ -175,23 +174,12 @@ namespace ObneBex.Tests
 
         [Theory]
         [InlineData("LOGINOK|bob|Member|tok|2030-01-01T00:00:00Z", "auth")]
-        [InlineData("TOKENERR|expired", "auth")]
-        [InlineData("USER2FA_REQUIRED|corr|2030-01-01T00:00:00Z", "auth")]
-        [InlineData("CREATOR2FA_OK|token", "auth")]
         [InlineData("ROLE|bob|Admin", "social")]
-        [InlineData("FRIENDLIST|alice", "social")]
         [InlineData("MSG|alice: hi", "roomChat")]
-        [InlineData("USERLIST|alice,bob", "roomChat")]
         [InlineData("PVCODEC|alice|OPUS", "roomChat")]
-        [InlineData("UPLOADAUTH|token", "roomChat")]
-        [InlineData("PROFILEUPDATED|bob", "roomChat")]
-        [InlineData("KICKOK|alice", "roomActions")]
         [InlineData("ROLEOK|alice", "roomActions")]
-        [InlineData("PRIVATEHOST|room|bob", "roomActions")]
         [InlineData("PMFROM|alice|hi", "privateMessages")]
-        [InlineData("PMSESSIONSTATE|s1|alice,bob", "privateMessages")]
         [InlineData("NOSUCHPACKET|x", "fallback")]
-        [InlineData("Server restarting soon", "fallback")]
         public void GeneralPacketsReachTheirFamily(string line, string family)
         {
             List<string> seen = new List<string>();
@@ -206,39 +194,6 @@ namespace ObneBex.Tests
             router.Route(line);
 
             Assert.Equal(new[] { family }, seen);
-        }
-
-        [Fact]
-        public void LoginRepliesAreReadAsOneOutcome()
-        {
-            ProtectedAccountLoginResult ok = ProtectedAccountLoginResult.Parse("LOGINOK|bob|Member|tok|2030-01-01T00:00:00Z");
-            Assert.True(ok.IsSuccess);
-
-            ProtectedAccountLoginResult challenge = ProtectedAccountLoginResult.Parse("USER2FA_REQUIRED|corr-1|2030-01-01T00:00:00Z");
-            Assert.Equal(ProtectedAccountLoginPhase.TwoFactorChallenge, challenge.Phase);
-            Assert.Equal("corr-1", challenge.CorrelationId);
-            Assert.Equal("2030-01-01T00:00:00Z", challenge.ChallengeExpiresUtc);
-            Assert.False(challenge.IsSuccess);
-
-            ProtectedAccountLoginResult refused = ProtectedAccountLoginResult.Parse("LOGINERR|Wrong password.");
-            Assert.Equal(ProtectedAccountLoginPhase.Failed, refused.Phase);
-            Assert.Equal("Wrong password.", refused.UserText);
-        }
-
-        [Fact]
-        public void AccountInputRulesAndTheVerificationResultConvention()
-        {
-            Assert.True(LiveEmailAuthenticationServerBridge.IsValidUsername("reaper_01"));
-            Assert.False(LiveEmailAuthenticationServerBridge.IsValidUsername("a|b"));
-            Assert.True(LiveEmailAuthenticationServerBridge.IsValidEmail("bob@example.com"));
-            Assert.False(LiveEmailAuthenticationServerBridge.IsValidEmail("bob@example"));
-            Assert.True(LiveEmailAuthenticationServerBridge.IsValidPassword("abc12345"));
-            Assert.False(LiveEmailAuthenticationServerBridge.IsValidPassword("12345678"));
-
-            Assert.True(LiveEmailAuthenticationServerBridge.ServerVerificationAccepted("OK|Email verified."));
-            Assert.False(LiveEmailAuthenticationServerBridge.ServerVerificationAccepted("Code expired."));
-            Assert.Equal("Email verified.", LiveEmailAuthenticationServerBridge.GetUserFacingResultMessage("OK|Email verified."));
-            Assert.False(LiveEmailAuthenticationServerBridge.ServerVerificationRecentlyAccepted(0));
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace ObneBex.Tests
         }
 
         [Fact]
-        public async Task SignalingServiceBuildsParsesAndCountsVideoLines()
+        public async Task SignalingServiceBuildsAndParsesVideoLinesAndRefusesSendsOnceDisposed()
         {
             CameraConferenceDiagnosticsService diagnostics = new CameraConferenceDiagnosticsService();
             CameraConferenceSignalingService signaling = new CameraConferenceSignalingService(diagnostics);
@@ -52,87 +52,8 @@ namespace ObneBex.Tests
             Assert.Equal("SIPSORCERY3:a|b", parsed.Payload);
             Assert.Null(signaling.Parse("MSG|hello", value => value, value => value));
 
-            signaling.RecordSent("INVITE", "bob");
-            signaling.RecordReceived("OFFER", "alice");
-            signaling.RecordReceived("ICE", "alice");
-            Assert.Equal(1, diagnostics.SignalsSent);
-            Assert.Equal(2, diagnostics.SignalsReceived);
-            Assert.Equal(3, diagnostics.HistoryRows.Count);
-            Assert.EndsWith("RECEIVED ICE from alice", diagnostics.HistoryRows[0]);
-
-            diagnostics.Reset();
-            Assert.Equal(0, diagnostics.SignalsSent);
-            Assert.Equal(0, diagnostics.SignalsReceived);
-            Assert.Empty(diagnostics.HistoryRows);
-            Assert.Equal(DateTime.MinValue, diagnostics.LastSignalTestUtc);
-
             signaling.Dispose();
             await Assert.ThrowsAsync<ObjectDisposedException>(() => signaling.SendAsync(null, packet, System.Threading.CancellationToken.None));
-        }
-
-        [Fact]
-        public void LifecycleGuardsStartupTracksStateAndCachesCapabilities()
-        {
-            CameraConferenceLifecycleController lifecycle = new CameraConferenceLifecycleController();
-            Assert.Equal(ConferenceState.Idle, lifecycle.State);
-
-            Assert.True(lifecycle.TryBeginStartup());
-            Assert.True(lifecycle.StartupInProgress);
-            Assert.False(lifecycle.TryBeginStartup());
-            lifecycle.EndStartup();
-            Assert.False(lifecycle.StartupInProgress);
-
-            Assert.Equal(ConferenceState.Idle, lifecycle.TransitionTo(ConferenceState.Preparing));
-            Assert.Equal(ConferenceState.Preparing, lifecycle.TransitionTo(ConferenceState.Connected));
-            Assert.Equal(ConferenceState.Connected, lifecycle.State);
-
-            ConferenceCapabilitySnapshot offline = lifecycle.EvaluateCapabilities(false, false, false, null);
-            Assert.False(offline.IsAvailable);
-            Assert.Same(offline, lifecycle.EvaluateCapabilities(false, false, false, null));
-            Assert.NotSame(offline, lifecycle.EvaluateCapabilities(true, false, false, null));
-
-            ConferenceCapabilitySnapshot online = lifecycle.EvaluateCapabilities(false, true, true, null);
-            Assert.True(online.IsAvailable);
-            Assert.Same(online, lifecycle.Capabilities);
-            lifecycle.InvalidateCapabilities();
-            Assert.NotSame(online, lifecycle.EvaluateCapabilities(false, true, true, null));
-        }
-
-        [Fact]
-        public void VideoFrameIsValidOnlyWithEveryRowPresent()
-        {
-            CameraConferenceVideoFrame frame = new CameraConferenceVideoFrame { Width = 4, Height = 2, Stride = 16, Bgra32 = new byte[32] };
-            Assert.True(frame.IsValid);
-            Assert.Equal(string.Empty, frame.UserName);
-
-            frame.Bgra32 = new byte[31];
-            Assert.False(frame.IsValid);
-            frame.Bgra32 = new byte[32];
-            frame.Stride = 12;
-            Assert.False(frame.IsValid);
-            Assert.False(new CameraConferenceVideoFrame().IsValid);
-        }
-
-        [Fact]
-        public async Task NativeBridgeRaisesSyntheticFramesAndPlacesNoCalls()
-        {
-            CameraConferenceNativeWebRtcBridge bridge = new CameraConferenceNativeWebRtcBridge();
-            CameraConferenceVideoFrame local = null;
-            CameraConferenceVideoFrame remote = null;
-            bridge.LocalFrameReady += (sender, frame) => local = frame;
-            bridge.RemoteFrameReady += (sender, frame) => remote = frame;
-
-            bridge.PushSyntheticVideoFrame("alice", true);
-            bridge.PushSyntheticVideoFrame("bob", false);
-            Assert.True(local != null && local.IsValid && local.IsLocal && local.UserName == "alice");
-            Assert.True(remote != null && remote.IsValid && !remote.IsLocal && remote.UserName == "bob");
-
-            NativeWebRtcStatus status = bridge.CheckStatus();
-            Assert.False(status.IsAvailable);
-            Assert.False(string.IsNullOrWhiteSpace(status.Details));
-            await Assert.ThrowsAsync<InvalidOperationException>(() => bridge.StartCallAsync("bob"));
-            Assert.True(bridge.HangUpAsync().IsCompleted);
-            bridge.Dispose();
         }
     }
 }

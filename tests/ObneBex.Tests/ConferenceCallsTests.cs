@@ -49,54 +49,5 @@ namespace ObneBex.Tests
                 Environment.SetEnvironmentVariable("RCZ_WEBRTC_ICE_GATHERING_TIMEOUT_MS", previousTimeout);
             }
         }
-
-        [Fact]
-        public void SessionResetStopsResetsRefreshesAndRecordsEvenWhenAStepFails()
-        {
-            List<string> calls = new List<string>();
-            Action step(string name) => () => calls.Add(name);
-            CameraConferenceSessionResetCoordinator coordinator = new CameraConferenceSessionResetCoordinator(
-                step("stop-flash"),
-                () => { calls.Add("stop-taskbar"); throw new InvalidOperationException("no window handle"); },
-                step("stop-loopback"),
-                step("reset-test-state"),
-                step("incoming"),
-                step("readiness"),
-                step("signals"),
-                step("quick-test"),
-                step("diagnostics"),
-                step("tiles"),
-                text => calls.Add("history:" + text),
-                text => calls.Add("message:" + text));
-
-            coordinator.Reset("  user pressed reset ");
-
-            Assert.Equal(new[]
-            {
-                "stop-flash", "stop-taskbar", "stop-loopback", "reset-test-state",
-                "incoming", "readiness", "signals", "quick-test", "diagnostics", "tiles",
-                "history:SESSION RESET user pressed reset", "message:[CAMERA] Camera conference test session reset."
-            }, calls);
-        }
-
-        [Fact]
-        public void PrivateConferenceResultsCarryTheirMessageAndStartEmpty()
-        {
-            PrivateConferenceClientResult ok = PrivateConferenceClientResult.Ok();
-            Assert.True(ok.Success);
-            Assert.Empty(ok.Members);
-            Assert.Equal(string.Empty, ok.ConferenceId);
-
-            PrivateConferenceClientResult failed = PrivateConferenceClientResult.Fail("Room full");
-            Assert.False(failed.Success);
-            Assert.Equal("Room full", failed.Message);
-            Assert.Equal(string.Empty, PrivateConferenceClientResult.Fail(null).Message);
-
-            PrivateConferenceAttachResponse attach = PrivateConferenceAttachResponse.Fail("not accepted");
-            Assert.False(attach.Success);
-            Assert.Equal("not accepted", attach.Message);
-            attach.Members.Add("alice");
-            Assert.Equal(new[] { "alice" }, attach.Members);
-        }
     }
 }

@@ -76,7 +76,7 @@ namespace ObneBex.Tests
         }
 
         [Fact]
-        public void InboundPacketTrustRules()
+        public void PacketTrustRules()
         {
             string reason;
             Assert.True(ServerPacketTrustPolicy.TryValidateInbound("MSG|alice|hello\tthere", out reason));
@@ -87,20 +87,13 @@ namespace ObneBex.Tests
             Assert.Equal("packet contains too many fields", reason);
             Assert.False(ServerPacketTrustPolicy.TryValidateInbound("MSG|a\0b", out reason));
             Assert.False(ServerPacketTrustPolicy.TryValidateInbound(new string('x', ServerPacketTrustPolicy.MaximumInboundCharacters + 1), out reason));
-        }
 
-        [Fact]
-        public void OutboundPacketMayNotSplitIntoTwoLines()
-        {
-            string reason;
+            // An outbound packet may not split into two lines.
             Assert.True(ServerPacketTrustPolicy.TryValidateOutbound("SAY|hello", out reason));
             Assert.False(ServerPacketTrustPolicy.TryValidateOutbound("SAY|hello\nQUIT|", out reason));
             Assert.Equal("outbound packet contains a line break", reason);
-        }
 
-        [Fact]
-        public void LogPreviewIsOneShortLine()
-        {
+            // A refused packet is logged as one short line.
             string preview = ServerPacketTrustPolicy.GetSafeLogPreview("A\r\nB" + new string('x', 400));
 
             Assert.DoesNotContain("\n", preview);

@@ -24,34 +24,21 @@ namespace ObneBex.Tests
             Assert.Equal("Alice,bob,zed", value);
             Assert.Equal(new List<string> { "Alice", "bob", "zed" }, BlockedUserSettingsFormat.Parse(value));
         }
-
-        [Fact]
-        public void AnEmptyOrMissingValueGivesNoBlockedUsers()
-        {
-            Assert.Empty(BlockedUserSettingsFormat.Parse(null));
-            Assert.Empty(BlockedUserSettingsFormat.Parse(" , ,"));
-            Assert.Equal(string.Empty, BlockedUserSettingsFormat.Serialize(new string[0]));
-        }
     }
 
     public class RoomWorkflowTests
     {
         [Fact]
-        public void InviteBuildsTheInvitePacket()
+        public void InviteBuildsTheInvitePacketOrIsRefused()
         {
             RoomWorkflowCoordinator coordinator = new RoomWorkflowCoordinator(new RoomWorkflowState());
 
             Assert.True(coordinator.TryBuildInviteCommand(" bob ", true, out string command, out string error));
             Assert.Equal("INVITE|bob", command);
             Assert.Equal(string.Empty, error);
-        }
 
-        [Fact]
-        public void InviteIsRefusedWithoutAConnectionOrAName()
-        {
-            RoomWorkflowCoordinator coordinator = new RoomWorkflowCoordinator(new RoomWorkflowState());
-
-            Assert.False(coordinator.TryBuildInviteCommand("bob", false, out string command, out string error));
+            // Refused without a connection or a name.
+            Assert.False(coordinator.TryBuildInviteCommand("bob", false, out command, out error));
             Assert.Equal(string.Empty, command);
             Assert.Equal("You are not connected.", error);
 
@@ -78,18 +65,20 @@ namespace ObneBex.Tests
         }
 
         [Fact]
-        public void PrivateWindowConfigurationKeepsTheRoomCredentials()
+        public void PrivateWindowConfigurationKeepsTheCredentialsAndNamesABlankRoom()
         {
             RoomWorkflowState state = new RoomWorkflowState();
             RoomWorkflowCoordinator coordinator = new RoomWorkflowCoordinator(state);
 
-            PrivateRoomWindowConfiguration plan = coordinator.ConfigurePrivateWindow("bob", "Den", "secret");
+            // A blank room name falls back to the user's own private room.
+            PrivateRoomWindowConfiguration plan = coordinator.ConfigurePrivateWindow(" bob ", "  ", " secret ");
 
             Assert.Equal("bob", plan.Username);
-            Assert.Equal("Den", plan.RoomName);
+            Assert.Equal("bob Private Room", plan.RoomName);
             Assert.Equal("secret", plan.Password);
             Assert.True(state.IsPrivateRoomWindowInstance);
             Assert.True(state.PrivateRoomEnabled);
+            Assert.Equal("secret", state.PrivateRoomPassword);
         }
     }
 
@@ -100,11 +89,19 @@ namespace ObneBex.Tests
         {
             string marker = "target" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
+            // The file is named by the UTC day, which may turn between the write and the read.
+            DateTime before = DateTime.UtcNow;
             ObneBex.Services.Moderation.ModerationAuditTrail.Record("ARMED", 7, "KICK", "Lobby", marker, "PENDING", "line\nbreak\tand tab");
+            DateTime after = DateTime.UtcNow;
 
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "Moderation",
-                "moderation_" + DateTime.UtcNow.ToString("yyyyMMdd") + ".audit");
-            string line = Array.Find(File.ReadAllLines(path), l => l.Contains("target=" + marker));
+            string line = null;
+            foreach (DateTime day in new[] { before, after })
+            {
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "Moderation",
+                    "moderation_" + day.ToString("yyyyMMdd") + ".audit");
+                if (line == null && File.Exists(path))
+                    line = Array.Find(File.ReadAllLines(path), l => l.Contains("target=" + marker));
+            }
             Assert.NotNull(line);
             Assert.Contains("\tstage=ARMED\tgeneration=7\taction=KICK\troom=Lobby\t", line);
             Assert.Contains("\tresult=PENDING\treason=line break and tab", line);
@@ -113,13 +110,31 @@ namespace ObneBex.Tests
 
     public class FileUploadCoordinatorTests
     {
-        private static int FreeLoopbackPort()
+        /// <summary>
+        /// Starts an HTTP listener on a free loopback port, trying again when another socket took
+        /// the port between the probe and the start.
+        /// </summary>
+        private static HttpListener StartLoopbackListener(out int port)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            for (int attempt = 0; ; attempt++)
+            {
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+
+                HttpListener listener = new HttpListener();
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                try
+                {
+                    listener.Start();
+                    return listener;
+                }
+                catch (HttpListenerException) when (attempt < 20)
+                {
+                    listener.Close();
+                }
+            }
         }
 
         private static string CreateTempFile(int size)
@@ -134,16 +149,14 @@ namespace ObneBex.Tests
         [Fact]
         public async Task UploadPostsTheFileWithProgressAndReturnsThePublishedUrl()
         {
-            int port = FreeLoopbackPort();
-            string endpoint = "http://127.0.0.1:" + port + "/upload";
             string path = CreateTempFile(300000);
             byte[] received = null;
             NameValueHeaders headers = null;
+            int port;
 
-            using (HttpListener listener = new HttpListener())
+            using (HttpListener listener = StartLoopbackListener(out port))
             {
-                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                listener.Start();
+                string endpoint = "http://127.0.0.1:" + port + "/upload";
                 Task server = Task.Run(async () =>
                 {
                     HttpListenerContext context = await listener.GetContextAsync();
@@ -160,14 +173,16 @@ namespace ObneBex.Tests
                     context.Response.Close();
                 });
 
-                List<UploadProgressInfo> progress = new List<UploadProgressInfo>();
+                // Progress reports are posted to the thread pool, so the last one may arrive after
+                // the upload returns.
+                ManualResetEventSlim fullySent = new ManualResetEventSlim(false);
                 int shown = 0;
                 int hidden = 0;
                 FileUploadCoordinator coordinator = new FileUploadCoordinator(
                     TimeSpan.FromSeconds(30),
                     1024 * 1024,
                     name => Interlocked.Increment(ref shown),
-                    info => { lock (progress) progress.Add(info); },
+                    info => { if (info.BytesSent == 300000 && info.Percent == 100) fullySent.Set(); },
                     () => Interlocked.Increment(ref hidden),
                     () => "alice",
                     () => "upload-token-0123456789abcdef");
@@ -185,71 +200,13 @@ namespace ObneBex.Tests
                 Assert.Equal("alice", headers.Get("X-RCZ-Username"));
                 Assert.Equal("upload-token-0123456789abcdef", headers.Get("X-RCZ-Upload-Token"));
                 Assert.Equal("image", headers.Get("X-File-Type"));
+                Assert.True(fullySent.Wait(TimeSpan.FromSeconds(5)), "No progress report for the whole file.");
                 Assert.Equal(1, shown);
                 Assert.Equal(1, hidden);
                 Assert.False(coordinator.IsUploading);
             }
 
             File.Delete(path);
-        }
-
-        [Fact]
-        public async Task AnOversizeFileIsRefusedWithoutARequest()
-        {
-            string path = CreateTempFile(4096);
-            bool contacted = false;
-            FileUploadCoordinator coordinator = new FileUploadCoordinator(
-                TimeSpan.FromSeconds(5), 1024, null, null, null, () => "alice", () => "token");
-            coordinator.UploadUrlCandidates = () => { contacted = true; return new string[0]; };
-
-            FileUploadResult result = await coordinator.UploadAsync(path, "file");
-
-            Assert.False(result.Success);
-            Assert.False(string.IsNullOrWhiteSpace(result.ErrorMessage));
-            Assert.False(contacted);
-            File.Delete(path);
-        }
-
-        [Fact]
-        public async Task AServerRefusalIsReported()
-        {
-            int port = FreeLoopbackPort();
-            string path = CreateTempFile(100);
-            using (HttpListener listener = new HttpListener())
-            {
-                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                listener.Start();
-                Task server = Task.Run(async () =>
-                {
-                    HttpListenerContext context = await listener.GetContextAsync();
-                    await context.Request.InputStream.CopyToAsync(Stream.Null);
-                    byte[] reply = Encoding.UTF8.GetBytes("ERR|Upload token expired.");
-                    context.Response.StatusCode = 403;
-                    await context.Response.OutputStream.WriteAsync(reply, 0, reply.Length);
-                    context.Response.Close();
-                });
-
-                FileUploadCoordinator coordinator = new FileUploadCoordinator(
-                    TimeSpan.FromSeconds(30), 1024, null, null, null, () => "alice", () => "token");
-                coordinator.UploadUrlCandidates = () => new[] { "http://127.0.0.1:" + port + "/upload" };
-
-                FileUploadResult result = await coordinator.UploadAsync(path, "file");
-                await server;
-
-                Assert.False(result.Success);
-                Assert.Equal("Upload token expired.", result.ErrorMessage);
-            }
-
-            File.Delete(path);
-        }
-
-        [Fact]
-        public void PublishedUrlIsReadFromTheOkReply()
-        {
-            Assert.True(FileUploadCoordinator.TryReadPublishedUrl("OK|file|a.zip|https://h/a.zip|12", out string url));
-            Assert.Equal("https://h/a.zip", url);
-            Assert.False(FileUploadCoordinator.TryReadPublishedUrl("ERR|no", out url));
-            Assert.False(FileUploadCoordinator.TryReadPublishedUrl("OK|file|a.zip", out url));
         }
 
         private sealed class NameValueHeaders

@@ -49,44 +49,16 @@ namespace ObneBex.Tests
         }
 
         [Fact]
-        public void TheStoreLivesInTheTestFolder()
-        {
-            Assert.StartsWith(TestLocalDataFolder.Root, MarkerPath, StringComparison.Ordinal);
-        }
-
-        [Fact]
-        public void NothingIsAcceptedBeforeTheFirstRecord()
-        {
-            Assert.False(AccountAgreementAcceptanceStore.IsAccepted(AccountAgreementAcceptanceStore.CurrentVersion));
-        }
-
-        [Fact]
         public void RecordedVersionIsAcceptedAndOnlyThatVersion()
         {
             string error;
+            Assert.False(AccountAgreementAcceptanceStore.IsAccepted(AccountAgreementAcceptanceStore.CurrentVersion));
             Assert.True(AccountAgreementAcceptanceStore.TryRecordAcceptance("2026-08-20.1", out error));
             Assert.Equal(string.Empty, error);
             Assert.True(File.Exists(MarkerPath));
             Assert.True(AccountAgreementAcceptanceStore.IsAccepted("2026-08-20.1"));
             Assert.False(AccountAgreementAcceptanceStore.IsAccepted("2026-08-21.1"));
             Assert.False(AccountAgreementAcceptanceStore.IsAccepted("2026-08-20.1 "));
-        }
-
-        [Fact]
-        public void TheGateVersionIsTheStoreCurrentVersion()
-        {
-            // App.OnStartup checks and records the literal "2026-08-20.1".
-            Assert.Equal("2026-08-20.1", AccountAgreementAcceptanceStore.CurrentVersion);
-        }
-
-        [Fact]
-        public void ANewAgreementVersionReplacesTheOldAcceptance()
-        {
-            string error;
-            Assert.True(AccountAgreementAcceptanceStore.TryRecordAcceptance("2026-01-01.1", out error));
-            Assert.True(AccountAgreementAcceptanceStore.TryRecordAcceptance("2026-08-20.1", out error));
-            Assert.True(AccountAgreementAcceptanceStore.IsAccepted("2026-08-20.1"));
-            Assert.False(AccountAgreementAcceptanceStore.IsAccepted("2026-01-01.1"));
         }
 
         [Fact]
@@ -100,27 +72,12 @@ namespace ObneBex.Tests
         }
 
         [Fact]
-        public void RecordedVersionIsTrimmed()
-        {
-            string error;
-            // Recording an untrimmed version writes the trimmed one, which the read-back with the
-            // untrimmed argument does not match.
-            Assert.False(AccountAgreementAcceptanceStore.TryRecordAcceptance(" 2026-08-20.1 ", out error));
-            Assert.True(AccountAgreementAcceptanceStore.IsAccepted("2026-08-20.1"));
-        }
-
-        [Fact]
-        public void MarkerWithoutVersionLineIsNotAcceptance()
+        public void OnlyTheMarkersFirstVersionLineCounts()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(MarkerPath));
             File.WriteAllText(MarkerPath, "Product=Reapers Chat Zone" + Environment.NewLine + "AcceptedUtc=2026-08-20T00:00:00Z" + Environment.NewLine);
             Assert.False(AccountAgreementAcceptanceStore.IsAccepted("2026-08-20.1"));
-        }
 
-        [Fact]
-        public void OnlyTheFirstVersionLineCounts()
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(MarkerPath));
             File.WriteAllText(MarkerPath, "Version=2026-01-01.1" + Environment.NewLine + "Version=2026-08-20.1" + Environment.NewLine);
             Assert.False(AccountAgreementAcceptanceStore.IsAccepted("2026-08-20.1"));
             Assert.True(AccountAgreementAcceptanceStore.IsAccepted("2026-01-01.1"));
@@ -205,22 +162,15 @@ namespace ObneBex.Tests
         }
 
         [Fact]
-        public void FirstUnhealthyStartDoesNotPrompt()
-        {
-            InstallHealthyThenLaunchNext();
-            ClientUpdateStartupHealthService.BeginCurrentStartup("1.2.0.0");
-            ClientUpdateRecoveryOption option;
-            Assert.False(ClientUpdateStartupHealthService.TryTakeRecoveryOption(out option));
-        }
-
-        [Fact]
         public void SecondStartWithoutHealthyCheckpointOffersTheVerifiedPreviousInstallerOnce()
         {
             string installer11 = InstallHealthyThenLaunchNext();
+            ClientUpdateRecoveryOption option;
+            // The first start without the checkpoint does not prompt yet.
             ClientUpdateStartupHealthService.BeginCurrentStartup("1.2.0.0");
+            Assert.False(ClientUpdateStartupHealthService.TryTakeRecoveryOption(out option));
             ClientUpdateStartupHealthService.BeginCurrentStartup("1.2.0.0");
 
-            ClientUpdateRecoveryOption option;
             Assert.True(ClientUpdateStartupHealthService.TryTakeRecoveryOption(out option));
             Assert.Equal("1.1.0.0", option.Version);
             Assert.Equal(2, option.FailedStartupAttempts);

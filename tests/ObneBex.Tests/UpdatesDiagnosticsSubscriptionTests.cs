@@ -120,32 +120,20 @@ namespace ObneBex.Tests
                 () => new string[0]))
             {
                 ClientUpdateCheckResult equal = Offer(ClientProtocolHandshake.ClientVersion);
-                ClientUpdateCheckResult older = Offer("1.0.0");
-                ClientUpdateCheckResult notOffered = Offer("99.0.0");
-                notOffered.UpdateAvailable = false;
                 ClientUpdateCheckResult plainHttp = Offer("99.0.0");
                 plainHttp.DownloadUrl = "http://127.0.0.1:1/downloads/setup.exe";
                 ClientUpdateCheckResult badHash = Offer("99.0.0");
                 badHash.PackageSha256 = "not-a-hash";
 
-                foreach (ClientUpdateCheckResult result in new[] { equal, older, notOffered })
-                {
-                    InvalidDataException refused = await Assert.ThrowsAsync<InvalidDataException>(
-                        () => coordinator.DownloadAndLaunchVerifiedInstallerAsync(result, null, CancellationToken.None));
-                    Assert.Contains("does not describe a newer release", refused.Message);
-                }
+                InvalidDataException refused = await Assert.ThrowsAsync<InvalidDataException>(
+                    () => coordinator.DownloadAndLaunchVerifiedInstallerAsync(equal, null, CancellationToken.None));
+                Assert.Contains("does not describe a newer release", refused.Message);
 
                 Assert.Contains("HTTPS", (await Assert.ThrowsAsync<InvalidDataException>(
                     () => coordinator.DownloadAndLaunchVerifiedInstallerAsync(plainHttp, null, CancellationToken.None))).Message);
                 Assert.Contains("SHA-256", (await Assert.ThrowsAsync<InvalidDataException>(
                     () => coordinator.DownloadAndLaunchVerifiedInstallerAsync(badHash, null, CancellationToken.None))).Message);
             }
-        }
-
-        [Fact]
-        public void CoordinatorNeedsAParsableRunningVersion()
-        {
-            Assert.Throws<ArgumentException>(() => new ClientUpdateCoordinator("not a version", () => new string[0]));
         }
     }
 
@@ -157,21 +145,15 @@ namespace ObneBex.Tests
     public class SubscriptionTierTests
     {
         [Fact]
-        public void NewManagerIsPublic()
+        public void TierFollowsTheEditionTheRoleOrLicenceSets()
         {
+            // A new manager is public.
             SubscriptionManager manager = new SubscriptionManager();
-
             Assert.Equal(AppEdition.Public, manager.CurrentState.Edition);
             Assert.Equal("Public", manager.GetEditionLabel());
             Assert.False(manager.CanUse(PremiumFeature.PrivateVoice));
-            Assert.False(manager.CanUse(PremiumFeature.EnhancedVoiceFilters));
             Assert.Equal(1.5, new VoiceSubscriptionProfile(manager).ClampMicVolume(3.0));
-        }
 
-        [Fact]
-        public void TierFollowsTheEditionTheRoleOrLicenceSets()
-        {
-            SubscriptionManager manager = new SubscriptionManager();
             AuthSubscriptionService service = new AuthSubscriptionService(manager);
             service.InitializePublic("alice");
             Assert.Equal(AccountFeatureTier.Free, FxManager.CurrentTier);

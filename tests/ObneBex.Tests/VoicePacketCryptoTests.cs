@@ -24,7 +24,7 @@ namespace ObneBex.Tests
         }
 
         [Fact]
-        public void TamperedOrForeignPacketsAreRefused()
+        public void TamperedForeignOrMalformedPacketsAreRefused()
         {
             byte[] audio = Encoding.ASCII.GetBytes("pcm-frame-data");
             Assert.True(VoicePacketCrypto.TryEncryptPacket("VAUD|alice|1", audio, 0, audio.Length, Token, out byte[] packet));
@@ -39,12 +39,10 @@ namespace ObneBex.Tests
 
             Assert.False(VoicePacketCrypto.TryDecryptToPlainPacket(packet, "another-token", out _));
             Assert.False(VoicePacketCrypto.TryDecryptToPlainPacket(Encoding.UTF8.GetBytes("VAUD|alice|1\nshort"), Token, out _));
-        }
 
-        [Fact]
-        public void PacketHeaderAndInputsAreChecked()
-        {
-            byte[] audio = new byte[16];
+            // Nothing is encrypted from a header with a line break, a range outside the audio or a
+            // blank token.
+            audio = new byte[16];
             Assert.False(VoicePacketCrypto.TryEncryptPacket("VAUD|a\nb", audio, 0, audio.Length, Token, out _));
             Assert.False(VoicePacketCrypto.TryEncryptPacket("VAUD|a", audio, 8, 9, Token, out _));
             Assert.False(VoicePacketCrypto.TryEncryptPacket("VAUD|a", audio, 0, audio.Length, " ", out _));

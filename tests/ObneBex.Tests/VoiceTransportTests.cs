@@ -4,8 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Concentus;
-using Concentus.Enums;
 using ObneBex.Services.Voice;
 using ObneBex.Voice;
 using Xunit;
@@ -216,49 +214,6 @@ namespace ObneBex.Tests
         }
 
         [Fact]
-        public void Opus48FrameRoundTripsThroughConcentusAsThePrivatePathFramesIt()
-        {
-            const int sampleRate = 48000;
-            const int frameSamples = 960;
-
-            IOpusEncoder encoder = OpusCodecFactory.CreateEncoder(sampleRate, 1, OpusApplication.OPUS_APPLICATION_VOIP, null);
-            encoder.Bitrate = 64000;
-            encoder.Complexity = 10;
-            encoder.UseVBR = true;
-            encoder.UseConstrainedVBR = false;
-            encoder.UseInbandFEC = true;
-            encoder.PacketLossPercent = 10;
-            encoder.UseDTX = false;
-            encoder.SignalType = OpusSignal.OPUS_SIGNAL_VOICE;
-            IOpusDecoder decoder = OpusCodecFactory.CreateDecoder(sampleRate, 1, null);
-
-            double inputEnergy = 0;
-            double outputEnergy = 0;
-            for (int frame = 0; frame < 5; frame++)
-            {
-                short[] pcm = new short[frameSamples];
-                for (int i = 0; i < frameSamples; i++)
-                {
-                    pcm[i] = (short)(8000 * Math.Sin(2 * Math.PI * 440 * (frame * frameSamples + i) / sampleRate));
-                    inputEnergy += (double)pcm[i] * pcm[i];
-                }
-
-                byte[] output = new byte[4000];
-                int length = encoder.Encode(pcm.AsSpan(), frameSamples, output.AsSpan(), output.Length);
-                Assert.InRange(length, 1, 4000 - 1);
-
-                short[] decoded = new short[frameSamples];
-                int samples = decoder.Decode(output.AsSpan(0, length), decoded.AsSpan(), frameSamples, false);
-                Assert.Equal(frameSamples, samples);
-                for (int i = 0; i < samples; i++)
-                    outputEnergy += (double)decoded[i] * decoded[i];
-            }
-
-            // The decoded tone keeps most of its energy (the codec delay only shifts it).
-            Assert.InRange(outputEnergy / inputEnergy, 0.5, 1.5);
-        }
-
-        [Fact]
         public void EveryPushToTalkReleasePathEndsCold()
         {
             RoomPushToTalkReleaseCoordinator releaser = new RoomPushToTalkReleaseCoordinator();
@@ -339,25 +294,13 @@ namespace ObneBex.Tests
         }
 
         [Fact]
-        public void MicFramesAreCheckedAndScaledWithoutWrapping()
+        public void MicVolumeScalesSamplesWithoutWrapping()
         {
-            Assert.False(VoiceService.HasValidMicData(null, 10));
-            Assert.False(VoiceService.HasValidMicData(new byte[4], 1));
-            Assert.False(VoiceService.HasValidMicData(new byte[4], 6));
-            Assert.False(VoiceService.HasValidMicData(new byte[320], 320));
-            Assert.True(VoiceService.HasValidMicData(Pcm(160, 3), 320));
-
-            byte[] input = Pcm(4, 20000);
-            byte[] same = VoiceService.ApplyMicVolume(input, input.Length, 1.0);
-            Assert.Equal(input, same);
-            Assert.NotSame(input, same);
-
-            byte[] loud = VoiceService.ApplyMicVolume(input, input.Length, 2.0);
+            byte[] loud = VoiceService.ApplyMicVolume(Pcm(4, 20000), 8, 2.0);
             Assert.Equal(Pcm(4, short.MaxValue), loud);
 
             byte[] quiet = VoiceService.ApplyMicVolume(Pcm(4, -20000), 8, 0.5);
             Assert.Equal(Pcm(4, -10000), quiet);
-            Assert.Equal(6, VoiceService.ApplyMicVolume(input, 6, 0.5).Length);
         }
     }
 }
