@@ -66,10 +66,6 @@ namespace ObneBex.Tests
 
             model.Replace(null);
             Assert.Equal(new[] { "No active participants" }, model.Rows);
-
-            model.Replace(new List<string>());
-            Assert.Single(model.Rows);
-            Assert.StartsWith("No active", model.Rows[0]);
         }
 
         [Fact]

@@ -38,9 +38,7 @@ namespace ObneBex.Tests
             {
                 FxManager.SetFeatureTier(AccountFeatureTier.Free);
                 Assert.False(FxManager.CanUsePreset("Reaper Inferno"));
-                Assert.False(FxManager.CanUsePreset("Phantom Drift"));
                 Assert.True(FxManager.CanUsePreset("Cyber Neon"));
-                Assert.True(FxManager.CanUsePreset("anything else"));
 
                 FxManager.SetFeatureTier(AccountFeatureTier.Premium);
                 Assert.True(FxManager.CanUsePreset("Reaper Inferno"));

@@ -209,6 +209,23 @@ namespace ObneBex.Tests
             File.Delete(path);
         }
 
+        [Fact]
+        public async Task AnOversizeFileIsRefusedWithoutARequest()
+        {
+            string path = CreateTempFile(4096);
+            bool contacted = false;
+            FileUploadCoordinator coordinator = new FileUploadCoordinator(
+                TimeSpan.FromSeconds(5), 1024, null, null, null, () => "alice", () => "token");
+            coordinator.UploadUrlCandidates = () => { contacted = true; return new string[0]; };
+
+            FileUploadResult result = await coordinator.UploadAsync(path, "file");
+
+            Assert.False(result.Success);
+            Assert.False(string.IsNullOrWhiteSpace(result.ErrorMessage));
+            Assert.False(contacted);
+            File.Delete(path);
+        }
+
         private sealed class NameValueHeaders
         {
             private readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

@@ -192,8 +192,9 @@ namespace ObneBex.Tests
 
     /// <summary>
     /// The Ctrl+Shift+F9 support bundle: a zip of readme, system summary, filtered log and crash
-    /// reports, with passwords and tokens masked. HOME is pointed at a temporary folder so the
-    /// bundle lands there (Documents on Linux is the home folder).
+    /// reports, with passwords and tokens masked. HOME and the config folder are pointed at a
+    /// temporary folder, so Desktop and Documents, the folders tried first, stay out of the real
+    /// profile.
     /// </summary>
     [Collection("Local data folder")]
     public class SupportBundleTests
@@ -205,11 +206,15 @@ namespace ObneBex.Tests
             // LocalApplicationData falls back to HOME/.local/share when XDG_DATA_HOME is unset.
             Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
             string previousHome = Environment.GetEnvironmentVariable("HOME");
+            string previousConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             string bundle = null;
             string crashReport = null;
             try
             {
                 Environment.SetEnvironmentVariable("HOME", home);
+                // Desktop, the first folder tried, is read from the user-dirs file under the config
+                // folder: keep that in the temporary home too.
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
 
                 string logPath = AppLogger.GetCurrentLogPath();
                 Directory.CreateDirectory(Path.GetDirectoryName(logPath));
@@ -228,6 +233,11 @@ namespace ObneBex.Tests
                 bundle = SupportBundleService.CreateBundle();
 
                 Assert.True(File.Exists(bundle));
+                // Desktop and Documents don't exist in the temporary home, so the bundle lands in
+                // the app folder under the test's data folder; never in the real profile.
+                Assert.True(
+                    bundle.StartsWith(home, StringComparison.Ordinal) || bundle.StartsWith(TestLocalDataFolder.Root, StringComparison.Ordinal),
+                    bundle);
                 using (ZipArchive archive = ZipFile.OpenRead(bundle))
                 {
                     string[] names = archive.Entries.Select(entry => entry.FullName).ToArray();
@@ -256,6 +266,7 @@ namespace ObneBex.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("HOME", previousHome);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previousConfigHome);
                 if (bundle != null && File.Exists(bundle)) File.Delete(bundle);
                 if (crashReport != null && File.Exists(crashReport)) File.Delete(crashReport);
                 Directory.Delete(home, true);
