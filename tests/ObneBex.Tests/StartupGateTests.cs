@@ -26,7 +26,8 @@ namespace ObneBex.Tests
 
         internal static string ProductFolder
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Reapers Chat Zone"); }
+            // The client's per-user folder, as the log path names it: <folder>\Diagnostics\Logs\client_*.log.
+            get { return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(AppLogger.GetCurrentLogPath()))); }
         }
     }
 
@@ -75,7 +76,7 @@ namespace ObneBex.Tests
         public void OnlyTheMarkersFirstVersionLineCounts()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(MarkerPath));
-            File.WriteAllText(MarkerPath, "Product=Reapers Chat Zone" + Environment.NewLine + "AcceptedUtc=2026-08-20T00:00:00Z" + Environment.NewLine);
+            File.WriteAllText(MarkerPath, "Product=ObneBex" + Environment.NewLine + "AcceptedUtc=2026-08-20T00:00:00Z" + Environment.NewLine);
             Assert.False(AccountAgreementAcceptanceStore.IsAccepted("2026-08-20.1"));
 
             File.WriteAllText(MarkerPath, "Version=2026-01-01.1" + Environment.NewLine + "Version=2026-08-20.1" + Environment.NewLine);

@@ -223,9 +223,7 @@ namespace ObneBex.Tests
                     "2026-01-01 00:00:00.000 UTC [WARN] voice token=tok-zz-998877 refresh_token=rt-zz-554433\n" +
                     "2026-01-01 00:00:00.000 UTC [INFO] a chat line that is not diagnostic\n");
 
-                string crashFolder = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "Reapers Chat Zone", "Diagnostics", "Crashes");
+                string crashFolder = Path.Combine(TestLocalDataFolder.ProductFolder, "Diagnostics", "Crashes");
                 Directory.CreateDirectory(crashFolder);
                 crashReport = Path.Combine(crashFolder, "crash_" + Guid.NewGuid().ToString("N") + ".txt");
                 File.WriteAllText(crashReport, "Unhandled exception\nAuthorization: Bearer abc.def.ghi\npassword=crash-pass-77\n");
