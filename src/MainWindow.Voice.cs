@@ -1206,10 +1206,19 @@ namespace ObneBex
 
         void SendPrivateVoiceJoin(bool force = false)
         {
+            if (privateVoiceEnabled)
+                SendPrivateVoiceJoin(privateVoiceTargetCoordinator.ActiveWindow, privateVoiceTargetCoordinator.TargetUser, force);
+        }
+
+        /// <summary>
+        /// VPJOIN from the dedicated private socket, for the call's target or for the passive
+        /// listener's target.
+        /// </summary>
+        void SendPrivateVoiceJoin(PrivateChatRuntimeWindow targetWindow, string targetUser, bool force)
+        {
             try
             {
-                if (!privateVoiceEnabled ||
-                    passivePrivateVoiceHardware.UdpClient == null)
+                if (passivePrivateVoiceHardware.UdpClient == null)
                     return;
 
                 string cleanUsername =
@@ -1220,8 +1229,8 @@ namespace ObneBex
                 string cleanTargetUser =
                     CleanPrivateVoiceNetworkTargetV95(
                         GetPrivateVoiceNetworkTargetV92(
-                            privateVoiceTargetCoordinator.ActiveWindow,
-                            privateVoiceTargetCoordinator.TargetUser));
+                            targetWindow,
+                            targetUser));
 
                 string cleanRoom =
                     CleanNetworkText(roomName);

@@ -501,59 +501,8 @@ namespace ObneBex
         /// </summary>
         private void SendPassivePrivateVoiceJoin(bool force)
         {
-            try
-            {
-                if (privateVoiceEnabled ||
-                    !IsPassivePrivateVoiceReceiveEnabled() ||
-                    passivePrivateVoiceHardware.UdpClient == null)
-                    return;
-
-                string cleanUsername = CleanNetworkText(username);
-                string cleanTargetUser =
-                    CleanPrivateVoiceNetworkTargetV95(
-                        GetPrivateVoiceNetworkTargetV92(
-                            passivePrivateVoiceWindow,
-                            passivePrivateVoiceTarget));
-                string cleanRoom = CleanNetworkText(roomName);
-                string cleanToken = CleanNetworkText(voiceAuthToken);
-
-                if (string.IsNullOrWhiteSpace(cleanTargetUser) ||
-                    string.IsNullOrWhiteSpace(cleanToken))
-                    return;
-
-                string signature = cleanUsername + "|" + cleanTargetUser + "|" + cleanRoom + "|" + cleanToken;
-                if (!TryReserveVoiceRegistration(true, signature, force))
-                    return;
-
-                string sessionId = VoicePacketCrypto.GetSessionId(cleanToken);
-                if (string.IsNullOrWhiteSpace(sessionId))
-                {
-                    RollBackVoiceRegistrationReservation(true, signature);
-                    return;
-                }
-
-                long seq = privateVoiceSessionState.NextPacketSequence();
-                string joinPacket =
-                    "VPJOIN|" +
-                    cleanUsername + "|" +
-                    cleanTargetUser + "|" +
-                    cleanRoom + "|" +
-                    sessionId + "|" +
-                    seq.ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                    GetPrivateVoiceOpus48JoinSuffix();
-
-                byte[] probePayload = new byte[] { 1 };
-                if (!VoicePacketCrypto.TryEncryptPacket(joinPacket, probePayload, 0, probePayload.Length, cleanToken, out byte[] encryptedJoin) ||
-                    !passivePrivateVoiceHardware.TrySend(encryptedJoin, encryptedJoin.Length))
-                {
-                    RollBackVoiceRegistrationReservation(true, signature);
-                    AppLogger.Warn("Passive private voice join packet was not sent.");
-                }
-            }
-            catch (Exception ex)
-            {
-                AppLogger.Error("SendPassivePrivateVoiceJoin failed.", ex);
-            }
+            if (!privateVoiceEnabled && IsPassivePrivateVoiceReceiveEnabled())
+                SendPrivateVoiceJoin(passivePrivateVoiceWindow, passivePrivateVoiceTarget, force);
         }
 
         /// <summary>
