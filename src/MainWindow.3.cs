@@ -714,7 +714,7 @@ namespace ObneBex
         private async void PublicRoomsButton_Click(object sender, RoutedEventArgs e)
         {
             PlayButtonClickSound();
-            await ShowPublicRoomsDirectoryAsync();
+            await ShowPublicRoomsWindow();
         }
 
         private async Task RequestPublicRoomCountsAsync(System.Threading.CancellationToken cancellationToken, int requestGeneration)

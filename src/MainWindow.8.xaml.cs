@@ -563,6 +563,14 @@ namespace ObneBex
                 return;
             }
 
+            // The moderation timeout finishes its operation on a timer thread; the dashboard is
+            // only touched on the UI thread.
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(new Action(() => coordinator.SetActionPending(action, isPending, status)));
+                return;
+            }
+
             coordinator.SetActionPending(action, isPending, status);
         }
 

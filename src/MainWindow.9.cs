@@ -69,7 +69,9 @@ protected override void OnClosed(EventArgs e)
     try
     {
         var app = System.Windows.Application.Current;
-        if (app != null)
+        // Only the application's main window ends the program; a private-room or invite window
+        // closes alone.
+        if (app != null && app.MainWindow == this)
         {
             app.Dispatcher.BeginInvoke(new Action(app.Shutdown), System.Windows.Threading.DispatcherPriority.Send);
         }

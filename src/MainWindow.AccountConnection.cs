@@ -405,9 +405,9 @@ namespace ObneBex
         /// <summary>
         /// One non-reentrant reset of the connection session. It makes every outstanding ticket
         /// stale, invalidates the pending moderation, invite, room-transition, roster and profile
-        /// work, stops voice and closes the socket. A sign-out also clears the account login and
-        /// revokes the account's entitlement; every other kind keeps the login so the next
-        /// connection can authenticate again.
+        /// work, stops voice, ends the camera conference and closes the socket. A sign-out also
+        /// clears the account login and revokes the account's entitlement; every other kind keeps
+        /// the login so the next connection can authenticate again.
         /// </summary>
         private void ResetConnectionSessionState(ConnectionSessionResetKind kind, string reason)
         {
@@ -421,6 +421,12 @@ namespace ObneBex
                 new ConnectionSessionResetStep("resetting profile requests", ResetProfileConnectionState),
                 new ConnectionSessionResetStep("stopping private voice", StopPrivateVoice),
                 new ConnectionSessionResetStep("stopping room voice", StopVoice),
+                // At application shutdown ReleaseConferenceResources closes the conference instead.
+                new ConnectionSessionResetStep("ending the camera conference", () =>
+                {
+                    if (kind != ConnectionSessionResetKind.ApplicationShutdown)
+                        EndCameraConferenceForConnectionReset();
+                }),
                 new ConnectionSessionResetStep("closing the text connection", SafeCloseClient),
                 new ConnectionSessionResetStep("clearing room-scoped state", ClearRoomScopedConnectionState),
                 new ConnectionSessionResetStep("resetting the account session boundary", () =>

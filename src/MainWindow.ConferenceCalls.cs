@@ -677,6 +677,28 @@ namespace ObneBex
         }
 
         /// <summary>
+        /// The camera conference runs over the text connection, so a connection reset ends it: the
+        /// peer sessions are dropped without signaling and the Command Center closes without
+        /// asking. A network recovery then reopens one fresh window from the captured intent.
+        /// </summary>
+        private void EndCameraConferenceForConnectionReset()
+        {
+            if (cameraConferencePeerSessionCoordinator != null)
+            {
+                cameraConferencePeerSessionCoordinator.HangUpAsync(false).ContinueWith(
+                    t => AppLogger.Error("Ending the camera conference for a connection reset failed.", t.Exception),
+                    TaskContinuationOptions.OnlyOnFaulted);
+            }
+
+            VideoConferenceWindow window = cameraConferenceController.ActiveWindow;
+            if (window != null)
+            {
+                window.PrepareForApplicationShutdown();
+                window.Close();
+            }
+        }
+
+        /// <summary>
         /// Called before the disconnect of an automatic network recovery: remembers whether the
         /// conference window was open and whether the camera conference of the recovering room was
         /// joined, so RestoreConferenceAfterNetworkRecoveryAsync can bring them back (media off)

@@ -129,11 +129,11 @@ namespace ObneBex
                 }
                 presetSelect.SelectedIndex = selectedCloudIndex;
                 sourcePanel.Children.Add(presetSelect);
-                // The handler does not store the new index itself; it only refreshes and rebuilds,
-                // so the rebuilt page takes its selection from
-                // GetSelectedCustomParticleCloudPresetIndex, not from presetSelect.SelectedIndex.
+                // The handler stores the chosen preset before it refreshes and rebuilds, because the
+                // rebuilt page takes its selection from GetSelectedCustomParticleCloudPresetIndex.
                 presetSelect.SelectionChanged += (s, e) =>
                 {
+                    SelectCustomParticleCloudPreset(presetSelect.SelectedIndex);
                     RefreshPresetTools();
                     QueueOnUi(() => Emojis.ReplaceContent(rootPanel, BuildCustomParticleCreatorRuntimeContent(rootPanel)));
                 };

@@ -373,7 +373,7 @@ namespace ObneBex
         /// the search box filters, and Join (button, double click) joins the selected or typed
         /// room.
         /// </summary>
-        private async Task ShowPublicRoomsDirectoryAsync()
+        private async Task ShowPublicRoomsWindow()
         {
             try
             {
@@ -470,7 +470,7 @@ namespace ObneBex
             catch (Exception ex)
             {
                 PlayErrorSound();
-                AppLogger.Error("ShowPublicRoomsDirectoryAsync failed.", ex);
+                AppLogger.Error("ShowPublicRoomsWindow failed.", ex);
                 AddSystemMessage("Public rooms window failed: " + ex.Message);
             }
         }
