@@ -29,6 +29,8 @@ namespace ObneBex.Services
         {
             if (initialized) return;
             initialized = true;
+            EventManager.RegisterClassHandler(typeof(ButtonBase), ButtonBase.ClickEvent, new RoutedEventHandler(OnAnyButtonClick));
+            EventManager.RegisterClassHandler(typeof(MenuItem), MenuItem.ClickEvent, new RoutedEventHandler(OnAnyMenuItemClick));
         }
 
         public static void Begin(Window owner, string message)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -7,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ObneBex.Services.Auth;
+using ObneBex.Services.Lifetime;
 using ObneBex.Services.Networking;
 using ObneBex.Services.Session;
 using Xunit;
@@ -168,6 +170,113 @@ namespace ObneBex.Tests
             {
                 if (held != null)
                     held.Dispose();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void ConnectionLossResetStalesTheOldLoopAndKeepsTheLoginForTheReconnect()
+        {
+            ConnectionSessionLifecycleCoordinator lifecycle = new ConnectionSessionLifecycleCoordinator();
+            AccountSessionStateMachine session = new AccountSessionStateMachine();
+            session.IsLocallyVerified = true;
+            session.TransitionTo(AccountSessionPhase.Authenticated, "LOGINOK");
+            int connectionGeneration = 1;
+
+            // ReceiveLoop captures its ticket; while it is current, the loop's end starts recovery.
+            ConnectionSessionWorkTicket receiveTicket = lifecycle.CaptureWorkTicket(connectionGeneration);
+            Assert.True(lifecycle.IsCurrentWorkTicket(receiveTicket, connectionGeneration));
+
+            // BeginAutomaticNetworkRecovery -> DisconnectFromServer(NetworkFailure) -> one reset.
+            List<string> ran = new List<string>();
+            bool ticketCurrentDuringReset = true;
+            bool? nestedReset = null;
+            bool executed = lifecycle.Execute(ConnectionSessionResetKind.NetworkFailure, "TCP receive loop ended unexpectedly", new[]
+            {
+                new ConnectionSessionResetStep("stopping room voice", () =>
+                {
+                    ticketCurrentDuringReset = lifecycle.IsCurrentWorkTicket(receiveTicket, connectionGeneration);
+                    throw new InvalidOperationException("audio device gone");
+                }),
+                new ConnectionSessionResetStep("closing the text connection", () =>
+                {
+                    ran.Add("close");
+                    // The closed socket ends the loop again; that second reset joins the running one.
+                    nestedReset = lifecycle.Execute(ConnectionSessionResetKind.NetworkFailure, "loop ended during reset",
+                        new[] { new ConnectionSessionResetStep("closing again", () => ran.Add("nested")) });
+                }),
+                new ConnectionSessionResetStep("resetting the account session boundary",
+                    () => session.ResetForConnectionBoundary("NetworkFailure: TCP receive loop ended unexpectedly"))
+            });
+
+            Assert.True(executed);
+            Assert.False(ticketCurrentDuringReset);
+            Assert.False(nestedReset);
+            // A failed step does not stop the later ones; the login is kept for the next LOGIN.
+            Assert.Equal(new[] { "close" }, ran);
+            Assert.Equal(AccountSessionPhase.AuthenticatingPassword, session.Phase);
+            // A late line or end from the old loop is ignored, so it starts no second recovery.
+            Assert.False(lifecycle.IsCurrentWorkTicket(receiveTicket, connectionGeneration));
+
+            // The reconnect's ConnectToServer starts a new connection generation and loop.
+            connectionGeneration++;
+            ConnectionSessionWorkTicket reconnectedTicket = lifecycle.CaptureWorkTicket(connectionGeneration);
+            Assert.True(lifecycle.IsCurrentWorkTicket(reconnectedTicket, connectionGeneration));
+            Assert.False(lifecycle.IsCurrentWorkTicket(receiveTicket, connectionGeneration));
+        }
+
+        [Fact]
+        public async Task QuitOnAStalledConnectionGivesUpWithinItsBound()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            // Small buffers on both ends, so a server that stops reading stalls the writer quickly.
+            listener.Server.ReceiveBufferSize = 4096;
+            listener.Start();
+            try
+            {
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Task<TcpClient> accept = listener.AcceptTcpClientAsync();
+                TcpClient client = new TcpClient { SendBufferSize = 4096 };
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                using (TcpClient peer = await accept)
+                {
+                    StreamWriter writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
+                    Func<bool> stillCurrent = () => client.Connected;
+
+                    // An earlier large packet the server never reads keeps the writer busy.
+                    Task stalled = ServerWriterSynchronization.SendAsync(writer, "MSG|" + new string('x', 1000000), stillCurrent, CancellationToken.None);
+                    await Task.Delay(200);
+                    Assert.False(stalled.IsCompleted);
+
+                    // SendQuitToServer: QUIT| with a 350 ms cancellation and a 400 ms wait.
+                    Stopwatch watch = Stopwatch.StartNew();
+                    Task quit;
+                    using (CancellationTokenSource cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(350)))
+                    {
+                        quit = ServerWriterSynchronization.SendAsync(writer, "QUIT|", stillCurrent, cancellation.Token);
+                        try
+                        {
+                            if (!quit.Wait(400))
+                                cancellation.Cancel();
+                        }
+                        catch (AggregateException ex)
+                        {
+                            Assert.IsAssignableFrom<OperationCanceledException>(ex.GetBaseException());
+                        }
+                    }
+
+                    await Assert.ThrowsAnyAsync<OperationCanceledException>(() => quit.WaitAsync(TimeSpan.FromSeconds(5)));
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(2), "QUIT held shutdown for " + watch.Elapsed);
+
+                    // Closing the socket ends the stalled send too.
+                    client.Dispose();
+                    Exception stallEnd = await Record.ExceptionAsync(() => stalled.WaitAsync(TimeSpan.FromSeconds(10)));
+                    Assert.NotNull(stallEnd);
+                    Assert.IsNotType<TimeoutException>(stallEnd);
+                }
+            }
+            finally
+            {
                 listener.Stop();
             }
         }

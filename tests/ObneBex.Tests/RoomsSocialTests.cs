@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ObneBex.Services;
 using ObneBex.Services.FileTransfer;
+using ObneBex.Services.Networking;
 using ObneBex.Services.Rooms;
 using ObneBex.Services.Social;
 using Xunit;
@@ -79,6 +80,47 @@ namespace ObneBex.Tests
             Assert.True(state.IsPrivateRoomWindowInstance);
             Assert.True(state.PrivateRoomEnabled);
             Assert.Equal("secret", state.PrivateRoomPassword);
+        }
+    }
+
+    public class PublicChatSendTests
+    {
+        [Fact]
+        public async Task RoomMessageGoesOutAsOneMsgLineButNotOnAReplacedConnection()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Task<TcpClient> accept = listener.AcceptTcpClientAsync();
+                using (TcpClient client = new TcpClient())
+                {
+                    await client.ConnectAsync(IPAddress.Loopback, port);
+                    using (TcpClient peer = await accept)
+                    using (StreamReader peerReader = new StreamReader(peer.GetStream(), new UTF8Encoding(false)))
+                    {
+                        StreamWriter messageWriter = new StreamWriter(client.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
+                        StreamWriter currentWriter = messageWriter;
+
+                        // SendMessage -> SendServerPacketAsync: sent only while this writer is the current one.
+                        await ServerWriterSynchronization.SendAsync(
+                            messageWriter, "MSG|hello room", () => ReferenceEquals(messageWriter, currentWriter), CancellationToken.None);
+                        Assert.Equal("MSG|hello room", await peerReader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5)));
+
+                        // A reconnect replaced the writer: the message is refused and nothing reaches the old socket.
+                        currentWriter = new StreamWriter(Stream.Null);
+                        await Assert.ThrowsAsync<IOException>(() => ServerWriterSynchronization.SendAsync(
+                            messageWriter, "MSG|too late", () => ReferenceEquals(messageWriter, currentWriter), CancellationToken.None));
+                        client.Close();
+                        Assert.Null(await peerReader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5)));
+                    }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
     }
 

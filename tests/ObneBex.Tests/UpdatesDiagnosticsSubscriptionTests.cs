@@ -191,6 +191,59 @@ namespace ObneBex.Tests
     }
 
     /// <summary>
+    /// A UI-thread exception as App_DispatcherUnhandledException records it: one local crash
+    /// report under the per-user folder, with the exception chain and no credentials.
+    /// </summary>
+    [Collection("Local data folder")]
+    public class CrashDiagnosticsTests
+    {
+        [Fact]
+        public void UnhandledExceptionIsWrittenAsARedactedLocalReport()
+        {
+            Exception exception;
+            try
+            {
+                try
+                {
+                    throw new IOException("voice refresh failed, token=tok-crash-4411");
+                }
+                catch (IOException inner)
+                {
+                    throw new InvalidOperationException("LOGIN|alice|hunter2-crash|HOME_ALICE was refused", inner);
+                }
+            }
+            catch (InvalidOperationException thrown)
+            {
+                exception = thrown;
+            }
+
+            CrashDiagnosticsService.Initialize();
+            AppLogger.Error("Unhandled UI dispatcher exception. The application will remain open.", exception);
+            string report = CrashDiagnosticsService.RecordUnhandled("WPF.DispatcherUnhandledException", exception, false);
+            try
+            {
+                Assert.True(File.Exists(report), report);
+                Assert.Equal(Path.Combine(TestLocalDataFolder.ProductFolder, "Diagnostics", "Crashes"), Path.GetDirectoryName(report));
+                Assert.StartsWith("crash_", Path.GetFileName(report));
+                Assert.Contains("_WPF_DispatcherUnhandledException_", Path.GetFileName(report));
+
+                string text = File.ReadAllText(report);
+                Assert.Contains("Source=WPF.DispatcherUnhandledException", text);
+                Assert.Contains("Terminating=False", text);
+                Assert.Contains("Type=System.InvalidOperationException", text);
+                Assert.Contains("Type=System.IO.IOException", text);
+                Assert.Contains("LOGIN|alice|[REDACTED]", text);
+                Assert.DoesNotContain("hunter2-crash", text);
+                Assert.DoesNotContain("tok-crash-4411", text);
+            }
+            finally
+            {
+                if (File.Exists(report)) File.Delete(report);
+            }
+        }
+    }
+
+    /// <summary>
     /// The Ctrl+Shift+F9 support bundle: a zip of readme, system summary, filtered log and crash
     /// reports, with passwords and tokens masked. HOME and the config folder are pointed at a
     /// temporary folder, so Desktop and Documents, the folders tried first, stay out of the real
