@@ -360,6 +360,7 @@ namespace ObneBex
             // wiring.
             RegisterGlobalButtonFxClassHandlers();
             chatMessageFactory = CreateChatMessageFactory();
+            ObneBex.Services.Auth.LiveEmailAuthenticationServerBridge.VerifyEmailRequest = VerifyEmailOnServer;
             adminCommandService = new ObneBex.Services.AdminCommandService(
                 CanCurrentUserOpenAdminDashboard,
                 () => IsConnectionActive(CurrentConnectionRoomState),
