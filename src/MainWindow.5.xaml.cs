@@ -258,9 +258,13 @@ namespace ObneBex
             steps.Add(new ApplicationShutdownStep(
                 "releasing global FX resources",
                 ReleaseGlobalFxResources));
-            steps.Add(new ApplicationShutdownStep(
-                "clearing local image source registrations",
-                () => AsyncImageLoader.ClearLocalImageRegistrations()));
+            // A private-room or invite window releases only its own resources; the process-wide
+            // image registrations and the other windows belong to the application's main window.
+            bool applicationMainWindow = Application.Current == null || ReferenceEquals(Application.Current.MainWindow, this);
+            if (applicationMainWindow)
+                steps.Add(new ApplicationShutdownStep(
+                    "clearing local image source registrations",
+                    () => AsyncImageLoader.ClearLocalImageRegistrations()));
             steps.Add(new ApplicationShutdownStep(
                 "disposing transfer and update coordinators",
                 () =>
@@ -280,9 +284,10 @@ namespace ObneBex
             steps.Add(new ApplicationShutdownStep(
                 "closing owned windows and overlays",
                 ReleaseOwnedWindowsAndOverlays));
-            steps.Add(new ApplicationShutdownStep(
-                "closing remaining application windows",
-                CloseRemainingApplicationWindows));
+            if (applicationMainWindow)
+                steps.Add(new ApplicationShutdownStep(
+                    "closing remaining application windows",
+                    CloseRemainingApplicationWindows));
             steps.Add(new ApplicationShutdownStep(
                 "disposing administration services",
                 () =>
@@ -461,7 +466,7 @@ namespace ObneBex
                 StopRuntimeFxAnimations();
                 StopHighFxAnimations();
                 ReleaseMainFxInfrastructure();
-                FxVisualResetService.ResetAllOpenWindows();
+                FxVisualResetService.ResetWindow(this);
             }
             catch (Exception ex) { AppLogger.Error("Releasing particle, storyboard, and visual FX resources during managed shutdown failed.", ex); }
         }

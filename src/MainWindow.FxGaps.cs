@@ -18,7 +18,8 @@ namespace ObneBex
         private DispatcherTimer globalWindowFxRefreshTimer;
         private bool globalWindowFxDirty;
         private DispatcherTimer reaperParticleTimer;
-        private bool globalButtonFxClassHandlersRegistered;
+        // Class handlers are process-wide, so they are registered once per process, not per window.
+        private static bool globalButtonFxClassHandlersRegistered;
         private DispatcherTimer autoLowFxTimer;
         private int autoLowFxPressureSampleCount;
         private bool autoLowFxSampleInProgress;
