@@ -205,28 +205,30 @@ namespace ObneBex
         }
 
         /// <summary>
-        /// The server deletes an account only through the signed-in DELETEACCOUNT_* flow, so an
-        /// unverified account cannot be removed from the sign-in window; this reports false.
+        /// Removes the unverified account before it is registered again: DELETEACCOUNT|user over a
+        /// temporary socket. Only the server's DELETEOK| reply counts as deleted.
         /// </summary>
-        private Task<bool> DeleteAccountOnServer(string deleteUsername, CancellationToken cancellationToken)
+        private async Task<bool> DeleteAccountOnServer(string deleteUsername, CancellationToken cancellationToken)
         {
-            AppLogger.Warn("Unverified account replacement needs a server deletion request that does not exist. User=" + CleanDisplayText(deleteUsername));
-            return Task.FromResult(false);
+            string response = await SendAccountRequestOnServer(
+                "DELETEACCOUNT|" + CleanNetworkText(deleteUsername),
+                "deleting the unverified account",
+                cancellationToken);
+            return response.StartsWith("DELETEOK|", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
-        /// The authoritative LOGIN over a temporary socket: the server answers LOGINOK|,
-        /// LOGINERR|, or a two-factor challenge, which ProtectedAccountLoginResult reads.
+        /// One account request over a temporary socket, as the sign-in checks send theirs. Returns
+        /// the server's reply line, or the error text when there is none.
         /// </summary>
-        private async Task<string> TryLoginAccountOnServer(string loginUsername, string loginPassword, CancellationToken cancellationToken)
+        private async Task<string> SendAccountRequestOnServer(string requestLine, string action, CancellationToken cancellationToken)
         {
             try
             {
                 string response = await TemporaryTcpRequestCoordinator.SendLineAndReadLineAsync(
                     EndpointConfigurationService.Current.ServerAddress,
                     EndpointConfigurationService.Current.TextPort,
-                    "LOGIN|" + CleanNetworkText(loginUsername) + "|" + CleanNetworkText(loginPassword) + "|" +
-                    CleanNetworkText(HomeRoomPrefix + CleanNetworkText(loginUsername).ToUpperInvariant()),
+                    requestLine,
                     10000,
                     15000,
                     cancellationToken);
@@ -235,17 +237,30 @@ namespace ObneBex
             }
             catch (OperationCanceledException)
             {
-                return "Sign-in cancelled.";
+                return "Account operation cancelled.";
             }
             catch (TimeoutException ex)
             {
-                return ex.Message + " while signing in.";
+                return ex.Message + " while " + action + ".";
             }
             catch (Exception ex)
             {
-                AppLogger.Error("TryLoginAccountOnServer failed.", ex);
+                AppLogger.Error("Account request failed while " + action + ".", ex);
                 return ex.Message;
             }
+        }
+
+        /// <summary>
+        /// The authoritative LOGIN over a temporary socket: the server answers LOGINOK|,
+        /// LOGINERR|, or a two-factor challenge, which ProtectedAccountLoginResult reads.
+        /// </summary>
+        private Task<string> TryLoginAccountOnServer(string loginUsername, string loginPassword, CancellationToken cancellationToken)
+        {
+            return SendAccountRequestOnServer(
+                "LOGIN|" + CleanNetworkText(loginUsername) + "|" + CleanNetworkText(loginPassword) + "|" +
+                CleanNetworkText(HomeRoomPrefix + CleanNetworkText(loginUsername).ToUpperInvariant()),
+                "signing in",
+                cancellationToken);
         }
 
         /// <summary>
@@ -313,22 +328,30 @@ namespace ObneBex
         }
 
         /// <summary>
-        /// Sign-in two-factor is decided by the server on the authoritative LOGIN
-        /// (USER2FA_REQUIRED on the main connection), so the client has no policy to send.
+        /// Sends the signed-in user's sign-in two-factor keep-device policy,
+        /// LOGIN2FA_KEEPDEVICE|user|required|enabled with ON/OFF flags. Empty means the server
+        /// confirmed it with LOGIN2FA_KEEPDEVICEOK|; anything else is the reply to show.
         /// </summary>
-        private Task<string> SyncLogin2FaKeepDevicePolicy(bool serverRequired, bool serverEnabled)
+        private async Task<string> SyncLogin2FaKeepDevicePolicy(bool serverRequired, bool serverEnabled)
         {
-            AppLogger.Info("Sign-in two-factor policy is enforced by the server on LOGIN. Required=" + serverRequired + "; Enabled=" + serverEnabled + ".");
-            return Task.FromResult(string.Empty);
+            string response = await SendAccountRequestOnServer(
+                "LOGIN2FA_KEEPDEVICE|" + CleanNetworkText(username) + "|" + (serverRequired ? "ON" : "OFF") + "|" + (serverEnabled ? "ON" : "OFF"),
+                "applying the sign-in two-factor policy",
+                CancellationToken.None);
+            return response.StartsWith("LOGIN2FA_KEEPDEVICEOK|", StringComparison.OrdinalIgnoreCase) ? string.Empty : response;
         }
 
         /// <summary>
-        /// The admin scope follows the role the server returns in LOGINOK; nothing is claimed
-        /// locally.
+        /// Asks the server to confirm the admin login scope of the signed-in user, ADMINSCOPE|user.
+        /// Empty means it answered ADMINSCOPEOK|; anything else is the reply to show.
         /// </summary>
-        private Task<string> SyncWindowsAdminLoginScope()
+        private async Task<string> SyncWindowsAdminLoginScope()
         {
-            return Task.FromResult(string.Empty);
+            string response = await SendAccountRequestOnServer(
+                "ADMINSCOPE|" + CleanNetworkText(username),
+                "confirming the admin login scope",
+                CancellationToken.None);
+            return response.StartsWith("ADMINSCOPEOK|", StringComparison.OrdinalIgnoreCase) ? string.Empty : response;
         }
 
         // ------------------------------------------------------------
