@@ -454,6 +454,7 @@ namespace ObneBex
             CleanupTalkingUsers();
 
             RefreshUserListDisplay();
+            RefreshAdminDashboardData();
             UpdateCurrentRoomPopulationInOpenDirectory();
         }
 

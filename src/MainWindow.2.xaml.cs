@@ -404,6 +404,7 @@ namespace ObneBex
             CleanupMutedUsers();
             CleanupTalkingUsers();
             RefreshUserListDisplay();
+            RefreshAdminDashboardData();
             UpdateCurrentRoomPopulationInOpenDirectory();
             AppLogger.Info("Room participant joined. User=" + userName + ".");
         }
@@ -445,6 +446,7 @@ namespace ObneBex
             }
 
             RefreshUserListDisplay();
+            RefreshAdminDashboardData();
             UpdateCurrentRoomPopulationInOpenDirectory();
             AppLogger.Info("Room participant left. User=" + userName + ".");
         }

@@ -399,7 +399,8 @@ namespace ObneBex
                 SendAdminCommand,
                 ApplyLocalRole,
                 AddSystemMessage,
-                () => publicChatMessages.Clear());
+                () => publicChatMessages.Clear(),
+                RefreshAdminDashboardData);
             privateChatWindowCoordinator = new ObneBex.Services.PrivateChatWindowCoordinator(
                 privateChatWindows,
                 targetUser => new PrivateChatRuntimeWindow(

@@ -855,6 +855,7 @@ namespace ObneBex
                 // The table is cleared first, so a rooms missing from the reply lose their old
                 // count rather than keep it.
                 publicRoomCounts.Clear();
+                publicRoomDirectoryNames.Clear();
                 if (!string.IsNullOrWhiteSpace(countPayload))
                 {
                     // Entries may be split by ';' or ','. Example: "Lobby=4;Games:2" gives Lobby 4
@@ -898,6 +899,7 @@ namespace ObneBex
                         if (!string.IsNullOrWhiteSpace(name))
                         {
                             publicRoomCounts[name] = count;
+                            publicRoomDirectoryNames.Add(name);
                         }
                     }
                 }

@@ -481,13 +481,17 @@ namespace ObneBex
             return string.Join("\n", names.ToArray());
         }
 
+        // The rooms of the last ROOMCOUNTS| reply. publicRoomCounts also holds the current room's
+        // roster size, whatever room that is, so it can't list the directory.
+        private readonly HashSet<string> publicRoomDirectoryNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>
-        /// Rooms reported by the last ROOMCOUNTS| reply, plus the room this window is in, sorted
-        /// by name.
+        /// Rooms reported by the last ROOMCOUNTS| reply, plus the room this window is in when it is
+        /// a connected public room, sorted by name.
         /// </summary>
         private List<string> GetPublicRoomsListNames()
         {
-            List<string> names = new List<string>(publicRoomCounts.Keys);
+            List<string> names = new List<string>(publicRoomDirectoryNames);
             string current = CleanDisplayText(roomName ?? string.Empty);
             if (!currentRoomIsPrivate &&
                 IsConnectionActive(CurrentConnectionRoomState) &&

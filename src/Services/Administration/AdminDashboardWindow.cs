@@ -27,6 +27,7 @@ namespace ObneBex.Services.Administration
         public Action OnClearChat;
         public Action OnLockRoom;
         public Action OnUnlockRoom;
+        public Action OnRefresh;
 
         private readonly List<string> roomUsers = new List<string>();
         private readonly Dictionary<string, string> roleMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -56,7 +57,7 @@ namespace ObneBex.Services.Administration
             BanSelectedButton.Click += delegate { Raise(OnBanUser, SelectedUser()); };
             MuteSelectedButton.Click += delegate { Raise(OnMuteUser, SelectedUser()); };
             ChangeRoleButton.Click += delegate { RequestRoleChange(); };
-            RefreshAdminButton.Click += delegate { RenderUsers(); RenderBanList(); };
+            RefreshAdminButton.Click += delegate { Raise(OnRefresh); };
             AdminSearchTextBox.TextChanged += delegate { RenderUsers(); RenderBanList(); };
 
             ContextMenu userMenu = new ContextMenu();

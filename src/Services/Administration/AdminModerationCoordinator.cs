@@ -19,6 +19,7 @@ namespace ObneBex.Services.Administration
         private readonly Action<string, string> applyRole;
         private readonly Action<string> addSystemMessage;
         private readonly Action clearPublicChat;
+        private readonly Action refreshRoomData;
         /// <summary>
         /// Only these roles can be chosen from the dashboard. "Admin" is not in the set, so a role
         /// change can remove Admin but never grant it.
@@ -58,7 +59,8 @@ namespace ObneBex.Services.Administration
             Action<string> sendCommand,
             Action<string, string> applyRole,
             Action<string> addSystemMessage,
-            Action clearPublicChat)
+            Action clearPublicChat,
+            Action refreshRoomData)
         {
             this.owner = owner;
             this.canOpenDashboard = canOpenDashboard;
@@ -68,6 +70,7 @@ namespace ObneBex.Services.Administration
             this.applyRole = applyRole;
             this.addSystemMessage = addSystemMessage;
             this.clearPublicChat = clearPublicChat;
+            this.refreshRoomData = refreshRoomData;
         }
 
         internal void AddBan(string user)
@@ -621,6 +624,8 @@ namespace ObneBex.Services.Administration
                     TrySubmitCommand("UNLOCKROOM", "UNLOCKROOM|", "Room unlock request submitted. Waiting for server confirmation.");
                 });
             };
+            // Refresh asks the owner for its current roster, which comes back through Refresh.
+            window.OnRefresh = refreshRoomData;
         }
 
         /// <summary>
@@ -826,6 +831,7 @@ namespace ObneBex.Services.Administration
             window.OnClearChat = null;
             window.OnLockRoom = null;
             window.OnUnlockRoom = null;
+            window.OnRefresh = null;
         }
 
         /// <summary>
