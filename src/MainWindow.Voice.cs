@@ -533,9 +533,13 @@ namespace ObneBex
             // capture keeps running after voice off.
             StopSharedVoiceHardware();
             // The passive private transport is suspended and then resumed for receive only, which
-            // leaves any passive private listener running without its transmit side.
-            SuspendPassivePrivateVoiceTransport();
-            ResumePassivePrivateVoiceReceive();
+            // leaves any passive private listener running without its transmit side. A running
+            // private call owns that transport, so it is left working both ways.
+            if (!privateVoiceEnabled)
+            {
+                SuspendPassivePrivateVoiceTransport();
+                ResumePassivePrivateVoiceReceive();
+            }
 
             SetVoiceMeter(0);
             SetIncomingVoiceMeter(0);
