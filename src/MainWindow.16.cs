@@ -274,6 +274,13 @@ namespace ObneBex
                 AddSliderRow(particleControls, "Wind direction", particleWindSlider, particleWindText, 100.0, "");
                 AddSliderRow(particleControls, "Opacity", particleOpacitySlider, particleOpacityText, 100.0, "x");
                 AddSliderRow(particleControls, "Particle size", particleSizeSlider, particleSizeText, 100.0, "x");
+                // The live handler runs after the row's relabel: it applies the five multipliers,
+                // reconfigures the renderer and saves, and shows wind as the signed direction.
+                bhk.AttachParticleSliderHandler("Speed", particleSpeedText, particleSpeedSlider, 100.0, "x");
+                bhk.AttachParticleSliderHandler("Amount", particleAmountText, particleAmountSlider, 100.0, "x");
+                bhk.AttachParticleSliderHandler("Wind direction", particleWindText, particleWindSlider, 100.0, "");
+                bhk.AttachParticleSliderHandler("Opacity", particleOpacityText, particleOpacitySlider, 100.0, "x");
+                bhk.AttachParticleSliderHandler("Particle size", particleSizeText, particleSizeSlider, 100.0, "x");
 
                 WpfButton resetParticles = MainWindow.aas("RESET PARTICLES", false, 150, 30);
                 resetParticles.Margin = new Thickness(0, 8, 0, 0);

@@ -617,6 +617,47 @@ namespace ObneBex
                 // Every tab button has its highlight updated, matching names ignoring case, so
                 // exactly the chosen tab appears selected.
                 foreach (var pair in tabButtons) aat(pair.Value, string.Equals(pair.Key, tabName, StringComparison.OrdinalIgnoreCase));
+                // The page control fields are cleared on every switch, the first one when the
+                // window opens included, and the page built below sets again the ones it builds.
+                // SAVE applies every field that is not null, so it reads only the page now shown,
+                // never one replaced since or left from an earlier settings window.
+                inputComboBox = null;
+                outputComboBox = null;
+                screenSizeComboBox = null;
+
+                micVolumeSettingSlider = null;
+                speakerVolumeSettingSlider = null;
+                micVolumeLabel = null;
+                speakerVolumeLabel = null;
+                soundEffectsCheckBox = null;
+                notificationSoundsCheckBox = null;
+                fxMasterComboBox = null;
+                fxPresetComboBox = null;
+                fxReaperPulseCheckBox = null;
+                fxScanLineCheckBox = null;
+                fxEnergySweepCheckBox = null;
+                fxEmberWindCheckBox = null;
+                fxMainShineCheckBox = null;
+                fxFrameGlowCheckBox = null;
+                fxGhostParticlesCheckBox = null;
+                fxFloatingSparksCheckBox = null;
+                fxCursorTrailCheckBox = null;
+                fxClickBurstCheckBox = null;
+                fxCursorGlowCheckBox = null;
+                fxHeaderGlowCheckBox = null;
+                fxWindowPulseCheckBox = null;
+                friendNotificationComboBox = null;
+                friendInviteActionComboBox = null;
+                friendFilterComboBox = null;
+
+                // The particle sliders follow the same rule: they stay null until the module that
+                // owns them is built.
+                particleSpeedSlider = null;
+                particleAmountSlider = null;
+                particleWindSlider = null;
+                particleOpacitySlider = null;
+                particleSizeSlider = null;
+
                 if (string.Equals(tabName, "SOUND", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildSoundSettingsPanel();
                 else if (string.Equals(tabName, "FXSETTINGS", StringComparison.OrdinalIgnoreCase) || string.Equals(tabName, "GRAPHICS", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildGraphicsPanel();
                 else if (string.Equals(tabName, "PARTICLES", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildContent();
