@@ -23,8 +23,7 @@ namespace ObneBex.Services.Camera
             {
                 return window.Dispatcher != null
                     && !window.Dispatcher.HasShutdownStarted
-                    && !window.Dispatcher.HasShutdownFinished
-                    && window.IsLoaded;
+                    && !window.Dispatcher.HasShutdownFinished;
             }
             catch (InvalidOperationException)
             {
