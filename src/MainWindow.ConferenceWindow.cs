@@ -23,7 +23,8 @@ namespace ObneBex
         /// A normal close (not the shutdown path, which detaches this handler first). The window
         /// has already left a joined conference; a window closed without one releases the local
         /// media it may have started, so no camera or microphone stays open with no window to
-        /// turn it off.
+        /// turn it off, and puts the conference state back to Idle, so a start left at Joining
+        /// does not keep the main camera button disabled.
         /// </summary>
         private async void ActiveVideoConferenceWindow_Closed(object sender, EventArgs e)
         {
@@ -35,7 +36,10 @@ namespace ObneBex
                 cameraConferenceController.WindowCoordinator.Release(window);
 
                 if (!cameraConferenceController.Joined)
+                {
                     await CleanupPartialConferenceStartupAsync();
+                    SetConferenceState(ConferenceState.Idle, "Conference window closed without joining.");
+                }
 
                 ApplyConferenceCapabilityToMainButton(false);
             }
