@@ -678,7 +678,8 @@ namespace ObneBex
 
         /// <summary>
         /// The camera conference runs over the text connection, so a connection reset ends it: the
-        /// peer sessions are dropped without signaling and the Command Center closes without
+        /// peer sessions are dropped without signaling (with no call made yet, the conference
+        /// media is released and the joined state ended) and the Command Center closes without
         /// asking. A network recovery then reopens one fresh window from the captured intent.
         /// </summary>
         private void EndCameraConferenceForConnectionReset()
@@ -688,6 +689,10 @@ namespace ObneBex
                 cameraConferencePeerSessionCoordinator.HangUpAsync(false).ContinueWith(
                     t => AppLogger.Error("Ending the camera conference for a connection reset failed.", t.Exception),
                     TaskContinuationOptions.OnlyOnFaulted);
+            }
+            else
+            {
+                _ = CleanupPartialConferenceStartupAsync();
             }
 
             VideoConferenceWindow window = cameraConferenceController.ActiveWindow;
