@@ -658,9 +658,10 @@ namespace ObneBex
         }
 
         /// <summary>
-        /// This copies the media engine's view of the call into the controller flags. An empty room
-        /// name or target leaves the existing value in place instead of blanking it. A null state
-        /// changes nothing.
+        /// This copies the media engine's view of the call into the controller flags. Once the
+        /// engine is no longer joined the room is cleared, so the next join does not reuse the
+        /// ended conference's room; otherwise an empty room name or target leaves the existing
+        /// value in place instead of blanking it. A null state changes nothing.
         /// </summary>
         private void SyncCameraMediaStateToMainFlags(CameraConferenceMediaState state)
         {
@@ -677,7 +678,11 @@ namespace ObneBex
                 cameraConferenceController.MicrophoneOn = state.MicrophoneEnabled;
                 cameraConferenceController.ScreenShareOn = state.ScreenShareEnabled;
 
-                if (!string.IsNullOrWhiteSpace(state.RoomName))
+                if (!state.Joined)
+                {
+                    cameraConferenceController.Room = string.Empty;
+                }
+                else if (!string.IsNullOrWhiteSpace(state.RoomName))
                 {
                     cameraConferenceController.Room = state.RoomName;
                 }

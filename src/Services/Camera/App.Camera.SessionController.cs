@@ -103,12 +103,13 @@ namespace ObneBex.Services.Camera
         }
 
         /// <summary>
-        /// Leaving resets the call and screen share but keeps camera, microphone and preview flags
-        /// for the next join.
+        /// Leaving resets the room, the call and screen share but keeps camera, microphone and
+        /// preview flags for the next join.
         /// </summary>
         internal void MarkLeft()
         {
             owner.Joined = false;
+            owner.Room = string.Empty;
             owner.ScreenShareOn = false;
             owner.CallActive = false;
             owner.CallTarget = string.Empty;
@@ -147,9 +148,10 @@ namespace ObneBex.Services.Camera
             await TryAsync(() => owner.MediaService.LeaveRoomAsync()).ConfigureAwait(false);
             await TryAsync(() => owner.MediaService.StopPreviewAsync()).ConfigureAwait(false);
 
-            // Flags are cleared even if some teardown steps failed, so the UI never shows a
-            // half-started meeting as live.
+            // Flags and the room are cleared even if some teardown steps failed, so the UI never
+            // shows a half-started meeting as live.
             owner.Joined = false;
+            owner.Room = string.Empty;
             owner.CallActive = false;
             owner.CameraOn = false;
             owner.ScreenShareOn = false;
