@@ -41,6 +41,7 @@ namespace ObneBex.Services.Camera
         public event EventHandler<CameraConferenceAudioLevelEventArgs> AudioLevelChanged;
         public event Action<ReapersWebRtcSignal> LocalIceCandidateReady;
         public event EventHandler<ReapersWebRtcStateChangedEventArgs> PeerStateChanged;
+        public event EventHandler<ReapersConferenceRecoverySignalEventArgs> RecoverySignalReady;
 
         public CameraConferenceMediaService()
         {
@@ -318,7 +319,7 @@ namespace ObneBex.Services.Camera
                 nativeFailure = ex;
             }
 
-            // Only three of the five engine handlers are detached here; the engine is disposed and
+            // Only three of the six engine handlers are detached here; the engine is disposed and
             // the field cleared, so the next call or microphone toggle builds a fresh engine
             // through EnsureSipsorceryEngine.
             if (sipsorceryEngine != null)
@@ -422,6 +423,7 @@ namespace ObneBex.Services.Camera
             sipsorceryEngine.PeerStateChanged += SipsorceryEngine_PeerStateChanged;
             sipsorceryEngine.ParticipantChanged += SipsorceryEngine_ParticipantChanged;
             sipsorceryEngine.AudioLevelChanged += SipsorceryEngine_AudioLevelChanged;
+            sipsorceryEngine.RecoverySignalReady += SipsorceryEngine_RecoverySignalReady;
             // A new engine takes the stored audio devices and the current microphone flag, so
             // settings chosen before any call still apply.
             sipsorceryEngine.ConfigureAudioDevices(audioInputDeviceNumber, audioOutputDeviceNumber);
@@ -442,6 +444,13 @@ namespace ObneBex.Services.Camera
             var handler = PeerStateChanged;
             if (handler != null) handler(this, e);
             RaiseState("WebRTC peer " + e.RemoteUser + ": " + e.State.ToString() + " - " + e.Detail);
+        }
+
+        private void SipsorceryEngine_RecoverySignalReady(object sender, ReapersConferenceRecoverySignalEventArgs e)
+        {
+            if (disposed || e == null) return;
+            var handler = RecoverySignalReady;
+            if (handler != null) handler(this, e);
         }
 
         private void SipsorceryEngine_RemoteVideoFrameReady(object sender, CameraConferenceVideoFrame frame)
@@ -704,6 +713,7 @@ namespace ObneBex.Services.Camera
             AudioLevelChanged = null;
             LocalIceCandidateReady = null;
             PeerStateChanged = null;
+            RecoverySignalReady = null;
         }
     }
 }

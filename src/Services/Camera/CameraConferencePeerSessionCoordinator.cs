@@ -79,6 +79,7 @@ namespace ObneBex.Services.Camera
 
             controller.MediaService.LocalIceCandidateReady += MediaService_LocalIceCandidateReady;
             controller.MediaService.PeerStateChanged += MediaService_PeerStateChanged;
+            controller.MediaService.RecoverySignalReady += MediaService_RecoverySignalReady;
         }
 
         private void MediaService_LocalIceCandidateReady(ReapersWebRtcSignal signal)
@@ -144,6 +145,21 @@ namespace ObneBex.Services.Camera
                 logFailure(ex);
                 addHistory("Peer session: trickle ICE send failed safely: " + ex.GetBaseException().Message);
             }
+        }
+
+        /// <summary>
+        /// The engine has closed a disconnected peer and started a new call to the same user; its
+        /// offer goes to that user as an OFFER signal. Fire-and-forget, like the ICE hand-on; the
+        /// signal sender reports its own failures.
+        /// </summary>
+        private void MediaService_RecoverySignalReady(object sender, ReapersConferenceRecoverySignalEventArgs e)
+        {
+            if (e == null || e.Signal == null || disposed)
+            {
+                return;
+            }
+
+            _ = sendSignalAsync("OFFER", e.Signal.ToUser, ReapersWebRtcSignalCodec.Encode(e.Signal));
         }
 
         /// <summary>
@@ -1122,6 +1138,7 @@ namespace ObneBex.Services.Camera
         {
             controller.MediaService.LocalIceCandidateReady -= MediaService_LocalIceCandidateReady;
             controller.MediaService.PeerStateChanged -= MediaService_PeerStateChanged;
+            controller.MediaService.RecoverySignalReady -= MediaService_RecoverySignalReady;
             disposed = true;
             ClearSessions();
             transitionGate.Dispose();
