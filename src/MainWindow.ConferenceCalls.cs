@@ -678,22 +678,22 @@ namespace ObneBex
 
         /// <summary>
         /// The camera conference runs over the text connection, so a connection reset ends it: the
-        /// peer sessions are dropped without signaling (with no call made yet, the conference
-        /// media is released and the joined state ended) and the Command Center closes without
-        /// asking. A network recovery then reopens one fresh window from the captured intent.
+        /// peer sessions are dropped without signaling, then the conference media is released and
+        /// the joined state ended, call or no call, and the Command Center closes without asking
+        /// (its Closed handler skips that cleanup while Joined is still set). A network recovery
+        /// then reopens one fresh window from the captured intent.
         /// </summary>
         private void EndCameraConferenceForConnectionReset()
         {
-            if (cameraConferencePeerSessionCoordinator != null)
+            Task hangUp = cameraConferencePeerSessionCoordinator != null
+                ? cameraConferencePeerSessionCoordinator.HangUpAsync(false)
+                : Task.CompletedTask;
+            _ = hangUp.ContinueWith(t =>
             {
-                cameraConferencePeerSessionCoordinator.HangUpAsync(false).ContinueWith(
-                    t => AppLogger.Error("Ending the camera conference for a connection reset failed.", t.Exception),
-                    TaskContinuationOptions.OnlyOnFaulted);
-            }
-            else
-            {
-                _ = CleanupPartialConferenceStartupAsync();
-            }
+                if (t.IsFaulted)
+                    AppLogger.Error("Ending the camera conference for a connection reset failed.", t.Exception);
+                return CleanupPartialConferenceStartupAsync();
+            }).Unwrap();
 
             VideoConferenceWindow window = cameraConferenceController.ActiveWindow;
             if (window != null)
