@@ -653,6 +653,24 @@ namespace ObneBex
                 Grid.SetColumn(topCancelButton, 3);
                 bottomButtons.Children.Add(topCancelButton);
 
+                // These fields belong to the window and are reset on every opening. References to
+                // controls from an earlier settings window cannot leak into this one, and each
+                // module sets again the ones it builds. The FX page controls and the particle
+                // sliders are cleared by SelectSettingsTab on every switch, this opening included.
+                inputComboBox = null;
+                outputComboBox = null;
+                screenSizeComboBox = null;
+
+                micVolumeSettingSlider = null;
+                speakerVolumeSettingSlider = null;
+                micVolumeLabel = null;
+                speakerVolumeLabel = null;
+                soundEffectsCheckBox = null;
+                notificationSoundsCheckBox = null;
+                friendNotificationComboBox = null;
+                friendInviteActionComboBox = null;
+                friendFilterComboBox = null;
+
                 // Keys are compared ordinal and case-insensitive, so "sound" and "SOUND" find the
                 // same button.
                 tabButtons = new Dictionary<string, Button>(StringComparer.OrdinalIgnoreCase);
@@ -743,10 +761,8 @@ namespace ObneBex
 
                 settingsWindow.Content = root;
 
-                // This loads the default module, and like every switch it first clears the page
-                // control fields, so none from an earlier window reach this one. It also has to
-                // run after the Save and Close handlers are wired, so the module loads into a
-                // working window.
+                // This loads the default module. It also has to run after the Save and Close
+                // handlers are wired, so the module loads into a working window.
                 SelectMenu("SOUND");
 
                 // This runs once over the completed tree before the window opens. Modules built

@@ -617,20 +617,11 @@ namespace ObneBex
                 // Every tab button has its highlight updated, matching names ignoring case, so
                 // exactly the chosen tab appears selected.
                 foreach (var pair in tabButtons) aat(pair.Value, string.Equals(pair.Key, tabName, StringComparison.OrdinalIgnoreCase));
-                // The page control fields are cleared on every switch, the first one when the
-                // window opens included, and the page built below sets again the ones it builds.
-                // SAVE applies every field that is not null, so it reads only the page now shown,
-                // never one replaced since or left from an earlier settings window.
-                inputComboBox = null;
-                outputComboBox = null;
-                screenSizeComboBox = null;
-
-                micVolumeSettingSlider = null;
-                speakerVolumeSettingSlider = null;
-                micVolumeLabel = null;
-                speakerVolumeLabel = null;
-                soundEffectsCheckBox = null;
-                notificationSoundsCheckBox = null;
+                // The FX page controls and the particle sliders are cleared on every switch, the
+                // first one when the window opens included: other pages change those settings
+                // live (Particle Studio turns the master FX on, FX presets set the multipliers),
+                // so SAVE applies them only while their page is shown. They stay null until the
+                // module that owns them is built.
                 fxMasterComboBox = null;
                 fxPresetComboBox = null;
                 fxReaperPulseCheckBox = null;
@@ -646,12 +637,6 @@ namespace ObneBex
                 fxCursorGlowCheckBox = null;
                 fxHeaderGlowCheckBox = null;
                 fxWindowPulseCheckBox = null;
-                friendNotificationComboBox = null;
-                friendInviteActionComboBox = null;
-                friendFilterComboBox = null;
-
-                // The particle sliders follow the same rule: they stay null until the module that
-                // owns them is built.
                 particleSpeedSlider = null;
                 particleAmountSlider = null;
                 particleWindSlider = null;

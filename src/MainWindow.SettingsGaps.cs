@@ -177,9 +177,10 @@ namespace ObneBex
         }
 
         /// <summary>
-        /// SAVE SETTINGS: copies the values of the page now shown into the fields the rest of the
-        /// client reads, then saves. SelectSettingsTab clears the controls of a page it replaces,
-        /// so every other page leaves its values unchanged. Returns false, keeping the window
+        /// SAVE SETTINGS: copies the values of the pages that were opened into the fields the rest
+        /// of the client reads, then saves. A page that was never opened leaves its controls null
+        /// and its values unchanged; the FX page and the particle sliders count only while shown,
+        /// since SelectSettingsTab clears them on every switch. Returns false, keeping the window
         /// open, when saving fails.
         /// </summary>
         private bool SaveAudioSettingsFromWindow()
