@@ -1,8 +1,10 @@
 // Stand-in for the Microsoft.MixedReality.WebRTC camera library, which no registry serves: see README.md.
-// No real camera: its video track source hands plain generated ARGB32 frames (a grey picture with a
-// moving light bar) to the Argb32VideoFrameReady event on a timer. It declares only what
+// No real camera: it lists its generated picture as the one capture device, and its video track
+// source hands plain generated ARGB32 frames (a grey picture with a moving light bar) to the
+// Argb32VideoFrameReady event on a timer. It declares only what ReapersConferenceDeviceCatalog,
 // ReapersCameraPreviewBridge and CameraConferenceNativeWebRtcBridge look up by name.
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -31,6 +33,15 @@ namespace Microsoft.MixedReality.WebRTC
 
     public delegate void Argb32VideoFrameDelegate(Argb32VideoFrame frame);
 
+    /// <summary>
+    /// A camera as the capture device list gives it: the id to open it by and the name to show.
+    /// </summary>
+    public class VideoCaptureDevice
+    {
+        public string id;
+        public string name;
+    }
+
     public class DeviceVideoTrackSource : IDisposable
     {
         private const int FrameWidth = 640;
@@ -53,6 +64,15 @@ namespace Microsoft.MixedReality.WebRTC
         private DeviceVideoTrackSource()
         {
             timer = new Timer(RaiseFrame, null, FrameIntervalMilliseconds, FrameIntervalMilliseconds);
+        }
+
+        /// <summary>
+        /// The one device is the generated picture that CreateAsync opens.
+        /// </summary>
+        public static Task<IReadOnlyList<VideoCaptureDevice>> GetCaptureDevicesAsync()
+        {
+            IReadOnlyList<VideoCaptureDevice> devices = new[] { new VideoCaptureDevice { id = "generated-picture", name = "Generated picture (camera stand-in)" } };
+            return Task.FromResult(devices);
         }
 
         public static Task<DeviceVideoTrackSource> CreateAsync(LocalVideoDeviceInitConfig initConfig = null)

@@ -55,5 +55,18 @@ namespace ObneBex.Tests
             signaling.Dispose();
             await Assert.ThrowsAsync<ObjectDisposedException>(() => signaling.SendAsync(null, packet, System.Threading.CancellationToken.None));
         }
+
+        [Fact]
+        public void DeviceCatalogListsTheCamerasTheCameraLibraryEnumerates()
+        {
+            // Camera On needs a listed camera; the catalog reads each device's id and name from
+            // the library found beside the program.
+            ReapersConferenceDeviceSnapshot snapshot = ReapersConferenceDeviceCatalog.Refresh();
+
+            CameraConferenceDevice camera = Assert.Single(snapshot.Cameras);
+            Assert.False(string.IsNullOrWhiteSpace(camera.Id));
+            Assert.False(string.IsNullOrWhiteSpace(camera.Name));
+            Assert.Equal("1 physical camera(s) found.", snapshot.CameraStatus);
+        }
     }
 }
