@@ -495,6 +495,7 @@ namespace ObneBex
                 cameraConferenceController.MediaService.RemoteFrameReady -= new EventHandler<CameraConferenceVideoFrame>(CameraMediaService_RemoteFrameReady);
                 cameraConferenceController.MediaService.ParticipantChanged -= new EventHandler<ReapersConferenceParticipantChangedEventArgs>(CameraMediaService_ParticipantChanged);
                 cameraConferenceController.MediaService.AudioLevelChanged -= new EventHandler<CameraConferenceAudioLevelEventArgs>(CameraMediaService_AudioLevelChanged);
+                cameraConferenceController.MediaService.RecoverySignalReady -= new EventHandler<ReapersConferenceRecoverySignalEventArgs>(CameraMediaService_RecoverySignalReady);
                 // Clearing the event drops all external subscribers at once, so no audio level is
                 // raised after the media service is gone.
                 ConferenceAudioLevelChanged = null;

@@ -345,6 +345,19 @@ namespace ObneBex
         }
 
         /// <summary>
+        /// The engine's recovery offer to a dropped peer carries a new call ID. It is bound for
+        /// that peer like the other outgoing offers, so the new call's ANSWER and ICE pass the
+        /// signal guard.
+        /// </summary>
+        private void CameraMediaService_RecoverySignalReady(object sender, ReapersConferenceRecoverySignalEventArgs e)
+        {
+            if (e != null && e.Signal != null)
+            {
+                BindCameraConferenceSignalCallId(e.Signal.ToUser, e.Signal.CallId, "recovery outgoing offer");
+            }
+        }
+
+        /// <summary>
         /// Keeps the active speaker (a level at or above ConferenceSpeakerLevelPercent; cleared
         /// after ConferenceSpeakerHoldTime of quiet) and passes the level on to the conference
         /// window's meters through ConferenceAudioLevelChanged.

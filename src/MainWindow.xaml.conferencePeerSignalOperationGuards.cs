@@ -335,11 +335,13 @@ namespace ObneBex
             {
                 string existingCallId = GetCameraConferenceSignalCallId(fromUser);
                 bool haveCall = !string.IsNullOrWhiteSpace(existingCallId);
-                // Glare: both sides sent offers with different call ids. Each side compares
-                // usernames case-insensitively, so both pick the same winner. Example: local "amy"
-                // and peer "bob" give amy < bob, so amy keeps her outgoing offer and declines
-                // bob's.
-                if (haveCall && !string.Equals(existingCallId, signalCallId, StringComparison.OrdinalIgnoreCase))
+                // Glare: both sides sent offers with different call ids, and this side's offer to
+                // that peer still waits for its answer; otherwise the new offer replaces the old
+                // call. Each side compares usernames case-insensitively, so both pick the same
+                // winner. Example: local "amy" and peer "bob" give amy < bob, so amy keeps her
+                // outgoing offer and declines bob's.
+                if (haveCall && !string.Equals(existingCallId, signalCallId, StringComparison.OrdinalIgnoreCase) &&
+                    cameraConferencePeerSessionCoordinator != null && cameraConferencePeerSessionCoordinator.HasOfferAwaitingAnswer(fromUser))
                 {
                     string localUser = CleanUserDisplayName(username);
                     bool keepLocal = string.Compare(localUser, fromUser, StringComparison.OrdinalIgnoreCase) < 0;

@@ -753,10 +753,12 @@ namespace ObneBex
                 cameraConferenceController.MediaService.RemoteFrameReady -= CameraMediaService_RemoteFrameReady;
                 cameraConferenceController.MediaService.ParticipantChanged -= CameraMediaService_ParticipantChanged;
                 cameraConferenceController.MediaService.AudioLevelChanged -= CameraMediaService_AudioLevelChanged;
+                cameraConferenceController.MediaService.RecoverySignalReady -= CameraMediaService_RecoverySignalReady;
                 cameraConferenceController.MediaService.LocalFrameReady += CameraMediaService_LocalFrameReady;
                 cameraConferenceController.MediaService.RemoteFrameReady += CameraMediaService_RemoteFrameReady;
                 cameraConferenceController.MediaService.ParticipantChanged += CameraMediaService_ParticipantChanged;
                 cameraConferenceController.MediaService.AudioLevelChanged += CameraMediaService_AudioLevelChanged;
+                cameraConferenceController.MediaService.RecoverySignalReady += CameraMediaService_RecoverySignalReady;
             }
             catch (Exception ex)
             {

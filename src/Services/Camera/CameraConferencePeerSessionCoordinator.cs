@@ -150,7 +150,9 @@ namespace ObneBex.Services.Camera
         /// <summary>
         /// The engine has closed a disconnected peer and started a new call to the same user; its
         /// offer goes to that user as an OFFER signal. Fire-and-forget, like the ICE hand-on; the
-        /// signal sender reports its own failures.
+        /// signal sender reports its own failures. The new call ID is registered first as an
+        /// offer waiting for its answer, as StartOutgoingAsync leaves one, and RegisterSession
+        /// drops the user's older call.
         /// </summary>
         private void MediaService_RecoverySignalReady(object sender, ReapersConferenceRecoverySignalEventArgs e)
         {
@@ -159,6 +161,7 @@ namespace ObneBex.Services.Camera
                 return;
             }
 
+            RegisterSession(new PeerSessionState { CallId = Safe(e.Signal.CallId), RemoteUser = Safe(e.Signal.ToUser), State = CameraConferenceCallLifecycleState.OfferSent });
             _ = sendSignalAsync("OFFER", e.Signal.ToUser, ReapersWebRtcSignalCodec.Encode(e.Signal));
         }
 
@@ -956,6 +959,16 @@ namespace ObneBex.Services.Camera
         private PeerSessionState FindSessionByUser(string remoteUser)
         {
             return FindSession(string.Empty, remoteUser);
+        }
+
+        /// <summary>
+        /// True while this side's own offer to the user waits for its answer: an outgoing session
+        /// has no remote description until the answer is applied.
+        /// </summary>
+        internal bool HasOfferAwaitingAnswer(string remoteUser)
+        {
+            PeerSessionState session = FindSessionByUser(Safe(remoteUser));
+            return session != null && !session.RemoteDescriptionApplied;
         }
 
         private void RemoveSession(PeerSessionState session)
