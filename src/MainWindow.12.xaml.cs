@@ -607,7 +607,7 @@ namespace ObneBex
             }
             else
             {
-                AddSystemMessage(result.Succeeded
+                AddSystemMessage(result.CameraEnabled
                     ? "[CONFERENCE] Camera enabled."
                     : "[CONFERENCE] Camera disabled.");
             }
