@@ -92,7 +92,14 @@ namespace ObneBex
                     // waiting room is what creates it before the two-factor session is awaited.
                     if (!HasAuthenticatedApplicationSession())
                     {
-                        await EnterHomeWaitingRoomAsync();
+                        try
+                        {
+                            await EnterHomeWaitingRoomAsync();
+                        }
+                        catch (Exception ex)
+                        {
+                            AppLogger.Error("Account options could not enter the waiting room after sign-in.", ex);
+                        }
                     }
                     // Waits up to 12 seconds; the result is ignored because the refresh below
                     // reflects whatever state was reached.
