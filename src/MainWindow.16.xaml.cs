@@ -347,8 +347,8 @@ namespace ObneBex {
             catch (Exception ex)
             {
                 AppLogger.Error("Legacy local profile photo migration failed for " + targetUsername + ".", ex);
-                ReaperVisualIdentity.DeleteLocalAvatarCache(targetUsername);
-                await ReaperVisualIdentity.ApplyRemoteAvatarAsync(targetUsername, string.Empty, 0L, profileAvatarLifetimeCancellation.Token);
+                // Keep the local photo so a later connection can retry the migration.
+                ReaperVisualIdentity.InvalidateLocalAvatar(targetUsername);
             }
         }
 
