@@ -212,14 +212,6 @@ namespace ObneBex
                 true,
                 false);
 
-            if (isPrivateRoomWindowInstance && JoinRoomButton != null)
-            {
-                JoinRoomButton.Content = "JOIN PRIVATE";
-                // A private-room window cannot rejoin once closed, so its join button stays
-                // disabled.
-                JoinRoomButton.IsEnabled = false;
-            }
-
             if (showState)
             {
                 AddSystemMessage("Chat connection closed.");
@@ -229,6 +221,15 @@ namespace ObneBex
             // state, not from Disconnecting.
             TransitionConnectionState(ConnectionRoomState.Offline, "DisconnectFromServer completed");
             UpdateControlState();
+
+            // UpdateControlState enables the join button when Offline, so this comes after it.
+            if (isPrivateRoomWindowInstance && JoinRoomButton != null)
+            {
+                JoinRoomButton.Content = "JOIN PRIVATE";
+                // A private-room window cannot rejoin once closed, so its join button stays
+                // disabled.
+                JoinRoomButton.IsEnabled = false;
+            }
         }
 
         /// <summary>
