@@ -142,11 +142,11 @@ namespace ObneBex
                     }
 
                     // The filter is reapplied after each slice so newly built rows follow an
-                    // active search or category; roomSearchBox is read without a null check here.
-                    if (!string.IsNullOrWhiteSpace(roomSearchBox.Text) ||
+                    // active search or category; a missing roomSearchBox counts as an empty search.
+                    if (!string.IsNullOrWhiteSpace(roomSearchBox == null ? "" : roomSearchBox.Text) ||
                         !string.Equals(selectedPublicRoomCategory, "ALL ROOMS", StringComparison.OrdinalIgnoreCase))
                     {
-                        ApplyPublicRoomBrowserFilter(roomsPanel, roomSearchBox.Text, selectedPublicRoomCategory);
+                        ApplyPublicRoomBrowserFilter(roomsPanel, roomSearchBox == null ? "" : roomSearchBox.Text, selectedPublicRoomCategory);
                     }
 
                     if (publicRoomDirectoryBuildQueue.Count > 0)
