@@ -546,15 +546,15 @@ namespace ObneBex
         }
 
         /// <summary>
-        /// Clearing works by passing a null timeline to BeginAnimation. Targets that are not
-        /// Animatable, such as UIElements, are silently skipped, so only Animatable objects reach
-        /// BeginAnimation here.
+        /// Clearing works by passing a null timeline to BeginAnimation. Targets that do not
+        /// implement IAnimatable are silently skipped, so UIElements and Animatable objects both
+        /// reach BeginAnimation here.
         /// </summary>
         private void ClearAnimation(DependencyObject target, DependencyProperty property)
         {
             try
             {
-                Animatable animatable = target as Animatable;
+                IAnimatable animatable = target as IAnimatable;
                 if (animatable != null)
                 {
                     animatable.BeginAnimation(property, null);
