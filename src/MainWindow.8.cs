@@ -124,6 +124,29 @@ namespace ObneBex
                 // The in-progress flag is released after the fields are cleared, so the next
                 // restore never sees a half-cleared intent.
                 Interlocked.Exchange(ref conferenceRecoveryRestoreInProgress, 0);
+
+                // A newer recovery that rejoined, and so was coalesced, while this restore ran is
+                // started now, so its stored intent is restored rather than left pending. One that
+                // has not rejoined yet keeps its intent for its own restore.
+                var hasPendingRecovery = false;
+                var pendingGeneration = networkRecoveryGeneration;
+                var pendingUser = string.Empty;
+                var pendingRoom = string.Empty;
+                lock (conferenceRecoverySync)
+                {
+                    if (conferenceRecoveryRequested && conferenceRecoveryGeneration != networkRecoveryGeneration)
+                    {
+                        hasPendingRecovery = true;
+                        pendingGeneration = conferenceRecoveryGeneration;
+                        pendingUser = conferenceRecoveryUser;
+                        pendingRoom = conferenceRecoveryRoom;
+                    }
+                }
+
+                if (hasPendingRecovery && IsConferenceRecoveryRestoreCurrent(pendingGeneration, pendingRoom))
+                {
+                    await RestoreConferenceAfterNetworkRecoveryAsync(pendingGeneration, pendingUser, pendingRoom).ConfigureAwait(false);
+                }
             }
         }
 
