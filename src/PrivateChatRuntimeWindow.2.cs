@@ -68,7 +68,13 @@ namespace ObneBex
                 if (q.Length == 0 || chatBox == null) return;
 
                 TextRange full = new TextRange(chatBox.Document.ContentStart, chatBox.Document.ContentEnd);
-                string body = full.Text ?? "";
+                var runs = new System.Text.StringBuilder();
+                for (TextPointer p = full.Start; p != null; p = p.GetNextContextPosition(LogicalDirection.Forward))
+                {
+                    if (p.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.Text)
+                        runs.Append(p.GetTextInRun(LogicalDirection.Forward));
+                }
+                string body = runs.ToString();
                 // Only the first match is ever found, and each search starts again from the
                 // document start. Pressing FIND NEXT again selects the same text, and the dialog
                 // then closes.
@@ -80,10 +86,9 @@ namespace ObneBex
                     return;
                 }
 
-                // The index comes from TextRange.Text, which inserts paragraph line breaks that
-                // GetTextPointerAtOffset does not count, so in a multi-paragraph chat the
-                // selection can land past the matched text. The walk counts only characters inside
-                // text runs.
+                // The index comes from the text of the runs alone, the same characters that
+                // GetTextPointerAtOffset counts, so the selection lands on the matched text. The
+                // walk counts only characters inside text runs.
                 TextPointer start = GetTextPointerAtOffset(chatBox.Document.ContentStart, idx);
                 TextPointer end = GetTextPointerAtOffset(chatBox.Document.ContentStart, idx + q.Length);
                 if (start != null && end != null)
