@@ -505,8 +505,10 @@ namespace ObneBex
             if (e != null && e.ChangedButton == MouseButton.Left)
             {
                 // privatePushHeld is also checked, so a press opened through the check box is
-                // cleared by any left mouse-up in the window.
-                if (privatePushMouseSessionActive || privatePushHeld)
+                // cleared by any left mouse-up in the window outside that check box, whose own
+                // click handler toggles it.
+                if (privatePushMouseSessionActive ||
+                    (privatePushHeld && (pushToTalkCheckBox == null || !pushToTalkCheckBox.IsMouseOver)))
                     ForceReleasePrivatePushToTalk("global left mouse up");
             }
         }
