@@ -599,8 +599,9 @@ namespace ObneBex
         }
 
         /// <summary>
-        /// Only bare layout elements with no Control ancestor count as structural. Anything inside
-        /// a control's template is excluded so control chrome is not stripped.
+        /// Only bare layout elements with no Control ancestor below their window count as
+        /// structural. Anything inside a control's template is excluded so control chrome is not
+        /// stripped.
         /// </summary>
         private static bool IsImagePackStructuralSurface(DependencyObject element)
         {
@@ -610,7 +611,7 @@ namespace ObneBex
             }
 
             Control owningControl = FindOwningControl(element);
-            if (owningControl != null)
+            if (owningControl != null && !(owningControl is Window))
             {
                 return false;
             }
