@@ -22,6 +22,7 @@ namespace ObneBex.Services.Camera.Sipsorcery
         private Delegate frameReadyHandler;
         private bool cameraEnabled;
         private bool running;
+        private bool starting;
         private string localUserName = "local";
         private TaskCompletionSource<bool> firstFrameSource;
         private bool disposed;
@@ -96,10 +97,12 @@ namespace ObneBex.Services.Camera.Sipsorcery
             lock (syncRoot)
             {
                 ThrowIfDisposed();
-                if (running)
+                if (running || starting)
                 {
                     return;
                 }
+
+                starting = true;
 
                 if (!string.IsNullOrWhiteSpace(userName))
                 {
@@ -195,6 +198,13 @@ namespace ObneBex.Services.Camera.Sipsorcery
             {
                 RaiseStatus("Camera preview failed: " + GetBaseExceptionMessage(ex));
                 throw;
+            }
+            finally
+            {
+                lock (syncRoot)
+                {
+                    starting = false;
+                }
             }
         }
 
