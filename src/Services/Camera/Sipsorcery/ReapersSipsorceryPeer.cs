@@ -146,6 +146,7 @@ namespace ObneBex.Services.Camera.Sipsorcery
 
                 // The audio bridge is attached after the data channels are created, and the stored
                 // device and mute settings are pushed to it right after Start.
+                ThrowIfDisposed();
                 audioBridge = new ReapersSipsorceryAudioBridge();
                 audioBridge.StatusChanged += AudioBridge_StatusChanged;
                 audioBridge.IncomingLevelChanged += AudioBridge_IncomingLevelChanged;
@@ -157,7 +158,7 @@ namespace ObneBex.Services.Camera.Sipsorcery
             }
             finally
             {
-                operationLock.Release();
+                ReleaseOperationLock();
             }
         }
 
@@ -190,7 +191,7 @@ namespace ObneBex.Services.Camera.Sipsorcery
             }
             finally
             {
-                operationLock.Release();
+                ReleaseOperationLock();
             }
         }
 
@@ -245,7 +246,7 @@ namespace ObneBex.Services.Camera.Sipsorcery
             }
             finally
             {
-                operationLock.Release();
+                ReleaseOperationLock();
             }
         }
 
@@ -288,7 +289,7 @@ namespace ObneBex.Services.Camera.Sipsorcery
             }
             finally
             {
-                operationLock.Release();
+                ReleaseOperationLock();
             }
         }
 
@@ -328,7 +329,7 @@ namespace ObneBex.Services.Camera.Sipsorcery
             }
             finally
             {
-                operationLock.Release();
+                ReleaseOperationLock();
             }
         }
 
@@ -761,6 +762,18 @@ namespace ObneBex.Services.Camera.Sipsorcery
             if (disposed)
             {
                 throw new ObjectDisposedException(nameof(ReapersSipsorceryPeer));
+            }
+        }
+
+        private void ReleaseOperationLock()
+        {
+            try
+            {
+                operationLock.Release();
+            }
+            catch (ObjectDisposedException)
+            {
+                // Dispose on another thread has already disposed the semaphore.
             }
         }
 
