@@ -607,7 +607,7 @@ namespace ObneBex.Services.Camera.Sipsorcery
                 }
             }
 
-            if (oldestId != Guid.Empty)
+            if (oldestCreatedUtc != DateTime.MaxValue)
             {
                 pendingFrames.Remove(oldestId);
             }
