@@ -204,7 +204,13 @@ namespace ObneBex.Services.Camera.Window
             for (int i = 0; i < peopleList.Items.Count; i++)
             {
                 string value = Convert.ToString(peopleList.Items[i]);
-                if (set.Contains(value ?? string.Empty)) peopleList.SelectedItems.Add(peopleList.Items[i]);
+                if (!set.Contains(value ?? string.Empty)) continue;
+                if (peopleList.SelectionMode == SelectionMode.Single)
+                {
+                    peopleList.SelectedItem = peopleList.Items[i];
+                    return;
+                }
+                peopleList.SelectedItems.Add(peopleList.Items[i]);
             }
         }
     }
