@@ -193,12 +193,22 @@ namespace ObneBex.Services.Camera.Window
         }
 
         /// <summary>
-        /// Any exception from the hands-free toggle escapes this async void handler unhandled,
-        /// because it has no catch.
+        /// Any exception from the hands-free toggle is logged and reported through setStatus.
         /// </summary>
         private async void HandsFreeButton_Click(object sender, RoutedEventArgs e)
         {
-            await this.toggleHandsFreeAsync();
+            try
+            {
+                await this.toggleHandsFreeAsync();
+            }
+            catch (Exception exception)
+            {
+                AppLogger.Error("Conference hands-free toggle failed safely.", exception);
+
+                setStatus(
+                    "Hands-free could not change: " + exception.GetBaseException().Message,
+                    true);
+            }
         }
 
         private async void PushToTalkButton_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
