@@ -128,6 +128,8 @@ namespace ObneBex.Services.Camera.Window
             e.Cancel = true;
             try
             {
+                // Yield so the Closing event finishes before the window is asked to close again.
+                await Task.Yield();
                 await LeaveAndCloseAsync().ConfigureAwait(true);
             }
             catch (Exception ex)
