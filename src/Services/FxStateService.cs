@@ -58,8 +58,8 @@ namespace ObneBex.Services
         }
 
         /// <summary>
-        /// Changes the stored snapshot in place; MasterEnabled is left as it was, so it may still
-        /// say false after moving to Custom from Off.
+        /// Changes the stored snapshot in place; MasterEnabled is set to true to match the
+        /// Custom profile.
         /// </summary>
         public void SetManualOverride(string reason)
         {
@@ -67,6 +67,7 @@ namespace ObneBex.Services
             {
                 current.ManualOverride = true;
                 current.Profile = FxProfile.Custom;
+                current.MasterEnabled = true;
                 current.ChangedUtc = DateTime.UtcNow;
                 current.ChangeReason = reason ?? "Manual FX change";
             }
