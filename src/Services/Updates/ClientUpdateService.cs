@@ -210,7 +210,7 @@ namespace ObneBex.Services.Updates
                         lastException = new TimeoutException("The update server did not respond before the timeout.");
                         AppLogger.Error("Update check timed out for endpoint " + manifestUri.Host + ".", lastException);
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is OperationCanceledException))
                     {
                         lastException = ex;
                         AppLogger.Error("Update check failed for endpoint " + manifestUri.Host + ".", ex);
