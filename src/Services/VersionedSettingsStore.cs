@@ -159,6 +159,7 @@ namespace ObneBex.Services
             // half-written. A leftover .tmp is what RecoverInterruptedWrite picks up.
             string temporaryPath = jsonPath + ".tmp";
             string backupPath = jsonPath + ".bak";
+            bool temporaryWritten = false;
             try
             {
                 // CreateNew fails if the file exists, so a stale .tmp is removed first.
@@ -170,6 +171,7 @@ namespace ObneBex.Services
                     // Flush(true) pushes the bytes to disk before the swap.
                     stream.Flush(true);
                 }
+                temporaryWritten = true;
 
                 // File.Replace keeps the previous primary as .bak, the copy Load falls back to.
                 if (File.Exists(jsonPath)) File.Replace(temporaryPath, jsonPath, backupPath, true);
@@ -180,8 +182,14 @@ namespace ObneBex.Services
                 // Delete-then-move. This path leaves any existing .bak as it was.
                 ReplaceFallback(temporaryPath, jsonPath);
             }
-            catch (IOException)
+            catch (IOException ex)
             {
+                if (!temporaryWritten)
+                {
+                    AppLogger.Error("VersionedSettingsStore.Save failed.", ex);
+                    TryDelete(temporaryPath);
+                    throw;
+                }
                 ReplaceFallback(temporaryPath, jsonPath);
             }
             catch (Exception ex)
@@ -353,10 +361,12 @@ namespace ObneBex.Services
         {
             string temporaryPath = path + ".tmp";
             string backupPath = path + ".bak";
+            bool temporaryWritten = false;
             try
             {
                 // UTF-8 without a byte-order mark.
                 File.WriteAllText(temporaryPath, content ?? String.Empty, new System.Text.UTF8Encoding(false));
+                temporaryWritten = true;
                 if (File.Exists(path)) File.Replace(temporaryPath, path, backupPath, true);
                 else File.Move(temporaryPath, path);
             }
@@ -364,8 +374,14 @@ namespace ObneBex.Services
             {
                 FallbackMove(temporaryPath, path);
             }
-            catch (IOException)
+            catch (IOException ex)
             {
+                if (!temporaryWritten)
+                {
+                    AppLogger.Error("KeyValueSettingsStore.AtomicWrite failed for " + path + ".", ex);
+                    TryDelete(temporaryPath);
+                    throw;
+                }
                 FallbackMove(temporaryPath, path);
             }
             catch (Exception ex)

@@ -32,6 +32,11 @@ namespace ObneBex.Tests
             Assert.Equal("90", values["VOLUME"]);
             Assert.Equal("a=b", values["Room"]);
             Assert.Equal(2, values.Count);
+
+            // A temporary file that cannot be written fails the save and keeps the saved settings.
+            Directory.CreateDirectory(path + ".tmp");
+            Assert.ThrowsAny<IOException>(() => store.SaveText(path, "Volume=10\n"));
+            Assert.Equal("90", new VersionedSettingsStore().Load(path, null)["VOLUME"]);
         }
 
         [Fact]
