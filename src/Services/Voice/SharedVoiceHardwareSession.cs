@@ -144,7 +144,7 @@ namespace ObneBex.Services.Voice
                 }
 
                 newEndPoint = new IPEndPoint(resolvedAddress, serverPort);
-                newUdp = new UdpClient();
+                newUdp = new UdpClient(resolvedAddress.AddressFamily);
                 newUdp.Connect(newEndPoint);
 
                 // A small bounded jitter buffer keeps remote playback responsive.
