@@ -141,6 +141,40 @@ namespace ObneBex.Tests
         }
 
         [Fact]
+        public void StopThenStartOnTheSameSocketKeepsReceiving()
+        {
+            using (UdpClient receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (UdpClient sender = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                ReceiveProbe probe = new ReceiveProbe();
+                VoiceReceiveCoordinator coordinator = CreateCoordinator(receiver, probe, true, false, string.Empty, null);
+                IPEndPoint target = (IPEndPoint)receiver.Client.LocalEndPoint;
+                string session = VoicePacketCrypto.GetSessionId(Token);
+
+                coordinator.Start();
+                coordinator.Stop();
+                coordinator.Start();
+                try
+                {
+                    // The loop from before Stop still waits on the socket and takes the first
+                    // datagram; ending must not take the socket from the new loop.
+                    for (int sequence = 1; sequence <= 3; sequence++)
+                    {
+                        byte[] packet = Packet("VAUD|alice|lobby|" + session + "|" + sequence, Pcm(160, 1200));
+                        sender.Send(packet, packet.Length, target);
+                        Thread.Sleep(100);
+                    }
+
+                    Assert.Equal("alice", Next(probe.Talking));
+                }
+                finally
+                {
+                    coordinator.Stop();
+                }
+            }
+        }
+
+        [Fact]
         public void PrivateOpus48PacketGoesThroughTheDecodeHookAndPcmWithoutHookOnlyAsPcm()
         {
             using (UdpClient receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))

@@ -200,10 +200,13 @@ namespace ObneBex.Services.Voice
             }
             finally
             {
-                // Removing the client on every exit path lets a later Start add the same client
-                // again and makes IsStopped report true once no loop is left.
+                // Removing the client when this loop still owns the current generation lets a later
+                // Start add the same client again and makes IsStopped report true once no loop is left.
                 lock (receiveSync)
-                    activeClients.Remove(client);
+                {
+                    if (generation == receiveGeneration)
+                        activeClients.Remove(client);
+                }
             }
         }
 
