@@ -60,6 +60,12 @@ namespace ObneBex.Services
 
                     windows[key] = value;
 
+                    // A window shared by several keys keeps the one Closed handler it already has.
+                    if (closedHandlers.ContainsKey(value))
+                    {
+                        return;
+                    }
+
                     // The handler has to be declared before it is assigned so the lambda can pass
                     // itself along and be unsubscribed from inside its own invocation.
                     EventHandler closedHandler = null;
@@ -191,8 +197,8 @@ namespace ObneBex.Services
         }
 
         /// <summary>
-        /// Runs on the window's Closed event. It removes the entry only when the key still maps to
-        /// this same window instance, because the key may have been reassigned since.
+        /// Runs on the window's Closed event. It removes only the entries that still map to this
+        /// same window instance, because keys may have been reassigned since.
         /// </summary>
         private void HandleWindowClosed(string key, TWindow window, EventHandler handler)
         {
@@ -215,10 +221,9 @@ namespace ObneBex.Services
                     // the reference check below.
                     closedHandlers.Remove(window);
 
-                    TWindow current;
-                    if (windows.TryGetValue(key, out current) && ReferenceEquals(current, window))
+                    foreach (string staleKey in windows.Where(entry => ReferenceEquals(entry.Value, window)).Select(entry => entry.Key).ToList())
                     {
-                        windows.Remove(key);
+                        windows.Remove(staleKey);
                     }
                 }
             }
@@ -237,7 +242,11 @@ namespace ObneBex.Services
             }
 
             windows.Remove(key);
-            DetachWindowLocked(existingWindow);
+            if (!windows.ContainsValue(existingWindow))
+            {
+                DetachWindowLocked(existingWindow);
+            }
+
             return true;
         }
 
