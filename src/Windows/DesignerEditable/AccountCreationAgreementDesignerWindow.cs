@@ -204,7 +204,8 @@ namespace ObneBex.Windows.DesignerEditable
             // end-reached and ticked-box conditions as a click.
             if ((e.Key == Key.Return || e.Key == Key.Enter)
                 && AcceptButton != null
-                && AcceptButton.IsEnabled)
+                && AcceptButton.IsEnabled
+                && !ReferenceEquals(e.OriginalSource, DeclineButton))
             {
                 e.Handled = true;
                 CompleteDecision(true);
