@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -447,7 +448,7 @@ namespace ObneBex.Windows.DesignerEditable
         {
             // A double click is not treated as a drag start, so it reaches the MouseDoubleClick
             // handler that toggles fit and actual size.
-            if (sourceBitmap == null || e.ClickCount > 1) return;
+            if (sourceBitmap == null || e.ClickCount > 1 || IsInsideScrollBar(e.OriginalSource as DependencyObject)) return;
             isDragging = true;
             // Positions are taken relative to the window, not the ScrollViewer, so they stay
             // stable while its content scrolls during the drag.
@@ -457,6 +458,16 @@ namespace ObneBex.Windows.DesignerEditable
             ImageScrollViewer.CaptureMouse();
             ImageScrollViewer.Cursor = Cursors.SizeAll;
             e.Handled = true;
+        }
+
+        private static bool IsInsideScrollBar(DependencyObject element)
+        {
+            while (element != null)
+            {
+                if (element is ScrollBar) return true;
+                element = element is Visual ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element);
+            }
+            return false;
         }
 
         private void ImageScrollViewer_PreviewMouseMove(object sender, MouseEventArgs e)
@@ -472,6 +483,8 @@ namespace ObneBex.Windows.DesignerEditable
 
         private void ImageScrollViewer_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
+            // A release that ends no pan, such as on a scroll bar, is left to its target.
+            if (!isDragging) return;
             EndDrag();
             e.Handled = true;
         }
