@@ -1055,7 +1055,7 @@ public partial class MainWindow : Window
                     // the invite is accepted.
                     if (!cameraConferenceController.WindowCoordinator.TryFocusExisting())
                     {
-                        ShowCameraConferenceStageOneWindow();
+                        ShowCameraConferenceWindow();
                         cameraConferenceController.WindowCoordinator.TryFocusExisting();
                     }
 
@@ -1074,7 +1074,7 @@ public partial class MainWindow : Window
                             return;
                         }
 
-                        ShowCameraConferenceStageOneWindow();
+                        ShowCameraConferenceWindow();
                     }
                 }
 
@@ -1084,7 +1084,7 @@ public partial class MainWindow : Window
                 // could be focused.
                 if (!cameraConferenceController.WindowCoordinator.TryFocusExisting())
                 {
-                    ShowCameraConferenceStageOneWindow();
+                    ShowCameraConferenceWindow();
                     cameraConferenceController.WindowCoordinator.TryFocusExisting();
                 }
 

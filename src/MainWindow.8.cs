@@ -218,7 +218,7 @@ namespace ObneBex
 
             if (reopenWindow)
             {
-                ShowCameraConferenceStageOneWindow();
+                ShowCameraConferenceWindow();
             }
 
             if (rejoinConference)

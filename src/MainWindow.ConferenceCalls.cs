@@ -554,9 +554,9 @@ namespace ObneBex
             };
             picker.SetResourceReference(BackgroundProperty, "RczWindowSurface");
 
-            ComboBox usersBox = CreateCameraStageOneComboBox(candidates.ToArray());
-            Button okButton = CreateCameraStageOneButton("OK");
-            Button cancelButton = CreateCameraStageOneButton("CANCEL");
+            ComboBox usersBox = CreateCameraDialogComboBox(candidates.ToArray());
+            Button okButton = CreateCameraDialogButton("OK");
+            Button cancelButton = CreateCameraDialogButton("CANCEL");
             okButton.IsDefault = true;
             cancelButton.IsCancel = true;
             okButton.Click += (sender, e) => picker.DialogResult = true;
@@ -566,7 +566,7 @@ namespace ObneBex
             buttons.Children.Add(cancelButton);
 
             StackPanel body = new StackPanel { Margin = new Thickness(16) };
-            body.Children.Add(CreateCameraStageOneText(safeTitle, 16, null, FontWeights.Bold));
+            body.Children.Add(CreateCameraDialogText(safeTitle, 16, null, FontWeights.Bold));
             body.Children.Add(usersBox);
             body.Children.Add(buttons);
             picker.Content = body;

@@ -9,8 +9,7 @@ using WpfBinding = System.Windows.Data.Binding;
 
 namespace ObneBex
 {
-    // Phase 3.1E:
-    //   - recover a USB webcam that disappears/reconnects without requiring a client relaunch.
+    // Recovers a USB webcam that disappears/reconnects without requiring a client relaunch.
     public partial class MainWindow
     {
         /// <summary>

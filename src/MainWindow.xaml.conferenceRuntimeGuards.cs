@@ -117,7 +117,7 @@ namespace ObneBex
                 cameraConferenceController.LastWireCheck = "opening";
                 EnsureCameraMediaEngineReady();
                 AddCameraConferenceHistory("MAIN CAMERA BUTTON opened panel");
-                ShowCameraConferenceStageOneWindow();
+                ShowCameraConferenceWindow();
                 cameraConferenceController.LastWireCheck = "panel-open";
                 UpdateCameraConferenceWiringStatusText();
             }
@@ -214,7 +214,7 @@ namespace ObneBex
             }
         }
 
-        private void ShowCameraConferenceStageOneWindow()
+        private void ShowCameraConferenceWindow()
         {
             try
             {
@@ -230,7 +230,7 @@ namespace ObneBex
             }
             catch (Exception ex)
             {
-                AppLogger.Error("ShowCameraConferenceStageOneWindow failed.", ex);
+                AppLogger.Error("ShowCameraConferenceWindow failed.", ex);
                 PlayErrorSound();
                 AddSystemMessage("[CONFERENCE ERROR] " + ex.GetBaseException().Message);
             }

@@ -79,7 +79,7 @@ namespace ObneBex
             ConferenceRefreshWindow();
         }
 
-        private TextBlock CreateCameraStageOneText(string text, double size, Brush foreground, FontWeight weight)
+        private TextBlock CreateCameraDialogText(string text, double size, Brush foreground, FontWeight weight)
         {
             var block = new TextBlock();
             block.Text = text;
@@ -92,7 +92,7 @@ namespace ObneBex
             return block;
         }
 
-        private Button CreateCameraStageOneButton(string text)
+        private Button CreateCameraDialogButton(string text)
         {
             var button = new Button();
             button.Content = text;
@@ -115,7 +115,7 @@ namespace ObneBex
         /// <summary>
         /// The first item is preselected when any are given. An empty list leaves nothing selected.
         /// </summary>
-        private ComboBox CreateCameraStageOneComboBox(params string[] items)
+        private ComboBox CreateCameraDialogComboBox(params string[] items)
         {
             var comboBox = new ComboBox();
             RczSkinManager.PrepareComboBox(comboBox);
