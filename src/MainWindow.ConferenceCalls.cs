@@ -29,7 +29,7 @@ namespace ObneBex
         private static readonly TimeSpan ConferenceSpeakerHoldTime = TimeSpan.FromSeconds(2);
 
         // Built on first use by GetCameraConference*/EnsureCameraConference* below and in
-        // MainWindow_CAMERA_CONFERENCE.cs.
+        // MainWindow.CameraConference.cs.
         private CameraConferenceOutboundSignalController cameraConferenceOutboundSignalController;
         private CameraConferenceSignalRouter cameraConferenceSignalRouter;
         private CameraConferencePeerSessionCoordinator cameraConferencePeerSessionCoordinator;
@@ -37,7 +37,7 @@ namespace ObneBex
         private CameraConferenceFramePresentationController cameraConferenceFramePresenter;
         private CameraConferenceParticipantSynchronizer cameraConferenceParticipantSynchronizer;
 
-        // Built by the constructor (MainWindow.23.xaml.cs).
+        // Built by the constructor (MainWindow.StateFieldsConstructor.cs).
         private readonly CameraConferenceDiagnosticsPresenter cameraConferenceDiagnosticsPresenter;
         private readonly CameraConferenceLoopbackController cameraConferenceLoopbackController;
         private readonly CameraConferenceHistoryController cameraConferenceHistoryController;
@@ -55,7 +55,7 @@ namespace ObneBex
         private bool privateConferenceUnifiedApiAvailable;
         private TaskCompletionSource<PrivateConferenceAttachResponse> privateConferenceAttachCompletion;
 
-        // Webcam loss and recovery monitor (MainWindow.Phase31E.cs); UI thread only.
+        // Webcam loss and recovery monitor (MainWindow.CameraDeviceRecovery.cs); UI thread only.
         private DispatcherTimer cameraDeviceRecoveryTimer;
         private bool cameraDeviceRecoveryActive;
         private int cameraDeviceRecoveryStablePolls;
@@ -63,7 +63,7 @@ namespace ObneBex
         private bool cameraDeviceMonitorTickInProgress;
         private bool cameraDeviceFaultHandling;
 
-        // Conference recovery intent (MainWindow.8.cs), guarded by conferenceRecoverySync except
+        // Conference recovery intent (MainWindow.ChatReactionsTray.cs), guarded by conferenceRecoverySync except
         // the restore flag, which only Interlocked changes.
         private bool conferenceRecoveryRequested;
         private int conferenceRecoveryGeneration;

@@ -332,7 +332,7 @@ namespace ObneBex
         }
 
         // ------------------------------------------------------------
-        // PUBLIC ROOM DIRECTORY (PublicRoomsDesignerWindow on the MainWindow.4.cs session)
+        // PUBLIC ROOM DIRECTORY (PublicRoomsDesignerWindow on the MainWindow.RoomInvites.cs session)
         // ------------------------------------------------------------
 
         private CancellationTokenSource publicRoomsWindowCancellation;
@@ -353,7 +353,7 @@ namespace ObneBex
         private Button publicRoomsMostPopulatedButton;
 
         /// <summary>
-        /// The state MainWindow.14.cs's handlers of the directory window read.
+        /// The state MainWindow.SettingsWindowState.cs's handlers of the directory window read.
         /// </summary>
         private sealed partial class PublicRoomsWindowContext
         {
