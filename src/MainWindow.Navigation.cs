@@ -9,7 +9,7 @@ namespace ObneBex
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class cs
+        private sealed partial class SettingsWindowContext
         {
             /// <summary>
             /// The whole tab is rebuilt instead of patched, so every control picks up the current
@@ -113,7 +113,7 @@ namespace ObneBex
                         if (!profiles.ContainsKey(tag))
                         {
                             MessageBox.Show("Unknown Particle Studio intensity '" + (tag ?? string.Empty) + "'.", "Particle Studio", MessageBoxButton.OK, MessageBoxImage.Warning);
-                            bhk.PlayErrorSound();
+                            owner.PlayErrorSound();
                             return;
                         }
                         double[] values = profiles[tag];
@@ -129,12 +129,12 @@ namespace ObneBex
                             // profile must therefore have at least 8 values, or this line throws.
                             // That exception is swallowed by the surrounding catch, so the user
                             // just sees no summary.
-                            MessageBox.Show("Applied " + tag + " to Particle Render Pro.\nSpeed " + values[0].ToString("0.000") + ", Particles " + values[4].ToString("0.0") + " / sec, Beams " + values[7].ToString("0.0") + " / sec.", "Particle Render Pro - " + bhk.T("diagnostic_done", "Done"), MessageBoxButton.OK, MessageBoxImage.Information);
-                            bhk.PlayButtonClickSound();
+                            MessageBox.Show("Applied " + tag + " to Particle Render Pro.\nSpeed " + values[0].ToString("0.000") + ", Particles " + values[4].ToString("0.0") + " / sec, Beams " + values[7].ToString("0.0") + " / sec.", "Particle Render Pro - " + owner.T("diagnostic_done", "Done"), MessageBoxButton.OK, MessageBoxImage.Information);
+                            owner.PlayButtonClickSound();
                         }
                         catch { }
                     }
-                    catch (Exception ex) { bhk.LogSafe("particle_ui_profile_apply_" + tag, ex); }
+                    catch (Exception ex) { owner.LogSafe("particle_ui_profile_apply_" + tag, ex); }
                 }
 
                 host.Children.Add(bhp("QUICK INTENSITY"));
@@ -147,7 +147,7 @@ namespace ObneBex
                     string currentProfile = tag;
                     // The profile table is fetched on every click rather than once when the
                     // buttons are built, so each click uses the table as it is at that moment.
-                    profileButton.Click += (_, __) => { try { bhk.PlayButtonClickSound(); ApplyProfile(currentProfile, bhk.CustomParticleFxProfiles()); } catch (Exception ex) { bhk.LogSafe("particle_ui_profile_click_" + currentProfile, ex); } };
+                    profileButton.Click += (_, __) => { try { owner.PlayButtonClickSound(); ApplyProfile(currentProfile, owner.CustomParticleFxProfiles()); } catch (Exception ex) { owner.LogSafe("particle_ui_profile_click_" + currentProfile, ex); } };
                     buttons.Children.Add(profileButton);
                 }
                 host.Children.Add(buttons);
@@ -156,71 +156,71 @@ namespace ObneBex
             {
                 // Flipping the regular particle system always turns the image layer off, in both
                 // directions. Only the regular layer is toggled here.
-                bhk.PlayButtonClickSound(); bool next = !bhk.customParticleSystemEnabled; bhk.customParticleSystemEnabled = next; bhk.customParticleImageEnabled = false;
+                owner.PlayButtonClickSound(); bool next = !owner.customParticleSystemEnabled; owner.customParticleSystemEnabled = next; owner.customParticleImageEnabled = false;
                 // Turning the system on also makes sure the master FX switch is on. Turning it off
                 // clears the particles this layer has already spawned instead of leaving them on
                 // screen.
-                if (next) bhk.EnsureCustomParticleFxMasterEnabled(); else bhk.ClearCustomParticleLayerParticles(0);
+                if (next) owner.EnsureCustomParticleFxMasterEnabled(); else owner.ClearCustomParticleLayerParticles(0);
                 // The order matters. The renderer is reconfigured for the new state first, then
                 // settings are saved, then the tab is rebuilt so its buttons show the new state.
-                bhk.ConfigureProfessionalFxRenderer(); bhk.SaveSettings(); RefreshCustomParticlesTab();
+                owner.ConfigureProfessionalFxRenderer(); owner.SaveSettings(); RefreshCustomParticlesTab();
             }
             internal void ToggleCustomImageCreator_Click(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound(); bool next = !bhk.IsCustomParticleImageCreatorActive();
+                owner.PlayButtonClickSound(); bool next = !owner.IsCustomParticleImageCreatorActive();
                 // The requested state may be refused. A failure plays the error sound, but the
                 // status text is shown either way, so the user always sees the reason.
-                if (!bhk.SetCustomParticleImageCreatorActive(next, out string status)) bhk.PlayErrorSound();
-                bhk.AddClientStatusMessage(status); RefreshCustomParticlesTab();
+                if (!owner.SetCustomParticleImageCreatorActive(next, out string status)) owner.PlayErrorSound();
+                owner.AddClientStatusMessage(status); RefreshCustomParticlesTab();
             }
             internal void StopCustomImageLayers_Click(object sender, RoutedEventArgs args)
             {
                 // This stops only the custom image and preset-image layers. The result from the
                 // setter is discarded because the presets are stopped regardless.
-                bhk.PlayButtonClickSound(); bhk.SetCustomParticleImageCreatorActive(false, out _); bhk.StopAllCustomParticlePresets(); bhk.AddClientStatusMessage("Custom Image and preset-image layers stopped. Regular particles and Favorites were left unchanged."); RefreshCustomParticlesTab();
+                owner.PlayButtonClickSound(); owner.SetCustomParticleImageCreatorActive(false, out _); owner.StopAllCustomParticlePresets(); owner.AddClientStatusMessage("Custom Image and preset-image layers stopped. Regular particles and Favorites were left unchanged."); RefreshCustomParticlesTab();
             }
             internal void StopAllStudioLayers_Click(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound(); bhk.StopAllCustomParticleStudioLayers(); bhk.AddClientStatusMessage("Particle Studio stopped all layers."); RefreshCustomParticlesTab();
+                owner.PlayButtonClickSound(); owner.StopAllCustomParticleStudioLayers(); owner.AddClientStatusMessage("Particle Studio stopped all layers."); RefreshCustomParticlesTab();
             }
             internal void ImportCustomParticleImage_Click(object sender, RoutedEventArgs args)
             {
                 var openDialog = new Microsoft.Win32.OpenFileDialog { Title = "Choose a particle image", Filter = "Particle Images|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff|All files|*.*", CheckFileExists = true, Multiselect = false };
                 if (openDialog.ShowDialog(settingsWindow) == true)
                 {
-                    if (bhk.ImportCustomParticleImageToCreatorLayer(openDialog.FileName, out string message))
+                    if (owner.ImportCustomParticleImageToCreatorLayer(openDialog.FileName, out string message))
                     {
                         // The tuning target switches to the custom image only when the import
                         // succeeds. The settings save happens after that switch so the new target
                         // is saved too.
-                        bhk.customParticleCreatorTuningTarget = "CUSTOM IMAGE"; bhk.SaveSettings(); bhk.AddClientStatusMessage(message); RefreshCustomParticlesTab();
+                        owner.customParticleCreatorTuningTarget = "CUSTOM IMAGE"; owner.SaveSettings(); owner.AddClientStatusMessage(message); RefreshCustomParticlesTab();
                     }
                     else
                     {
-                        bhk.PlayErrorSound();
-                        bhk.AddClientStatusMessage(message);
+                        owner.PlayErrorSound();
+                        owner.AddClientStatusMessage(message);
                     }
                 }
             }
             internal void CustomImageCreatorToggle_Click(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound(); bool next = !bhk.IsCustomParticleImageCreatorActive();
-                if (!bhk.SetCustomParticleImageCreatorActive(next, out string status)) bhk.PlayErrorSound();
-                bhk.AddClientStatusMessage(status); RefreshCustomParticlesTab();
+                owner.PlayButtonClickSound(); bool next = !owner.IsCustomParticleImageCreatorActive();
+                if (!owner.SetCustomParticleImageCreatorActive(next, out string status)) owner.PlayErrorSound();
+                owner.AddClientStatusMessage(status); RefreshCustomParticlesTab();
             }
             internal void ClearCustomImage_Click(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound(); bhk.ClearCustomParticleImageCreatorLayer(); bhk.AddClientStatusMessage("Custom image cleared. Presets, Favorites and Regular particles were left alone."); RefreshCustomParticlesTab();
+                owner.PlayButtonClickSound(); owner.ClearCustomParticleImageCreatorLayer(); owner.AddClientStatusMessage("Custom image cleared. Presets, Favorites and Regular particles were left alone."); RefreshCustomParticlesTab();
             }
             internal void PickPrimaryTint_Click(object sender, RoutedEventArgs args)
             {
                 // Colours are stored as hex strings. An unreadable stored value falls back to
                 // white for the primary tint and to a violet default for the secondary tint.
-                PickCustomParticleColor(bhk.abs(bhk.customParticleTintHex, Colors.White), v => bhk.customParticleTintHex = v, () => bhk.abu());
+                PickCustomParticleColor(owner.abs(owner.customParticleTintHex, Colors.White), v => owner.customParticleTintHex = v, () => owner.abu());
             }
             internal void PickSecondaryTint_Click(object sender, RoutedEventArgs args)
             {
-                PickCustomParticleColor(bhk.abs(bhk.customParticleSecondaryTintHex, Color.FromRgb(181,124,255)), v => bhk.customParticleSecondaryTintHex = v, () => bhk.abu());
+                PickCustomParticleColor(owner.abs(owner.customParticleSecondaryTintHex, Color.FromRgb(181,124,255)), v => owner.customParticleSecondaryTintHex = v, () => owner.abu());
             }
             internal UIElement BuildFriendsTab()
             {
@@ -235,11 +235,11 @@ namespace ObneBex
                 statsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
                 statsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-                var totalTile = CreateFriendStatTile("TOTAL FRIENDS", bhk.friendNames.Count.ToString(), cyanBrush);
-                var onlineTile = CreateFriendStatTile("ONLINE NOW", bhk.onlineFriends.Count.ToString(), greenBrush);
+                var totalTile = CreateFriendStatTile("TOTAL FRIENDS", owner.friendNames.Count.ToString(), cyanBrush);
+                var onlineTile = CreateFriendStatTile("ONLINE NOW", owner.onlineFriends.Count.ToString(), greenBrush);
                 // The pending tile is highlighted only when at least one request is waiting. With
                 // none, it falls back to the soft text colour.
-                var pendingTile = CreateFriendStatTile("PENDING", bhk.pendingFriendRequests.Count.ToString(), bhk.pendingFriendRequests.Count > 0 ? pinkBrush : softTextBrush);
+                var pendingTile = CreateFriendStatTile("PENDING", owner.pendingFriendRequests.Count.ToString(), owner.pendingFriendRequests.Count > 0 ? pinkBrush : softTextBrush);
                 System.Windows.Controls.Grid.SetColumn(totalTile, 0);
                 System.Windows.Controls.Grid.SetColumn(onlineTile, 2);
                 System.Windows.Controls.Grid.SetColumn(pendingTile, 4);
@@ -251,14 +251,14 @@ namespace ObneBex
                 settingsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
                 settingsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-                Border notificationsCard = CreateFriendCard("FRIEND NOTIFICATIONS", "Show a popup when a friend comes online or goes offline.", bhk.friendActivityNotificationsEnabled ? greenBrush : pinkBrush);
+                Border notificationsCard = CreateFriendCard("FRIEND NOTIFICATIONS", "Show a popup when a friend comes online or goes offline.", owner.friendActivityNotificationsEnabled ? greenBrush : pinkBrush);
                 // The card's child is always the StackPanel built by CreateFriendCard, so this
                 // cast relies on that method's structure.
                 StackPanel notificationStack = notificationsCard.Child as StackPanel;
                 friendNotificationComboBox = bhq();
                 friendNotificationComboBox.Items.Add("Notifications ON");
                 friendNotificationComboBox.Items.Add("Notifications OFF");
-                friendNotificationComboBox.SelectedItem = bhk.friendActivityNotificationsEnabled ? "Notifications ON" : "Notifications OFF";
+                friendNotificationComboBox.SelectedItem = owner.friendActivityNotificationsEnabled ? "Notifications ON" : "Notifications OFF";
                 friendNotificationComboBox.Margin = new Thickness(0,6,0,0);
                 notificationStack.Children.Add(friendNotificationComboBox);
                 friendNotificationComboBox.SelectionChanged += FriendNotificationComboBox_SelectionChanged;
@@ -288,13 +288,13 @@ namespace ObneBex
                 ComboBox friendSelectComboBox = bhq();
                 friendSelectComboBox.Margin = new Thickness(0,6,0,6);
                 List<string> friendItems = new List<string>();
-                for (int i = 0; i < bhk.friendNames.Count; i++)
+                for (int i = 0; i < owner.friendNames.Count; i++)
                 {
-                    string friendName = bhk.friendNames[i];
+                    string friendName = owner.friendNames[i];
                     // The status prefix is added only for display. The run handler strips it again
                     // before using the name, so the prefix format and the cleaning routine must
                     // stay in step.
-                    string prefix = bhk.onlineFriends.Contains(friendName) ? "🟢 ONLINE  •  " : "⚫ OFFLINE  •  ";
+                    string prefix = owner.onlineFriends.Contains(friendName) ? "🟢 ONLINE  •  " : "⚫ OFFLINE  •  ";
                     friendItems.Add(prefix + friendName);
                 }
                 // An empty list gets a placeholder so the combo is never blank. The run handler
@@ -328,19 +328,19 @@ namespace ObneBex
                 {
                     try
                     {
-                        bhk.PlayButtonClickSound();
+                        owner.PlayButtonClickSound();
                         // The live friend count is checked first. The dropdown is a snapshot taken
                         // when the tab was built and may be out of date.
-                        if (bhk.friendNames.Count == 0)
+                        if (owner.friendNames.Count == 0)
                         {
-                            bhk.AddClientStatusMessage("Add a friend first.");
+                            owner.AddClientStatusMessage("Add a friend first.");
                             return;
                         }
 
                         string selectedRaw = friendSelectComboBox.SelectedItem as string;
                         if (string.IsNullOrWhiteSpace(selectedRaw) || string.Equals(selectedRaw, "No friends yet", StringComparison.OrdinalIgnoreCase))
                         {
-                            bhk.AddClientStatusMessage("Select a friend first.");
+                            owner.AddClientStatusMessage("Select a friend first.");
                             return;
                         }
 
@@ -349,7 +349,7 @@ namespace ObneBex
                         string target = CleanTabAlertUsername(selectedRaw);
                         if (string.Equals(target, "No friends yet", StringComparison.OrdinalIgnoreCase))
                         {
-                            bhk.AddClientStatusMessage("Select a friend first.");
+                            owner.AddClientStatusMessage("Select a friend first.");
                             return;
                         }
 
@@ -360,7 +360,7 @@ namespace ObneBex
                         // opening a private message.
                         if (string.Equals(action, "Remove Friend", StringComparison.OrdinalIgnoreCase))
                         {
-                            bhk.RemoveFriendFromSelector(target);
+                            owner.RemoveFriendFromSelector(target);
                             return;
                         }
 
@@ -369,9 +369,9 @@ namespace ObneBex
                             // An invite needs a joined room, meaning a non-blank room name and an
                             // active connection. Otherwise the user is told to join one and
                             // nothing is sent.
-                            if (string.IsNullOrWhiteSpace(bhk.roomName) || !bhk.isConnected)
+                            if (string.IsNullOrWhiteSpace(owner.roomName) || !owner.isConnected)
                             {
-                                bhk.AddClientStatusMessage("Join a room first before inviting.");
+                                owner.AddClientStatusMessage("Join a room first before inviting.");
                                 return;
                             }
 
@@ -379,18 +379,18 @@ namespace ObneBex
                             // command. The shared message box text is replaced first, so whatever
                             // the user had typed there is overwritten.
                             string invite = "/invite " + target;
-                            bhk.MessageInput.Text = invite;
-                            await bhk.SendMessage();
+                            owner.MessageInput.Text = invite;
+                            await owner.SendMessage();
                             // This message follows the send call and does not depend on what the
                             // send did.
-                            bhk.AddClientStatusMessage("Invite sent to " + target + ".");
+                            owner.AddClientStatusMessage("Invite sent to " + target + ".");
                             return;
                         }
 
-                        bhk.OpenPrivateMessageWindow(target);
-                        bhk.AddClientStatusMessage("Private message window opened for " + target + ".");
+                        owner.OpenPrivateMessageWindow(target);
+                        owner.AddClientStatusMessage("Private message window opened for " + target + ".");
                     }
-                    catch (Exception ex) { bhk.LogSafe("friend_action_button", ex); }
+                    catch (Exception ex) { owner.LogSafe("friend_action_button", ex); }
                 };
 
                 panel.Children.Add(actionsCard);
@@ -407,11 +407,11 @@ namespace ObneBex
 
                 // The add-friend box is created again each time the tab is built and stored on the
                 // shared object, so the add handler always reads the box that is on screen now.
-                bhk.addFriendTextBox = bhk.CreateFriendTextBox();
-                bhk.addFriendTextBox.Height = 30;
-                bhk.addFriendTextBox.ToolTip = "Enter a registered username to add.";
-                System.Windows.Controls.Grid.SetColumn(bhk.addFriendTextBox, 0);
-                requestTopGrid.Children.Add(bhk.addFriendTextBox);
+                owner.addFriendTextBox = owner.CreateFriendTextBox();
+                owner.addFriendTextBox.Height = 30;
+                owner.addFriendTextBox.ToolTip = "Enter a registered username to add.";
+                System.Windows.Controls.Grid.SetColumn(owner.addFriendTextBox, 0);
+                requestTopGrid.Children.Add(owner.addFriendTextBox);
 
                 Button addButton = aas("ADD", false, 108, 30);
                 System.Windows.Controls.Grid.SetColumn(addButton, 2);
@@ -422,14 +422,14 @@ namespace ObneBex
                 requestTopGrid.Children.Add(refreshButton);
 
                 requestsStack.Children.Add(requestTopGrid);
-                addButton.Click += bhk.AddFriendButton_Click;
-                refreshButton.Click += bhk.RefreshFriendsButton_Click;
+                addButton.Click += owner.AddFriendButton_Click;
+                refreshButton.Click += owner.RefreshFriendsButton_Click;
 
                 ComboBox pendingComboBox = bhq();
                 pendingComboBox.Margin = new Thickness(0,0,0,7);
                 List<string> pendingItems = new List<string>();
-                for (int i = 0; i < bhk.pendingFriendRequests.Count; i++)
-                    pendingItems.Add("⚡ " + bhk.pendingFriendRequests[i]);
+                for (int i = 0; i < owner.pendingFriendRequests.Count; i++)
+                    pendingItems.Add("⚡ " + owner.pendingFriendRequests[i]);
                 // This placeholder text is rejected by both the accept and decline handlers. It
                 // must match their comparison exactly.
                 if (pendingItems.Count == 0) pendingItems.Add("No pending requests");
@@ -454,32 +454,32 @@ namespace ObneBex
                 {
                     try
                     {
-                        bhk.PlayButtonClickSound();
+                        owner.PlayButtonClickSound();
                         string username = pendingComboBox.SelectedItem as string;
                         if (string.IsNullOrWhiteSpace(username) || string.Equals(username, "No pending requests", StringComparison.OrdinalIgnoreCase))
                         {
-                            bhk.AddClientStatusMessage("No pending friend request selected.");
+                            owner.AddClientStatusMessage("No pending friend request selected.");
                             return;
                         }
-                        await bhk.ApplyFriendRequestResponse(username, true);
+                        await owner.ApplyFriendRequestResponse(username, true);
                     }
-                    catch (Exception ex) { bhk.LogSafe("controls_accept_friend_request", ex); }
+                    catch (Exception ex) { owner.LogSafe("controls_accept_friend_request", ex); }
                 };
 
                 declineButton.Click += async (_, __) =>
                 {
                     try
                     {
-                        bhk.PlayButtonClickSound();
+                        owner.PlayButtonClickSound();
                         string username = pendingComboBox.SelectedItem as string;
                         if (string.IsNullOrWhiteSpace(username) || string.Equals(username, "No pending requests", StringComparison.OrdinalIgnoreCase))
                         {
-                            bhk.AddClientStatusMessage("No pending friend request selected.");
+                            owner.AddClientStatusMessage("No pending friend request selected.");
                             return;
                         }
-                        await bhk.ApplyFriendRequestResponse(username, false);
+                        await owner.ApplyFriendRequestResponse(username, false);
                     }
-                    catch (Exception ex) { bhk.LogSafe("controls_decline_friend_request", ex); }
+                    catch (Exception ex) { owner.LogSafe("controls_decline_friend_request", ex); }
                 };
 
                 panel.Children.Add(requestsCard);
@@ -487,7 +487,7 @@ namespace ObneBex
                 Button refreshButtonBottom = aas("OPEN FULL FRIEND WINDOW", false, 220, 30);
                 refreshButtonBottom.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 refreshButtonBottom.Margin = new Thickness(0,0,0,6);
-                refreshButtonBottom.Click += bhk.OpenFriendsWindowButton_Click;
+                refreshButtonBottom.Click += owner.OpenFriendsWindowButton_Click;
                 panel.Children.Add(refreshButtonBottom);
 
                 panel.Children.Add(aar("Online/offline popups appear in the bottom-right corner when activity notifications are ON. Refresh pulls the latest friend status from the server."));
@@ -542,16 +542,16 @@ namespace ObneBex
                     string selected = friendNotificationComboBox.SelectedItem as string;
                     // Anything other than the exact ON text, including no selection, counts as
                     // off. The setting is saved right away.
-                    bhk.friendActivityNotificationsEnabled = string.Equals(selected, "Notifications ON", StringComparison.OrdinalIgnoreCase);
-                    bhk.SaveSettings();
-                    if (bhk.friendActivityNotificationsEnabled)
-                        bhk.AddClientStatusMessage("Friend sign-in/sign-off popups enabled.");
+                    owner.friendActivityNotificationsEnabled = string.Equals(selected, "Notifications ON", StringComparison.OrdinalIgnoreCase);
+                    owner.SaveSettings();
+                    if (owner.friendActivityNotificationsEnabled)
+                        owner.AddClientStatusMessage("Friend sign-in/sign-off popups enabled.");
                     else
                     {
                         // Turning notifications off also closes any popup already on screen, so a
                         // stale sign-in popup does not stay up.
-                        bhk.CloseFriendActivityToast();
-                        bhk.AddClientStatusMessage("Friend sign-in/sign-off popups disabled.");
+                        owner.CloseFriendActivityToast();
+                        owner.AddClientStatusMessage("Friend sign-in/sign-off popups disabled.");
                     }
                 }
                 catch (Exception ex) { AppLogger.Error("CreateFriendStatTile failed.", ex); }
@@ -563,25 +563,25 @@ namespace ObneBex
 
                 // Login settings are reloaded before the labels are built, so the saved-login and
                 // token lines show what is stored now and not a value cached earlier.
-                bhk.LoadAccountLoginSettings();
-                panel.Children.Add(aar("Username: " + (string.IsNullOrWhiteSpace(bhk.username) ? "Not logged in" : bhk.username)));
-                panel.Children.Add(aar("Room: " + (string.IsNullOrWhiteSpace(bhk.roomName) ? "Not joined" : bhk.roomName)));
-                panel.Children.Add(aar("Account login: " + (bhk.HasActiveAccountLogin() ? "Verified locally" : "Not verified in this session")));
+                owner.LoadAccountLoginSettings();
+                panel.Children.Add(aar("Username: " + (string.IsNullOrWhiteSpace(owner.username) ? "Not logged in" : owner.username)));
+                panel.Children.Add(aar("Room: " + (string.IsNullOrWhiteSpace(owner.roomName) ? "Not joined" : owner.roomName)));
+                panel.Children.Add(aar("Account login: " + (owner.HasActiveAccountLogin() ? "Verified locally" : "Not verified in this session")));
                 // Saved login shows Enabled only when the remember option is on and a token is
                 // actually stored.
-                panel.Children.Add(aar("Saved login: " + (bhk.rememberAccountPassword && !string.IsNullOrWhiteSpace(bhk.rememberedAccountToken) ? "Enabled" : "Disabled")));
-                panel.Children.Add(aar("Token status: " + bhk.GetAccountTokenStatusText()));
+                panel.Children.Add(aar("Saved login: " + (owner.rememberAccountPassword && !string.IsNullOrWhiteSpace(owner.rememberedAccountToken) ? "Enabled" : "Disabled")));
+                panel.Children.Add(aar("Token status: " + owner.GetAccountTokenStatusText()));
                 Button DeleteAccountButton = aas("DELETE ACCOUNT", true, 145, 30);
                 DeleteAccountButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 DeleteAccountButton.Margin = new Thickness(0,5,0,8);
-                DeleteAccountButton.Click += bhk.DeleteAccountButton_Click;
+                DeleteAccountButton.Click += owner.DeleteAccountButton_Click;
                 panel.Children.Add(DeleteAccountButton);
 
                 panel.Children.Add(bhp("CLIENT UPDATES"));
 
                 // The update row exists only for users allowed to use the update system. Others
                 // get an explanation and no button.
-                if (bhk.CanCurrentUserUseUpdateSystem())
+                if (owner.CanCurrentUserUseUpdateSystem())
                 {
                     var updateRow = new System.Windows.Controls.Grid();
                     updateRow.Margin = new Thickness(0, 6, 0, 0);
@@ -600,9 +600,9 @@ namespace ObneBex
 
                     // The page's button and status line are the ones CheckUpdatesButton_Click
                     // works on: the signed update check, then the update window or a result box.
-                    bhk.checkUpdatesButton = checkUpdatesButton;
-                    bhk.updateStatusText = updateStatusText;
-                    checkUpdatesButton.Click += bhk.CheckUpdatesButton_Click;
+                    owner.checkUpdatesButton = checkUpdatesButton;
+                    owner.updateStatusText = updateStatusText;
+                    checkUpdatesButton.Click += owner.CheckUpdatesButton_Click;
 
                     panel.Children.Add(updateRow);
                 }
@@ -651,7 +651,7 @@ namespace ObneBex
                 else contentHost.Content = BuildAccountTab();
                 // The content changes on every tab switch, so the window effects are marked for
                 // redraw afterwards.
-                bhk.MarkGlobalWindowFxDirty();
+                owner.MarkGlobalWindowFxDirty();
             }
         }
     }

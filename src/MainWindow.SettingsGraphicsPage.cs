@@ -11,10 +11,10 @@ namespace ObneBex
 {
     public partial class MainWindow
     {
-        private sealed partial class cs
+        private sealed partial class SettingsWindowContext
         {
             /// <summary>
-            /// Builds the Main Chat FX settings page from the current values on bhk. Every rebuild
+            /// Builds the Main Chat FX settings page from the current values on owner. Every rebuild
             /// creates fresh controls and replaces the fx* fields, so handlers stay attached only
             /// to the current page.
             /// </summary>
@@ -46,8 +46,8 @@ namespace ObneBex
 
                 Border masterPanel = CreateFxPanel(
                     "MASTER FX ENGINE",
-                    bhk.fxMasterEnabled ? "FX is ON. All visible controls below apply immediately." : "FX is OFF. Main Chat decorative animation is detached.",
-                    bhk.fxMasterEnabled ? greenBrush : pinkBrush);
+                    owner.fxMasterEnabled ? "FX is ON. All visible controls below apply immediately." : "FX is OFF. Main Chat decorative animation is detached.",
+                    owner.fxMasterEnabled ? greenBrush : pinkBrush);
                 // This cast, and the ones like it below, depend on CreateFxPanel always setting a
                 // StackPanel as the Border's child. If that changes, these become null and the
                 // Children.Add calls throw.
@@ -58,7 +58,7 @@ namespace ObneBex
                 // The initial selection is set before SelectionChanged is hooked, so building the
                 // page does not fire the handler. The handler would apply settings and schedule
                 // another rebuild.
-                fxMasterComboBox.SelectedItem = bhk.fxMasterEnabled ? "FX ON" : "FX OFF";
+                fxMasterComboBox.SelectedItem = owner.fxMasterEnabled ? "FX ON" : "FX OFF";
                 fxMasterComboBox.Margin = new Thickness(0, 6, 0, 0);
                 fxMasterComboBox.MaxDropDownHeight = 160;
                 masterBody.Children.Add(fxMasterComboBox);
@@ -96,7 +96,7 @@ namespace ObneBex
                 fxPresetComboBox.Items.Add("Custom");
                 // NormalizePreset should give back one of the five item strings above. A value
                 // matching no item leaves the box with no selection.
-                fxPresetComboBox.SelectedItem = FxManager.NormalizePreset(bhk.selectedFxPreset);
+                fxPresetComboBox.SelectedItem = FxManager.NormalizePreset(owner.selectedFxPreset);
                 fxPresetComboBox.Margin = new Thickness(0, 6, 0, 0);
                 fxPresetComboBox.MaxDropDownHeight = 190;
                 presetBody.Children.Add(fxPresetComboBox);
@@ -107,7 +107,7 @@ namespace ObneBex
 
                 Border displayPanel = CreateFxPanel(
                     "DISPLAY PROFILE",
-                    string.IsNullOrWhiteSpace(bhk.selectedScreenSizeProfile) ? "Default profile" : bhk.selectedScreenSizeProfile,
+                    string.IsNullOrWhiteSpace(owner.selectedScreenSizeProfile) ? "Default profile" : owner.selectedScreenSizeProfile,
                     pinkBrush);
                 StackPanel displayProfileBody = displayPanel.Child as StackPanel;
                 screenSizeComboBox = bhq();
@@ -119,14 +119,14 @@ namespace ObneBex
 
                 // If the list is empty, the box simply has no entries. No SelectionChanged handler
                 // is attached to this box on this page.
-                List<ScreenSizeItem> screenProfiles = bhk.GetScreenSizeProfiles();
+                List<ScreenSizeItem> screenProfiles = owner.GetScreenSizeProfiles();
 
                 for (int i = 0; i < screenProfiles.Count; i++)
                 {
                     screenSizeComboBox.Items.Add(screenProfiles[i]);
                 }
 
-                bhk.SelectScreenSizeInComboBox(screenSizeComboBox, bhk.selectedScreenSizeProfile);
+                owner.SelectScreenSizeInComboBox(screenSizeComboBox, owner.selectedScreenSizeProfile);
                 screenSizeComboBox.Margin = new Thickness(0, 6, 0, 0);
                 screenSizeComboBox.MaxDropDownHeight = 240;
                 displayProfileBody.Children.Add(screenSizeComboBox);
@@ -161,13 +161,13 @@ namespace ObneBex
                 // The third argument is the master flag, so every layer switch is disabled and
                 // dimmed while FX is off. The stored per-layer value is still shown as its checked
                 // state.
-                fxReaperPulseCheckBox = CreateFxCheck("Reaper watermark pulse", bhk.fxReaperPulseEnabled, bhk.fxMasterEnabled);
-                fxScanLineCheckBox = CreateFxCheck("Chat scan line", bhk.fxScanLineEnabled, bhk.fxMasterEnabled);
-                fxEnergySweepCheckBox = CreateFxCheck("Energy sweep bands", bhk.fxEnergySweepEnabled, bhk.fxMasterEnabled);
-                fxMainShineCheckBox = CreateFxCheck("Main surface shine sweep", bhk.fxMainShineEnabled, bhk.fxMasterEnabled);
-                fxEmberWindCheckBox = CreateFxCheck("Pooled ember particles", bhk.fxEmberWindEnabled, bhk.fxMasterEnabled);
-                fxGhostParticlesCheckBox = CreateFxCheck("Phantom drift particles", bhk.fxGhostParticlesEnabled, bhk.fxMasterEnabled);
-                fxFloatingSparksCheckBox = CreateFxCheck("Floating cyan micro-sparks", bhk.fxFloatingSparksEnabled, bhk.fxMasterEnabled);
+                fxReaperPulseCheckBox = CreateFxCheck("Reaper watermark pulse", owner.fxReaperPulseEnabled, owner.fxMasterEnabled);
+                fxScanLineCheckBox = CreateFxCheck("Chat scan line", owner.fxScanLineEnabled, owner.fxMasterEnabled);
+                fxEnergySweepCheckBox = CreateFxCheck("Energy sweep bands", owner.fxEnergySweepEnabled, owner.fxMasterEnabled);
+                fxMainShineCheckBox = CreateFxCheck("Main surface shine sweep", owner.fxMainShineEnabled, owner.fxMasterEnabled);
+                fxEmberWindCheckBox = CreateFxCheck("Pooled ember particles", owner.fxEmberWindEnabled, owner.fxMasterEnabled);
+                fxGhostParticlesCheckBox = CreateFxCheck("Phantom drift particles", owner.fxGhostParticlesEnabled, owner.fxMasterEnabled);
+                fxFloatingSparksCheckBox = CreateFxCheck("Floating cyan micro-sparks", owner.fxFloatingSparksEnabled, owner.fxMasterEnabled);
                 effectsBody.Children.Add(fxReaperPulseCheckBox);
                 effectsBody.Children.Add(fxScanLineCheckBox);
                 effectsBody.Children.Add(fxEnergySweepCheckBox);
@@ -182,9 +182,9 @@ namespace ObneBex
                     "Dedicated in-window accent layers: visible, lightweight, and never clipped outside the app. Utility windows stay static.",
                     cyanBrush);
                 StackPanel windowFxBody = windowFxPanel.Child as StackPanel;
-                fxHeaderGlowCheckBox = CreateFxCheck("Header logo glow pulse", bhk.fxHeaderGlowEnabled, bhk.fxMasterEnabled);
-                fxFrameGlowCheckBox = CreateFxCheck("Static frame accent glow", bhk.fxFrameGlowEnabled, bhk.fxMasterEnabled);
-                fxWindowPulseCheckBox = CreateFxCheck("Outer frame opacity pulse", bhk.fxWindowBorderPulseEnabled, bhk.fxMasterEnabled);
+                fxHeaderGlowCheckBox = CreateFxCheck("Header logo glow pulse", owner.fxHeaderGlowEnabled, owner.fxMasterEnabled);
+                fxFrameGlowCheckBox = CreateFxCheck("Static frame accent glow", owner.fxFrameGlowEnabled, owner.fxMasterEnabled);
+                fxWindowPulseCheckBox = CreateFxCheck("Outer frame opacity pulse", owner.fxWindowBorderPulseEnabled, owner.fxMasterEnabled);
                 windowFxBody.Children.Add(fxHeaderGlowCheckBox);
                 windowFxBody.Children.Add(fxFrameGlowCheckBox);
                 windowFxBody.Children.Add(fxWindowPulseCheckBox);
@@ -197,9 +197,9 @@ namespace ObneBex
                 StackPanel cursorFxBody = cursorFxPanel.Child as StackPanel;
                 // The cursor effects take the same master flag as the other layers. The combined
                 // pointer flag is updated in their handlers further down.
-                fxCursorTrailCheckBox = CreateFxCheck("Cursor particle trail", bhk.fxCursorTrailEnabled, bhk.fxMasterEnabled);
-                fxClickBurstCheckBox = CreateFxCheck("Click particle burst", bhk.fxClickBurstEnabled, bhk.fxMasterEnabled);
-                fxCursorGlowCheckBox = CreateFxCheck("Cursor glow aura", bhk.fxCursorGlowEnabled, bhk.fxMasterEnabled);
+                fxCursorTrailCheckBox = CreateFxCheck("Cursor particle trail", owner.fxCursorTrailEnabled, owner.fxMasterEnabled);
+                fxClickBurstCheckBox = CreateFxCheck("Click particle burst", owner.fxClickBurstEnabled, owner.fxMasterEnabled);
+                fxCursorGlowCheckBox = CreateFxCheck("Cursor glow aura", owner.fxCursorGlowEnabled, owner.fxMasterEnabled);
                 cursorFxBody.Children.Add(fxCursorTrailCheckBox);
                 cursorFxBody.Children.Add(fxClickBurstCheckBox);
                 cursorFxBody.Children.Add(fxCursorGlowCheckBox);
@@ -210,47 +210,47 @@ namespace ObneBex
                     "Every visible control is live. Advanced quality, FPS, sprite images, particle density, and animated background scenes are in Particle Control Center.",
                     greenBrush);
                 StackPanel effectsSummaryBody = effectsSummaryPanel.Child as StackPanel;
-                effectsSummaryBody.Children.Add(bif("Master", bhk.fxMasterEnabled ? "ON" : "OFF"));
-                effectsSummaryBody.Children.Add(bif("Preset", bhk.selectedFxPreset));
+                effectsSummaryBody.Children.Add(bif("Master", owner.fxMasterEnabled ? "ON" : "OFF"));
+                effectsSummaryBody.Children.Add(bif("Preset", owner.selectedFxPreset));
                 // This is plain string concatenation. An unset quality mode shows as an empty
                 // string before the "@".
-                effectsSummaryBody.Children.Add(bif("Renderer", bhk.fxRendererQualityMode + " @ " + bhk.fxTargetFrameRate.ToString() + " FPS" + (bhk.fxAdaptiveRendererEnabled ? " + adaptive" : "")));
-                effectsSummaryBody.Children.Add(bif("Health", bhk.FormatFxRendererStats()));
-                effectsSummaryBody.Children.Add(bif("Background", bhk.GetFxBackgroundSceneStatus()));
-                effectsSummaryBody.Children.Add(bif("Particle sprite", bhk.GetFxParticleImageStatus()));
+                effectsSummaryBody.Children.Add(bif("Renderer", owner.fxRendererQualityMode + " @ " + owner.fxTargetFrameRate.ToString() + " FPS" + (owner.fxAdaptiveRendererEnabled ? " + adaptive" : "")));
+                effectsSummaryBody.Children.Add(bif("Health", owner.FormatFxRendererStats()));
+                effectsSummaryBody.Children.Add(bif("Background", owner.GetFxBackgroundSceneStatus()));
+                effectsSummaryBody.Children.Add(bif("Particle sprite", owner.GetFxParticleImageStatus()));
                 rightColumn.Children.Add(effectsSummaryPanel);
                 panel.Children.Add(effectsRow);
 
                 // Handlers are attached only after every checkbox exists and already has its
                 // initial IsChecked value. As a result, building the page raises no Checked or
                 // Unchecked work.
-                HookFxCheckBox(fxReaperPulseCheckBox, value => bhk.fxReaperPulseEnabled = value, "Reaper watermark pulse");
-                HookFxCheckBox(fxScanLineCheckBox, value => bhk.fxScanLineEnabled = value, "Chat scan line");
-                HookFxCheckBox(fxEnergySweepCheckBox, value => bhk.fxEnergySweepEnabled = value, "Energy sweep");
-                HookFxCheckBox(fxMainShineCheckBox, value => bhk.fxMainShineEnabled = value, "Main surface shine");
-                HookFxCheckBox(fxEmberWindCheckBox, value => bhk.fxEmberWindEnabled = value, "Ember particles");
-                HookFxCheckBox(fxGhostParticlesCheckBox, value => bhk.fxGhostParticlesEnabled = value, "Phantom drift particles");
-                HookFxCheckBox(fxFloatingSparksCheckBox, value => bhk.fxFloatingSparksEnabled = value, "Floating sparks");
-                HookFxCheckBox(fxHeaderGlowCheckBox, value => bhk.fxHeaderGlowEnabled = value, "Header glow pulse");
-                HookFxCheckBox(fxFrameGlowCheckBox, value => bhk.fxFrameGlowEnabled = value, "Frame accent glow");
-                HookFxCheckBox(fxWindowPulseCheckBox, value => bhk.fxWindowBorderPulseEnabled = value, "Outer frame pulse");
+                HookFxCheckBox(fxReaperPulseCheckBox, value => owner.fxReaperPulseEnabled = value, "Reaper watermark pulse");
+                HookFxCheckBox(fxScanLineCheckBox, value => owner.fxScanLineEnabled = value, "Chat scan line");
+                HookFxCheckBox(fxEnergySweepCheckBox, value => owner.fxEnergySweepEnabled = value, "Energy sweep");
+                HookFxCheckBox(fxMainShineCheckBox, value => owner.fxMainShineEnabled = value, "Main surface shine");
+                HookFxCheckBox(fxEmberWindCheckBox, value => owner.fxEmberWindEnabled = value, "Ember particles");
+                HookFxCheckBox(fxGhostParticlesCheckBox, value => owner.fxGhostParticlesEnabled = value, "Phantom drift particles");
+                HookFxCheckBox(fxFloatingSparksCheckBox, value => owner.fxFloatingSparksEnabled = value, "Floating sparks");
+                HookFxCheckBox(fxHeaderGlowCheckBox, value => owner.fxHeaderGlowEnabled = value, "Header glow pulse");
+                HookFxCheckBox(fxFrameGlowCheckBox, value => owner.fxFrameGlowEnabled = value, "Frame accent glow");
+                HookFxCheckBox(fxWindowPulseCheckBox, value => owner.fxWindowBorderPulseEnabled = value, "Outer frame pulse");
                 // The pointer switches also recompute fxMouseMagicEnabled as the OR of all three.
                 // For example, with the trail turned off but the burst still on, the result stays
                 // true. It becomes false only when all three are off.
                 HookFxCheckBox(fxCursorTrailCheckBox, value =>
                 {
-                    bhk.fxCursorTrailEnabled = value;
-                    bhk.fxMouseMagicEnabled = bhk.fxCursorTrailEnabled || bhk.fxClickBurstEnabled || bhk.fxCursorGlowEnabled;
+                    owner.fxCursorTrailEnabled = value;
+                    owner.fxMouseMagicEnabled = owner.fxCursorTrailEnabled || owner.fxClickBurstEnabled || owner.fxCursorGlowEnabled;
                 }, "Cursor particle trail");
                 HookFxCheckBox(fxClickBurstCheckBox, value =>
                 {
-                    bhk.fxClickBurstEnabled = value;
-                    bhk.fxMouseMagicEnabled = bhk.fxCursorTrailEnabled || bhk.fxClickBurstEnabled || bhk.fxCursorGlowEnabled;
+                    owner.fxClickBurstEnabled = value;
+                    owner.fxMouseMagicEnabled = owner.fxCursorTrailEnabled || owner.fxClickBurstEnabled || owner.fxCursorGlowEnabled;
                 }, "Click particle burst");
                 HookFxCheckBox(fxCursorGlowCheckBox, value =>
                 {
-                    bhk.fxCursorGlowEnabled = value;
-                    bhk.fxMouseMagicEnabled = bhk.fxCursorTrailEnabled || bhk.fxClickBurstEnabled || bhk.fxCursorGlowEnabled;
+                    owner.fxCursorGlowEnabled = value;
+                    owner.fxMouseMagicEnabled = owner.fxCursorTrailEnabled || owner.fxClickBurstEnabled || owner.fxCursorGlowEnabled;
                 }, "Cursor glow aura");
 
                 // One row of five equal cells, one for each preset or off button. The margins on
@@ -329,24 +329,24 @@ namespace ObneBex
             {
                 try
                 {
-                    // This runs first, so the status text below reads the flags after bhk has
+                    // This runs first, so the status text below reads the flags after owner has
                     // processed the change.
-                    bhk.RefreshFxUiAfterChange(systemMessage);
+                    owner.RefreshFxUiAfterChange(systemMessage);
 
-                    subtitleText.Text = bhk.fxMasterEnabled
+                    subtitleText.Text = owner.fxMasterEnabled
                         ? "MAIN CHAT FX ON  •  live controls active"
                         : "MAIN CHAT FX OFF  •  utility windows remain static";
-                    subtitleText.Foreground = bhk.fxMasterEnabled ? greenBrush : softTextBrush;
+                    subtitleText.Foreground = owner.fxMasterEnabled ? greenBrush : softTextBrush;
 
-                    outerGlow.BorderBrush = bhk.fxMasterEnabled ? cyanBrush : pinkBrush;
+                    outerGlow.BorderBrush = owner.fxMasterEnabled ? cyanBrush : pinkBrush;
 
-                    footerHintText.Text = bhk.fxMasterEnabled
+                    footerHintText.Text = owner.fxMasterEnabled
                         ? "Main Chat FX update applied live. Auxiliary windows stay static."
                         : "Main Chat FX OFF. Auxiliary windows stay static.";
 
                     // The settings overlay is closed only when FX is off. When FX is on, it is
                     // left as it is.
-                    if (!bhk.fxMasterEnabled)
+                    if (!owner.fxMasterEnabled)
                         closeSettingsFxOverlay();
                 }
                 catch (Exception ex)
@@ -421,7 +421,7 @@ namespace ObneBex
             }
 
             /// <summary>
-            /// The setter always runs, so the flag on bhk tracks the checkbox. The live apply is
+            /// The setter always runs, so the flag on owner tracks the checkbox. The live apply is
             /// skipped during a UI restore, or when the label is the "MAIN_CHAT_FX_BATCH" marker,
             /// so batch changes do not apply once per box.
             /// </summary>
@@ -437,7 +437,7 @@ namespace ObneBex
                     // batch marker.
                     setter(true);
 
-                    if (!bhk.uiRestoreInProgress && label != "MAIN_CHAT_FX_BATCH")
+                    if (!owner.uiRestoreInProgress && label != "MAIN_CHAT_FX_BATCH")
                     {
                         ApplyGraphicsChoice(label + " enabled.");
                     }
@@ -447,7 +447,7 @@ namespace ObneBex
                 {
                     setter(false);
 
-                    if (!bhk.uiRestoreInProgress && label != "MAIN_CHAT_FX_BATCH")
+                    if (!owner.uiRestoreInProgress && label != "MAIN_CHAT_FX_BATCH")
                     {
                         ApplyGraphicsChoice(label + " disabled.");
                     }
@@ -458,10 +458,10 @@ namespace ObneBex
             {
                 try
                 {
-                    bhk.PlayButtonClickSound();
+                    owner.PlayButtonClickSound();
                     // This goes through the same path as the Minimal Pro button, so both entry
                     // points leave identical settings.
-                    bhk.ApplyUltraLowDefaultFx();
+                    owner.ApplyUltraLowDefaultFx();
                     ApplyGraphicsChoice("Minimal Pro performance profile enabled.");
                     // The page is rebuilt so every checkbox and combo box shows the values the
                     // profile just set.
@@ -477,12 +477,12 @@ namespace ObneBex
             {
                 try
                 {
-                    bhk.PlayButtonClickSound();
+                    owner.PlayButtonClickSound();
                     // Unlike the Inferno preset button, this also forces the master flag on, so it
                     // works even when FX is currently off.
-                    bhk.lowFxMode = false;
-                    bhk.fxMasterEnabled = true;
-                    bhk.ApplyFxPresetDefaults("Reaper Inferno");
+                    owner.lowFxMode = false;
+                    owner.fxMasterEnabled = true;
+                    owner.ApplyFxPresetDefaults("Reaper Inferno");
                     ApplyGraphicsChoice("Reaper Inferno full FX profile enabled.");
                     RefreshGraphicsPanel();
                 }
@@ -503,15 +503,15 @@ namespace ObneBex
                     // An item that is not a string, or no selection at all, gives null. Null does
                     // not equal "FX ON", so it turns the master flag off.
                     string selected = fxMasterComboBox.SelectedItem as string;
-                    bhk.fxMasterEnabled = string.Equals(selected, "FX ON", StringComparison.OrdinalIgnoreCase);
-                    bhk.lowFxMode = !bhk.fxMasterEnabled;
+                    owner.fxMasterEnabled = string.Equals(selected, "FX ON", StringComparison.OrdinalIgnoreCase);
+                    owner.lowFxMode = !owner.fxMasterEnabled;
 
                     // When FX is turned back on while Minimal Pro is the stored preset, the low
                     // profile is re-forced so the layers it keeps off stay off.
-                    if (bhk.fxMasterEnabled && string.Equals(bhk.selectedFxPreset, "Minimal Pro", StringComparison.OrdinalIgnoreCase))
-                        bhk.ForceUltraLowFxProfile();
+                    if (owner.fxMasterEnabled && string.Equals(owner.selectedFxPreset, "Minimal Pro", StringComparison.OrdinalIgnoreCase))
+                        owner.ForceUltraLowFxProfile();
 
-                    ApplyGraphicsChoice(bhk.fxMasterEnabled ? "FX engine enabled." : "FX engine disabled.");
+                    ApplyGraphicsChoice(owner.fxMasterEnabled ? "FX engine enabled." : "FX engine disabled.");
                     RefreshGraphicsPanel();
                 }
                 catch (Exception ex)
@@ -532,11 +532,11 @@ namespace ObneBex
 
                     // lowFxMode is set before the preset defaults are applied, so
                     // ApplyFxPresetDefaults sees the new mode.
-                    bhk.lowFxMode = string.Equals(selected, "Minimal Pro", StringComparison.OrdinalIgnoreCase);
-                    bhk.ApplyFxPresetDefaults(selected);
+                    owner.lowFxMode = string.Equals(selected, "Minimal Pro", StringComparison.OrdinalIgnoreCase);
+                    owner.ApplyFxPresetDefaults(selected);
                     // The message reads selectedFxPreset after the apply, not the raw combo text,
-                    // so it reports the value bhk actually stored.
-                    ApplyGraphicsChoice("FX preset applied: " + bhk.selectedFxPreset + ".");
+                    // so it reports the value owner actually stored.
+                    ApplyGraphicsChoice("FX preset applied: " + owner.selectedFxPreset + ".");
                     RefreshGraphicsPanel();
                 }
                 catch (Exception ex)
@@ -549,11 +549,11 @@ namespace ObneBex
             {
                 try
                 {
-                    bhk.PlayButtonClickSound();
+                    owner.PlayButtonClickSound();
                     // The master flag is left as it is. If FX is off, this only stores the preset
                     // values.
-                    bhk.lowFxMode = false;
-                    bhk.ApplyFxPresetDefaults("Reaper Inferno");
+                    owner.lowFxMode = false;
+                    owner.ApplyFxPresetDefaults("Reaper Inferno");
                     ApplyGraphicsChoice("Reaper Inferno preset enabled.");
                     RefreshGraphicsPanel();
                 }
@@ -567,9 +567,9 @@ namespace ObneBex
             {
                 try
                 {
-                    bhk.PlayButtonClickSound();
-                    bhk.lowFxMode = false;
-                    bhk.ApplyFxPresetDefaults("Cyber Neon");
+                    owner.PlayButtonClickSound();
+                    owner.lowFxMode = false;
+                    owner.ApplyFxPresetDefaults("Cyber Neon");
                     ApplyGraphicsChoice("Cyber Neon preset enabled.");
                     RefreshGraphicsPanel();
                 }
@@ -583,9 +583,9 @@ namespace ObneBex
             {
                 try
                 {
-                    bhk.PlayButtonClickSound();
-                    bhk.lowFxMode = false;
-                    bhk.ApplyFxPresetDefaults("Phantom Drift");
+                    owner.PlayButtonClickSound();
+                    owner.lowFxMode = false;
+                    owner.ApplyFxPresetDefaults("Phantom Drift");
                     ApplyGraphicsChoice("Phantom Drift preset enabled.");
                     RefreshGraphicsPanel();
                 }
@@ -599,10 +599,10 @@ namespace ObneBex
             {
                 try
                 {
-                    bhk.PlayButtonClickSound();
+                    owner.PlayButtonClickSound();
                     // This shares ApplyUltraLowDefaultFx with the LOW FX button. It does not use
                     // ApplyFxPresetDefaults("Minimal Pro").
-                    bhk.ApplyUltraLowDefaultFx();
+                    owner.ApplyUltraLowDefaultFx();
                     ApplyGraphicsChoice("Minimal Pro preset enabled.");
                     RefreshGraphicsPanel();
                 }
@@ -616,10 +616,10 @@ namespace ObneBex
             {
                 try
                 {
-                    bhk.PlayButtonClickSound();
+                    owner.PlayButtonClickSound();
                     // ApplyGraphicsChoice reads the master flag that this call leaves behind to
                     // decide the status text and whether to close the overlay.
-                    bhk.ApplyAllFxOffDefault();
+                    owner.ApplyAllFxOffDefault();
                     ApplyGraphicsChoice("All Main Chat FX disabled.");
                     RefreshGraphicsPanel();
                 }

@@ -10,15 +10,15 @@ namespace ObneBex
     public partial class MainWindow : Window
     {
         // The settings window's closure. ShowAudioSettingsWindow and the pages it hosts share one
-        // instance; bhk is the owning MainWindow.
-        private cs settingsWindowClosure;
+        // instance; owner is the owning MainWindow.
+        private SettingsWindowContext settingsWindowClosure;
 
-        private cs SettingsWindowClosure
+        private SettingsWindowContext SettingsWindowClosure
         {
             get
             {
                 if (settingsWindowClosure == null)
-                    settingsWindowClosure = new cs { bhk = this };
+                    settingsWindowClosure = new SettingsWindowContext { owner = this };
                 return settingsWindowClosure;
             }
         }
@@ -271,7 +271,7 @@ namespace ObneBex
             }
         }
 
-        private sealed partial class cs
+        private sealed partial class SettingsWindowContext
         {
             // The Custom Particle Studio page's root while it is built into contentHost.
             internal StackPanel customParticleStudioRoot;
@@ -283,7 +283,7 @@ namespace ObneBex
             {
                 StackPanel rootPanel = new StackPanel();
                 customParticleStudioRoot = rootPanel;
-                Emojis.ReplaceContent(rootPanel, bhk.BuildCustomParticleCreatorRuntimeContent(rootPanel));
+                Emojis.ReplaceContent(rootPanel, owner.BuildCustomParticleCreatorRuntimeContent(rootPanel));
                 return rootPanel;
             }
         }

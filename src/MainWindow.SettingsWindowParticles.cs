@@ -59,7 +59,7 @@ namespace ObneBex
     {
         #region Professional Effects 2.7 - Particle Control Center
 
-        private sealed partial class cs
+        private sealed partial class SettingsWindowContext
         {
             /// <summary>
             /// Builds a new control tree on every call and reassigns the slider fields, so earlier
@@ -78,7 +78,7 @@ namespace ObneBex
                 StackPanel rendererPanel = rendererCard.Child as StackPanel;
                 // This is a snapshot of the renderer stats taken when the page is built. It does
                 // not update live.
-                rendererPanel.Children.Add(bif("Live renderer", bhk.FormatFxRendererStats()));
+                rendererPanel.Children.Add(bif("Live renderer", owner.FormatFxRendererStats()));
 
                 TextBlock rendererQualityLabel = new TextBlock { Text = "RENDER QUALITY", Foreground = whiteBrush, FontSize = 11.5, FontWeight = FontWeights.ExtraBold, Margin = new Thickness(0, 4, 0, 3) };
                 rendererPanel.Children.Add(rendererQualityLabel);
@@ -89,11 +89,11 @@ namespace ObneBex
                 rendererQualityCombo.Items.Add("Cinematic");
                 // SelectedItem must equal one of the four strings exactly. Any other stored mode
                 // leaves the combo with no selection.
-                rendererQualityCombo.SelectedItem = bhk.fxRendererQualityMode;
+                rendererQualityCombo.SelectedItem = owner.fxRendererQualityMode;
                 rendererQualityCombo.Margin = new Thickness(0, 0, 0, 6);
                 rendererPanel.Children.Add(rendererQualityCombo);
 
-                CheckBox adaptiveRendererCheck = bie("Adaptive frame protection - preserve motion speed while reducing density under load", bhk.fxAdaptiveRendererEnabled, true);
+                CheckBox adaptiveRendererCheck = bie("Adaptive frame protection - preserve motion speed while reducing density under load", owner.fxAdaptiveRendererEnabled, true);
                 rendererPanel.Children.Add(adaptiveRendererCheck);
 
                 TextBlock targetFpsLabel = new TextBlock { Text = "TARGET FRAME RATE", Foreground = whiteBrush, FontSize = 11.5, FontWeight = FontWeights.ExtraBold, Margin = new Thickness(0, 6, 0, 3) };
@@ -105,7 +105,7 @@ namespace ObneBex
                 targetFpsCombo.Items.Add("120 FPS");
                 // The stored rate is turned into the item text, so 60 becomes "60 FPS". A rate not
                 // in the list, such as 75, leaves nothing selected.
-                targetFpsCombo.SelectedItem = bhk.fxTargetFrameRate.ToString() + " FPS";
+                targetFpsCombo.SelectedItem = owner.fxTargetFrameRate.ToString() + " FPS";
                 targetFpsCombo.Margin = new Thickness(0, 0, 0, 4);
                 rendererPanel.Children.Add(targetFpsCombo);
 
@@ -120,26 +120,26 @@ namespace ObneBex
                     // SelectedItem can be null when the selection is cleared. That case is ignored
                     // rather than stored.
                     if (string.IsNullOrWhiteSpace(selectedQuality)) return;
-                    bhk.fxRendererQualityMode = selectedQuality;
+                    owner.fxRendererQualityMode = selectedQuality;
                     // Picking a quality by hand moves the preset to "Custom", so a named preset no
                     // longer claims these settings.
-                    bhk.selectedFxPreset = "Custom";
-                    bhk.ConfigureProfessionalFxRenderer();
-                    bhk.SaveSettings();
-                    footerHintText.Text = "Main Chat renderer quality: " + bhk.fxRendererQualityMode + ".";
+                    owner.selectedFxPreset = "Custom";
+                    owner.ConfigureProfessionalFxRenderer();
+                    owner.SaveSettings();
+                    footerHintText.Text = "Main Chat renderer quality: " + owner.fxRendererQualityMode + ".";
                 };
 
                 adaptiveRendererCheck.Checked += delegate
                 {
-                    bhk.fxAdaptiveRendererEnabled = true;
-                    bhk.ConfigureProfessionalFxRenderer();
-                    bhk.SaveSettings();
+                    owner.fxAdaptiveRendererEnabled = true;
+                    owner.ConfigureProfessionalFxRenderer();
+                    owner.SaveSettings();
                 };
                 adaptiveRendererCheck.Unchecked += delegate
                 {
-                    bhk.fxAdaptiveRendererEnabled = false;
-                    bhk.ConfigureProfessionalFxRenderer();
-                    bhk.SaveSettings();
+                    owner.fxAdaptiveRendererEnabled = false;
+                    owner.ConfigureProfessionalFxRenderer();
+                    owner.SaveSettings();
                 };
 
                 targetFpsCombo.SelectionChanged += delegate
@@ -150,9 +150,9 @@ namespace ObneBex
                     // Text that does not parse leaves the stored rate unchanged.
                     if (!string.IsNullOrWhiteSpace(rawFps) && int.TryParse(rawFps.Replace("FPS", "").Trim(), out parsedFps))
                     {
-                        bhk.fxTargetFrameRate = parsedFps;
-                        bhk.ConfigureProfessionalFxRenderer();
-                        bhk.SaveSettings();
+                        owner.fxTargetFrameRate = parsedFps;
+                        owner.ConfigureProfessionalFxRenderer();
+                        owner.SaveSettings();
                     }
                 };
 
@@ -160,9 +160,9 @@ namespace ObneBex
 
                 Border spriteCard = AccentCard("STANDARD FX SPRITE OVERRIDE", "Optional image override for the cloud preset particle stream. Transparent PNG is recommended. For an independent leaf, snow, logo, petal, or rain system with its own direction and color controls, use Custom Particle Studio.");
                 StackPanel spritePanel = spriteCard.Child as StackPanel;
-                spritePanel.Children.Add(bif("Current source", bhk.GetFxParticleImageStatus()));
+                spritePanel.Children.Add(bif("Current source", owner.GetFxParticleImageStatus()));
 
-                CheckBox spriteEnabled = bie("Use custom image for particles", bhk.fxParticleImageEnabled, true);
+                CheckBox spriteEnabled = bie("Use custom image for particles", owner.fxParticleImageEnabled, true);
                 spritePanel.Children.Add(spriteEnabled);
 
                 StackPanel spriteActions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 7, 0, 0) };
@@ -175,16 +175,16 @@ namespace ObneBex
 
                 spriteEnabled.Checked += delegate
                 {
-                    bhk.fxParticleImageEnabled = true;
-                    bhk.ConfigureProfessionalFxRenderer();
-                    bhk.SaveSettings();
+                    owner.fxParticleImageEnabled = true;
+                    owner.ConfigureProfessionalFxRenderer();
+                    owner.SaveSettings();
                 };
 
                 spriteEnabled.Unchecked += delegate
                 {
-                    bhk.fxParticleImageEnabled = false;
-                    bhk.ConfigureProfessionalFxRenderer();
-                    bhk.SaveSettings();
+                    owner.fxParticleImageEnabled = false;
+                    owner.ConfigureProfessionalFxRenderer();
+                    owner.SaveSettings();
                 };
 
                 selectImage.Click += SelectImage_Click;
@@ -194,7 +194,7 @@ namespace ObneBex
 
                 Border backgroundCard = AccentCard("ANIMATED BACKGROUND SCENE", "A dedicated low-overdraw layer renders behind Main Chat content only. Built-in scenes are procedural; a custom image can use subtle parallax without running a video or creating extra windows.");
                 StackPanel backgroundPanel = backgroundCard.Child as StackPanel;
-                backgroundPanel.Children.Add(bif("Scene", bhk.GetFxBackgroundSceneStatus()));
+                backgroundPanel.Children.Add(bif("Scene", owner.GetFxBackgroundSceneStatus()));
 
                 ComboBox backgroundSceneCombo = bhq();
                 backgroundSceneCombo.Items.Add("OFF");
@@ -204,7 +204,7 @@ namespace ObneBex
                 backgroundSceneCombo.Items.Add("CUSTOM IMAGE");
                 // A disabled background always shows "OFF", whatever preset string is still
                 // stored.
-                backgroundSceneCombo.SelectedItem = bhk.fxAnimatedBackgroundEnabled ? bhk.fxBackgroundScenePreset : "OFF";
+                backgroundSceneCombo.SelectedItem = owner.fxAnimatedBackgroundEnabled ? owner.fxBackgroundScenePreset : "OFF";
                 backgroundSceneCombo.Margin = new Thickness(0, 4, 0, 7);
                 backgroundPanel.Children.Add(backgroundSceneCombo);
 
@@ -220,14 +220,14 @@ namespace ObneBex
                 {
                     string selectedScene = backgroundSceneCombo.SelectedItem as string;
                     if (string.IsNullOrWhiteSpace(selectedScene)) return;
-                    bhk.fxBackgroundScenePreset = selectedScene;
+                    owner.fxBackgroundScenePreset = selectedScene;
                     // Enablement is derived from the scene name. Only "OFF", in any letter case,
                     // turns the layer off.
-                    bhk.fxAnimatedBackgroundEnabled = !string.Equals(bhk.fxBackgroundScenePreset, "OFF", StringComparison.OrdinalIgnoreCase);
+                    owner.fxAnimatedBackgroundEnabled = !string.Equals(owner.fxBackgroundScenePreset, "OFF", StringComparison.OrdinalIgnoreCase);
                     // Like the quality change, a scene change marks the preset as "Custom".
-                    bhk.selectedFxPreset = "Custom";
-                    bhk.ConfigureProfessionalFxRenderer();
-                    bhk.SaveSettings();
+                    owner.selectedFxPreset = "Custom";
+                    owner.ConfigureProfessionalFxRenderer();
+                    owner.SaveSettings();
                 };
 
                 selectBackground.Click += SelectBackground_Click;
@@ -239,13 +239,13 @@ namespace ObneBex
                 StackPanel particleControls = particleCard.Child as StackPanel;
 
                 // Multipliers are shown on the sliders as percentages, so 1.0 becomes 100.
-                particleSpeedSlider = bhs(bhk.particleControlSpeedMultiplier * 100.0);
-                particleAmountSlider = bhs(bhk.particleControlAmountMultiplier * 100.0);
+                particleSpeedSlider = bhs(owner.particleControlSpeedMultiplier * 100.0);
+                particleAmountSlider = bhs(owner.particleControlAmountMultiplier * 100.0);
                 // The wind slider stores direction shifted by 100, so -1..1 maps to 0..200. For
                 // example, a direction of -0.5 gives 50 and 0 gives 100.
-                particleWindSlider = bhs((bhk.particleControlWindDirection * 100.0) + 100.0);
-                particleOpacitySlider = bhs(bhk.particleControlOpacityMultiplier * 100.0);
-                particleSizeSlider = bhs(bhk.particleControlSizeMultiplier * 100.0);
+                particleWindSlider = bhs((owner.particleControlWindDirection * 100.0) + 100.0);
+                particleOpacitySlider = bhs(owner.particleControlOpacityMultiplier * 100.0);
+                particleSizeSlider = bhs(owner.particleControlSizeMultiplier * 100.0);
 
                 // These ranges bound the multipliers the sliders can reach. Speed runs 0.25x–2x,
                 // amount 0.25x–2.2x, opacity 0.25x–1.6x and size 0.5x–2x, with wind direction
@@ -261,11 +261,11 @@ namespace ObneBex
                 particleSizeSlider.Minimum = 50;
                 particleSizeSlider.Maximum = 200;
 
-                TextBlock particleSpeedText = MainWindow.aar("Speed: " + bhk.particleControlSpeedMultiplier.ToString("0.##") + "x");
-                TextBlock particleAmountText = MainWindow.aar("Amount: " + bhk.particleControlAmountMultiplier.ToString("0.##") + "x");
-                TextBlock particleWindText = MainWindow.aar("Wind direction: " + bhk.particleControlWindDirection.ToString("0.##"));
-                TextBlock particleOpacityText = MainWindow.aar("Opacity: " + bhk.particleControlOpacityMultiplier.ToString("0.##") + "x");
-                TextBlock particleSizeText = MainWindow.aar("Size: " + bhk.particleControlSizeMultiplier.ToString("0.##") + "x");
+                TextBlock particleSpeedText = MainWindow.aar("Speed: " + owner.particleControlSpeedMultiplier.ToString("0.##") + "x");
+                TextBlock particleAmountText = MainWindow.aar("Amount: " + owner.particleControlAmountMultiplier.ToString("0.##") + "x");
+                TextBlock particleWindText = MainWindow.aar("Wind direction: " + owner.particleControlWindDirection.ToString("0.##"));
+                TextBlock particleOpacityText = MainWindow.aar("Opacity: " + owner.particleControlOpacityMultiplier.ToString("0.##") + "x");
+                TextBlock particleSizeText = MainWindow.aar("Size: " + owner.particleControlSizeMultiplier.ToString("0.##") + "x");
 
                 // The divisor 100 turns slider positions back into the displayed value, so a speed
                 // of 150 reads "Speed: 1.5x".
@@ -276,11 +276,11 @@ namespace ObneBex
                 AddSliderRow(particleControls, "Particle size", particleSizeSlider, particleSizeText, 100.0, "x");
                 // The live handler runs after the row's relabel: it applies the five multipliers,
                 // reconfigures the renderer and saves, and shows wind as the signed direction.
-                bhk.AttachParticleSliderHandler("Speed", particleSpeedText, particleSpeedSlider, 100.0, "x");
-                bhk.AttachParticleSliderHandler("Amount", particleAmountText, particleAmountSlider, 100.0, "x");
-                bhk.AttachParticleSliderHandler("Wind direction", particleWindText, particleWindSlider, 100.0, "");
-                bhk.AttachParticleSliderHandler("Opacity", particleOpacityText, particleOpacitySlider, 100.0, "x");
-                bhk.AttachParticleSliderHandler("Particle size", particleSizeText, particleSizeSlider, 100.0, "x");
+                owner.AttachParticleSliderHandler("Speed", particleSpeedText, particleSpeedSlider, 100.0, "x");
+                owner.AttachParticleSliderHandler("Amount", particleAmountText, particleAmountSlider, 100.0, "x");
+                owner.AttachParticleSliderHandler("Wind direction", particleWindText, particleWindSlider, 100.0, "");
+                owner.AttachParticleSliderHandler("Opacity", particleOpacityText, particleOpacitySlider, 100.0, "x");
+                owner.AttachParticleSliderHandler("Particle size", particleSizeText, particleSizeSlider, 100.0, "x");
 
                 WpfButton resetParticles = MainWindow.aas("RESET PARTICLES", false, 150, 30);
                 resetParticles.Margin = new Thickness(0, 8, 0, 0);
@@ -293,8 +293,8 @@ namespace ObneBex
                 page.Children.Add(bif("Wired effects", "Embers, Ghost Particles, Floating Sparks, Reaper Inferno"));
                 // Capacity and runtime rows are read at build time. They refresh only when the
                 // page is rebuilt.
-                page.Children.Add(bif("Pool", bhk.GetProfessionalParticleCapacity() + " reusable particle slots"));
-                page.Children.Add(bif("Runtime", bhk.AnyProfessionalRenderFxEnabled() ? bhk.FormatFxRendererStats() : "Waiting for enabled Main Chat FX layer"));
+                page.Children.Add(bif("Pool", owner.GetProfessionalParticleCapacity() + " reusable particle slots"));
+                page.Children.Add(bif("Runtime", owner.AnyProfessionalRenderFxEnabled() ? owner.FormatFxRendererStats() : "Waiting for enabled Main Chat FX layer"));
 
                 return page;
             }
@@ -372,7 +372,7 @@ namespace ObneBex
                 // the user.
                 try
                 {
-                    bhk.PlayButtonClickSound();
+                    owner.PlayButtonClickSound();
                     WpfOpenFileDialog dialog = new WpfOpenFileDialog();
                     dialog.Title = "Select Main Chat Particle Image";
                     dialog.Filter = "Particle images|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff|PNG files|*.png|All supported images|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff";
@@ -385,17 +385,17 @@ namespace ObneBex
                         string result;
                         // The import reports through result both ways: a status line on success
                         // and the warning text on failure.
-                        bool imported = bhk.ImportFxParticleImage(dialog.FileName, out result);
+                        bool imported = owner.ImportFxParticleImage(dialog.FileName, out result);
                         if (imported)
                         {
-                            bhk.AddSystemMessage(result);
+                            owner.AddSystemMessage(result);
                             // Rebuilding the page makes the "Current source" row show the newly
                             // imported image.
                             contentHost.Content = BuildContent();
                         }
                         else
                         {
-                            bhk.PlayErrorSound();
+                            owner.PlayErrorSound();
                             RczMessageBox.Show(result, "Particle Image", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                         }
                     }
@@ -408,9 +408,9 @@ namespace ObneBex
 
             internal void ClearImage_Click(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound();
+                owner.PlayButtonClickSound();
                 // Rebuilding afterwards makes the page show the cleared state.
-                bhk.ClearFxParticleImage();
+                owner.ClearFxParticleImage();
                 contentHost.Content = BuildContent();
             }
 
@@ -418,7 +418,7 @@ namespace ObneBex
             {
                 try
                 {
-                    bhk.PlayButtonClickSound();
+                    owner.PlayButtonClickSound();
                     WpfOpenFileDialog dialog = new WpfOpenFileDialog();
                     dialog.Title = "Select Main Chat Background Scene Image";
                     dialog.Filter = "Background images|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff|All supported images|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff";
@@ -429,16 +429,16 @@ namespace ObneBex
                         string result;
                         // Same flow as the particle image: on success result becomes a system
                         // message, and on failure it becomes the warning text.
-                        bool imported = bhk.ImportFxBackgroundImage(dialog.FileName, out result);
+                        bool imported = owner.ImportFxBackgroundImage(dialog.FileName, out result);
                         if (imported)
                         {
-                            bhk.AddSystemMessage(result);
+                            owner.AddSystemMessage(result);
                             // Rebuilds so the "Scene" status row reflects the imported background.
                             contentHost.Content = BuildContent();
                         }
                         else
                         {
-                            bhk.PlayErrorSound();
+                            owner.PlayErrorSound();
                             RczMessageBox.Show(result, "Background Scene", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                         }
                     }
@@ -451,31 +451,31 @@ namespace ObneBex
 
             internal void ClearBackground_Click(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound();
+                owner.PlayButtonClickSound();
                 // The page is rebuilt so the scene status matches the cleared image.
-                bhk.ClearFxBackgroundImage();
+                owner.ClearFxBackgroundImage();
                 contentHost.Content = BuildContent();
             }
 
             internal void ResetParticles_Click(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound();
+                owner.PlayButtonClickSound();
                 // These are the neutral values: 1.0x for every multiplier and 0 for wind. On the
                 // rebuilt page they put the sliders at 100, except wind.
-                bhk.particleControlSpeedMultiplier = 1.0;
-                bhk.particleControlAmountMultiplier = 1.0;
-                bhk.particleControlWindDirection = 0.0;
-                bhk.particleControlOpacityMultiplier = 1.0;
-                bhk.particleControlSizeMultiplier = 1.0;
+                owner.particleControlSpeedMultiplier = 1.0;
+                owner.particleControlAmountMultiplier = 1.0;
+                owner.particleControlWindDirection = 0.0;
+                owner.particleControlOpacityMultiplier = 1.0;
+                owner.particleControlSizeMultiplier = 1.0;
                 // Existing ember particles are dropped before the renderer is reconfigured with
                 // the reset values.
-                bhk.ClearMainEmberParticles();
-                bhk.ConfigureProfessionalFxRenderer();
-                bhk.SaveSettings();
+                owner.ClearMainEmberParticles();
+                owner.ConfigureProfessionalFxRenderer();
+                owner.SaveSettings();
                 // Rebuilding re-creates the sliders from the reset values, since the current
                 // sliders are not moved directly.
                 contentHost.Content = BuildContent();
-                bhk.AddSystemMessage("Particle Control Center reset.");
+                owner.AddSystemMessage("Particle Control Center reset.");
             }
         }
 

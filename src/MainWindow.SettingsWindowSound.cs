@@ -23,7 +23,7 @@ namespace ObneBex
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class cs
+        private sealed partial class SettingsWindowContext
         {
             internal UIElement BuildSoundSettingsPanel()
             {
@@ -63,24 +63,24 @@ namespace ObneBex
                 });
                 // Status tiles capture the voice, talk mode and mute state when the panel is
                 // built. Nothing shown here refreshes them afterwards.
-                Border border = CreateStatusTile("VOICE STATUS", bhk.voiceEnabled ? "ONLINE" : "STANDBY", bhk.voiceEnabled ? (greenBrush) : (cyanBrush));
+                Border border = CreateStatusTile("VOICE STATUS", owner.voiceEnabled ? "ONLINE" : "STANDBY", owner.voiceEnabled ? (greenBrush) : (cyanBrush));
                 Grid.SetColumn(border, 0);
                 grid.Children.Add(border);
-                Border border2 = CreateStatusTile("TALK MODE", bhk.openMicEnabled ? "OPEN MIC" : "PUSH TO TALK", bhk.openMicEnabled ? (greenBrush) : (cyanBrush));
+                Border border2 = CreateStatusTile("TALK MODE", owner.openMicEnabled ? "OPEN MIC" : "PUSH TO TALK", owner.openMicEnabled ? (greenBrush) : (cyanBrush));
                 Grid.SetColumn(border2, 2);
                 grid.Children.Add(border2);
-                Border border3 = CreateStatusTile("INCOMING SOUND", bhk.muteVoice ? "MUTED" : "LIVE", bhk.muteVoice ? (pinkBrush) : (greenBrush));
+                Border border3 = CreateStatusTile("INCOMING SOUND", owner.muteVoice ? "MUTED" : "LIVE", owner.muteVoice ? (pinkBrush) : (greenBrush));
                 Grid.SetColumn(border3, 4);
                 grid.Children.Add(border3);
                 stackPanel.Children.Add(grid);
                 // Preferences must be loaded before soundEffectsEnabled and
                 // notificationSoundsEnabled are read into the check boxes below.
-                bhk.EnsureSoundPreferencesLoaded();
+                owner.EnsureSoundPreferencesLoaded();
                 Border border4 = CreateSoundCard("APP SOUND PREFERENCES", "Choose which RCZ application sounds are allowed. Voice chat audio is controlled separately.", greenBrush);
                 StackPanel stackPanel2 = border4.Child as StackPanel;
                 soundEffectsCheckBox = new CheckBox();
                 soundEffectsCheckBox.Content = "Sound Effects";
-                soundEffectsCheckBox.IsChecked = bhk.soundEffectsEnabled;
+                soundEffectsCheckBox.IsChecked = owner.soundEffectsEnabled;
                 soundEffectsCheckBox.Foreground = (whiteBrush);
                 soundEffectsCheckBox.FontSize = 12.0;
                 soundEffectsCheckBox.FontWeight = FontWeights.Bold;
@@ -92,7 +92,7 @@ namespace ObneBex
                 stackPanel2.Children.Add(textBlock2);
                 notificationSoundsCheckBox = new CheckBox();
                 notificationSoundsCheckBox.Content = "Notification Sounds";
-                notificationSoundsCheckBox.IsChecked = bhk.notificationSoundsEnabled;
+                notificationSoundsCheckBox.IsChecked = owner.notificationSoundsEnabled;
                 notificationSoundsCheckBox.Foreground = (whiteBrush);
                 notificationSoundsCheckBox.FontSize = 12.0;
                 notificationSoundsCheckBox.FontWeight = FontWeights.Bold;
@@ -151,8 +151,8 @@ namespace ObneBex
                         // The meters only read currentMicLevelPercent and
                         // currentIncomingLevelPercent on each tick. They do not take part in
                         // capture or playback.
-                        action(liveMicFill, liveMicValueText, bhk.currentMicLevelPercent);
-                        action(liveIncomingFill, liveIncomingValueText, bhk.currentIncomingLevelPercent);
+                        action(liveMicFill, liveMicValueText, owner.currentMicLevelPercent);
+                        action(liveIncomingFill, liveIncomingValueText, owner.currentIncomingLevelPercent);
                     }
                     catch (Exception ex)
                     {
@@ -204,20 +204,20 @@ namespace ObneBex
                 // shows 100%, and 0.855 shows 85%. The label text is set here because the
                 // ValueChanged handler is attached only after the slider already holds its
                 // starting value.
-                micVolumeLabel = bhp("MIC VOLUME: " + (int)(bhk.micVolumeMultiplier * 100.0) + "%");
+                micVolumeLabel = bhp("MIC VOLUME: " + (int)(owner.micVolumeMultiplier * 100.0) + "%");
                 micVolumeLabel.Margin = new Thickness(0.0, 4.0, 0.0, 3.0);
                 stackPanel7.Children.Add(micVolumeLabel);
-                micVolumeSettingSlider = bhs(bhk.micVolumeMultiplier * 100.0);
+                micVolumeSettingSlider = bhs(owner.micVolumeMultiplier * 100.0);
                 micVolumeSettingSlider.Margin = new Thickness(0.0, 6.0, 0.0, 8.0);
                 stackPanel7.Children.Add(micVolumeSettingSlider);
                 TextBlock element = MainWindow.aar("Recommended: 85% - 110%. Lower it if people hear clipping or distortion.");
                 stackPanel7.Children.Add(element);
                 Border border8 = CreateSoundCard("SPEAKER VOLUME", "Adjust how loud incoming voice sounds to you.", (pinkBrush));
                 StackPanel stackPanel8 = border8.Child as StackPanel;
-                speakerVolumeLabel = bhp("SPEAKER VOLUME: " + (int)(bhk.speakerVolumeMultiplier * 100.0) + "%");
+                speakerVolumeLabel = bhp("SPEAKER VOLUME: " + (int)(owner.speakerVolumeMultiplier * 100.0) + "%");
                 speakerVolumeLabel.Margin = new Thickness(0.0, 4.0, 0.0, 3.0);
                 stackPanel8.Children.Add(speakerVolumeLabel);
-                speakerVolumeSettingSlider = bhs(bhk.speakerVolumeMultiplier * 100.0);
+                speakerVolumeSettingSlider = bhs(owner.speakerVolumeMultiplier * 100.0);
                 speakerVolumeSettingSlider.Margin = new Thickness(0.0, 6.0, 0.0, 8.0);
                 stackPanel8.Children.Add(speakerVolumeSettingSlider);
                 TextBlock element2 = MainWindow.aar("Recommended: 80% - 100%. Raise it only if incoming voice is too quiet.");
@@ -240,7 +240,7 @@ namespace ObneBex
                 stackPanel10.Children.Add(button6);
                 // The starting caption matches the current mute state, so the first click reads
                 // correctly.
-                Button muteIncomingButton = MainWindow.aas(bhk.muteVoice ? "UNMUTE ROOM" : "MUTE ROOM", mauve: true, 122.0, 30.0);
+                Button muteIncomingButton = MainWindow.aas(owner.muteVoice ? "UNMUTE ROOM" : "MUTE ROOM", mauve: true, 122.0, 30.0);
                 muteIncomingButton.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
                 stackPanel10.Children.Add(muteIncomingButton);
                 Button button7 = MainWindow.aas("VOICE OFF", mauve: true, 104.0, 30.0);
@@ -267,32 +267,32 @@ namespace ObneBex
                 button3.Click += OnOutputRefreshClick;
                 button2.Click += delegate
                 {
-                    bhk.PlayButtonClickSound();
-                    bhk.AddClientStatusMessage("Mic test ready.");
+                    owner.PlayButtonClickSound();
+                    owner.AddClientStatusMessage("Mic test ready.");
                 };
                 button4.Click += delegate
                 {
-                    bhk.PlayButtonClickSound();
-                    bhk.AddSystemMessage("Speaker test played.");
+                    owner.PlayButtonClickSound();
+                    owner.AddSystemMessage("Speaker test played.");
                 };
                 button5.Click += OnResetLevelsClick;
                 button6.Click += OnSafeVoiceClick;
                 muteIncomingButton.Click += delegate
                 {
-                    bhk.PlayButtonClickSound();
+                    owner.PlayButtonClickSound();
                     // Mute is toggled from the current muteVoice, and muteVoice is then read back
                     // to label the button. The caption therefore shows the state that was actually
                     // applied, not the one that was requested.
-                    bhk.SetIncomingVoiceMuted(!bhk.muteVoice, "user toggled room playback");
-                    muteIncomingButton.Content = (bhk.muteVoice ? "UNMUTE ROOM" : "MUTE ROOM");
-                    bhk.UpdateVoiceButtons();
-                    if (bhk.muteVoice)
+                    owner.SetIncomingVoiceMuted(!owner.muteVoice, "user toggled room playback");
+                    muteIncomingButton.Content = (owner.muteVoice ? "UNMUTE ROOM" : "MUTE ROOM");
+                    owner.UpdateVoiceButtons();
+                    if (owner.muteVoice)
                     {
-                        bhk.AddSystemMessage("Incoming room voice muted.");
+                        owner.AddSystemMessage("Incoming room voice muted.");
                     }
                     else
                     {
-                        bhk.AddSystemMessage("Incoming room voice unmuted.");
+                        owner.AddSystemMessage("Incoming room voice unmuted.");
                     }
                 };
                 button7.Click += delegate
@@ -300,13 +300,13 @@ namespace ObneBex
                     // Voice is stopped first, then room voice and open mic are turned off, and
                     // push-to-talk is force-released. After that, UpdateVoiceButtons runs so the
                     // buttons reflect all four changes.
-                    bhk.PlayButtonClickSound();
-                    bhk.StopVoice();
-                    bhk.SetRoomVoiceEnabled(false, "room voice stopped");
-                    bhk.SetRoomOpenMic(false, "open mic unchecked");
-                    bhk.ForceReleaseRoomPushToTalk("room PTT released/reset");
-                    bhk.UpdateVoiceButtons();
-                    bhk.AddSystemMessage("Voice engine stopped from sound dashboard.");
+                    owner.PlayButtonClickSound();
+                    owner.StopVoice();
+                    owner.SetRoomVoiceEnabled(false, "room voice stopped");
+                    owner.SetRoomOpenMic(false, "open mic unchecked");
+                    owner.ForceReleaseRoomPushToTalk("room PTT released/reset");
+                    owner.UpdateVoiceButtons();
+                    owner.AddSystemMessage("Voice engine stopped from sound dashboard.");
                 };
                 // The device lists are filled last, because RefreshAudioDeviceLists reads and
                 // fills inputComboBox and outputComboBox, which are created earlier in this
@@ -427,8 +427,8 @@ namespace ObneBex
                     // The stored device numbers are only the fallback. A device currently picked
                     // in a combo box wins, so a refresh keeps a choice the user made but has not
                     // saved yet.
-                    int num = bhk.selectedInputDeviceNumber;
-                    int num2 = bhk.selectedOutputDeviceNumber;
+                    int num = owner.selectedInputDeviceNumber;
+                    int num2 = owner.selectedOutputDeviceNumber;
                     AudioDeviceItem audioDeviceItem = ((inputComboBox != null) ? (inputComboBox.SelectedItem as AudioDeviceItem) : null);
                     AudioDeviceItem audioDeviceItem2 = ((outputComboBox != null) ? (outputComboBox.SelectedItem as AudioDeviceItem) : null);
                     if (audioDeviceItem != null)
@@ -439,8 +439,8 @@ namespace ObneBex
                     {
                         num2 = audioDeviceItem2.DeviceNumber;
                     }
-                    List<AudioDeviceItem> inputDevices = bhk.GetInputDevices();
-                    List<AudioDeviceItem> outputDevices = bhk.GetOutputDevices();
+                    List<AudioDeviceItem> inputDevices = owner.GetInputDevices();
+                    List<AudioDeviceItem> outputDevices = owner.GetOutputDevices();
                     // ItemsSource must be null before Items is cleared or added to. WPF throws
                     // InvalidOperationException when Items is modified while ItemsSource is set.
                     inputComboBox.ItemsSource = null;
@@ -457,8 +457,8 @@ namespace ObneBex
                     }
                     // Selection is restored only after both lists are filled again, because the
                     // device number is matched against the new items.
-                    bhk.SelectDeviceInComboBox(inputComboBox, num);
-                    bhk.SelectDeviceInComboBox(outputComboBox, num2);
+                    owner.SelectDeviceInComboBox(inputComboBox, num);
+                    owner.SelectDeviceInComboBox(outputComboBox, num2);
                 }
                 catch (Exception ex)
                 {
@@ -484,24 +484,24 @@ namespace ObneBex
 
             internal void OnInputRefreshClick(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound();
+                owner.PlayButtonClickSound();
                 RefreshAudioDeviceLists();
-                bhk.AddSystemMessage("Audio input/output device list refreshed.");
+                owner.AddSystemMessage("Audio input/output device list refreshed.");
                 // Counts are read after the refresh, so they reflect the new lists. A missing
                 // combo box is reported as 0.
-                bhk.AddSystemMessage("Input devices found: " + ((inputComboBox != null) ? inputComboBox.Items.Count.ToString() : "0") + " | Output devices found: " + ((outputComboBox != null) ? outputComboBox.Items.Count.ToString() : "0"));
+                owner.AddSystemMessage("Input devices found: " + ((inputComboBox != null) ? inputComboBox.Items.Count.ToString() : "0") + " | Output devices found: " + ((outputComboBox != null) ? outputComboBox.Items.Count.ToString() : "0"));
             }
 
             internal void OnOutputRefreshClick(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound();
+                owner.PlayButtonClickSound();
                 RefreshAudioDeviceLists();
-                bhk.AddSystemMessage("Audio input/output device list refreshed.");
+                owner.AddSystemMessage("Audio input/output device list refreshed.");
             }
 
             internal void OnResetLevelsClick(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound();
+                owner.PlayButtonClickSound();
                 if (micVolumeSettingSlider != null)
                 {
                     // Setting Value raises ValueChanged, so the volume labels update as well.
@@ -512,12 +512,12 @@ namespace ObneBex
                 {
                     speakerVolumeSettingSlider.Value = 100.0;
                 }
-                bhk.AddSystemMessage("Sound levels reset to 100%. Press SAVE SETTINGS to keep them.");
+                owner.AddSystemMessage("Sound levels reset to 100%. Press SAVE SETTINGS to keep them.");
             }
 
             internal void OnSafeVoiceClick(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound();
+                owner.PlayButtonClickSound();
                 if (micVolumeSettingSlider != null)
                 {
                     // The safe preset is 90% for the mic and 85% for the speaker. Both sit inside
@@ -528,7 +528,7 @@ namespace ObneBex
                 {
                     speakerVolumeSettingSlider.Value = 85.0;
                 }
-                bhk.AddSystemMessage("Safe voice preset applied. Press SAVE SETTINGS to keep it.");
+                owner.AddSystemMessage("Safe voice preset applied. Press SAVE SETTINGS to keep it.");
             }
 
             internal CheckBox bie(string text, bool isChecked, bool enabled)

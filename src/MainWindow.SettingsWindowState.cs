@@ -86,7 +86,7 @@ namespace ObneBex
             }
         }
 
-        private sealed partial class cs
+        private sealed partial class SettingsWindowContext
         {
             public DispatcherTimer soundDashboardMeterTimer;
             public Window settingsWindow;
@@ -137,7 +137,7 @@ namespace ObneBex
             public Dictionary<string, Button> tabButtons;
             public ComboBox moduleMenuComboBox;
             public string originalScreenSizeProfileForSettings;
-            public MainWindow bhk;
+            public MainWindow owner;
 
             /// <summary>
             /// Stops the sound meter timer when the window closes; a running DispatcherTimer would
@@ -164,7 +164,7 @@ namespace ObneBex
 
             internal void OnCloseButtonClick(object sender, RoutedEventArgs args)
             {
-                bhk.PlayButtonClickSound();
+                owner.PlayButtonClickSound();
                 settingsWindow.Close();
             }
 
