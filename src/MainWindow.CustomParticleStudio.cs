@@ -167,11 +167,11 @@ namespace ObneBex
         // The studio page uses the settings window's own controls.
         private TextBlock CreateCreatorHeading(string text) { return SettingsWindowClosure.bho(text); }
         private TextBlock CreateCreatorSectionLabel(string text) { return SettingsWindowClosure.bhp(text); }
-        private TextBlock CreateCreatorNote(string text) { return aar(text); }
+        private TextBlock CreateCreatorNote(string text) { return CreateNoteText(text); }
         private TextBlock CreateCreatorStatusRow(string label, string value) { return SettingsWindowClosure.bif(label, value); }
         private ComboBox CreateCreatorComboBox() { return SettingsWindowClosure.bhq(); }
         private Border CreateCreatorCard(string title, string body, Brush accent) { return SettingsWindowClosure.CreateFriendCard(title, body, accent); }
-        private Button CreateCreatorButton(string text, bool mauve, double width, double height) { return aas(text, mauve, width, height); }
+        private Button CreateCreatorButton(string text, bool mauve, double width, double height) { return CreateActionButton(text, mauve, width, height); }
 
         private void AddCreatorSlider(StackPanel host, string label, string help, double value, double minimum, double maximum, double tick, Func<double, string> format, Action<double> apply, Action preview, Action commit)
         {

@@ -14,7 +14,7 @@ namespace ObneBex
     /// This builds two equal star columns separated by a fixed 18-pixel gutter, so children belong
     /// in columns 0 and 2.
     /// </summary>
-    internal static Grid aau()
+    internal static Grid CreateTwoColumnGrid()
     {
       Grid grid = new Grid();
       grid.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
@@ -191,7 +191,7 @@ namespace ObneBex
       });
       if (!string.IsNullOrWhiteSpace(body))
       {
-        TextBlock textBlock = MainWindow.aar(body);
+        TextBlock textBlock = MainWindow.CreateNoteText(body);
         textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
         stackPanel.Children.Add((UIElement)textBlock);
       }

@@ -56,7 +56,7 @@ namespace ObneBex
             internal void AddCustomParticleSlider(StackPanel host, string label, string help, double value, double minimum, double maximum, double tick, Func<double, string> format, Action<double> apply, Action preview, Action commit)
             {
                 host.Children.Add(bhp(label.ToUpperInvariant()));
-                if (!string.IsNullOrWhiteSpace(help)) host.Children.Add(aar(help));
+                if (!string.IsNullOrWhiteSpace(help)) host.Children.Add(CreateNoteText(help));
                 Slider slider = bhs(value);
                 // Minimum and Maximum are set before Value, so WPF clamps the starting value into
                 // the new range instead of into the range the control was built with.
@@ -65,7 +65,7 @@ namespace ObneBex
                 // snapping, so values written back through apply are multiples of the tick
                 // measured from the minimum.
                 if (tick > 0) { slider.TickFrequency = tick; slider.IsSnapToTickEnabled = true; }
-                TextBlock valueText = aar(format(value));
+                TextBlock valueText = CreateNoteText(format(value));
                 valueText.FontWeight = FontWeights.SemiBold;
                 host.Children.Add(slider); host.Children.Add(valueText);
                 // Every value change applies the value and updates the preview, but does not
@@ -83,7 +83,7 @@ namespace ObneBex
             internal void AddCustomParticleChoice(StackPanel host, string label, string help, string[] items, string selected, Action<string> apply, Action commit)
             {
                 host.Children.Add(bhp(label.ToUpperInvariant()));
-                if (!string.IsNullOrWhiteSpace(help)) host.Children.Add(aar(help));
+                if (!string.IsNullOrWhiteSpace(help)) host.Children.Add(CreateNoteText(help));
                 var combo = bhq();
                 foreach (string item in items) combo.Items.Add(item);
                 // If the stored value is not one of the items, nothing is selected yet. The next
@@ -141,7 +141,7 @@ namespace ObneBex
                 var buttons = new WrapPanel { Margin = new Thickness(0,4,0,7) };
                 foreach (string tag in new[] { "SUBTLE", "BALANCED", "INTENSE", "CINEMATIC" })
                 {
-                    Button profileButton = aas(tag, false, 100, 29); profileButton.Margin = new Thickness(0,0,6,5);
+                    Button profileButton = CreateActionButton(tag, false, 100, 29); profileButton.Margin = new Thickness(0,0,6,5);
                     // The loop variable is copied into a local so each button's handler captures
                     // its own profile name. The same name feeds both the lookup and the log key.
                     string currentProfile = tag;
@@ -226,7 +226,7 @@ namespace ObneBex
             {
                 var panel = new StackPanel { Margin = new Thickness(5) };
                 panel.Children.Add(bho("FRIENDS DASHBOARD"));
-                panel.Children.Add(aar("Manage friends, invites, pending requests, and online/offline notifications."));
+                panel.Children.Add(CreateNoteText("Manage friends, invites, pending requests, and online/offline notifications."));
 
                 var statsGrid = new System.Windows.Controls.Grid { Margin = new Thickness(0,4,0,6) };
                 statsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -318,7 +318,7 @@ namespace ObneBex
                 System.Windows.Controls.Grid.SetColumn(friendInviteActionComboBox, 0);
                 selectedActionGrid.Children.Add(friendInviteActionComboBox);
 
-                Button runActionButton = aas("RUN ACTION", false, 130, 30);
+                Button runActionButton = CreateActionButton("RUN ACTION", false, 130, 30);
                 System.Windows.Controls.Grid.SetColumn(runActionButton, 2);
                 selectedActionGrid.Children.Add(runActionButton);
 
@@ -413,11 +413,11 @@ namespace ObneBex
                 System.Windows.Controls.Grid.SetColumn(owner.addFriendTextBox, 0);
                 requestTopGrid.Children.Add(owner.addFriendTextBox);
 
-                Button addButton = aas("ADD", false, 108, 30);
+                Button addButton = CreateActionButton("ADD", false, 108, 30);
                 System.Windows.Controls.Grid.SetColumn(addButton, 2);
                 requestTopGrid.Children.Add(addButton);
 
-                Button refreshButton = aas("REFRESH", true, 94, 30);
+                Button refreshButton = CreateActionButton("REFRESH", true, 94, 30);
                 System.Windows.Controls.Grid.SetColumn(refreshButton, 4);
                 requestTopGrid.Children.Add(refreshButton);
 
@@ -442,8 +442,8 @@ namespace ObneBex
                 responseGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
                 responseGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-                Button acceptButton = aas("ACCEPT REQUEST", false, 150, 30);
-                Button declineButton = aas("DECLINE REQUEST", true, 150, 30);
+                Button acceptButton = CreateActionButton("ACCEPT REQUEST", false, 150, 30);
+                Button declineButton = CreateActionButton("DECLINE REQUEST", true, 150, 30);
                 System.Windows.Controls.Grid.SetColumn(acceptButton, 0);
                 System.Windows.Controls.Grid.SetColumn(declineButton, 2);
                 responseGrid.Children.Add(acceptButton);
@@ -484,13 +484,13 @@ namespace ObneBex
 
                 panel.Children.Add(requestsCard);
 
-                Button refreshButtonBottom = aas("OPEN FULL FRIEND WINDOW", false, 220, 30);
+                Button refreshButtonBottom = CreateActionButton("OPEN FULL FRIEND WINDOW", false, 220, 30);
                 refreshButtonBottom.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 refreshButtonBottom.Margin = new Thickness(0,0,0,6);
                 refreshButtonBottom.Click += owner.OpenFriendsWindowButton_Click;
                 panel.Children.Add(refreshButtonBottom);
 
-                panel.Children.Add(aar("Online/offline popups appear in the bottom-right corner when activity notifications are ON. Refresh pulls the latest friend status from the server."));
+                panel.Children.Add(CreateNoteText("Online/offline popups appear in the bottom-right corner when activity notifications are ON. Refresh pulls the latest friend status from the server."));
                 return panel;
             }
             internal Border CreateFriendCard(string title, string body, Brush accent)
@@ -511,7 +511,7 @@ namespace ObneBex
                 stack.Children.Add(heading);
                 if (!string.IsNullOrWhiteSpace(body))
                 {
-                    var text = aar(body);
+                    var text = CreateNoteText(body);
                     text.Margin = new Thickness(0);
                     stack.Children.Add(text);
                 }
@@ -564,14 +564,14 @@ namespace ObneBex
                 // Login settings are reloaded before the labels are built, so the saved-login and
                 // token lines show what is stored now and not a value cached earlier.
                 owner.LoadAccountLoginSettings();
-                panel.Children.Add(aar("Username: " + (string.IsNullOrWhiteSpace(owner.username) ? "Not logged in" : owner.username)));
-                panel.Children.Add(aar("Room: " + (string.IsNullOrWhiteSpace(owner.roomName) ? "Not joined" : owner.roomName)));
-                panel.Children.Add(aar("Account login: " + (owner.HasActiveAccountLogin() ? "Verified locally" : "Not verified in this session")));
+                panel.Children.Add(CreateNoteText("Username: " + (string.IsNullOrWhiteSpace(owner.username) ? "Not logged in" : owner.username)));
+                panel.Children.Add(CreateNoteText("Room: " + (string.IsNullOrWhiteSpace(owner.roomName) ? "Not joined" : owner.roomName)));
+                panel.Children.Add(CreateNoteText("Account login: " + (owner.HasActiveAccountLogin() ? "Verified locally" : "Not verified in this session")));
                 // Saved login shows Enabled only when the remember option is on and a token is
                 // actually stored.
-                panel.Children.Add(aar("Saved login: " + (owner.rememberAccountPassword && !string.IsNullOrWhiteSpace(owner.rememberedAccountToken) ? "Enabled" : "Disabled")));
-                panel.Children.Add(aar("Token status: " + owner.GetAccountTokenStatusText()));
-                Button DeleteAccountButton = aas("DELETE ACCOUNT", true, 145, 30);
+                panel.Children.Add(CreateNoteText("Saved login: " + (owner.rememberAccountPassword && !string.IsNullOrWhiteSpace(owner.rememberedAccountToken) ? "Enabled" : "Disabled")));
+                panel.Children.Add(CreateNoteText("Token status: " + owner.GetAccountTokenStatusText()));
+                Button DeleteAccountButton = CreateActionButton("DELETE ACCOUNT", true, 145, 30);
                 DeleteAccountButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 DeleteAccountButton.Margin = new Thickness(0,5,0,8);
                 DeleteAccountButton.Click += owner.DeleteAccountButton_Click;
@@ -588,13 +588,13 @@ namespace ObneBex
                     updateRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                     updateRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(160) });
 
-                    var updateStatusText = aar("Current version: " + CurrentClientVersion);
+                    var updateStatusText = CreateNoteText("Current version: " + CurrentClientVersion);
                     updateStatusText.Margin = new Thickness(0, 8, 18, 0);
                     updateStatusText.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                     System.Windows.Controls.Grid.SetColumn(updateStatusText, 0);
                     updateRow.Children.Add(updateStatusText);
 
-                    var checkUpdatesButton = aas("CHECK UPDATES", false, 150, 36);
+                    var checkUpdatesButton = CreateActionButton("CHECK UPDATES", false, 150, 36);
                     System.Windows.Controls.Grid.SetColumn(checkUpdatesButton, 1);
                     updateRow.Children.Add(checkUpdatesButton);
 
@@ -608,7 +608,7 @@ namespace ObneBex
                 }
                 else
                 {
-                    panel.Children.Add(aar("Premium or Admin access is required to use the update system."));
+                    panel.Children.Add(CreateNoteText("Premium or Admin access is required to use the update system."));
                 }
                 return panel;
             }
@@ -616,7 +616,7 @@ namespace ObneBex
             {
                 // Every tab button has its highlight updated, matching names ignoring case, so
                 // exactly the chosen tab appears selected.
-                foreach (var pair in tabButtons) aat(pair.Value, string.Equals(pair.Key, tabName, StringComparison.OrdinalIgnoreCase));
+                foreach (var pair in tabButtons) ApplyTabButtonStyle(pair.Value, string.Equals(pair.Key, tabName, StringComparison.OrdinalIgnoreCase));
                 // The FX page controls and the particle sliders are cleared on every switch, the
                 // first one when the window opens included: other pages change those settings
                 // live (Particle Studio turns the master FX on, FX presets set the multipliers),

@@ -26,7 +26,7 @@ namespace ObneBex
                 panel.Margin = new Thickness(5);
 
                 panel.Children.Add(bho("MAIN CHAT FX SETTINGS"));
-                panel.Children.Add(aar("Every control on this page is live and affects Main Chat only. Dead/legacy animation switches have been removed so every visible option has a real runtime effect."));
+                panel.Children.Add(CreateNoteText("Every control on this page is live and affects Main Chat only. Dead/legacy animation switches have been removed so every visible option has a real runtime effect."));
 
                 Border liveNote = CreateFxPanel(
                     "MAIN CHAT ONLY • LIVE APPLY",
@@ -67,13 +67,13 @@ namespace ObneBex
                 lowFullRow.Orientation = Orientation.Horizontal;
                 lowFullRow.Margin = new Thickness(0, 6, 0, 0);
 
-                Button lowFxButton = aas("LOW FX", false, 86, 28);
+                Button lowFxButton = CreateActionButton("LOW FX", false, 86, 28);
                 lowFxButton.Margin = new Thickness(0, 0, 6, 0);
                 lowFxButton.ToolTip = "Minimal Pro: lowest render load with a clean static neon finish.";
                 lowFxButton.Click += LowFxButton_Click;
                 lowFullRow.Children.Add(lowFxButton);
 
-                Button fullFxButton = aas("FULL FX", false, 82, 28);
+                Button fullFxButton = CreateActionButton("FULL FX", false, 82, 28);
                 fullFxButton.ToolTip = "Reaper Inferno: full professional Main Chat FX preset.";
                 fullFxButton.Click += FullFxButton_Click;
                 lowFullRow.Children.Add(fullFxButton);
@@ -260,34 +260,34 @@ namespace ObneBex
                 presetButtons.Rows = 1;
                 presetButtons.Margin = new Thickness(0, 0, 0, 8);
 
-                Button reaperPresetButton = aas("INFERNO", false, 120, 30);
+                Button reaperPresetButton = CreateActionButton("INFERNO", false, 120, 30);
                 reaperPresetButton.Margin = new Thickness(0, 0, 6, 0);
                 reaperPresetButton.Click += ReaperPresetButton_Click;
                 presetButtons.Children.Add(reaperPresetButton);
 
-                Button cyberPresetButton = aas("CYBER", false, 120, 30);
+                Button cyberPresetButton = CreateActionButton("CYBER", false, 120, 30);
                 cyberPresetButton.Margin = new Thickness(3, 0, 3, 0);
                 cyberPresetButton.Click += CyberPresetButton_Click;
                 presetButtons.Children.Add(cyberPresetButton);
 
-                Button phantomPresetButton = aas("PHANTOM", false, 120, 30);
+                Button phantomPresetButton = CreateActionButton("PHANTOM", false, 120, 30);
                 phantomPresetButton.Margin = new Thickness(3, 0, 3, 0);
                 phantomPresetButton.Click += PhantomPresetButton_Click;
                 presetButtons.Children.Add(phantomPresetButton);
 
-                Button ultraPresetButton = aas("MINIMAL PRO", false, 120, 30);
+                Button ultraPresetButton = CreateActionButton("MINIMAL PRO", false, 120, 30);
                 ultraPresetButton.Margin = new Thickness(3, 0, 3, 0);
                 ultraPresetButton.Click += UltraPresetButton_Click;
                 presetButtons.Children.Add(ultraPresetButton);
 
-                Button offPresetButton = aas("ALL FX OFF", true, 120, 30);
+                Button offPresetButton = CreateActionButton("ALL FX OFF", true, 120, 30);
                 offPresetButton.Margin = new Thickness(6, 0, 0, 0);
                 offPresetButton.Click += OffPresetButton_Click;
                 presetButtons.Children.Add(offPresetButton);
 
                 panel.Children.Add(presetButtons);
 
-                panel.Children.Add(aar("All controls above apply immediately. Particle Control Center contains renderer quality, adaptive frame protection, FPS target, particle images, density/speed/opacity/size controls, and animated background scenes."));
+                panel.Children.Add(CreateNoteText("All controls above apply immediately. Particle Control Center contains renderer quality, adaptive frame protection, FPS target, particle images, density/speed/opacity/size controls, and animated background scenes."));
                 return panel;
             }
 
@@ -396,7 +396,7 @@ namespace ObneBex
                 // title.
                 if (!string.IsNullOrWhiteSpace(body))
                 {
-                    TextBlock bodyText = aar(body);
+                    TextBlock bodyText = CreateNoteText(body);
                     bodyText.Margin = new Thickness(0, 0, 0, 2);
                     bodyText.TextWrapping = TextWrapping.Wrap;
                     bodyText.TextTrimming = TextTrimming.None;

@@ -70,7 +70,7 @@ namespace ObneBex
             {
                 StackPanel page = new StackPanel { Margin = new Thickness(5) };
                 page.Children.Add(bho("PARTICLE CONTROL CENTER"));
-                page.Children.Add(MainWindow.aar("Tune the Main Chat animation dashboard live. These sliders control the allocation-free DrawingVisual particle pool used by embers, ghost particles, sparks, cursor effects, and Reaper Inferno on Main Chat only."));
+                page.Children.Add(MainWindow.CreateNoteText("Tune the Main Chat animation dashboard live. These sliders control the allocation-free DrawingVisual particle pool used by embers, ghost particles, sparks, cursor effects, and Reaper Inferno on Main Chat only."));
 
                 Border rendererCard = AccentCard("PRO RENDER PIPELINE", "Frame-synchronized DrawingVisual renderer with delta-time motion, pooled particles, adaptive load protection, hardware-tier budgeting, and no per-particle WPF controls.");
                 // AccentCard always sets a StackPanel as Child, so this cast is not null. Controls
@@ -109,7 +109,7 @@ namespace ObneBex
                 targetFpsCombo.Margin = new Thickness(0, 0, 0, 4);
                 rendererPanel.Children.Add(targetFpsCombo);
 
-                rendererPanel.Children.Add(MainWindow.aar("60 FPS is the recommended default. Higher targets are honored when WPF and the display can present them. Full-rate preview remains active while RCZ Settings is open; the renderer throttles only when the entire app is in the background."));
+                rendererPanel.Children.Add(MainWindow.CreateNoteText("60 FPS is the recommended default. Higher targets are honored when WPF and the display can present them. Full-rate preview remains active while RCZ Settings is open; the renderer throttles only when the entire app is in the background."));
 
                 // Handlers are attached only after the initial SelectedItem is set, so building
                 // the page does not call ConfigureProfessionalFxRenderer or SaveSettings. Moving
@@ -166,9 +166,9 @@ namespace ObneBex
                 spritePanel.Children.Add(spriteEnabled);
 
                 StackPanel spriteActions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 7, 0, 0) };
-                WpfButton selectImage = MainWindow.aas("SELECT IMAGE", false, 125, 30);
+                WpfButton selectImage = MainWindow.CreateActionButton("SELECT IMAGE", false, 125, 30);
                 selectImage.Margin = new Thickness(0, 0, 7, 0);
-                WpfButton clearImage = MainWindow.aas("CLEAR SPRITE", true, 125, 30);
+                WpfButton clearImage = MainWindow.CreateActionButton("CLEAR SPRITE", true, 125, 30);
                 spriteActions.Children.Add(selectImage);
                 spriteActions.Children.Add(clearImage);
                 spritePanel.Children.Add(spriteActions);
@@ -209,9 +209,9 @@ namespace ObneBex
                 backgroundPanel.Children.Add(backgroundSceneCombo);
 
                 StackPanel backgroundActions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-                WpfButton selectBackground = MainWindow.aas("SELECT BACKGROUND", false, 155, 30);
+                WpfButton selectBackground = MainWindow.CreateActionButton("SELECT BACKGROUND", false, 155, 30);
                 selectBackground.Margin = new Thickness(0, 0, 7, 0);
-                WpfButton clearBackground = MainWindow.aas("CLEAR IMAGE", true, 120, 30);
+                WpfButton clearBackground = MainWindow.CreateActionButton("CLEAR IMAGE", true, 120, 30);
                 backgroundActions.Children.Add(selectBackground);
                 backgroundActions.Children.Add(clearBackground);
                 backgroundPanel.Children.Add(backgroundActions);
@@ -261,11 +261,11 @@ namespace ObneBex
                 particleSizeSlider.Minimum = 50;
                 particleSizeSlider.Maximum = 200;
 
-                TextBlock particleSpeedText = MainWindow.aar("Speed: " + owner.particleControlSpeedMultiplier.ToString("0.##") + "x");
-                TextBlock particleAmountText = MainWindow.aar("Amount: " + owner.particleControlAmountMultiplier.ToString("0.##") + "x");
-                TextBlock particleWindText = MainWindow.aar("Wind direction: " + owner.particleControlWindDirection.ToString("0.##"));
-                TextBlock particleOpacityText = MainWindow.aar("Opacity: " + owner.particleControlOpacityMultiplier.ToString("0.##") + "x");
-                TextBlock particleSizeText = MainWindow.aar("Size: " + owner.particleControlSizeMultiplier.ToString("0.##") + "x");
+                TextBlock particleSpeedText = MainWindow.CreateNoteText("Speed: " + owner.particleControlSpeedMultiplier.ToString("0.##") + "x");
+                TextBlock particleAmountText = MainWindow.CreateNoteText("Amount: " + owner.particleControlAmountMultiplier.ToString("0.##") + "x");
+                TextBlock particleWindText = MainWindow.CreateNoteText("Wind direction: " + owner.particleControlWindDirection.ToString("0.##"));
+                TextBlock particleOpacityText = MainWindow.CreateNoteText("Opacity: " + owner.particleControlOpacityMultiplier.ToString("0.##") + "x");
+                TextBlock particleSizeText = MainWindow.CreateNoteText("Size: " + owner.particleControlSizeMultiplier.ToString("0.##") + "x");
 
                 // The divisor 100 turns slider positions back into the displayed value, so a speed
                 // of 150 reads "Speed: 1.5x".
@@ -282,7 +282,7 @@ namespace ObneBex
                 owner.AttachParticleSliderHandler("Opacity", particleOpacityText, particleOpacitySlider, 100.0, "x");
                 owner.AttachParticleSliderHandler("Particle size", particleSizeText, particleSizeSlider, 100.0, "x");
 
-                WpfButton resetParticles = MainWindow.aas("RESET PARTICLES", false, 150, 30);
+                WpfButton resetParticles = MainWindow.CreateActionButton("RESET PARTICLES", false, 150, 30);
                 resetParticles.Margin = new Thickness(0, 8, 0, 0);
                 resetParticles.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 resetParticles.Click += ResetParticles_Click;
@@ -331,7 +331,7 @@ namespace ObneBex
                     FontWeight = FontWeights.ExtraBold,
                     Margin = new Thickness(0, 0, 0, 5)
                 });
-                TextBlock bodyText = MainWindow.aar(body);
+                TextBlock bodyText = MainWindow.CreateNoteText(body);
                 bodyText.Margin = new Thickness(0, 0, 0, 8);
                 panel.Children.Add(bodyText);
                 card.Child = panel;

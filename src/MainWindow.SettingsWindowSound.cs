@@ -36,7 +36,7 @@ namespace ObneBex
                 textBlock.FontSize = 20.0;
                 textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 3.0);
                 stackPanel.Children.Add(textBlock);
-                stackPanel.Children.Add(MainWindow.aar("Choose your microphone, speaker output, voice volume, and quick voice options. Press SAVE SETTINGS when finished."));
+                stackPanel.Children.Add(MainWindow.CreateNoteText("Choose your microphone, speaker output, voice volume, and quick voice options. Press SAVE SETTINGS when finished."));
                 Grid grid = new Grid();
                 grid.Margin = new Thickness(0.0, 3.0, 0.0, 6.0);
                 // Five columns: three equal star columns separated by 8px gutters. The tiles go in
@@ -87,7 +87,7 @@ namespace ObneBex
                 soundEffectsCheckBox.Margin = new Thickness(0.0, 6.0, 0.0, 2.0);
                 soundEffectsCheckBox.ToolTip = "Buttons, hover feedback, errors, join/leave, and voice on/off feedback.";
                 stackPanel2.Children.Add(soundEffectsCheckBox);
-                TextBlock textBlock2 = MainWindow.aar("Buttons, hover feedback, errors, join/leave, and voice on/off feedback.");
+                TextBlock textBlock2 = MainWindow.CreateNoteText("Buttons, hover feedback, errors, join/leave, and voice on/off feedback.");
                 textBlock2.Margin = new Thickness(24.0, 0.0, 0.0, 7.0);
                 stackPanel2.Children.Add(textBlock2);
                 notificationSoundsCheckBox = new CheckBox();
@@ -99,11 +99,11 @@ namespace ObneBex
                 notificationSoundsCheckBox.Margin = new Thickness(0.0, 3.0, 0.0, 2.0);
                 notificationSoundsCheckBox.ToolTip = "Message, private-message, friend-request, invite, and alert sounds.";
                 stackPanel2.Children.Add(notificationSoundsCheckBox);
-                TextBlock textBlock3 = MainWindow.aar("Messages, private messages, friend requests, invites, and attention alerts. Visual notifications stay enabled.");
+                TextBlock textBlock3 = MainWindow.CreateNoteText("Messages, private messages, friend requests, invites, and attention alerts. Visual notifications stay enabled.");
                 textBlock3.Margin = new Thickness(24.0, 0.0, 0.0, 2.0);
                 stackPanel2.Children.Add(textBlock3);
                 stackPanel.Children.Add(border4);
-                Grid grid2 = MainWindow.aau();
+                Grid grid2 = MainWindow.CreateTwoColumnGrid();
                 Border liveMicFill = null;
                 Border liveIncomingFill = null;
                 TextBlock liveMicValueText = null;
@@ -160,7 +160,7 @@ namespace ObneBex
                     }
                 };
                 soundDashboardMeterTimer.Start();
-                Grid grid3 = MainWindow.aau();
+                Grid grid3 = MainWindow.CreateTwoColumnGrid();
                 Border border5 = CreateSoundCard("MICROPHONE INPUT", "Choose the microphone used for voice chat.", (cyanBrush));
                 StackPanel stackPanel3 = border5.Child as StackPanel;
                 inputComboBox = bhq();
@@ -170,10 +170,10 @@ namespace ObneBex
                 StackPanel stackPanel4 = new StackPanel();
                 stackPanel4.Orientation = Orientation.Horizontal;
                 stackPanel4.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
-                Button button = MainWindow.aas("REFRESH", mauve: false, 92.0, 30.0);
+                Button button = MainWindow.CreateActionButton("REFRESH", mauve: false, 92.0, 30.0);
                 button.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
                 stackPanel4.Children.Add(button);
-                Button button2 = MainWindow.aas("MIC TEST", mauve: false, 96.0, 30.0);
+                Button button2 = MainWindow.CreateActionButton("MIC TEST", mauve: false, 96.0, 30.0);
                 button2.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
                 stackPanel4.Children.Add(button2);
                 stackPanel3.Children.Add(stackPanel4);
@@ -186,10 +186,10 @@ namespace ObneBex
                 StackPanel stackPanel6 = new StackPanel();
                 stackPanel6.Orientation = Orientation.Horizontal;
                 stackPanel6.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
-                Button button3 = MainWindow.aas("REFRESH", mauve: true, 92.0, 30.0);
+                Button button3 = MainWindow.CreateActionButton("REFRESH", mauve: true, 92.0, 30.0);
                 button3.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
                 stackPanel6.Children.Add(button3);
-                Button button4 = MainWindow.aas("TEST SOUND", mauve: true, 104.0, 30.0);
+                Button button4 = MainWindow.CreateActionButton("TEST SOUND", mauve: true, 104.0, 30.0);
                 stackPanel6.Children.Add(button4);
                 stackPanel5.Children.Add(stackPanel6);
                 Grid.SetColumn(border5, 0);
@@ -197,7 +197,7 @@ namespace ObneBex
                 grid3.Children.Add(border5);
                 grid3.Children.Add(border6);
                 stackPanel.Children.Add(grid3);
-                Grid grid4 = MainWindow.aau();
+                Grid grid4 = MainWindow.CreateTwoColumnGrid();
                 Border border7 = CreateSoundCard("MICROPHONE VOLUME", "Adjust how loud your microphone sounds to other users.", (cyanBrush));
                 StackPanel stackPanel7 = border7.Child as StackPanel;
                 // The multiplier is shown as a whole percent, and the int cast truncates: 1.0
@@ -210,7 +210,7 @@ namespace ObneBex
                 micVolumeSettingSlider = bhs(owner.micVolumeMultiplier * 100.0);
                 micVolumeSettingSlider.Margin = new Thickness(0.0, 6.0, 0.0, 8.0);
                 stackPanel7.Children.Add(micVolumeSettingSlider);
-                TextBlock element = MainWindow.aar("Recommended: 85% - 110%. Lower it if people hear clipping or distortion.");
+                TextBlock element = MainWindow.CreateNoteText("Recommended: 85% - 110%. Lower it if people hear clipping or distortion.");
                 stackPanel7.Children.Add(element);
                 Border border8 = CreateSoundCard("SPEAKER VOLUME", "Adjust how loud incoming voice sounds to you.", (pinkBrush));
                 StackPanel stackPanel8 = border8.Child as StackPanel;
@@ -220,7 +220,7 @@ namespace ObneBex
                 speakerVolumeSettingSlider = bhs(owner.speakerVolumeMultiplier * 100.0);
                 speakerVolumeSettingSlider.Margin = new Thickness(0.0, 6.0, 0.0, 8.0);
                 stackPanel8.Children.Add(speakerVolumeSettingSlider);
-                TextBlock element2 = MainWindow.aar("Recommended: 80% - 100%. Raise it only if incoming voice is too quiet.");
+                TextBlock element2 = MainWindow.CreateNoteText("Recommended: 80% - 100%. Raise it only if incoming voice is too quiet.");
                 stackPanel8.Children.Add(element2);
                 Grid.SetColumn(border7, 0);
                 Grid.SetColumn(border8, 2);
@@ -232,18 +232,18 @@ namespace ObneBex
                 StackPanel stackPanel10 = new StackPanel();
                 stackPanel10.Orientation = Orientation.Horizontal;
                 stackPanel10.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
-                Button button5 = MainWindow.aas("RESET LEVELS", mauve: false, 128.0, 30.0);
+                Button button5 = MainWindow.CreateActionButton("RESET LEVELS", mauve: false, 128.0, 30.0);
                 button5.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
                 stackPanel10.Children.Add(button5);
-                Button button6 = MainWindow.aas("SAFE VOICE", mauve: false, 112.0, 30.0);
+                Button button6 = MainWindow.CreateActionButton("SAFE VOICE", mauve: false, 112.0, 30.0);
                 button6.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
                 stackPanel10.Children.Add(button6);
                 // The starting caption matches the current mute state, so the first click reads
                 // correctly.
-                Button muteIncomingButton = MainWindow.aas(owner.muteVoice ? "UNMUTE ROOM" : "MUTE ROOM", mauve: true, 122.0, 30.0);
+                Button muteIncomingButton = MainWindow.CreateActionButton(owner.muteVoice ? "UNMUTE ROOM" : "MUTE ROOM", mauve: true, 122.0, 30.0);
                 muteIncomingButton.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
                 stackPanel10.Children.Add(muteIncomingButton);
-                Button button7 = MainWindow.aas("VOICE OFF", mauve: true, 104.0, 30.0);
+                Button button7 = MainWindow.CreateActionButton("VOICE OFF", mauve: true, 104.0, 30.0);
                 stackPanel10.Children.Add(button7);
                 stackPanel9.Children.Add(stackPanel10);
                 stackPanel.Children.Add(border9);
@@ -345,7 +345,7 @@ namespace ObneBex
                 // A null or blank subtitle adds no line, so the title stays the only child.
                 if (!string.IsNullOrWhiteSpace(subtitle))
                 {
-                    TextBlock textBlock2 = MainWindow.aar(subtitle);
+                    TextBlock textBlock2 = MainWindow.CreateNoteText(subtitle);
                     textBlock2.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
                     stackPanel.Children.Add(textBlock2);
                 }

@@ -156,7 +156,7 @@ namespace ObneBex
             await RefreshPublicRoomsWindowAsync();
         }
 
-        internal static System.Windows.Controls.TextBlock aar(string text)
+        internal static System.Windows.Controls.TextBlock CreateNoteText(string text)
         {
             // A new brush is created for every label, so each label's colour can be changed on its
             // own.
@@ -177,7 +177,7 @@ namespace ObneBex
         /// Width and height default to 150 by 34; mauve selects the danger style, otherwise the
         /// primary style.
         /// </summary>
-        internal static Button aas(string text, bool mauve, double width = 150, double height = 34)
+        internal static Button CreateActionButton(string text, bool mauve, double width = 150, double height = 34)
         {
             var button = new Button
             {
@@ -194,7 +194,7 @@ namespace ObneBex
             return button;
         }
 
-        internal static void aat(Button button, bool active)
+        internal static void ApplyTabButtonStyle(Button button, bool active)
         {
             button.Cursor = Cursors.Hand;
             button.FontWeight = FontWeights.ExtraBold;
