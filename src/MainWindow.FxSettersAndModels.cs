@@ -245,7 +245,7 @@ namespace ObneBex
     /// Any text that cannot be converted after normalising, including null, returns the caller's
     /// fallback instead of throwing. The catch is deliberately broad for this reason.
     /// </summary>
-    private Color abs(string value, Color fallback)
+    private Color ParseCustomParticleTintColor(string value, Color fallback)
     {
       try
       {
@@ -683,7 +683,7 @@ namespace ObneBex
       this.customParticleTintHex = v;
     }
 
-    private void abu()
+    private void OnTintChanged()
     {
       this.ApplyCustomParticleRegularLayerChange(false);
     }

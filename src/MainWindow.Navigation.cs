@@ -216,11 +216,11 @@ namespace ObneBex
             {
                 // Colours are stored as hex strings. An unreadable stored value falls back to
                 // white for the primary tint and to a violet default for the secondary tint.
-                PickCustomParticleColor(owner.abs(owner.customParticleTintHex, Colors.White), v => owner.customParticleTintHex = v, () => owner.abu());
+                PickCustomParticleColor(owner.ParseCustomParticleTintColor(owner.customParticleTintHex, Colors.White), v => owner.customParticleTintHex = v, () => owner.OnTintChanged());
             }
             internal void PickSecondaryTint_Click(object sender, RoutedEventArgs args)
             {
-                PickCustomParticleColor(owner.abs(owner.customParticleSecondaryTintHex, Color.FromRgb(181,124,255)), v => owner.customParticleSecondaryTintHex = v, () => owner.abu());
+                PickCustomParticleColor(owner.ParseCustomParticleTintColor(owner.customParticleSecondaryTintHex, Color.FromRgb(181,124,255)), v => owner.customParticleSecondaryTintHex = v, () => owner.OnTintChanged());
             }
             internal UIElement BuildFriendsTab()
             {

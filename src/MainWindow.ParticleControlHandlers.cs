@@ -405,7 +405,7 @@ namespace ObneBex
             tintButton.Click += delegate(object sender, RoutedEventArgs args)
             {
                 SettingsWindowClosure.PickCustomParticleColor(
-                    abs(imageLayer.TintHex, Colors.White),
+                    ParseCustomParticleTintColor(imageLayer.TintHex, Colors.White),
                     v => imageLayer.TintHex = v,
                     OnImageLayerTintChanged);
             };
@@ -413,7 +413,7 @@ namespace ObneBex
             secondaryTintButton.Click += delegate(object sender, RoutedEventArgs args)
             {
                 SettingsWindowClosure.PickCustomParticleColor(
-                    abs(imageLayer.SecondaryTintHex, Color.FromRgb(181, 124, 255)),
+                    ParseCustomParticleTintColor(imageLayer.SecondaryTintHex, Color.FromRgb(181, 124, 255)),
                     v => imageLayer.SecondaryTintHex = v,
                     OnImageLayerSecondaryTintChanged);
             };
