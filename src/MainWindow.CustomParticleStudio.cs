@@ -165,11 +165,11 @@ namespace ObneBex
         private DispatcherTimer customParticlePresetPreviewTimer;
 
         // The studio page uses the settings window's own controls.
-        private TextBlock CreateCreatorHeading(string text) { return SettingsWindowClosure.bho(text); }
-        private TextBlock CreateCreatorSectionLabel(string text) { return SettingsWindowClosure.bhp(text); }
+        private TextBlock CreateCreatorHeading(string text) { return SettingsWindowClosure.CreateHeading(text); }
+        private TextBlock CreateCreatorSectionLabel(string text) { return SettingsWindowClosure.CreateSectionLabel(text); }
         private TextBlock CreateCreatorNote(string text) { return CreateNoteText(text); }
-        private TextBlock CreateCreatorStatusRow(string label, string value) { return SettingsWindowClosure.bif(label, value); }
-        private ComboBox CreateCreatorComboBox() { return SettingsWindowClosure.bhq(); }
+        private TextBlock CreateCreatorStatusRow(string label, string value) { return SettingsWindowClosure.CreateStatusRow(label, value); }
+        private ComboBox CreateCreatorComboBox() { return SettingsWindowClosure.CreateSettingsComboBox(); }
         private Border CreateCreatorCard(string title, string body, Brush accent) { return SettingsWindowClosure.CreateFriendCard(title, body, accent); }
         private Button CreateCreatorButton(string text, bool mauve, double width, double height) { return CreateActionButton(text, mauve, width, height); }
 

@@ -17,7 +17,7 @@ namespace ObneBex
             /// </summary>
             internal void RefreshCustomParticlesTab()
             {
-                contentHost.Content = bje();
+                contentHost.Content = BuildCustomParticlesTab();
             }
 
             internal void PickCustomParticleColor(Color current, Action<string> apply, Action commit)
@@ -55,9 +55,9 @@ namespace ObneBex
 
             internal void AddCustomParticleSlider(StackPanel host, string label, string help, double value, double minimum, double maximum, double tick, Func<double, string> format, Action<double> apply, Action preview, Action commit)
             {
-                host.Children.Add(bhp(label.ToUpperInvariant()));
+                host.Children.Add(CreateSectionLabel(label.ToUpperInvariant()));
                 if (!string.IsNullOrWhiteSpace(help)) host.Children.Add(CreateNoteText(help));
-                Slider slider = bhs(value);
+                Slider slider = CreatePercentSlider(value);
                 // Minimum and Maximum are set before Value, so WPF clamps the starting value into
                 // the new range instead of into the range the control was built with.
                 slider.Minimum = minimum; slider.Maximum = maximum; slider.Value = value;
@@ -82,9 +82,9 @@ namespace ObneBex
 
             internal void AddCustomParticleChoice(StackPanel host, string label, string help, string[] items, string selected, Action<string> apply, Action commit)
             {
-                host.Children.Add(bhp(label.ToUpperInvariant()));
+                host.Children.Add(CreateSectionLabel(label.ToUpperInvariant()));
                 if (!string.IsNullOrWhiteSpace(help)) host.Children.Add(CreateNoteText(help));
-                var combo = bhq();
+                var combo = CreateSettingsComboBox();
                 foreach (string item in items) combo.Items.Add(item);
                 // If the stored value is not one of the items, nothing is selected yet. The next
                 // line then falls back to the first item so the combo never shows blank.
@@ -137,7 +137,7 @@ namespace ObneBex
                     catch (Exception ex) { owner.LogSafe("particle_ui_profile_apply_" + tag, ex); }
                 }
 
-                host.Children.Add(bhp("QUICK INTENSITY"));
+                host.Children.Add(CreateSectionLabel("QUICK INTENSITY"));
                 var buttons = new WrapPanel { Margin = new Thickness(0,4,0,7) };
                 foreach (string tag in new[] { "SUBTLE", "BALANCED", "INTENSE", "CINEMATIC" })
                 {
@@ -225,7 +225,7 @@ namespace ObneBex
             internal UIElement BuildFriendsTab()
             {
                 var panel = new StackPanel { Margin = new Thickness(5) };
-                panel.Children.Add(bho("FRIENDS DASHBOARD"));
+                panel.Children.Add(CreateHeading("FRIENDS DASHBOARD"));
                 panel.Children.Add(CreateNoteText("Manage friends, invites, pending requests, and online/offline notifications."));
 
                 var statsGrid = new System.Windows.Controls.Grid { Margin = new Thickness(0,4,0,6) };
@@ -255,7 +255,7 @@ namespace ObneBex
                 // The card's child is always the StackPanel built by CreateFriendCard, so this
                 // cast relies on that method's structure.
                 StackPanel notificationStack = notificationsCard.Child as StackPanel;
-                friendNotificationComboBox = bhq();
+                friendNotificationComboBox = CreateSettingsComboBox();
                 friendNotificationComboBox.Items.Add("Notifications ON");
                 friendNotificationComboBox.Items.Add("Notifications OFF");
                 friendNotificationComboBox.SelectedItem = owner.friendActivityNotificationsEnabled ? "Notifications ON" : "Notifications OFF";
@@ -265,7 +265,7 @@ namespace ObneBex
 
                 Border filterCard = CreateFriendCard("FRIEND LIST FILTER", "Choose which friends or requests to focus on.", cyanBrush);
                 StackPanel filterStack = filterCard.Child as StackPanel;
-                friendFilterComboBox = bhq();
+                friendFilterComboBox = CreateSettingsComboBox();
                 friendFilterComboBox.Items.Add("Show All Friends");
                 friendFilterComboBox.Items.Add("Show Online Only");
                 friendFilterComboBox.Items.Add("Show Offline Only");
@@ -285,7 +285,7 @@ namespace ObneBex
                 Border actionsCard = CreateFriendCard("MESSAGE AND INVITE", "Select a friend, then choose what you want to do.", greenBrush);
                 StackPanel actionsStack = actionsCard.Child as StackPanel;
 
-                ComboBox friendSelectComboBox = bhq();
+                ComboBox friendSelectComboBox = CreateSettingsComboBox();
                 friendSelectComboBox.Margin = new Thickness(0,6,0,6);
                 List<string> friendItems = new List<string>();
                 for (int i = 0; i < owner.friendNames.Count; i++)
@@ -310,7 +310,7 @@ namespace ObneBex
                 selectedActionGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
                 selectedActionGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(138) });
 
-                friendInviteActionComboBox = bhq();
+                friendInviteActionComboBox = CreateSettingsComboBox();
                 friendInviteActionComboBox.Items.Add("Private Message");
                 friendInviteActionComboBox.Items.Add("Invite To Private Room");
                 friendInviteActionComboBox.Items.Add("Remove Friend");
@@ -425,7 +425,7 @@ namespace ObneBex
                 addButton.Click += owner.AddFriendButton_Click;
                 refreshButton.Click += owner.RefreshFriendsButton_Click;
 
-                ComboBox pendingComboBox = bhq();
+                ComboBox pendingComboBox = CreateSettingsComboBox();
                 pendingComboBox.Margin = new Thickness(0,0,0,7);
                 List<string> pendingItems = new List<string>();
                 for (int i = 0; i < owner.pendingFriendRequests.Count; i++)
@@ -559,7 +559,7 @@ namespace ObneBex
             internal UIElement BuildAccountTab()
             {
                 var panel = new StackPanel { Margin = new Thickness(5) };
-                panel.Children.Add(bho("ACCOUNT"));
+                panel.Children.Add(CreateHeading("ACCOUNT"));
 
                 // Login settings are reloaded before the labels are built, so the saved-login and
                 // token lines show what is stored now and not a value cached earlier.
@@ -577,7 +577,7 @@ namespace ObneBex
                 DeleteAccountButton.Click += owner.DeleteAccountButton_Click;
                 panel.Children.Add(DeleteAccountButton);
 
-                panel.Children.Add(bhp("CLIENT UPDATES"));
+                panel.Children.Add(CreateSectionLabel("CLIENT UPDATES"));
 
                 // The update row exists only for users allowed to use the update system. Others
                 // get an explanation and no button.
@@ -646,7 +646,7 @@ namespace ObneBex
                 if (string.Equals(tabName, "SOUND", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildSoundSettingsPanel();
                 else if (string.Equals(tabName, "FXSETTINGS", StringComparison.OrdinalIgnoreCase) || string.Equals(tabName, "GRAPHICS", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildGraphicsPanel();
                 else if (string.Equals(tabName, "PARTICLES", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildContent();
-                else if (string.Equals(tabName, "CUSTOMPARTICLES", StringComparison.OrdinalIgnoreCase)) contentHost.Content = bje();
+                else if (string.Equals(tabName, "CUSTOMPARTICLES", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildCustomParticlesTab();
                 else if (string.Equals(tabName, "FRIENDS", StringComparison.OrdinalIgnoreCase)) contentHost.Content = BuildFriendsTab();
                 else contentHost.Content = BuildAccountTab();
                 // The content changes on every tab switch, so the window effects are marked for

@@ -25,7 +25,7 @@ namespace ObneBex
                 StackPanel panel = new StackPanel();
                 panel.Margin = new Thickness(5);
 
-                panel.Children.Add(bho("MAIN CHAT FX SETTINGS"));
+                panel.Children.Add(CreateHeading("MAIN CHAT FX SETTINGS"));
                 panel.Children.Add(CreateNoteText("Every control on this page is live and affects Main Chat only. Dead/legacy animation switches have been removed so every visible option has a real runtime effect."));
 
                 Border liveNote = CreateFxPanel(
@@ -52,7 +52,7 @@ namespace ObneBex
                 // StackPanel as the Border's child. If that changes, these become null and the
                 // Children.Add calls throw.
                 StackPanel masterBody = masterPanel.Child as StackPanel;
-                fxMasterComboBox = bhq();
+                fxMasterComboBox = CreateSettingsComboBox();
                 fxMasterComboBox.Items.Add("FX ON");
                 fxMasterComboBox.Items.Add("FX OFF");
                 // The initial selection is set before SelectionChanged is hooked, so building the
@@ -88,7 +88,7 @@ namespace ObneBex
                     "Presets configure only proven renderer/surface effects plus the optimized particle/background pipeline.",
                     cyanBrush);
                 StackPanel presetBody = presetPanel.Child as StackPanel;
-                fxPresetComboBox = bhq();
+                fxPresetComboBox = CreateSettingsComboBox();
                 fxPresetComboBox.Items.Add("Reaper Inferno");
                 fxPresetComboBox.Items.Add("Cyber Neon");
                 fxPresetComboBox.Items.Add("Phantom Drift");
@@ -110,7 +110,7 @@ namespace ObneBex
                     string.IsNullOrWhiteSpace(owner.selectedScreenSizeProfile) ? "Default profile" : owner.selectedScreenSizeProfile,
                     pinkBrush);
                 StackPanel displayProfileBody = displayPanel.Child as StackPanel;
-                screenSizeComboBox = bhq();
+                screenSizeComboBox = CreateSettingsComboBox();
                 screenSizeComboBox.DisplayMemberPath = "Name";
                 // WPF does not allow Items to be modified while ItemsSource is set. ItemsSource is
                 // cleared first so the Items.Add calls below do not throw.
@@ -210,14 +210,14 @@ namespace ObneBex
                     "Every visible control is live. Advanced quality, FPS, sprite images, particle density, and animated background scenes are in Particle Control Center.",
                     greenBrush);
                 StackPanel effectsSummaryBody = effectsSummaryPanel.Child as StackPanel;
-                effectsSummaryBody.Children.Add(bif("Master", owner.fxMasterEnabled ? "ON" : "OFF"));
-                effectsSummaryBody.Children.Add(bif("Preset", owner.selectedFxPreset));
+                effectsSummaryBody.Children.Add(CreateStatusRow("Master", owner.fxMasterEnabled ? "ON" : "OFF"));
+                effectsSummaryBody.Children.Add(CreateStatusRow("Preset", owner.selectedFxPreset));
                 // This is plain string concatenation. An unset quality mode shows as an empty
                 // string before the "@".
-                effectsSummaryBody.Children.Add(bif("Renderer", owner.fxRendererQualityMode + " @ " + owner.fxTargetFrameRate.ToString() + " FPS" + (owner.fxAdaptiveRendererEnabled ? " + adaptive" : "")));
-                effectsSummaryBody.Children.Add(bif("Health", owner.FormatFxRendererStats()));
-                effectsSummaryBody.Children.Add(bif("Background", owner.GetFxBackgroundSceneStatus()));
-                effectsSummaryBody.Children.Add(bif("Particle sprite", owner.GetFxParticleImageStatus()));
+                effectsSummaryBody.Children.Add(CreateStatusRow("Renderer", owner.fxRendererQualityMode + " @ " + owner.fxTargetFrameRate.ToString() + " FPS" + (owner.fxAdaptiveRendererEnabled ? " + adaptive" : "")));
+                effectsSummaryBody.Children.Add(CreateStatusRow("Health", owner.FormatFxRendererStats()));
+                effectsSummaryBody.Children.Add(CreateStatusRow("Background", owner.GetFxBackgroundSceneStatus()));
+                effectsSummaryBody.Children.Add(CreateStatusRow("Particle sprite", owner.GetFxParticleImageStatus()));
                 rightColumn.Children.Add(effectsSummaryPanel);
                 panel.Children.Add(effectsRow);
 
@@ -413,7 +413,7 @@ namespace ObneBex
             /// </summary>
             internal CheckBox CreateFxCheck(string text, bool isChecked, bool enabled)
             {
-                CheckBox checkBox = bie(text, isChecked, enabled);
+                CheckBox checkBox = CreateSettingsCheckBox(text, isChecked, enabled);
                 checkBox.Margin = new Thickness(0, 4, 0, 4);
                 checkBox.Foreground = enabled ? whiteBrush : softTextBrush;
                 checkBox.Opacity = enabled ? 1.0 : 0.45;

@@ -158,7 +158,7 @@ namespace ObneBex
 
         private ComboBox CreateSettingsMenuCombo()
         {
-            ComboBox comboBox = SettingsWindowClosure.bhq();
+            ComboBox comboBox = SettingsWindowClosure.CreateSettingsComboBox();
             comboBox.MaxDropDownHeight = 260;
             return comboBox;
         }
@@ -279,7 +279,7 @@ namespace ObneBex
             /// <summary>
             /// Custom Particle Studio page; its buttons rebuild it in place on the same root.
             /// </summary>
-            internal UIElement bje()
+            internal UIElement BuildCustomParticlesTab()
             {
                 StackPanel rootPanel = new StackPanel();
                 customParticleStudioRoot = rootPanel;

@@ -69,7 +69,7 @@ namespace ObneBex
             internal UIElement BuildContent()
             {
                 StackPanel page = new StackPanel { Margin = new Thickness(5) };
-                page.Children.Add(bho("PARTICLE CONTROL CENTER"));
+                page.Children.Add(CreateHeading("PARTICLE CONTROL CENTER"));
                 page.Children.Add(MainWindow.CreateNoteText("Tune the Main Chat animation dashboard live. These sliders control the allocation-free DrawingVisual particle pool used by embers, ghost particles, sparks, cursor effects, and Reaper Inferno on Main Chat only."));
 
                 Border rendererCard = AccentCard("PRO RENDER PIPELINE", "Frame-synchronized DrawingVisual renderer with delta-time motion, pooled particles, adaptive load protection, hardware-tier budgeting, and no per-particle WPF controls.");
@@ -78,11 +78,11 @@ namespace ObneBex
                 StackPanel rendererPanel = rendererCard.Child as StackPanel;
                 // This is a snapshot of the renderer stats taken when the page is built. It does
                 // not update live.
-                rendererPanel.Children.Add(bif("Live renderer", owner.FormatFxRendererStats()));
+                rendererPanel.Children.Add(CreateStatusRow("Live renderer", owner.FormatFxRendererStats()));
 
                 TextBlock rendererQualityLabel = new TextBlock { Text = "RENDER QUALITY", Foreground = whiteBrush, FontSize = 11.5, FontWeight = FontWeights.ExtraBold, Margin = new Thickness(0, 4, 0, 3) };
                 rendererPanel.Children.Add(rendererQualityLabel);
-                ComboBox rendererQualityCombo = bhq();
+                ComboBox rendererQualityCombo = CreateSettingsComboBox();
                 rendererQualityCombo.Items.Add("Performance");
                 rendererQualityCombo.Items.Add("Balanced");
                 rendererQualityCombo.Items.Add("Quality");
@@ -93,12 +93,12 @@ namespace ObneBex
                 rendererQualityCombo.Margin = new Thickness(0, 0, 0, 6);
                 rendererPanel.Children.Add(rendererQualityCombo);
 
-                CheckBox adaptiveRendererCheck = bie("Adaptive frame protection - preserve motion speed while reducing density under load", owner.fxAdaptiveRendererEnabled, true);
+                CheckBox adaptiveRendererCheck = CreateSettingsCheckBox("Adaptive frame protection - preserve motion speed while reducing density under load", owner.fxAdaptiveRendererEnabled, true);
                 rendererPanel.Children.Add(adaptiveRendererCheck);
 
                 TextBlock targetFpsLabel = new TextBlock { Text = "TARGET FRAME RATE", Foreground = whiteBrush, FontSize = 11.5, FontWeight = FontWeights.ExtraBold, Margin = new Thickness(0, 6, 0, 3) };
                 rendererPanel.Children.Add(targetFpsLabel);
-                ComboBox targetFpsCombo = bhq();
+                ComboBox targetFpsCombo = CreateSettingsComboBox();
                 targetFpsCombo.Items.Add("30 FPS");
                 targetFpsCombo.Items.Add("60 FPS");
                 targetFpsCombo.Items.Add("90 FPS");
@@ -160,9 +160,9 @@ namespace ObneBex
 
                 Border spriteCard = AccentCard("STANDARD FX SPRITE OVERRIDE", "Optional image override for the cloud preset particle stream. Transparent PNG is recommended. For an independent leaf, snow, logo, petal, or rain system with its own direction and color controls, use Custom Particle Studio.");
                 StackPanel spritePanel = spriteCard.Child as StackPanel;
-                spritePanel.Children.Add(bif("Current source", owner.GetFxParticleImageStatus()));
+                spritePanel.Children.Add(CreateStatusRow("Current source", owner.GetFxParticleImageStatus()));
 
-                CheckBox spriteEnabled = bie("Use custom image for particles", owner.fxParticleImageEnabled, true);
+                CheckBox spriteEnabled = CreateSettingsCheckBox("Use custom image for particles", owner.fxParticleImageEnabled, true);
                 spritePanel.Children.Add(spriteEnabled);
 
                 StackPanel spriteActions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 7, 0, 0) };
@@ -194,9 +194,9 @@ namespace ObneBex
 
                 Border backgroundCard = AccentCard("ANIMATED BACKGROUND SCENE", "A dedicated low-overdraw layer renders behind Main Chat content only. Built-in scenes are procedural; a custom image can use subtle parallax without running a video or creating extra windows.");
                 StackPanel backgroundPanel = backgroundCard.Child as StackPanel;
-                backgroundPanel.Children.Add(bif("Scene", owner.GetFxBackgroundSceneStatus()));
+                backgroundPanel.Children.Add(CreateStatusRow("Scene", owner.GetFxBackgroundSceneStatus()));
 
-                ComboBox backgroundSceneCombo = bhq();
+                ComboBox backgroundSceneCombo = CreateSettingsComboBox();
                 backgroundSceneCombo.Items.Add("OFF");
                 backgroundSceneCombo.Items.Add("NEON ATMOSPHERE");
                 backgroundSceneCombo.Items.Add("PHANTOM MIST");
@@ -239,13 +239,13 @@ namespace ObneBex
                 StackPanel particleControls = particleCard.Child as StackPanel;
 
                 // Multipliers are shown on the sliders as percentages, so 1.0 becomes 100.
-                particleSpeedSlider = bhs(owner.particleControlSpeedMultiplier * 100.0);
-                particleAmountSlider = bhs(owner.particleControlAmountMultiplier * 100.0);
+                particleSpeedSlider = CreatePercentSlider(owner.particleControlSpeedMultiplier * 100.0);
+                particleAmountSlider = CreatePercentSlider(owner.particleControlAmountMultiplier * 100.0);
                 // The wind slider stores direction shifted by 100, so -1..1 maps to 0..200. For
                 // example, a direction of -0.5 gives 50 and 0 gives 100.
-                particleWindSlider = bhs((owner.particleControlWindDirection * 100.0) + 100.0);
-                particleOpacitySlider = bhs(owner.particleControlOpacityMultiplier * 100.0);
-                particleSizeSlider = bhs(owner.particleControlSizeMultiplier * 100.0);
+                particleWindSlider = CreatePercentSlider((owner.particleControlWindDirection * 100.0) + 100.0);
+                particleOpacitySlider = CreatePercentSlider(owner.particleControlOpacityMultiplier * 100.0);
+                particleSizeSlider = CreatePercentSlider(owner.particleControlSizeMultiplier * 100.0);
 
                 // These ranges bound the multipliers the sliders can reach. Speed runs 0.25x–2x,
                 // amount 0.25x–2.2x, opacity 0.25x–1.6x and size 0.5x–2x, with wind direction
@@ -290,11 +290,11 @@ namespace ObneBex
                 particleControls.Children.Add(resetParticles);
                 page.Children.Add(particleCard);
 
-                page.Children.Add(bif("Wired effects", "Embers, Ghost Particles, Floating Sparks, Reaper Inferno"));
+                page.Children.Add(CreateStatusRow("Wired effects", "Embers, Ghost Particles, Floating Sparks, Reaper Inferno"));
                 // Capacity and runtime rows are read at build time. They refresh only when the
                 // page is rebuilt.
-                page.Children.Add(bif("Pool", owner.GetProfessionalParticleCapacity() + " reusable particle slots"));
-                page.Children.Add(bif("Runtime", owner.AnyProfessionalRenderFxEnabled() ? owner.FormatFxRendererStats() : "Waiting for enabled Main Chat FX layer"));
+                page.Children.Add(CreateStatusRow("Pool", owner.GetProfessionalParticleCapacity() + " reusable particle slots"));
+                page.Children.Add(CreateStatusRow("Runtime", owner.AnyProfessionalRenderFxEnabled() ? owner.FormatFxRendererStats() : "Waiting for enabled Main Chat FX layer"));
 
                 return page;
             }

@@ -32,7 +32,7 @@ namespace ObneBex
                 // them.
                 StackPanel stackPanel = new StackPanel();
                 stackPanel.Margin = new Thickness(8.0, 6.0, 8.0, 16.0);
-                TextBlock textBlock = bho("SOUND SETTINGS");
+                TextBlock textBlock = CreateHeading("SOUND SETTINGS");
                 textBlock.FontSize = 20.0;
                 textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 3.0);
                 stackPanel.Children.Add(textBlock);
@@ -163,7 +163,7 @@ namespace ObneBex
                 Grid grid3 = MainWindow.CreateTwoColumnGrid();
                 Border border5 = CreateSoundCard("MICROPHONE INPUT", "Choose the microphone used for voice chat.", (cyanBrush));
                 StackPanel stackPanel3 = border5.Child as StackPanel;
-                inputComboBox = bhq();
+                inputComboBox = CreateSettingsComboBox();
                 inputComboBox.DisplayMemberPath = "Name";
                 inputComboBox.MinHeight = 44.0;
                 stackPanel3.Children.Add(inputComboBox);
@@ -179,7 +179,7 @@ namespace ObneBex
                 stackPanel3.Children.Add(stackPanel4);
                 Border border6 = CreateSoundCard("SPEAKER OUTPUT", "Choose where voice and app sounds will play.", (pinkBrush));
                 StackPanel stackPanel5 = border6.Child as StackPanel;
-                outputComboBox = bhq();
+                outputComboBox = CreateSettingsComboBox();
                 outputComboBox.DisplayMemberPath = "Name";
                 outputComboBox.MinHeight = 44.0;
                 stackPanel5.Children.Add(outputComboBox);
@@ -204,20 +204,20 @@ namespace ObneBex
                 // shows 100%, and 0.855 shows 85%. The label text is set here because the
                 // ValueChanged handler is attached only after the slider already holds its
                 // starting value.
-                micVolumeLabel = bhp("MIC VOLUME: " + (int)(owner.micVolumeMultiplier * 100.0) + "%");
+                micVolumeLabel = CreateSectionLabel("MIC VOLUME: " + (int)(owner.micVolumeMultiplier * 100.0) + "%");
                 micVolumeLabel.Margin = new Thickness(0.0, 4.0, 0.0, 3.0);
                 stackPanel7.Children.Add(micVolumeLabel);
-                micVolumeSettingSlider = bhs(owner.micVolumeMultiplier * 100.0);
+                micVolumeSettingSlider = CreatePercentSlider(owner.micVolumeMultiplier * 100.0);
                 micVolumeSettingSlider.Margin = new Thickness(0.0, 6.0, 0.0, 8.0);
                 stackPanel7.Children.Add(micVolumeSettingSlider);
                 TextBlock element = MainWindow.CreateNoteText("Recommended: 85% - 110%. Lower it if people hear clipping or distortion.");
                 stackPanel7.Children.Add(element);
                 Border border8 = CreateSoundCard("SPEAKER VOLUME", "Adjust how loud incoming voice sounds to you.", (pinkBrush));
                 StackPanel stackPanel8 = border8.Child as StackPanel;
-                speakerVolumeLabel = bhp("SPEAKER VOLUME: " + (int)(owner.speakerVolumeMultiplier * 100.0) + "%");
+                speakerVolumeLabel = CreateSectionLabel("SPEAKER VOLUME: " + (int)(owner.speakerVolumeMultiplier * 100.0) + "%");
                 speakerVolumeLabel.Margin = new Thickness(0.0, 4.0, 0.0, 3.0);
                 stackPanel8.Children.Add(speakerVolumeLabel);
-                speakerVolumeSettingSlider = bhs(owner.speakerVolumeMultiplier * 100.0);
+                speakerVolumeSettingSlider = CreatePercentSlider(owner.speakerVolumeMultiplier * 100.0);
                 speakerVolumeSettingSlider.Margin = new Thickness(0.0, 6.0, 0.0, 8.0);
                 stackPanel8.Children.Add(speakerVolumeSettingSlider);
                 TextBlock element2 = MainWindow.CreateNoteText("Recommended: 80% - 100%. Raise it only if incoming voice is too quiet.");
@@ -359,7 +359,7 @@ namespace ObneBex
                 // its title and label.
                 Border border = CreateSoundCard(title, label, (accentBrush));
                 StackPanel stackPanel = border.Child as StackPanel;
-                valueText = bhp("0%");
+                valueText = CreateSectionLabel("0%");
                 valueText.Foreground = (accentBrush);
                 valueText.HorizontalAlignment = HorizontalAlignment.Right;
                 valueText.Margin = new Thickness(0.0, 2.0, 0.0, 3.0);
@@ -531,7 +531,7 @@ namespace ObneBex
                 owner.AddSystemMessage("Safe voice preset applied. Press SAVE SETTINGS to keep it.");
             }
 
-            internal CheckBox bie(string text, bool isChecked, bool enabled)
+            internal CheckBox CreateSettingsCheckBox(string text, bool isChecked, bool enabled)
             {
                 CheckBox checkBox = new CheckBox();
                 checkBox.Content = text;
@@ -547,7 +547,7 @@ namespace ObneBex
                 return checkBox;
             }
 
-            internal TextBlock bif(string label, string value)
+            internal TextBlock CreateStatusRow(string label, string value)
             {
                 TextBlock textBlock = new TextBlock();
                 textBlock.Text = label + ": " + value;

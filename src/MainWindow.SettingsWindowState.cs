@@ -183,7 +183,7 @@ namespace ObneBex
                 }
             }
 
-            internal TextBlock bho(string text)
+            internal TextBlock CreateHeading(string text)
             {
                 TextBlock title = new TextBlock();
                 title.Text = text;
@@ -197,7 +197,7 @@ namespace ObneBex
                 return title;
             }
 
-            internal TextBlock bhp(string text)
+            internal TextBlock CreateSectionLabel(string text)
             {
                 TextBlock label = new TextBlock();
                 label.Text = text;
@@ -210,7 +210,7 @@ namespace ObneBex
                 return label;
             }
 
-            internal ComboBox bhq()
+            internal ComboBox CreateSettingsComboBox()
             {
                 ComboBox comboBox = new ComboBox();
                 RczSkinManager.PrepareComboBox(comboBox);
@@ -300,7 +300,7 @@ namespace ObneBex
             /// The range is 0 to 200, so 100 sits in the middle of the track; values outside the
             /// range are clamped by the Slider.
             /// </summary>
-            internal Slider bhs(double value)
+            internal Slider CreatePercentSlider(double value)
             {
                 Slider slider = new Slider();
                 slider.Style = sliderStyle;
