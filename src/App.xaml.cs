@@ -461,7 +461,7 @@ namespace ObneBex
                 if (dispatcher.CheckAccess())
                     mainWindow.ShutdownManagedResourceLifetimes(reason);
                 else
-                    dispatcher.Invoke((Action)(() => mainWindow.ShutdownManagedResourceLifetimes(reason)), System.Windows.Threading.DispatcherPriority.Send);
+                    dispatcher.Invoke(() => mainWindow.ShutdownManagedResourceLifetimes(reason), System.Windows.Threading.DispatcherPriority.Send);
             }
             catch (Exception shutdownFailure) { AppLogger.Error("Emergency managed-resource shutdown failed. Reason: " + reason, shutdownFailure); }
         }

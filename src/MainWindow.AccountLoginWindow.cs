@@ -1016,7 +1016,7 @@ namespace ObneBex
                         {
                             // The email is sent as null even though one was entered and checked
                             // above. How null is encoded is left to CleanNetworkText.
-                            string resendResult = await ResendVerificationEmailOnServer(enteredVerifyUsername, (string)null, accountWindowCancellation.Token);
+                            string resendResult = await ResendVerificationEmailOnServer(enteredVerifyUsername, null, accountWindowCancellation.Token);
 
                             if (accountWindowClosed || accountWindowCancellation.IsCancellationRequested)
                             {

@@ -257,7 +257,7 @@ namespace ObneBex
             }
             else if (!this.Dispatcher.HasShutdownStarted && !this.Dispatcher.HasShutdownFinished)
             {
-                this.Dispatcher.BeginInvoke((Action)ClearRemoteVideoTile);
+                this.Dispatcher.BeginInvoke(ClearRemoteVideoTile);
             }
         }
 
@@ -706,7 +706,7 @@ namespace ObneBex
             {
                 if (!this.Dispatcher.HasShutdownStarted && !this.Dispatcher.HasShutdownFinished)
                 {
-                    this.Dispatcher.BeginInvoke((Action)(() => CameraMediaService_StateChanged(sender, state)));
+                    this.Dispatcher.BeginInvoke(() => CameraMediaService_StateChanged(sender, state));
                 }
                 return;
             }
@@ -808,7 +808,7 @@ namespace ObneBex
                     // Background priority lets level meters yield to input and layout work, so a
                     // burst of audio updates cannot starve the window.
                     this.Dispatcher.BeginInvoke(
-                        (Action)(() => HandleConferenceAudioLevelOnUiThread(snapshot)),
+                        () => HandleConferenceAudioLevelOnUiThread(snapshot),
                         System.Windows.Threading.DispatcherPriority.Background);
                 }
                 return;

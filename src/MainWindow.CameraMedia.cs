@@ -600,7 +600,7 @@ namespace ObneBex
                 {
                     // Fractions start at 1/steps and end at 1, so the previous point is never
                     // emitted twice and the last emitted point is the cursor itself.
-                    double fraction = (double)step / (double)steps;
+                    double fraction = step / (double)steps;
                     System.Windows.Point trailPoint = new System.Windows.Point(
                         mainLastProfessionalMagicPoint.X + (dx * fraction),
                         mainLastProfessionalMagicPoint.Y + (dy * fraction));

@@ -295,7 +295,7 @@ namespace ObneBex
             {
                 if (!Dispatcher.HasShutdownStarted && !Dispatcher.HasShutdownFinished)
                 {
-                    Dispatcher.BeginInvoke((Action)(() => CameraMediaService_ParticipantChanged(sender, e)));
+                    Dispatcher.BeginInvoke(() => CameraMediaService_ParticipantChanged(sender, e));
                 }
                 return;
             }
@@ -474,7 +474,7 @@ namespace ObneBex
             {
                 if (!Dispatcher.HasShutdownStarted && !Dispatcher.HasShutdownFinished)
                 {
-                    Dispatcher.BeginInvoke((Action)(() => StartCameraConferenceAcceptFlash(reason)));
+                    Dispatcher.BeginInvoke(() => StartCameraConferenceAcceptFlash(reason));
                 }
                 return;
             }
@@ -614,7 +614,7 @@ namespace ObneBex
             {
                 if (!Dispatcher.HasShutdownStarted && !Dispatcher.HasShutdownFinished)
                 {
-                    Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() => SetCameraConferenceStatusText(getTarget, buildText, operation)));
+                    Dispatcher.BeginInvoke(DispatcherPriority.Background, () => SetCameraConferenceStatusText(getTarget, buildText, operation));
                 }
                 return;
             }

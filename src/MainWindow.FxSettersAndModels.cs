@@ -175,13 +175,13 @@ namespace ObneBex
       {
         Margin = new Thickness(0.0, 0.0, 0.0, 11.0),
         Padding = new Thickness(14.0, 12.0, 14.0, 12.0),
-        Background = (Brush)new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb((byte) 238, (byte) 4, (byte) 13, (byte) 19))),
+        Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb(238, 4, 13, 19))),
         BorderBrush = accent,
         BorderThickness = new Thickness(1.35),
         CornerRadius = new CornerRadius(10.0)
       };
       StackPanel stackPanel = new StackPanel();
-      stackPanel.Children.Add((UIElement)new TextBlock()
+      stackPanel.Children.Add(new TextBlock()
       {
         Text = heading,
         Foreground = accent,
@@ -193,9 +193,9 @@ namespace ObneBex
       {
         TextBlock textBlock = MainWindow.CreateNoteText(body);
         textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
-        stackPanel.Children.Add((UIElement)textBlock);
+        stackPanel.Children.Add(textBlock);
       }
-      border.Child = (UIElement)stackPanel;
+      border.Child = stackPanel;
       return border;
     }
 
@@ -1161,7 +1161,7 @@ namespace ObneBex
           PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
           if (propertyChanged == null)
             return;
-          propertyChanged((object) this, new PropertyChangedEventArgs(nameof (ReactionsText)));
+          propertyChanged(this, new PropertyChangedEventArgs(nameof (ReactionsText)));
         }
       }
     }

@@ -721,11 +721,11 @@ namespace ObneBex
                 // The UI refresh is queued at DataBind priority and only once the main UI is ready
                 // and the dispatcher is not shutting down.
                 if (mainUiReady && Dispatcher != null && !Dispatcher.HasShutdownStarted && !Dispatcher.HasShutdownFinished)
-                    Dispatcher.BeginInvoke((Action)(() =>
+                    Dispatcher.BeginInvoke(() =>
                     {
                         UpdateControlState();
                         RefreshChatPresentationState();
-                    }), DispatcherPriority.DataBind);
+                    }, DispatcherPriority.DataBind);
             }
         }
 

@@ -618,11 +618,11 @@ namespace ObneBex {
             // the longer side overflow. For example, a 1024x768 decode gives scale = max(0.5,
             // 0.667) = 0.667, a draw size of about 683x512, and offsetX of about -85, so the image
             // is centred and cropped horizontally.
-            double scale = Math.Max((double)ProfileAvatarOutputPixels / sourceWidth, (double)ProfileAvatarOutputPixels / sourceHeight);
+            double scale = Math.Max(ProfileAvatarOutputPixels / sourceWidth, ProfileAvatarOutputPixels / sourceHeight);
             double drawWidth = sourceWidth * scale;
             double drawHeight = sourceHeight * scale;
-            double offsetX = ((double)ProfileAvatarOutputPixels - drawWidth) / 2.0;
-            double offsetY = ((double)ProfileAvatarOutputPixels - drawHeight) / 2.0;
+            double offsetX = (ProfileAvatarOutputPixels - drawWidth) / 2.0;
+            double offsetY = (ProfileAvatarOutputPixels - drawHeight) / 2.0;
 
             DrawingVisual visual = new DrawingVisual();
             using (DrawingContext drawing = visual.RenderOpen())

@@ -619,7 +619,7 @@ namespace ObneBex
                 }
 
                 if (!Dispatcher.CheckAccess())
-                    Dispatcher.BeginInvoke((Action)applyBitmap);
+                    Dispatcher.BeginInvoke(applyBitmap);
                 else
                     applyBitmap();
             }
@@ -642,7 +642,7 @@ namespace ObneBex
                 }
 
                 if (!Dispatcher.CheckAccess())
-                    Dispatcher.BeginInvoke((Action)applyFailure);
+                    Dispatcher.BeginInvoke(applyFailure);
                 else
                     applyFailure();
             }

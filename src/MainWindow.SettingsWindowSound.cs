@@ -141,7 +141,7 @@ namespace ObneBex
                                 // 130 fills the whole bar and -5 leaves it empty. The label on the
                                 // next lines uses the same clamp, so the bar and the text always
                                 // agree.
-                                fill.Width = num * (double)Math.Max(0, Math.Min(100, level)) / 100.0;
+                                fill.Width = num * Math.Max(0, Math.Min(100, level)) / 100.0;
                                 if (text != null)
                                 {
                                     text.Text = Math.Max(0, Math.Min(100, level)) + "%";

@@ -79,7 +79,7 @@ namespace ObneBex
                 // refresh is dropped.
                 if (!Dispatcher.HasShutdownStarted && !Dispatcher.HasShutdownFinished)
                 {
-                    Dispatcher.BeginInvoke((Action)(() => RefreshVoiceRailPresentation(state)));
+                    Dispatcher.BeginInvoke(() => RefreshVoiceRailPresentation(state));
                 }
                 return;
             }

@@ -264,7 +264,7 @@ namespace ObneBex
             if (!Dispatcher.CheckAccess())
             {
                 if (!privateWindowClosed && !Dispatcher.HasShutdownStarted && !Dispatcher.HasShutdownFinished)
-                    Dispatcher.BeginInvoke(DispatcherPriority.DataBind, (Action<string, string, string, string>)AddLocalImageMessage, senderDisplayName, localFilePath, uploadedUrl, historyMessage);
+                    Dispatcher.BeginInvoke(DispatcherPriority.DataBind, AddLocalImageMessage, senderDisplayName, localFilePath, uploadedUrl, historyMessage);
                 return;
             }
 
@@ -632,7 +632,7 @@ namespace ObneBex
                 if (!TryBeginPrivateMeterUiUpdate(ref lastPrivateMicMeterUiUpdateTicks, finalLevel) ||
                     Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished) return;
 
-                Dispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     try
                     {
@@ -654,7 +654,7 @@ namespace ObneBex
                     {
                         AppLogger.Error("SetPrivateVoiceMeter failed.", ex);
                     }
-                }), DispatcherPriority.Render);
+                }, DispatcherPriority.Render);
             }
             catch (Exception ex)
             {
@@ -672,7 +672,7 @@ namespace ObneBex
                 if (!TryBeginPrivateMeterUiUpdate(ref lastPrivateIncomingMeterUiUpdateTicks, finalLevel) ||
                     Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished) return;
 
-                Dispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     try
                     {
@@ -687,7 +687,7 @@ namespace ObneBex
                     {
                         AppLogger.Error("SetPrivateIncomingVoiceMeter failed.", ex);
                     }
-                }), DispatcherPriority.Render);
+                }, DispatcherPriority.Render);
             }
             catch (Exception ex)
             {

@@ -598,7 +598,7 @@ namespace ObneBex
             var hasAuthoritativeArtwork = HasAuthoritativeWindowArtwork(window);
             // A window with authored artwork gets a plain black window background, and its root
             // panels are made transparent so the artwork shows through.
-            var backgroundBrush = hasAuthoritativeArtwork ? (Brush)Brushes.Black : CreateWindowBrushForWindow(window, skin);
+            var backgroundBrush = hasAuthoritativeArtwork ? Brushes.Black : CreateWindowBrushForWindow(window, skin);
             // A borderless, transparent window that uses a Transparent background keeps it.
             // Painting over it would fill in its shaped edges.
             var hasCustomChromeTransparency = window.AllowsTransparency && window.WindowStyle == WindowStyle.None && window.Background == Brushes.Transparent;
@@ -608,13 +608,13 @@ namespace ObneBex
             var rootBorder = window.Content as Border;
             if (skin.IsImagePack && rootBorder != null)
             {
-                rootBorder.Background = hasAuthoritativeArtwork ? (Brush)Brushes.Transparent : backgroundBrush;
+                rootBorder.Background = hasAuthoritativeArtwork ? Brushes.Transparent : backgroundBrush;
             }
 
             var rootGrid = window.Content as Grid;
             if (skin.IsImagePack && rootGrid != null)
             {
-                rootGrid.Background = hasAuthoritativeArtwork ? (Brush)Brushes.Transparent : backgroundBrush;
+                rootGrid.Background = hasAuthoritativeArtwork ? Brushes.Transparent : backgroundBrush;
             }
 
             window.Foreground = new SolidColorBrush(skin.TextPrimary);

@@ -98,9 +98,9 @@ namespace ObneBex.Services
 
                 // Takes the skin's accent colour at first use only. The cached image does not
                 // follow later skin changes.
-                var ink = new SolidColorBrush((Color)RczSkinManager
+                var ink = new SolidColorBrush(RczSkinManager
                     .CurrentAccentPrimaryColor);
-                var accentInk = new SolidColorBrush((Color)RczSkinManager
+                var accentInk = new SolidColorBrush(RczSkinManager
                     .AccentPrimaryWithAlpha(150));
                 var hot = new SolidColorBrush(Color.FromRgb(0xFF, 0x3E, 0x9B));
 
@@ -159,19 +159,19 @@ namespace ObneBex.Services
                 var field = new SolidColorBrush(Color.FromRgb(0x07, 0x11, 0x18));
                 var panel = new SolidColorBrush(Color.FromRgb(0x0C, 0x1E, 0x28));
                 var ink = new SolidColorBrush(Color.FromRgb(0x03, 0x07, 0x0A));
-                var accent = new SolidColorBrush((Color)RczSkinManager
+                var accent = new SolidColorBrush(RczSkinManager
                     .CurrentAccentPrimaryColor);
                 var hot = new SolidColorBrush(Color.FromRgb(0xFF, 0x3E, 0x9B));
 
                 group.Children.Add(new GeometryDrawing(
                     field,
-                    new Pen(new SolidColorBrush((Color)RczSkinManager
+                    new Pen(new SolidColorBrush(RczSkinManager
                         .AccentPrimaryWithAlpha(120)), 1.2),
                     new EllipseGeometry(new Point(32, 32), 29, 29)));
 
                 group.Children.Add(new GeometryDrawing(
                     panel,
-                    new Pen(new SolidColorBrush((Color)RczSkinManager
+                    new Pen(new SolidColorBrush(RczSkinManager
                         .AccentPrimaryWithAlpha(190)), 1.15),
                     Geometry.Parse("M32,8 C21,11 14,22 13,35 C13,46 20,54 32,58 C44,54 51,46 51,35 C50,22 43,11 32,8 Z")));
 
@@ -189,7 +189,7 @@ namespace ObneBex.Services
                     null,
                     Geometry.Parse("M40,31 L34,29 L36,33 L41,34 Z")));
                 group.Children.Add(new GeometryDrawing(
-                    new SolidColorBrush((Color)RczSkinManager
+                    new SolidColorBrush(RczSkinManager
                         .AccentPrimaryWithAlpha(175)),
                     null,
                     Geometry.Parse("M26,49 C29,51 35,51 38,49 L36,53 L28,53 Z")));

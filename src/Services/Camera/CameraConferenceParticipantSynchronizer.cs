@@ -49,13 +49,13 @@ namespace ObneBex.Services.Camera
                 // requests merge into it.
                 if (Interlocked.Exchange(ref refreshQueued, 1) == 0)
                 {
-                    dispatcher.BeginInvoke((Action)(() =>
+                    dispatcher.BeginInvoke(() =>
                     {
                         // The flag is cleared before the rebuild, so a change that comes in during
                         // the rebuild queues a new refresh.
                         Interlocked.Exchange(ref refreshQueued, 0);
                         RefreshRowsCore();
-                    }), DispatcherPriority.DataBind);
+                    }, DispatcherPriority.DataBind);
                 }
                 return;
             }

@@ -384,7 +384,7 @@ namespace ObneBex.Services.Diagnostics
                 // Background priority sits below input and render, so the delay measures how long
                 // the UI thread went without reaching idle work.
                 dispatcher.BeginInvoke(
-                    (Action)ProbeCompletedOnDispatcher,
+                    ProbeCompletedOnDispatcher,
                     DispatcherPriority.Background);
             }
             catch

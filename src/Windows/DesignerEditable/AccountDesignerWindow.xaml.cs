@@ -265,7 +265,7 @@ namespace ObneBex.Windows.DesignerEditable {
                     }
 
                     Control targetControl = string.IsNullOrWhiteSpace(LoginUsernameTextBox.Text)
-                        ? (Control)LoginUsernameTextBox
+                        ? LoginUsernameTextBox
                         : LoginPasswordBox;
 
                     targetControl.Focus();

@@ -120,7 +120,7 @@ namespace ObneBex.Windows.DesignerEditable
                 e.Handled = true;
                 // Escape counts as Decline when decision buttons are shown, and as a plain dismiss
                 // otherwise.
-                CompleteAction(DeclineButton.Visibility == Visibility.Visible ? false : (bool?)null);
+                CompleteAction(DeclineButton.Visibility == Visibility.Visible ? false : null);
             }
             else if (e.Key == Key.Return && AcceptButton.Visibility == Visibility.Visible)
             {

@@ -199,7 +199,7 @@ namespace ObneBex.Services.Camera.Sipsorcery
         private static NAudio.Wave.WaveOutCapabilities GetWaveOutCapabilities(int deviceNumber)
         {
             NAudio.Wave.WaveOutCapabilities capabilities;
-            int result = waveOutGetDevCaps((IntPtr)deviceNumber, out capabilities, System.Runtime.InteropServices.Marshal.SizeOf(typeof(NAudio.Wave.WaveOutCapabilities)));
+            int result = waveOutGetDevCaps(deviceNumber, out capabilities, System.Runtime.InteropServices.Marshal.SizeOf(typeof(NAudio.Wave.WaveOutCapabilities)));
             if (result != 0)
             {
                 throw new InvalidOperationException("waveOutGetDevCaps failed with code " + result.ToString() + ".");
