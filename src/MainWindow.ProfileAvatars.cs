@@ -713,7 +713,7 @@ namespace ObneBex {
             {
                 // The flag value 2 passed to MonitorFromWindow selects the nearest monitor when
                 // the window is off-screen. A zero handle leaves the default bounds unchanged.
-                IntPtr monitor = MonitorFromWindow(hwnd, 2);
+                IntPtr monitor = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
                 if (monitor == IntPtr.Zero)
                     return;
 

@@ -301,7 +301,7 @@ namespace ObneBex
         private bool IsPrivatePushToTalkPhysicalInputDown()
         {
             bool mouseDown =
-                IsPrivateVoiceNativeKeyDown(0x01) ||
+                IsPrivateVoiceNativeKeyDown(PrivateVoiceVirtualKeyLeftMouseButton) ||
                 Mouse.LeftButton == MouseButtonState.Pressed;
 
             bool keyboardDown =
@@ -470,7 +470,7 @@ namespace ObneBex
             // Capture can be lost while the button is still held, for example to a popup or a
             // window switch. The native left-button state decides, so a held press keeps
             // transmitting and a real release still ends it.
-            if (privatePushMouseSessionActive && IsPrivateVoiceNativeKeyDown(0x01))
+            if (privatePushMouseSessionActive && IsPrivateVoiceNativeKeyDown(PrivateVoiceVirtualKeyLeftMouseButton))
             {
                 AppLogger.Info("Private PTT: ignored LostMouseCapture while physical left button remains held.");
                 return;
@@ -496,7 +496,7 @@ namespace ObneBex
         {
             // Leaving the button ends the session only if the left button is already physically
             // up. A drag off the button while still held keeps transmitting.
-            if (privatePushMouseSessionActive && !IsPrivateVoiceNativeKeyDown(0x01))
+            if (privatePushMouseSessionActive && !IsPrivateVoiceNativeKeyDown(PrivateVoiceVirtualKeyLeftMouseButton))
                 ForceReleasePrivatePushToTalk("mouse leave after physical release");
         }
 

@@ -47,7 +47,7 @@ namespace ObneBex.Services.Lifetime
 
         internal bool IsResetInProgress
         {
-            get { return Volatile.Read(ref resetInProgress) != 0; }
+            get { return Volatile.Read(ref resetInProgress) != IdleState; }
         }
 
         /// <summary>
