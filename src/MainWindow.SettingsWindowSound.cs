@@ -30,54 +30,54 @@ namespace ObneBex
                 // This builds the whole sound panel and, as a side effect, assigns the check box,
                 // combo box, slider, label and timer fields. Calling it again replaces all of
                 // them.
-                StackPanel stackPanel = new StackPanel();
-                stackPanel.Margin = new Thickness(8.0, 6.0, 8.0, 16.0);
-                TextBlock textBlock = CreateHeading("SOUND SETTINGS");
-                textBlock.FontSize = 20.0;
-                textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 3.0);
-                stackPanel.Children.Add(textBlock);
-                stackPanel.Children.Add(MainWindow.CreateNoteText("Choose your microphone, speaker output, voice volume, and quick voice options. Press SAVE SETTINGS when finished."));
-                Grid grid = new Grid();
-                grid.Margin = new Thickness(0.0, 3.0, 0.0, 6.0);
+                StackPanel soundPage = new StackPanel();
+                soundPage.Margin = new Thickness(8.0, 6.0, 8.0, 16.0);
+                TextBlock headingText = CreateHeading("SOUND SETTINGS");
+                headingText.FontSize = 20.0;
+                headingText.Margin = new Thickness(0.0, 0.0, 0.0, 3.0);
+                soundPage.Children.Add(headingText);
+                soundPage.Children.Add(MainWindow.CreateNoteText("Choose your microphone, speaker output, voice volume, and quick voice options. Press SAVE SETTINGS when finished."));
+                Grid statusTilesGrid = new Grid();
+                statusTilesGrid.Margin = new Thickness(0.0, 3.0, 0.0, 6.0);
                 // Five columns: three equal star columns separated by 8px gutters. The tiles go in
                 // columns 0, 2 and 4.
-                grid.ColumnDefinitions.Add(new ColumnDefinition
+                statusTilesGrid.ColumnDefinitions.Add(new ColumnDefinition
                 {
                     Width = new GridLength(1.0, GridUnitType.Star)
                 });
-                grid.ColumnDefinitions.Add(new ColumnDefinition
+                statusTilesGrid.ColumnDefinitions.Add(new ColumnDefinition
                 {
                     Width = new GridLength(8.0)
                 });
-                grid.ColumnDefinitions.Add(new ColumnDefinition
+                statusTilesGrid.ColumnDefinitions.Add(new ColumnDefinition
                 {
                     Width = new GridLength(1.0, GridUnitType.Star)
                 });
-                grid.ColumnDefinitions.Add(new ColumnDefinition
+                statusTilesGrid.ColumnDefinitions.Add(new ColumnDefinition
                 {
                     Width = new GridLength(8.0)
                 });
-                grid.ColumnDefinitions.Add(new ColumnDefinition
+                statusTilesGrid.ColumnDefinitions.Add(new ColumnDefinition
                 {
                     Width = new GridLength(1.0, GridUnitType.Star)
                 });
                 // Status tiles capture the voice, talk mode and mute state when the panel is
                 // built. Nothing shown here refreshes them afterwards.
-                Border border = CreateStatusTile("VOICE STATUS", owner.voiceEnabled ? "ONLINE" : "STANDBY", owner.voiceEnabled ? (greenBrush) : (cyanBrush));
-                Grid.SetColumn(border, 0);
-                grid.Children.Add(border);
-                Border border2 = CreateStatusTile("TALK MODE", owner.openMicEnabled ? "OPEN MIC" : "PUSH TO TALK", owner.openMicEnabled ? (greenBrush) : (cyanBrush));
-                Grid.SetColumn(border2, 2);
-                grid.Children.Add(border2);
-                Border border3 = CreateStatusTile("INCOMING SOUND", owner.muteVoice ? "MUTED" : "LIVE", owner.muteVoice ? (pinkBrush) : (greenBrush));
-                Grid.SetColumn(border3, 4);
-                grid.Children.Add(border3);
-                stackPanel.Children.Add(grid);
+                Border voiceStatusTile = CreateStatusTile("VOICE STATUS", owner.voiceEnabled ? "ONLINE" : "STANDBY", owner.voiceEnabled ? (greenBrush) : (cyanBrush));
+                Grid.SetColumn(voiceStatusTile, 0);
+                statusTilesGrid.Children.Add(voiceStatusTile);
+                Border talkModeTile = CreateStatusTile("TALK MODE", owner.openMicEnabled ? "OPEN MIC" : "PUSH TO TALK", owner.openMicEnabled ? (greenBrush) : (cyanBrush));
+                Grid.SetColumn(talkModeTile, 2);
+                statusTilesGrid.Children.Add(talkModeTile);
+                Border incomingSoundTile = CreateStatusTile("INCOMING SOUND", owner.muteVoice ? "MUTED" : "LIVE", owner.muteVoice ? (pinkBrush) : (greenBrush));
+                Grid.SetColumn(incomingSoundTile, 4);
+                statusTilesGrid.Children.Add(incomingSoundTile);
+                soundPage.Children.Add(statusTilesGrid);
                 // Preferences must be loaded before soundEffectsEnabled and
                 // notificationSoundsEnabled are read into the check boxes below.
                 owner.EnsureSoundPreferencesLoaded();
-                Border border4 = CreateSoundCard("APP SOUND PREFERENCES", "Choose which RCZ application sounds are allowed. Voice chat audio is controlled separately.", greenBrush);
-                StackPanel stackPanel2 = border4.Child as StackPanel;
+                Border appSoundsCard = CreateSoundCard("APP SOUND PREFERENCES", "Choose which RCZ application sounds are allowed. Voice chat audio is controlled separately.", greenBrush);
+                StackPanel appSoundsCardPanel = appSoundsCard.Child as StackPanel;
                 soundEffectsCheckBox = new CheckBox();
                 soundEffectsCheckBox.Content = "Sound Effects";
                 soundEffectsCheckBox.IsChecked = owner.soundEffectsEnabled;
@@ -86,10 +86,10 @@ namespace ObneBex
                 soundEffectsCheckBox.FontWeight = FontWeights.Bold;
                 soundEffectsCheckBox.Margin = new Thickness(0.0, 6.0, 0.0, 2.0);
                 soundEffectsCheckBox.ToolTip = "Buttons, hover feedback, errors, join/leave, and voice on/off feedback.";
-                stackPanel2.Children.Add(soundEffectsCheckBox);
-                TextBlock textBlock2 = MainWindow.CreateNoteText("Buttons, hover feedback, errors, join/leave, and voice on/off feedback.");
-                textBlock2.Margin = new Thickness(24.0, 0.0, 0.0, 7.0);
-                stackPanel2.Children.Add(textBlock2);
+                appSoundsCardPanel.Children.Add(soundEffectsCheckBox);
+                TextBlock soundEffectsNote = MainWindow.CreateNoteText("Buttons, hover feedback, errors, join/leave, and voice on/off feedback.");
+                soundEffectsNote.Margin = new Thickness(24.0, 0.0, 0.0, 7.0);
+                appSoundsCardPanel.Children.Add(soundEffectsNote);
                 notificationSoundsCheckBox = new CheckBox();
                 notificationSoundsCheckBox.Content = "Notification Sounds";
                 notificationSoundsCheckBox.IsChecked = owner.notificationSoundsEnabled;
@@ -98,23 +98,23 @@ namespace ObneBex
                 notificationSoundsCheckBox.FontWeight = FontWeights.Bold;
                 notificationSoundsCheckBox.Margin = new Thickness(0.0, 3.0, 0.0, 2.0);
                 notificationSoundsCheckBox.ToolTip = "Message, private-message, friend-request, invite, and alert sounds.";
-                stackPanel2.Children.Add(notificationSoundsCheckBox);
-                TextBlock textBlock3 = MainWindow.CreateNoteText("Messages, private messages, friend requests, invites, and attention alerts. Visual notifications stay enabled.");
-                textBlock3.Margin = new Thickness(24.0, 0.0, 0.0, 2.0);
-                stackPanel2.Children.Add(textBlock3);
-                stackPanel.Children.Add(border4);
-                Grid grid2 = MainWindow.CreateTwoColumnGrid();
+                appSoundsCardPanel.Children.Add(notificationSoundsCheckBox);
+                TextBlock notificationSoundsNote = MainWindow.CreateNoteText("Messages, private messages, friend requests, invites, and attention alerts. Visual notifications stay enabled.");
+                notificationSoundsNote.Margin = new Thickness(24.0, 0.0, 0.0, 2.0);
+                appSoundsCardPanel.Children.Add(notificationSoundsNote);
+                soundPage.Children.Add(appSoundsCard);
+                Grid metersGrid = MainWindow.CreateTwoColumnGrid();
                 Border liveMicFill = null;
                 Border liveIncomingFill = null;
                 TextBlock liveMicValueText = null;
                 TextBlock liveIncomingValueText = null;
-                Border child = CreateLevelMeterCard("LIVE MIC METER", "Real-time mic level mirror from the main voice engine.", (cyanBrush), out liveMicFill, out liveMicValueText);
-                Border child2 = CreateLevelMeterCard("LIVE INCOMING METER", "Real-time incoming voice level mirror from the main voice engine.", (pinkBrush), out liveIncomingFill, out liveIncomingValueText);
-                Grid.SetColumn(child, 0);
-                Grid.SetColumn(child2, 2);
-                grid2.Children.Add(child);
-                grid2.Children.Add(child2);
-                stackPanel.Children.Add(grid2);
+                Border micMeterCard = CreateLevelMeterCard("LIVE MIC METER", "Real-time mic level mirror from the main voice engine.", (cyanBrush), out liveMicFill, out liveMicValueText);
+                Border incomingMeterCard = CreateLevelMeterCard("LIVE INCOMING METER", "Real-time incoming voice level mirror from the main voice engine.", (pinkBrush), out liveIncomingFill, out liveIncomingValueText);
+                Grid.SetColumn(micMeterCard, 0);
+                Grid.SetColumn(incomingMeterCard, 2);
+                metersGrid.Children.Add(micMeterCard);
+                metersGrid.Children.Add(incomingMeterCard);
+                soundPage.Children.Add(metersGrid);
                 // The timer runs at Background priority, so meter redraws wait behind input and
                 // layout work. At 120ms it updates roughly eight times a second. Each build of the
                 // panel creates a new timer and stores it in this field.
@@ -126,22 +126,22 @@ namespace ObneBex
                     // stays inside this handler, and the timer goes on to tick again.
                     try
                     {
-                        Action<Border, TextBlock, int> action = delegate (Border fill, TextBlock text, int level)
+                        Action<Border, TextBlock, int> drawMeter = delegate (Border fill, TextBlock text, int level)
                         {
                             if (fill != null)
                             {
-                                FrameworkElement frameworkElement = fill.Parent as FrameworkElement;
+                                FrameworkElement meterTrack = fill.Parent as FrameworkElement;
                                 // The usable track width is the parent's ActualWidth minus 4: the
                                 // track's 1px border on each side plus the fill's 1px margin on
                                 // each side. If the fill has no FrameworkElement parent, 160 is
                                 // used instead. Example: a 204px track gives 200px, so a level of
                                 // 45 draws a 90px fill.
-                                double num = ((frameworkElement != null) ? Math.Max(0.0, frameworkElement.ActualWidth - 4.0) : 160.0);
+                                double trackWidth = ((meterTrack != null) ? Math.Max(0.0, meterTrack.ActualWidth - 4.0) : 160.0);
                                 // The level is clamped to 0..100 before scaling, so a reading of
                                 // 130 fills the whole bar and -5 leaves it empty. The label on the
                                 // next lines uses the same clamp, so the bar and the text always
                                 // agree.
-                                fill.Width = num * Math.Max(0, Math.Min(100, level)) / 100.0;
+                                fill.Width = trackWidth * Math.Max(0, Math.Min(100, level)) / 100.0;
                                 if (text != null)
                                 {
                                     text.Text = Math.Max(0, Math.Min(100, level)) + "%";
@@ -151,8 +151,8 @@ namespace ObneBex
                         // The meters only read currentMicLevelPercent and
                         // currentIncomingLevelPercent on each tick. They do not take part in
                         // capture or playback.
-                        action(liveMicFill, liveMicValueText, owner.currentMicLevelPercent);
-                        action(liveIncomingFill, liveIncomingValueText, owner.currentIncomingLevelPercent);
+                        drawMeter(liveMicFill, liveMicValueText, owner.currentMicLevelPercent);
+                        drawMeter(liveIncomingFill, liveIncomingValueText, owner.currentIncomingLevelPercent);
                     }
                     catch (Exception ex)
                     {
@@ -160,93 +160,93 @@ namespace ObneBex
                     }
                 };
                 soundDashboardMeterTimer.Start();
-                Grid grid3 = MainWindow.CreateTwoColumnGrid();
-                Border border5 = CreateSoundCard("MICROPHONE INPUT", "Choose the microphone used for voice chat.", (cyanBrush));
-                StackPanel stackPanel3 = border5.Child as StackPanel;
+                Grid devicesGrid = MainWindow.CreateTwoColumnGrid();
+                Border microphoneInputCard = CreateSoundCard("MICROPHONE INPUT", "Choose the microphone used for voice chat.", (cyanBrush));
+                StackPanel microphoneInputCardPanel = microphoneInputCard.Child as StackPanel;
                 inputComboBox = CreateSettingsComboBox();
                 inputComboBox.DisplayMemberPath = "Name";
                 inputComboBox.MinHeight = 44.0;
-                stackPanel3.Children.Add(inputComboBox);
-                StackPanel stackPanel4 = new StackPanel();
-                stackPanel4.Orientation = Orientation.Horizontal;
-                stackPanel4.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
-                Button button = MainWindow.CreateActionButton("REFRESH", mauve: false, 92.0, 30.0);
-                button.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
-                stackPanel4.Children.Add(button);
-                Button button2 = MainWindow.CreateActionButton("MIC TEST", mauve: false, 96.0, 30.0);
-                button2.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
-                stackPanel4.Children.Add(button2);
-                stackPanel3.Children.Add(stackPanel4);
-                Border border6 = CreateSoundCard("SPEAKER OUTPUT", "Choose where voice and app sounds will play.", (pinkBrush));
-                StackPanel stackPanel5 = border6.Child as StackPanel;
+                microphoneInputCardPanel.Children.Add(inputComboBox);
+                StackPanel microphoneButtonRow = new StackPanel();
+                microphoneButtonRow.Orientation = Orientation.Horizontal;
+                microphoneButtonRow.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
+                Button inputRefreshButton = MainWindow.CreateActionButton("REFRESH", mauve: false, 92.0, 30.0);
+                inputRefreshButton.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
+                microphoneButtonRow.Children.Add(inputRefreshButton);
+                Button micTestButton = MainWindow.CreateActionButton("MIC TEST", mauve: false, 96.0, 30.0);
+                micTestButton.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
+                microphoneButtonRow.Children.Add(micTestButton);
+                microphoneInputCardPanel.Children.Add(microphoneButtonRow);
+                Border speakerOutputCard = CreateSoundCard("SPEAKER OUTPUT", "Choose where voice and app sounds will play.", (pinkBrush));
+                StackPanel speakerOutputCardPanel = speakerOutputCard.Child as StackPanel;
                 outputComboBox = CreateSettingsComboBox();
                 outputComboBox.DisplayMemberPath = "Name";
                 outputComboBox.MinHeight = 44.0;
-                stackPanel5.Children.Add(outputComboBox);
-                StackPanel stackPanel6 = new StackPanel();
-                stackPanel6.Orientation = Orientation.Horizontal;
-                stackPanel6.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
-                Button button3 = MainWindow.CreateActionButton("REFRESH", mauve: true, 92.0, 30.0);
-                button3.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
-                stackPanel6.Children.Add(button3);
-                Button button4 = MainWindow.CreateActionButton("TEST SOUND", mauve: true, 104.0, 30.0);
-                stackPanel6.Children.Add(button4);
-                stackPanel5.Children.Add(stackPanel6);
-                Grid.SetColumn(border5, 0);
-                Grid.SetColumn(border6, 2);
-                grid3.Children.Add(border5);
-                grid3.Children.Add(border6);
-                stackPanel.Children.Add(grid3);
-                Grid grid4 = MainWindow.CreateTwoColumnGrid();
-                Border border7 = CreateSoundCard("MICROPHONE VOLUME", "Adjust how loud your microphone sounds to other users.", (cyanBrush));
-                StackPanel stackPanel7 = border7.Child as StackPanel;
+                speakerOutputCardPanel.Children.Add(outputComboBox);
+                StackPanel speakerButtonRow = new StackPanel();
+                speakerButtonRow.Orientation = Orientation.Horizontal;
+                speakerButtonRow.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
+                Button outputRefreshButton = MainWindow.CreateActionButton("REFRESH", mauve: true, 92.0, 30.0);
+                outputRefreshButton.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
+                speakerButtonRow.Children.Add(outputRefreshButton);
+                Button testSoundButton = MainWindow.CreateActionButton("TEST SOUND", mauve: true, 104.0, 30.0);
+                speakerButtonRow.Children.Add(testSoundButton);
+                speakerOutputCardPanel.Children.Add(speakerButtonRow);
+                Grid.SetColumn(microphoneInputCard, 0);
+                Grid.SetColumn(speakerOutputCard, 2);
+                devicesGrid.Children.Add(microphoneInputCard);
+                devicesGrid.Children.Add(speakerOutputCard);
+                soundPage.Children.Add(devicesGrid);
+                Grid volumesGrid = MainWindow.CreateTwoColumnGrid();
+                Border micVolumeCard = CreateSoundCard("MICROPHONE VOLUME", "Adjust how loud your microphone sounds to other users.", (cyanBrush));
+                StackPanel micVolumeCardPanel = micVolumeCard.Child as StackPanel;
                 // The multiplier is shown as a whole percent, and the int cast truncates: 1.0
                 // shows 100%, and 0.855 shows 85%. The label text is set here because the
                 // ValueChanged handler is attached only after the slider already holds its
                 // starting value.
                 micVolumeLabel = CreateSectionLabel("MIC VOLUME: " + (int)(owner.micVolumeMultiplier * 100.0) + "%");
                 micVolumeLabel.Margin = new Thickness(0.0, 4.0, 0.0, 3.0);
-                stackPanel7.Children.Add(micVolumeLabel);
+                micVolumeCardPanel.Children.Add(micVolumeLabel);
                 micVolumeSettingSlider = CreatePercentSlider(owner.micVolumeMultiplier * 100.0);
                 micVolumeSettingSlider.Margin = new Thickness(0.0, 6.0, 0.0, 8.0);
-                stackPanel7.Children.Add(micVolumeSettingSlider);
-                TextBlock element = MainWindow.CreateNoteText("Recommended: 85% - 110%. Lower it if people hear clipping or distortion.");
-                stackPanel7.Children.Add(element);
-                Border border8 = CreateSoundCard("SPEAKER VOLUME", "Adjust how loud incoming voice sounds to you.", (pinkBrush));
-                StackPanel stackPanel8 = border8.Child as StackPanel;
+                micVolumeCardPanel.Children.Add(micVolumeSettingSlider);
+                TextBlock micVolumeNote = MainWindow.CreateNoteText("Recommended: 85% - 110%. Lower it if people hear clipping or distortion.");
+                micVolumeCardPanel.Children.Add(micVolumeNote);
+                Border speakerVolumeCard = CreateSoundCard("SPEAKER VOLUME", "Adjust how loud incoming voice sounds to you.", (pinkBrush));
+                StackPanel speakerVolumeCardPanel = speakerVolumeCard.Child as StackPanel;
                 speakerVolumeLabel = CreateSectionLabel("SPEAKER VOLUME: " + (int)(owner.speakerVolumeMultiplier * 100.0) + "%");
                 speakerVolumeLabel.Margin = new Thickness(0.0, 4.0, 0.0, 3.0);
-                stackPanel8.Children.Add(speakerVolumeLabel);
+                speakerVolumeCardPanel.Children.Add(speakerVolumeLabel);
                 speakerVolumeSettingSlider = CreatePercentSlider(owner.speakerVolumeMultiplier * 100.0);
                 speakerVolumeSettingSlider.Margin = new Thickness(0.0, 6.0, 0.0, 8.0);
-                stackPanel8.Children.Add(speakerVolumeSettingSlider);
-                TextBlock element2 = MainWindow.CreateNoteText("Recommended: 80% - 100%. Raise it only if incoming voice is too quiet.");
-                stackPanel8.Children.Add(element2);
-                Grid.SetColumn(border7, 0);
-                Grid.SetColumn(border8, 2);
-                grid4.Children.Add(border7);
-                grid4.Children.Add(border8);
-                stackPanel.Children.Add(grid4);
-                Border border9 = CreateSoundCard("QUICK SOUND ACTIONS", "Quick tools for testing and resetting your sound setup.", (greenBrush));
-                StackPanel stackPanel9 = border9.Child as StackPanel;
-                StackPanel stackPanel10 = new StackPanel();
-                stackPanel10.Orientation = Orientation.Horizontal;
-                stackPanel10.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
-                Button button5 = MainWindow.CreateActionButton("RESET LEVELS", mauve: false, 128.0, 30.0);
-                button5.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
-                stackPanel10.Children.Add(button5);
-                Button button6 = MainWindow.CreateActionButton("SAFE VOICE", mauve: false, 112.0, 30.0);
-                button6.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
-                stackPanel10.Children.Add(button6);
+                speakerVolumeCardPanel.Children.Add(speakerVolumeSettingSlider);
+                TextBlock speakerVolumeNote = MainWindow.CreateNoteText("Recommended: 80% - 100%. Raise it only if incoming voice is too quiet.");
+                speakerVolumeCardPanel.Children.Add(speakerVolumeNote);
+                Grid.SetColumn(micVolumeCard, 0);
+                Grid.SetColumn(speakerVolumeCard, 2);
+                volumesGrid.Children.Add(micVolumeCard);
+                volumesGrid.Children.Add(speakerVolumeCard);
+                soundPage.Children.Add(volumesGrid);
+                Border quickActionsCard = CreateSoundCard("QUICK SOUND ACTIONS", "Quick tools for testing and resetting your sound setup.", (greenBrush));
+                StackPanel quickActionsCardPanel = quickActionsCard.Child as StackPanel;
+                StackPanel quickActionsButtonRow = new StackPanel();
+                quickActionsButtonRow.Orientation = Orientation.Horizontal;
+                quickActionsButtonRow.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
+                Button resetLevelsButton = MainWindow.CreateActionButton("RESET LEVELS", mauve: false, 128.0, 30.0);
+                resetLevelsButton.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
+                quickActionsButtonRow.Children.Add(resetLevelsButton);
+                Button safeVoiceButton = MainWindow.CreateActionButton("SAFE VOICE", mauve: false, 112.0, 30.0);
+                safeVoiceButton.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
+                quickActionsButtonRow.Children.Add(safeVoiceButton);
                 // The starting caption matches the current mute state, so the first click reads
                 // correctly.
                 Button muteIncomingButton = MainWindow.CreateActionButton(owner.muteVoice ? "UNMUTE ROOM" : "MUTE ROOM", mauve: true, 122.0, 30.0);
                 muteIncomingButton.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
-                stackPanel10.Children.Add(muteIncomingButton);
-                Button button7 = MainWindow.CreateActionButton("VOICE OFF", mauve: true, 104.0, 30.0);
-                stackPanel10.Children.Add(button7);
-                stackPanel9.Children.Add(stackPanel10);
-                stackPanel.Children.Add(border9);
+                quickActionsButtonRow.Children.Add(muteIncomingButton);
+                Button voiceOffButton = MainWindow.CreateActionButton("VOICE OFF", mauve: true, 104.0, 30.0);
+                quickActionsButtonRow.Children.Add(voiceOffButton);
+                quickActionsCardPanel.Children.Add(quickActionsButtonRow);
+                soundPage.Children.Add(quickActionsCard);
                 // These handlers only update the labels. The multipliers are not changed until the
                 // settings are saved.
                 micVolumeSettingSlider.ValueChanged += delegate (object sender, RoutedPropertyChangedEventArgs<double> args)
@@ -263,20 +263,20 @@ namespace ObneBex
                         speakerVolumeLabel.Text = "SPEAKER VOLUME: " + (int)args.NewValue + "%";
                     }
                 };
-                button.Click += OnInputRefreshClick;
-                button3.Click += OnOutputRefreshClick;
-                button2.Click += delegate
+                inputRefreshButton.Click += OnInputRefreshClick;
+                outputRefreshButton.Click += OnOutputRefreshClick;
+                micTestButton.Click += delegate
                 {
                     owner.PlayButtonClickSound();
                     owner.AddClientStatusMessage("Mic test ready.");
                 };
-                button4.Click += delegate
+                testSoundButton.Click += delegate
                 {
                     owner.PlayButtonClickSound();
                     owner.AddSystemMessage("Speaker test played.");
                 };
-                button5.Click += OnResetLevelsClick;
-                button6.Click += OnSafeVoiceClick;
+                resetLevelsButton.Click += OnResetLevelsClick;
+                safeVoiceButton.Click += OnSafeVoiceClick;
                 muteIncomingButton.Click += delegate
                 {
                     owner.PlayButtonClickSound();
@@ -295,7 +295,7 @@ namespace ObneBex
                         owner.AddSystemMessage("Incoming room voice unmuted.");
                     }
                 };
-                button7.Click += delegate
+                voiceOffButton.Click += delegate
                 {
                     // Voice is stopped first, then room voice and open mic are turned off, and
                     // push-to-talk is force-released. After that, UpdateVoiceButtons runs so the
@@ -312,68 +312,68 @@ namespace ObneBex
                 // fills inputComboBox and outputComboBox, which are created earlier in this
                 // method.
                 RefreshAudioDeviceLists();
-                return stackPanel;
+                return soundPage;
             }
 
             internal Border CreateSoundCard(string title, string subtitle, Brush borderBrush)
             {
-                Border border = new Border();
-                border.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
-                border.Padding = new Thickness(16.0, 14.0, 16.0, 14.0);
-                border.Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb(244, 4, 14, 20)));
-                border.BorderBrush = (borderBrush);
-                border.BorderThickness = new Thickness(1.35);
-                border.CornerRadius = new CornerRadius(9.0);
+                Border card = new Border();
+                card.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
+                card.Padding = new Thickness(16.0, 14.0, 16.0, 14.0);
+                card.Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb(244, 4, 14, 20)));
+                card.BorderBrush = (borderBrush);
+                card.BorderThickness = new Thickness(1.35);
+                card.CornerRadius = new CornerRadius(9.0);
                 // A pink border gets the secondary accent glow, and any other brush gets the main
                 // accent. The check compares brush references, so an equal-looking pink brush from
                 // another instance would get the main accent.
-                border.Effect = new DropShadowEffect
+                card.Effect = new DropShadowEffect
                 {
                     Color = ((borderBrush == pinkBrush) ? RczSkinManager.CurrentAccentSecondaryColor : RczSkinManager.CurrentUiAccentColor),
                     BlurRadius = 10.0,
                     ShadowDepth = 0.0,
                     Opacity = 0.3
                 };
-                StackPanel stackPanel = new StackPanel();
-                TextBlock textBlock = new TextBlock();
-                textBlock.Text = title;
-                textBlock.Foreground = (borderBrush);
-                textBlock.FontSize = 14.5;
-                textBlock.FontWeight = FontWeights.ExtraBold;
-                textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 2.0);
-                stackPanel.Children.Add(textBlock);
+                StackPanel cardPanel = new StackPanel();
+                TextBlock titleText = new TextBlock();
+                titleText.Text = title;
+                titleText.Foreground = (borderBrush);
+                titleText.FontSize = 14.5;
+                titleText.FontWeight = FontWeights.ExtraBold;
+                titleText.Margin = new Thickness(0.0, 0.0, 0.0, 2.0);
+                cardPanel.Children.Add(titleText);
                 // A null or blank subtitle adds no line, so the title stays the only child.
                 if (!string.IsNullOrWhiteSpace(subtitle))
                 {
-                    TextBlock textBlock2 = MainWindow.CreateNoteText(subtitle);
-                    textBlock2.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
-                    stackPanel.Children.Add(textBlock2);
+                    TextBlock subtitleNote = MainWindow.CreateNoteText(subtitle);
+                    subtitleNote.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
+                    cardPanel.Children.Add(subtitleNote);
                 }
-                border.Child = stackPanel;
-                return border;
+                card.Child = cardPanel;
+                return card;
             }
 
             internal Border CreateLevelMeterCard(string title, string label, Brush accentBrush, out Border fillBar, out TextBlock valueText)
             {
                 // The card's StackPanel child is reused, so the value text and the track sit under
                 // its title and label.
-                Border border = CreateSoundCard(title, label, (accentBrush));
-                StackPanel stackPanel = border.Child as StackPanel;
+                Border card = CreateSoundCard(title, label, (accentBrush));
+                StackPanel cardPanel = card.Child as StackPanel;
                 valueText = CreateSectionLabel("0%");
                 valueText.Foreground = (accentBrush);
                 valueText.HorizontalAlignment = HorizontalAlignment.Right;
                 valueText.Margin = new Thickness(0.0, 2.0, 0.0, 3.0);
-                stackPanel.Children.Add(valueText);
-                Border border2 = new Border();
-                border2.Height = 14.0;
-                border2.CornerRadius = new CornerRadius(7.0);
-                border2.BorderBrush = (accentBrush);
-                border2.BorderThickness = new Thickness(1.0);
-                border2.Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromRgb(7, 16, 21)));
+                cardPanel.Children.Add(valueText);
+                Border meterTrack = new Border();
+                meterTrack.Height = 14.0;
+                meterTrack.CornerRadius = new CornerRadius(7.0);
+                meterTrack.BorderBrush = (accentBrush);
+                meterTrack.BorderThickness = new Thickness(1.0);
+                meterTrack.Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromRgb(7, 16, 21)));
                 // Clipping keeps the fill's corners and glow inside the rounded track as the fill
                 // grows.
-                border2.ClipToBounds = true;
-                stackPanel.Children.Add(border2);
+                meterTrack.ClipToBounds = true;
+                cardPanel.Children.Add(meterTrack);
                 fillBar = new Border();
                 fillBar.HorizontalAlignment = HorizontalAlignment.Left;
                 // Fill width starts at 0 and is set only by the meter timer.
@@ -388,36 +388,36 @@ namespace ObneBex
                     ShadowDepth = 0.0,
                     Opacity = 0.75
                 };
-                border2.Child = fillBar;
-                return border;
+                meterTrack.Child = fillBar;
+                return card;
             }
 
             internal Border CreateStatusTile(string title, string value, Brush accentBrush)
             {
-                Border border = new Border();
-                border.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
-                border.Padding = new Thickness(14.0, 11.0, 14.0, 11.0);
-                border.Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb(236, 5, 16, 22)));
-                border.BorderBrush = (accentBrush);
-                border.BorderThickness = new Thickness(1.0);
-                border.CornerRadius = new CornerRadius(8.0);
-                StackPanel stackPanel = new StackPanel();
-                TextBlock textBlock = new TextBlock();
-                textBlock.Text = title;
-                textBlock.Foreground = (softTextBrush);
-                textBlock.FontSize = 11.5;
-                textBlock.FontWeight = FontWeights.Bold;
-                textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 2.0);
-                stackPanel.Children.Add(textBlock);
-                TextBlock textBlock2 = new TextBlock();
-                textBlock2.Text = value;
-                textBlock2.Foreground = (accentBrush);
-                textBlock2.FontSize = 14.0;
-                textBlock2.FontWeight = FontWeights.ExtraBold;
-                textBlock2.TextWrapping = TextWrapping.Wrap;
-                stackPanel.Children.Add(textBlock2);
-                border.Child = stackPanel;
-                return border;
+                Border tile = new Border();
+                tile.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
+                tile.Padding = new Thickness(14.0, 11.0, 14.0, 11.0);
+                tile.Background = new SolidColorBrush(RczSkinManager.AdaptColor(Color.FromArgb(236, 5, 16, 22)));
+                tile.BorderBrush = (accentBrush);
+                tile.BorderThickness = new Thickness(1.0);
+                tile.CornerRadius = new CornerRadius(8.0);
+                StackPanel tilePanel = new StackPanel();
+                TextBlock titleText = new TextBlock();
+                titleText.Text = title;
+                titleText.Foreground = (softTextBrush);
+                titleText.FontSize = 11.5;
+                titleText.FontWeight = FontWeights.Bold;
+                titleText.Margin = new Thickness(0.0, 0.0, 0.0, 2.0);
+                tilePanel.Children.Add(titleText);
+                TextBlock valueText = new TextBlock();
+                valueText.Text = value;
+                valueText.Foreground = (accentBrush);
+                valueText.FontSize = 14.0;
+                valueText.FontWeight = FontWeights.ExtraBold;
+                valueText.TextWrapping = TextWrapping.Wrap;
+                tilePanel.Children.Add(valueText);
+                tile.Child = tilePanel;
+                return tile;
             }
 
             internal void RefreshAudioDeviceLists()
@@ -427,17 +427,17 @@ namespace ObneBex
                     // The stored device numbers are only the fallback. A device currently picked
                     // in a combo box wins, so a refresh keeps a choice the user made but has not
                     // saved yet.
-                    int num = owner.selectedInputDeviceNumber;
-                    int num2 = owner.selectedOutputDeviceNumber;
-                    AudioDeviceItem audioDeviceItem = ((inputComboBox != null) ? (inputComboBox.SelectedItem as AudioDeviceItem) : null);
-                    AudioDeviceItem audioDeviceItem2 = ((outputComboBox != null) ? (outputComboBox.SelectedItem as AudioDeviceItem) : null);
-                    if (audioDeviceItem != null)
+                    int inputDeviceNumber = owner.selectedInputDeviceNumber;
+                    int outputDeviceNumber = owner.selectedOutputDeviceNumber;
+                    AudioDeviceItem selectedInputDevice = ((inputComboBox != null) ? (inputComboBox.SelectedItem as AudioDeviceItem) : null);
+                    AudioDeviceItem selectedOutputDevice = ((outputComboBox != null) ? (outputComboBox.SelectedItem as AudioDeviceItem) : null);
+                    if (selectedInputDevice != null)
                     {
-                        num = audioDeviceItem.DeviceNumber;
+                        inputDeviceNumber = selectedInputDevice.DeviceNumber;
                     }
-                    if (audioDeviceItem2 != null)
+                    if (selectedOutputDevice != null)
                     {
-                        num2 = audioDeviceItem2.DeviceNumber;
+                        outputDeviceNumber = selectedOutputDevice.DeviceNumber;
                     }
                     List<AudioDeviceItem> inputDevices = owner.GetInputDevices();
                     List<AudioDeviceItem> outputDevices = owner.GetOutputDevices();
@@ -457,8 +457,8 @@ namespace ObneBex
                     }
                     // Selection is restored only after both lists are filled again, because the
                     // device number is matched against the new items.
-                    owner.SelectDeviceInComboBox(inputComboBox, num);
-                    owner.SelectDeviceInComboBox(outputComboBox, num2);
+                    owner.SelectDeviceInComboBox(inputComboBox, inputDeviceNumber);
+                    owner.SelectDeviceInComboBox(outputComboBox, outputDeviceNumber);
                 }
                 catch (Exception ex)
                 {
