@@ -274,7 +274,7 @@ namespace ObneBex
 
             // Base64 of 32 bytes is 44 characters ending in one '='. A 43-character unpadded token
             // gets that '=' added back, and the padded form is kept only when it decodes to
-            // exactly VirtualKeySpace bytes. Any other string is returned as trimmed.
+            // exactly 32 bytes. Any other string is returned as trimmed.
             if (token.Length == 43 && token.IndexOf('=') < 0)
             {
                 try
@@ -282,7 +282,7 @@ namespace ObneBex
                     string candidate = token + "=";
                     byte[] decoded = Convert.FromBase64String(candidate);
 
-                    if (decoded.Length == VirtualKeySpace)
+                    if (decoded.Length == 32)
                     {
                         return candidate;
                     }

@@ -271,9 +271,9 @@ namespace ObneBex
                 return false;
             }
 
-            // The size limit reuses CustomParticleCloudManifestMaxBytes and is measured in UTF-16
+            // The size limit is 256 * 1024 and is measured in UTF-16
             // characters, not bytes.
-            if ((signal.Payload ?? string.Empty).Length > CustomParticleCloudManifestMaxBytes)
+            if ((signal.Payload ?? string.Empty).Length > 256 * 1024)
             {
                 AppLogger.Warn("Ignored oversized camera conference signal payload. Action=" + action + ", Peer=" + fromUser + ".");
                 return false;

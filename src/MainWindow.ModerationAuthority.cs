@@ -1059,12 +1059,12 @@ namespace ObneBex
 
         /// <summary>
         /// Must be called under roomInviteOperationSync. Pruning starts only once the count exceeds
-        /// VirtualKeySpace, and it drops only entries older than 5 minutes, which is longer than
+        /// 32, and it drops only entries older than 5 minutes, which is longer than
         /// the 30-second duplicate window.
         /// </summary>
         private void PruneRecentRoomInviteFingerprintsLocked(DateTime nowUtc)
         {
-            if (recentRoomInviteFingerprints.Count <= VirtualKeySpace)
+            if (recentRoomInviteFingerprints.Count <= 32)
             {
                 return;
             }

@@ -602,7 +602,7 @@ namespace ObneBex
                 try
                 {
                     await RevokeCreatorElevationSessionAsync();
-                    await SendCurrentServerPacketWithTimeoutAsync("QUIT|", MaxReactionMessageKeys);
+                    await SendCurrentServerPacketWithTimeoutAsync("QUIT|", 500);
                 }
                 catch (Exception ex) { AppLogger.Error("Server quit notification failed during sign out.", ex); }
 

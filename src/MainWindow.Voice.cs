@@ -1033,7 +1033,7 @@ namespace ObneBex
                 // only logged.
                 await SendCurrentServerPacketWithTimeoutAsync(
                     "ROOMVOICEOFF|",
-                    MaxReactionMessageKeys);
+                    500);
             }
             catch (OperationCanceledException)
             {
@@ -1057,7 +1057,7 @@ namespace ObneBex
 
                 await SendCurrentServerPacketWithTimeoutAsync(
                     "VOICEOFF|",
-                    MaxReactionMessageKeys);
+                    500);
             }
             catch (OperationCanceledException)
             {
@@ -1081,7 +1081,7 @@ namespace ObneBex
 
                 await SendCurrentServerPacketWithTimeoutAsync(
                     "PRIVATEVOICEOFF|",
-                    MaxReactionMessageKeys);
+                    500);
             }
             catch (OperationCanceledException)
             {

@@ -700,8 +700,8 @@ protected override void OnClosed(EventArgs e)
                             button.ClearValue(Control.TemplateProperty);
                             button.Style = primaryCommandStyle;
                             RczSkinManager.NormalizeLoadedButton(button);
-                            // The z-index reuses the value of MaxReactionMessageKeys.
-                            Panel.SetZIndex(button, MaxReactionMessageKeys);
+                            // The z-index is set to a plain 500.
+                            Panel.SetZIndex(button, 500);
                             button.ApplyTemplate();
                             button.InvalidateMeasure();
                             // ApplyTemplate and the invalidations make the new template show now,

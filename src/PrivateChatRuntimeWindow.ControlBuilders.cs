@@ -703,10 +703,10 @@ namespace ObneBex
             button.Content = text;
 
             // Buttons whose text contains VOICE or TALK, in any case, get
-            // PrivateVoiceVirtualKeySpace as their height. All others are 25 high.
+            // a height of 32. All others are 25 high.
             button.Height = text.IndexOf("VOICE", StringComparison.OrdinalIgnoreCase) >= 0 ||
                             text.IndexOf("TALK", StringComparison.OrdinalIgnoreCase) >= 0
-                ? PrivateVoiceVirtualKeySpace
+                ? 32
                 : 25;
 
             button.Margin = new Thickness(7, 0, 7, 0);

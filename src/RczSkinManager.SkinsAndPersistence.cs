@@ -75,7 +75,7 @@ namespace ObneBex
                 AccentSecondary = Color.FromRgb(255,225,238),
                 BorderColor = Color.FromRgb(194,75,145),
                 BorderHotColor = Color.FromRgb(255,173,211),
-                InputFallbackColor = Color.FromRgb(DwmCaptionColor,10,31)
+                InputFallbackColor = Color.FromRgb(35,10,31)
             };
         }
 
