@@ -198,7 +198,7 @@ namespace ObneBex
             sendButton = CreateElitePrivateButton(
                 "SEND",
                 RczSkinManager.AdaptColor(Color.FromRgb(120, 190, 255)),
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             sendButton.Height = 26;
             sendButton.Width = 82;
@@ -331,42 +331,42 @@ namespace ObneBex
             emojiButton = CreateElitePrivateButton(
                 "EMOJI",
                 RczSkinManager.CurrentUiAccentColor,
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             emojiButton.Click += (s, e) => ShowPrivateEmojiPalette();
 
             privateImageButton = CreateElitePrivateButton(
                 "IMAGE",
                 RczSkinManager.CurrentUiAccentColor,
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             privateImageButton.Click += PrivateImageButton_Click;
 
             privateFileButton = CreateElitePrivateButton(
                 "FILE",
                 RczSkinManager.CurrentUiAccentColor,
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             privateFileButton.Click += PrivateFileButton_Click;
 
             saveLogButton = CreateElitePrivateButton(
                 "SAVE",
                 RczSkinManager.AdaptColor(Color.FromRgb(120, 190, 255)),
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             saveLogButton.Click += SaveLogButton_Click;
 
             muteButton = CreateElitePrivateButton(
                 "MUTE",
                 RczSkinManager.AdaptColor(Color.FromRgb(120, 190, 255)),
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             muteButton.Click += MuteButton_Click;
 
             clearButton = CreateElitePrivateButton(
                 "CLEAR",
                 RczSkinManager.AdaptColor(Color.FromRgb(120, 190, 255)),
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             // Clearing the blocks leaves avatar references to removed messages, so they are
             // released too. The system line then makes the cleared view itself the first message.
@@ -380,7 +380,7 @@ namespace ObneBex
             screenshotButton = CreateElitePrivateButton(
                 "SHOT",
                 RczSkinManager.CurrentUiAccentColor,
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             screenshotButton.Click += (s, e) =>
                 AddMessage("[SYSTEM] Screenshot tool ready. Use Windows Snipping Tool, then send it with IMAGE.");
@@ -388,21 +388,21 @@ namespace ObneBex
             nudgeButton = CreateElitePrivateButton(
                 "NUDGE",
                 RczSkinManager.CurrentUiAccentColor,
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             nudgeButton.Click += async (s, e) => await SendSpecialMessageAsync("[NUDGE]");
 
             inviteButton = CreateElitePrivateButton(
                 "INVITE",
                 RczSkinManager.CurrentUiAccentColor,
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             inviteButton.Click += (s, e) => RequestPrivateSessionInvite();
 
             blockButton = CreateElitePrivateButton(
                 "BLOCK",
                 RczSkinManager.AdaptColor(Color.FromRgb(120, 190, 255)),
-                MaxPrivateSessionHistoryMessages);
+                10);
 
             blockButton.Click += BlockButton_Click;
 

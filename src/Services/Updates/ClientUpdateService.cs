@@ -696,10 +696,10 @@ namespace ObneBex.Services.Updates
                 throw new InvalidDataException("The update manifest signature algorithm is invalid.");
             }
 
-            // The signature length is capped using the URL limit constant (2048 characters), which
-            // bounds input only; verification happens separately.
+            // The signature length is capped at 2048 characters, which bounds input only;
+            // verification happens separately.
             if (string.IsNullOrWhiteSpace(manifest.Signature) ||
-                manifest.Signature.Length > MaximumDownloadUrlLength)
+                manifest.Signature.Length > 2048)
             {
                 throw new InvalidDataException("The update manifest signature is missing or invalid.");
             }

@@ -31,8 +31,8 @@ namespace ObneBex.Services.Voice
                 using (SHA256 sha256 = SHA256.Create())
                     hash = sha256.ComputeHash(tokenBytes);
 
-                var builder = new StringBuilder(MacBytes);
-                for (int i = 0; i < IvBytes; i++)
+                var builder = new StringBuilder(32);
+                for (int i = 0; i < 16; i++)
                     builder.Append(hash[i].ToString("x2"));
 
                 return builder.ToString();
@@ -159,9 +159,8 @@ namespace ObneBex.Services.Voice
                 return false;
 
             int ciphertextLength = envelopeLength - 1 - IvBytes - MacBytes;
-            // CBC ciphertext must be a whole number of 16-byte blocks; the constant IvBytes is
-            // used here because it equals the block size.
-            if (ciphertextLength <= 0 || ciphertextLength % IvBytes != 0)
+            // CBC ciphertext must be a whole number of 16-byte blocks.
+            if (ciphertextLength <= 0 || ciphertextLength % 16 != 0)
                 return false;
 
             byte[] encryptionKey = null;
