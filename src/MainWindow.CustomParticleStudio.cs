@@ -57,7 +57,7 @@ namespace ObneBex
 
         private void SetFxSettingsStatus(string message)
         {
-            SettingsWindowClosure.ApplyGraphicsChoice(message);
+            CurrentSettingsWindowContext.ApplyGraphicsChoice(message);
         }
 
         #endregion
@@ -165,27 +165,27 @@ namespace ObneBex
         private DispatcherTimer customParticlePresetPreviewTimer;
 
         // The studio page uses the settings window's own controls.
-        private TextBlock CreateCreatorHeading(string text) { return SettingsWindowClosure.CreateHeading(text); }
-        private TextBlock CreateCreatorSectionLabel(string text) { return SettingsWindowClosure.CreateSectionLabel(text); }
+        private TextBlock CreateCreatorHeading(string text) { return CurrentSettingsWindowContext.CreateHeading(text); }
+        private TextBlock CreateCreatorSectionLabel(string text) { return CurrentSettingsWindowContext.CreateSectionLabel(text); }
         private TextBlock CreateCreatorNote(string text) { return CreateNoteText(text); }
-        private TextBlock CreateCreatorStatusRow(string label, string value) { return SettingsWindowClosure.CreateStatusRow(label, value); }
-        private ComboBox CreateCreatorComboBox() { return SettingsWindowClosure.CreateSettingsComboBox(); }
-        private Border CreateCreatorCard(string title, string body, Brush accent) { return SettingsWindowClosure.CreateFriendCard(title, body, accent); }
+        private TextBlock CreateCreatorStatusRow(string label, string value) { return CurrentSettingsWindowContext.CreateStatusRow(label, value); }
+        private ComboBox CreateCreatorComboBox() { return CurrentSettingsWindowContext.CreateSettingsComboBox(); }
+        private Border CreateCreatorCard(string title, string body, Brush accent) { return CurrentSettingsWindowContext.CreateFriendCard(title, body, accent); }
         private Button CreateCreatorButton(string text, bool mauve, double width, double height) { return CreateActionButton(text, mauve, width, height); }
 
         private void AddCreatorSlider(StackPanel host, string label, string help, double value, double minimum, double maximum, double tick, Func<double, string> format, Action<double> apply, Action preview, Action commit)
         {
-            SettingsWindowClosure.AddCustomParticleSlider(host, label, help, value, minimum, maximum, tick, format, apply, preview, commit);
+            CurrentSettingsWindowContext.AddCustomParticleSlider(host, label, help, value, minimum, maximum, tick, format, apply, preview, commit);
         }
 
         private void AddCreatorChoice(StackPanel host, string label, string help, string[] items, string selected, Action<string> apply, Action commit)
         {
-            SettingsWindowClosure.AddCustomParticleChoice(host, label, help, items, selected, apply, commit);
+            CurrentSettingsWindowContext.AddCustomParticleChoice(host, label, help, items, selected, apply, commit);
         }
 
         private void AddCreatorComponentEditor(StackPanel host, Action<double[]> apply, Action commit)
         {
-            SettingsWindowClosure.AddQuickIntensityButtons(host, apply, commit);
+            CurrentSettingsWindowContext.AddQuickIntensityButtons(host, apply, commit);
         }
 
         private void QueueOnUi(Action action)
@@ -223,7 +223,7 @@ namespace ObneBex
 
         private void pickColor(string title, Action<string> apply, Action commit)
         {
-            SettingsWindowClosure.PickCustomParticleColor(Colors.White, apply, commit);
+            CurrentSettingsWindowContext.PickCustomParticleColor(Colors.White, apply, commit);
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace ObneBex
         private void RefreshCustomParticleCreatorPanel()
         {
             if (contentHost != null)
-                SettingsWindowClosure.RefreshCustomParticlesTab();
+                CurrentSettingsWindowContext.RefreshCustomParticlesTab();
         }
 
         private string EnableCustomParticleSystem()
@@ -493,7 +493,7 @@ namespace ObneBex
 
         private void RebuildCustomParticleStudioPageIfShown()
         {
-            StackPanel root = settingsWindowClosure != null ? settingsWindowClosure.customParticleStudioRoot : null;
+            StackPanel root = settingsWindowContext != null ? settingsWindowContext.customParticleStudioRoot : null;
             if (root != null && contentHost != null && ReferenceEquals(contentHost.Content, root))
                 QueueOnUi(() => Emojis.ReplaceContent(root, BuildCustomParticleCreatorRuntimeContent(root)));
         }

@@ -404,7 +404,7 @@ namespace ObneBex
         {
             tintButton.Click += delegate(object sender, RoutedEventArgs args)
             {
-                SettingsWindowClosure.PickCustomParticleColor(
+                CurrentSettingsWindowContext.PickCustomParticleColor(
                     ParseCustomParticleTintColor(imageLayer.TintHex, Colors.White),
                     v => imageLayer.TintHex = v,
                     OnImageLayerTintChanged);
@@ -412,7 +412,7 @@ namespace ObneBex
 
             secondaryTintButton.Click += delegate(object sender, RoutedEventArgs args)
             {
-                SettingsWindowClosure.PickCustomParticleColor(
+                CurrentSettingsWindowContext.PickCustomParticleColor(
                     ParseCustomParticleTintColor(imageLayer.SecondaryTintHex, Color.FromRgb(181, 124, 255)),
                     v => imageLayer.SecondaryTintHex = v,
                     OnImageLayerSecondaryTintChanged);

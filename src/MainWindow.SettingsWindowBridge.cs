@@ -9,70 +9,70 @@ namespace ObneBex
 {
     public partial class MainWindow : Window
     {
-        // The settings window's closure. ShowAudioSettingsWindow and the pages it hosts share one
+        // The settings window's context. ShowAudioSettingsWindow and the pages it hosts share one
         // instance; owner is the owning MainWindow.
-        private SettingsWindowContext settingsWindowClosure;
+        private SettingsWindowContext settingsWindowContext;
 
-        private SettingsWindowContext SettingsWindowClosure
+        private SettingsWindowContext CurrentSettingsWindowContext
         {
             get
             {
-                if (settingsWindowClosure == null)
-                    settingsWindowClosure = new SettingsWindowContext { owner = this };
-                return settingsWindowClosure;
+                if (settingsWindowContext == null)
+                    settingsWindowContext = new SettingsWindowContext { owner = this };
+                return settingsWindowContext;
             }
         }
 
-        // ShowAudioSettingsWindow writes and reads the closure's fields under their own names.
-        private DispatcherTimer soundDashboardMeterTimer { get { return SettingsWindowClosure.soundDashboardMeterTimer; } set { SettingsWindowClosure.soundDashboardMeterTimer = value; } }
-        private Window settingsWindow { get { return SettingsWindowClosure.settingsWindow; } set { SettingsWindowClosure.settingsWindow = value; } }
-        private Brush cyanSoftBrush { get { return SettingsWindowClosure.cyanSoftBrush; } set { SettingsWindowClosure.cyanSoftBrush = value; } }
-        private Action closeSettingsFxOverlay { get { return SettingsWindowClosure.closeSettingsFxOverlay; } set { SettingsWindowClosure.closeSettingsFxOverlay = value; } }
-        private Style sliderStyle { get { return SettingsWindowClosure.sliderStyle; } set { SettingsWindowClosure.sliderStyle = value; } }
-        private Brush pinkBrush { get { return SettingsWindowClosure.pinkBrush; } set { SettingsWindowClosure.pinkBrush = value; } }
-        private Brush softTextBrush { get { return SettingsWindowClosure.softTextBrush; } set { SettingsWindowClosure.softTextBrush = value; } }
-        private Brush greenBrush { get { return SettingsWindowClosure.greenBrush; } set { SettingsWindowClosure.greenBrush = value; } }
-        private Brush cyanBrush { get { return SettingsWindowClosure.cyanBrush; } set { SettingsWindowClosure.cyanBrush = value; } }
-        private CheckBox soundEffectsCheckBox { get { return SettingsWindowClosure.soundEffectsCheckBox; } set { SettingsWindowClosure.soundEffectsCheckBox = value; } }
-        private Brush whiteBrush { get { return SettingsWindowClosure.whiteBrush; } set { SettingsWindowClosure.whiteBrush = value; } }
-        private CheckBox notificationSoundsCheckBox { get { return SettingsWindowClosure.notificationSoundsCheckBox; } set { SettingsWindowClosure.notificationSoundsCheckBox = value; } }
-        private ComboBox inputComboBox { get { return SettingsWindowClosure.inputComboBox; } set { SettingsWindowClosure.inputComboBox = value; } }
-        private ComboBox outputComboBox { get { return SettingsWindowClosure.outputComboBox; } set { SettingsWindowClosure.outputComboBox = value; } }
-        private TextBlock micVolumeLabel { get { return SettingsWindowClosure.micVolumeLabel; } set { SettingsWindowClosure.micVolumeLabel = value; } }
-        private Slider micVolumeSettingSlider { get { return SettingsWindowClosure.micVolumeSettingSlider; } set { SettingsWindowClosure.micVolumeSettingSlider = value; } }
-        private TextBlock speakerVolumeLabel { get { return SettingsWindowClosure.speakerVolumeLabel; } set { SettingsWindowClosure.speakerVolumeLabel = value; } }
-        private Slider speakerVolumeSettingSlider { get { return SettingsWindowClosure.speakerVolumeSettingSlider; } set { SettingsWindowClosure.speakerVolumeSettingSlider = value; } }
-        private ContentControl contentHost { get { return SettingsWindowClosure.contentHost; } set { SettingsWindowClosure.contentHost = value; } }
-        private TextBlock subtitleText { get { return SettingsWindowClosure.subtitleText; } set { SettingsWindowClosure.subtitleText = value; } }
-        private Border outerGlow { get { return SettingsWindowClosure.outerGlow; } set { SettingsWindowClosure.outerGlow = value; } }
-        private TextBlock footerHintText { get { return SettingsWindowClosure.footerHintText; } set { SettingsWindowClosure.footerHintText = value; } }
-        private ComboBox fxMasterComboBox { get { return SettingsWindowClosure.fxMasterComboBox; } set { SettingsWindowClosure.fxMasterComboBox = value; } }
-        private ComboBox fxPresetComboBox { get { return SettingsWindowClosure.fxPresetComboBox; } set { SettingsWindowClosure.fxPresetComboBox = value; } }
-        private ComboBox screenSizeComboBox { get { return SettingsWindowClosure.screenSizeComboBox; } set { SettingsWindowClosure.screenSizeComboBox = value; } }
-        private CheckBox fxReaperPulseCheckBox { get { return SettingsWindowClosure.fxReaperPulseCheckBox; } set { SettingsWindowClosure.fxReaperPulseCheckBox = value; } }
-        private CheckBox fxScanLineCheckBox { get { return SettingsWindowClosure.fxScanLineCheckBox; } set { SettingsWindowClosure.fxScanLineCheckBox = value; } }
-        private CheckBox fxEnergySweepCheckBox { get { return SettingsWindowClosure.fxEnergySweepCheckBox; } set { SettingsWindowClosure.fxEnergySweepCheckBox = value; } }
-        private CheckBox fxMainShineCheckBox { get { return SettingsWindowClosure.fxMainShineCheckBox; } set { SettingsWindowClosure.fxMainShineCheckBox = value; } }
-        private CheckBox fxEmberWindCheckBox { get { return SettingsWindowClosure.fxEmberWindCheckBox; } set { SettingsWindowClosure.fxEmberWindCheckBox = value; } }
-        private CheckBox fxGhostParticlesCheckBox { get { return SettingsWindowClosure.fxGhostParticlesCheckBox; } set { SettingsWindowClosure.fxGhostParticlesCheckBox = value; } }
-        private CheckBox fxFloatingSparksCheckBox { get { return SettingsWindowClosure.fxFloatingSparksCheckBox; } set { SettingsWindowClosure.fxFloatingSparksCheckBox = value; } }
-        private CheckBox fxHeaderGlowCheckBox { get { return SettingsWindowClosure.fxHeaderGlowCheckBox; } set { SettingsWindowClosure.fxHeaderGlowCheckBox = value; } }
-        private CheckBox fxFrameGlowCheckBox { get { return SettingsWindowClosure.fxFrameGlowCheckBox; } set { SettingsWindowClosure.fxFrameGlowCheckBox = value; } }
-        private CheckBox fxWindowPulseCheckBox { get { return SettingsWindowClosure.fxWindowPulseCheckBox; } set { SettingsWindowClosure.fxWindowPulseCheckBox = value; } }
-        private CheckBox fxCursorTrailCheckBox { get { return SettingsWindowClosure.fxCursorTrailCheckBox; } set { SettingsWindowClosure.fxCursorTrailCheckBox = value; } }
-        private CheckBox fxClickBurstCheckBox { get { return SettingsWindowClosure.fxClickBurstCheckBox; } set { SettingsWindowClosure.fxClickBurstCheckBox = value; } }
-        private CheckBox fxCursorGlowCheckBox { get { return SettingsWindowClosure.fxCursorGlowCheckBox; } set { SettingsWindowClosure.fxCursorGlowCheckBox = value; } }
-        private Slider particleSpeedSlider { get { return SettingsWindowClosure.particleSpeedSlider; } set { SettingsWindowClosure.particleSpeedSlider = value; } }
-        private Slider particleAmountSlider { get { return SettingsWindowClosure.particleAmountSlider; } set { SettingsWindowClosure.particleAmountSlider = value; } }
-        private Slider particleWindSlider { get { return SettingsWindowClosure.particleWindSlider; } set { SettingsWindowClosure.particleWindSlider = value; } }
-        private Slider particleOpacitySlider { get { return SettingsWindowClosure.particleOpacitySlider; } set { SettingsWindowClosure.particleOpacitySlider = value; } }
-        private Slider particleSizeSlider { get { return SettingsWindowClosure.particleSizeSlider; } set { SettingsWindowClosure.particleSizeSlider = value; } }
-        private ComboBox friendNotificationComboBox { get { return SettingsWindowClosure.friendNotificationComboBox; } set { SettingsWindowClosure.friendNotificationComboBox = value; } }
-        private ComboBox friendFilterComboBox { get { return SettingsWindowClosure.friendFilterComboBox; } set { SettingsWindowClosure.friendFilterComboBox = value; } }
-        private ComboBox friendInviteActionComboBox { get { return SettingsWindowClosure.friendInviteActionComboBox; } set { SettingsWindowClosure.friendInviteActionComboBox = value; } }
-        private Dictionary<string, Button> tabButtons { get { return SettingsWindowClosure.tabButtons; } set { SettingsWindowClosure.tabButtons = value; } }
-        private ComboBox moduleMenuComboBox { get { return SettingsWindowClosure.moduleMenuComboBox; } set { SettingsWindowClosure.moduleMenuComboBox = value; } }
-        private string originalScreenSizeProfileForSettings { get { return SettingsWindowClosure.originalScreenSizeProfileForSettings; } set { SettingsWindowClosure.originalScreenSizeProfileForSettings = value; } }
+        // ShowAudioSettingsWindow writes and reads the context's fields under their own names.
+        private DispatcherTimer soundDashboardMeterTimer { get { return CurrentSettingsWindowContext.soundDashboardMeterTimer; } set { CurrentSettingsWindowContext.soundDashboardMeterTimer = value; } }
+        private Window settingsWindow { get { return CurrentSettingsWindowContext.settingsWindow; } set { CurrentSettingsWindowContext.settingsWindow = value; } }
+        private Brush cyanSoftBrush { get { return CurrentSettingsWindowContext.cyanSoftBrush; } set { CurrentSettingsWindowContext.cyanSoftBrush = value; } }
+        private Action closeSettingsFxOverlay { get { return CurrentSettingsWindowContext.closeSettingsFxOverlay; } set { CurrentSettingsWindowContext.closeSettingsFxOverlay = value; } }
+        private Style sliderStyle { get { return CurrentSettingsWindowContext.sliderStyle; } set { CurrentSettingsWindowContext.sliderStyle = value; } }
+        private Brush pinkBrush { get { return CurrentSettingsWindowContext.pinkBrush; } set { CurrentSettingsWindowContext.pinkBrush = value; } }
+        private Brush softTextBrush { get { return CurrentSettingsWindowContext.softTextBrush; } set { CurrentSettingsWindowContext.softTextBrush = value; } }
+        private Brush greenBrush { get { return CurrentSettingsWindowContext.greenBrush; } set { CurrentSettingsWindowContext.greenBrush = value; } }
+        private Brush cyanBrush { get { return CurrentSettingsWindowContext.cyanBrush; } set { CurrentSettingsWindowContext.cyanBrush = value; } }
+        private CheckBox soundEffectsCheckBox { get { return CurrentSettingsWindowContext.soundEffectsCheckBox; } set { CurrentSettingsWindowContext.soundEffectsCheckBox = value; } }
+        private Brush whiteBrush { get { return CurrentSettingsWindowContext.whiteBrush; } set { CurrentSettingsWindowContext.whiteBrush = value; } }
+        private CheckBox notificationSoundsCheckBox { get { return CurrentSettingsWindowContext.notificationSoundsCheckBox; } set { CurrentSettingsWindowContext.notificationSoundsCheckBox = value; } }
+        private ComboBox inputComboBox { get { return CurrentSettingsWindowContext.inputComboBox; } set { CurrentSettingsWindowContext.inputComboBox = value; } }
+        private ComboBox outputComboBox { get { return CurrentSettingsWindowContext.outputComboBox; } set { CurrentSettingsWindowContext.outputComboBox = value; } }
+        private TextBlock micVolumeLabel { get { return CurrentSettingsWindowContext.micVolumeLabel; } set { CurrentSettingsWindowContext.micVolumeLabel = value; } }
+        private Slider micVolumeSettingSlider { get { return CurrentSettingsWindowContext.micVolumeSettingSlider; } set { CurrentSettingsWindowContext.micVolumeSettingSlider = value; } }
+        private TextBlock speakerVolumeLabel { get { return CurrentSettingsWindowContext.speakerVolumeLabel; } set { CurrentSettingsWindowContext.speakerVolumeLabel = value; } }
+        private Slider speakerVolumeSettingSlider { get { return CurrentSettingsWindowContext.speakerVolumeSettingSlider; } set { CurrentSettingsWindowContext.speakerVolumeSettingSlider = value; } }
+        private ContentControl contentHost { get { return CurrentSettingsWindowContext.contentHost; } set { CurrentSettingsWindowContext.contentHost = value; } }
+        private TextBlock subtitleText { get { return CurrentSettingsWindowContext.subtitleText; } set { CurrentSettingsWindowContext.subtitleText = value; } }
+        private Border outerGlow { get { return CurrentSettingsWindowContext.outerGlow; } set { CurrentSettingsWindowContext.outerGlow = value; } }
+        private TextBlock footerHintText { get { return CurrentSettingsWindowContext.footerHintText; } set { CurrentSettingsWindowContext.footerHintText = value; } }
+        private ComboBox fxMasterComboBox { get { return CurrentSettingsWindowContext.fxMasterComboBox; } set { CurrentSettingsWindowContext.fxMasterComboBox = value; } }
+        private ComboBox fxPresetComboBox { get { return CurrentSettingsWindowContext.fxPresetComboBox; } set { CurrentSettingsWindowContext.fxPresetComboBox = value; } }
+        private ComboBox screenSizeComboBox { get { return CurrentSettingsWindowContext.screenSizeComboBox; } set { CurrentSettingsWindowContext.screenSizeComboBox = value; } }
+        private CheckBox fxReaperPulseCheckBox { get { return CurrentSettingsWindowContext.fxReaperPulseCheckBox; } set { CurrentSettingsWindowContext.fxReaperPulseCheckBox = value; } }
+        private CheckBox fxScanLineCheckBox { get { return CurrentSettingsWindowContext.fxScanLineCheckBox; } set { CurrentSettingsWindowContext.fxScanLineCheckBox = value; } }
+        private CheckBox fxEnergySweepCheckBox { get { return CurrentSettingsWindowContext.fxEnergySweepCheckBox; } set { CurrentSettingsWindowContext.fxEnergySweepCheckBox = value; } }
+        private CheckBox fxMainShineCheckBox { get { return CurrentSettingsWindowContext.fxMainShineCheckBox; } set { CurrentSettingsWindowContext.fxMainShineCheckBox = value; } }
+        private CheckBox fxEmberWindCheckBox { get { return CurrentSettingsWindowContext.fxEmberWindCheckBox; } set { CurrentSettingsWindowContext.fxEmberWindCheckBox = value; } }
+        private CheckBox fxGhostParticlesCheckBox { get { return CurrentSettingsWindowContext.fxGhostParticlesCheckBox; } set { CurrentSettingsWindowContext.fxGhostParticlesCheckBox = value; } }
+        private CheckBox fxFloatingSparksCheckBox { get { return CurrentSettingsWindowContext.fxFloatingSparksCheckBox; } set { CurrentSettingsWindowContext.fxFloatingSparksCheckBox = value; } }
+        private CheckBox fxHeaderGlowCheckBox { get { return CurrentSettingsWindowContext.fxHeaderGlowCheckBox; } set { CurrentSettingsWindowContext.fxHeaderGlowCheckBox = value; } }
+        private CheckBox fxFrameGlowCheckBox { get { return CurrentSettingsWindowContext.fxFrameGlowCheckBox; } set { CurrentSettingsWindowContext.fxFrameGlowCheckBox = value; } }
+        private CheckBox fxWindowPulseCheckBox { get { return CurrentSettingsWindowContext.fxWindowPulseCheckBox; } set { CurrentSettingsWindowContext.fxWindowPulseCheckBox = value; } }
+        private CheckBox fxCursorTrailCheckBox { get { return CurrentSettingsWindowContext.fxCursorTrailCheckBox; } set { CurrentSettingsWindowContext.fxCursorTrailCheckBox = value; } }
+        private CheckBox fxClickBurstCheckBox { get { return CurrentSettingsWindowContext.fxClickBurstCheckBox; } set { CurrentSettingsWindowContext.fxClickBurstCheckBox = value; } }
+        private CheckBox fxCursorGlowCheckBox { get { return CurrentSettingsWindowContext.fxCursorGlowCheckBox; } set { CurrentSettingsWindowContext.fxCursorGlowCheckBox = value; } }
+        private Slider particleSpeedSlider { get { return CurrentSettingsWindowContext.particleSpeedSlider; } set { CurrentSettingsWindowContext.particleSpeedSlider = value; } }
+        private Slider particleAmountSlider { get { return CurrentSettingsWindowContext.particleAmountSlider; } set { CurrentSettingsWindowContext.particleAmountSlider = value; } }
+        private Slider particleWindSlider { get { return CurrentSettingsWindowContext.particleWindSlider; } set { CurrentSettingsWindowContext.particleWindSlider = value; } }
+        private Slider particleOpacitySlider { get { return CurrentSettingsWindowContext.particleOpacitySlider; } set { CurrentSettingsWindowContext.particleOpacitySlider = value; } }
+        private Slider particleSizeSlider { get { return CurrentSettingsWindowContext.particleSizeSlider; } set { CurrentSettingsWindowContext.particleSizeSlider = value; } }
+        private ComboBox friendNotificationComboBox { get { return CurrentSettingsWindowContext.friendNotificationComboBox; } set { CurrentSettingsWindowContext.friendNotificationComboBox = value; } }
+        private ComboBox friendFilterComboBox { get { return CurrentSettingsWindowContext.friendFilterComboBox; } set { CurrentSettingsWindowContext.friendFilterComboBox = value; } }
+        private ComboBox friendInviteActionComboBox { get { return CurrentSettingsWindowContext.friendInviteActionComboBox; } set { CurrentSettingsWindowContext.friendInviteActionComboBox = value; } }
+        private Dictionary<string, Button> tabButtons { get { return CurrentSettingsWindowContext.tabButtons; } set { CurrentSettingsWindowContext.tabButtons = value; } }
+        private ComboBox moduleMenuComboBox { get { return CurrentSettingsWindowContext.moduleMenuComboBox; } set { CurrentSettingsWindowContext.moduleMenuComboBox = value; } }
+        private string originalScreenSizeProfileForSettings { get { return CurrentSettingsWindowContext.originalScreenSizeProfileForSettings; } set { CurrentSettingsWindowContext.originalScreenSizeProfileForSettings = value; } }
 
         // Set once the sound preferences file has been read.
         private bool soundPreferencesLoaded;
@@ -131,7 +131,7 @@ namespace ObneBex
 
         private void SelectMenu(string moduleName)
         {
-            SettingsWindowClosure.SelectSettingsTab(moduleName);
+            CurrentSettingsWindowContext.SelectSettingsTab(moduleName);
         }
 
         private void SwitchSettingsModule(string moduleName)
@@ -158,7 +158,7 @@ namespace ObneBex
 
         private ComboBox CreateSettingsMenuCombo()
         {
-            ComboBox comboBox = SettingsWindowClosure.CreateSettingsComboBox();
+            ComboBox comboBox = CurrentSettingsWindowContext.CreateSettingsComboBox();
             comboBox.MaxDropDownHeight = 260;
             return comboBox;
         }
