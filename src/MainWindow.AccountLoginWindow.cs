@@ -705,9 +705,9 @@ namespace ObneBex
                             return;
                         }
 
-                        // A username other than the one the window was prepared for is stopped
-                        // here; only that name may proceed. The pending state is reset and the
-                        // user is pointed to registration instead of being sent to the server.
+                        // A username other than the one the window was prepared for resets the
+                        // pending state, so nothing of the earlier name is carried over, and the
+                        // typed name goes on to the server like any other.
                         if (!string.Equals(typedUsername, pendingUsername, StringComparison.OrdinalIgnoreCase))
                         {
                             pendingUsername = typedUsername;
@@ -715,8 +715,6 @@ namespace ObneBex
                             pendingPassword = "";
                             pendingAccountVerificationUsername = "";
                             pendingAccountVerificationEmail = "";
-                            accountWindow.InfoText.Text = "Create this account with CREATE ACCOUNT first. The full User Agreement will appear before registration; you can cancel without registering. After registering, verify with the emailed code before login will work.";
-                            return;
                         }
 
                         username = pendingUsername;

@@ -77,16 +77,17 @@ namespace ObneBex
         /// <summary>
         /// Sends the trimmed text of the message box through SendRequested. The text is cleared
         /// only when the send succeeds. On a failed or throwing send the text is kept and a system
-        /// line is shown. The finally block always clears the in-progress flag and re-enables the
-        /// button, unless the window is closed or the user is blocked.
+        /// line is shown. Past the in-progress check, the finally block always clears the flag and
+        /// re-enables the button, unless the window is closed or the user is blocked.
         /// </summary>
         private async System.Threading.Tasks.Task SendCurrentMessageAsync()
         {
+            // The in-progress flag stops a second Return press or click from sending twice
+            // while the first await is pending. Once the window has closed, nothing is sent.
+            // This check stays outside the try, so its return does not run the finally below.
+            if (privateWindowClosed || privateMessageSendInProgress) return;
             try
             {
-                // The in-progress flag stops a second Return press or click from sending twice
-                // while the first await is pending. Once the window has closed, nothing is sent.
-                if (privateWindowClosed || privateMessageSendInProgress) return;
                 if (blocked)
                 {
                     AddMessage("[SYSTEM] User is blocked locally. Unblock before sending.");

@@ -105,12 +105,13 @@ namespace ObneBex.Services.Camera.Sipsorcery
             try
             {
                 // Virtual-screen bounds cover every monitor; left and top can be negative when a
-                // monitor lies left of or above the primary one.
+                // monitor lies left of or above the primary one. They are taken in screen pixels,
+                // as CopyFromScreen wants, not in WPF's device-independent units.
                 Rectangle? area = CaptureArea;
-                double left = area.HasValue ? area.Value.Left : SystemParameters.VirtualScreenLeft;
-                double top = area.HasValue ? area.Value.Top : SystemParameters.VirtualScreenTop;
-                double width = area.HasValue ? area.Value.Width : SystemParameters.VirtualScreenWidth;
-                double height = area.HasValue ? area.Value.Height : SystemParameters.VirtualScreenHeight;
+                double left = area.HasValue ? area.Value.Left : System.Windows.Forms.SystemInformation.VirtualScreen.Left;
+                double top = area.HasValue ? area.Value.Top : System.Windows.Forms.SystemInformation.VirtualScreen.Top;
+                double width = area.HasValue ? area.Value.Width : System.Windows.Forms.SystemInformation.VirtualScreen.Width;
+                double height = area.HasValue ? area.Value.Height : System.Windows.Forms.SystemInformation.VirtualScreen.Height;
 
                 int sourceWidth = Math.Max(1, (int)Math.Round(width));
                 int sourceHeight = Math.Max(1, (int)Math.Round(height));
